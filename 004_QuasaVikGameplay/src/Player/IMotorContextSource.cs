@@ -1,0 +1,7 @@
+namespace QuasaVik.Gameplay.Player
+{
+    public interface IMotorContextSource
+    {
+        bool UseSlowsMovement { get; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace QuasaVik.Client.Audio
+{
+    public enum AudioCategory : byte
+    {
+        Sfx,
+        Ui,
+        Music,
+        Ambience,
+    }
+}

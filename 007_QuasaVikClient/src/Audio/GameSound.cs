@@ -1,0 +1,32 @@
+namespace QuasaVik.Client.Audio
+{
+    public enum GameSound : byte
+    {
+        UiHover,
+        UiClick,
+        UiConfirm,
+        UiCancel,
+        UiAdjust,
+        InventoryOpen,
+        InventoryClose,
+        InventoryMove,
+        InventoryDrop,
+        Error,
+        Interact,
+        Pickup,
+        ChestOpen,
+        ChestClose,
+        Footstep,
+        Jump,
+        Land,
+        Announcement,
+        Warning,
+        Victory,
+        Defeat,
+        KillConfirm,
+        ZoneTick,
+        Death,
+        FootstepRight,
+        MatchFound,
+    }
+}

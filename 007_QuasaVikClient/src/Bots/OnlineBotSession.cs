@@ -1,0 +1,23 @@
+namespace QuasaVik.Client.Bots
+{
+    public enum BotState : byte
+    {
+        Offline,
+        Connecting,
+        Connected,
+        Lobby,
+        Ready,
+        ArenaLoading,
+        Alive,
+        Eliminated,
+        Results,
+    }
+
+    public enum OnlineBotVerdict : byte
+    {
+        Continue,
+        MatchesDone,
+        IdleTimeout,
+        Stopped,
+    }
+}

@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace QuasaVik.Client.CameraControl
+{
+    public enum CameraRigMode : byte
+    {
+        Idle,
+        Follow,
+        Spectate,
+    }
+}

@@ -1,0 +1,18 @@
+using QuasaVik.Protocol.Contracts;
+
+namespace QuasaVik.Client.Combat
+{
+    public enum CombatSound : byte
+    {
+        SwingLight,
+        SwingHeavy,
+        ImpactFlesh,
+        ImpactBlock,
+        ProvisionalTick,
+        BowDraw,
+        BowRelease,
+        ArrowHit,
+        Eat,
+        FireLoop,
+    }
+}

@@ -1,0 +1,17 @@
+using QuasaVik.Protocol.Contracts;
+
+namespace QuasaVik.Client.UI
+{
+    public enum ErrorContext : byte
+    {
+        General,
+        SignIn,
+        Password,
+        Rename,
+        Email,
+        CodeSend,
+        CodeConfirm,
+        Sessions,
+        Queue,
+    }
+}

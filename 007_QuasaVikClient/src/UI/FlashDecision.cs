@@ -1,0 +1,13 @@
+using QuasaVik.Protocol.Contracts;
+using QuasaVik.Online;
+using UnityEngine;
+
+namespace QuasaVik.Client.UI
+{
+    public enum FlashDecision : byte
+    {
+        Flash,
+        SkipFocused,
+        SkipBot,
+    }
+}

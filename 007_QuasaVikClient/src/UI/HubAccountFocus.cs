@@ -1,0 +1,16 @@
+using QuasaVik.Client.Audio;
+using QuasaVik.Protocol.Contracts;
+using QuasaVik.Online;
+using UnityEngine;
+using UnityEngine.UIElements;
+
+namespace QuasaVik.Client.UI
+{
+    public enum HubAccountFocus : byte
+    {
+        None,
+        Code,
+        Rename,
+        Password,
+    }
+}

@@ -1,0 +1,26 @@
+using QuasaVik.Client.Audio;
+using QuasaVik.Protocol.Contracts;
+
+namespace QuasaVik.Client.UI
+{
+    public enum HubRowAction : byte
+    {
+        Accept,
+        Decline,
+        Invite,
+        AddFriend,
+        Remove,
+        Block,
+        ViewProfile,
+        Cancel,
+    }
+
+    public enum HubRowKind : byte
+    {
+        Friend,
+        IncomingRequest,
+        OutgoingRequest,
+        Recent,
+        PartyInvite,
+    }
+}

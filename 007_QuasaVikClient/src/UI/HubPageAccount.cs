@@ -1,0 +1,21 @@
+using QuasaVik.Client.Audio;
+using QuasaVik.Protocol.Contracts;
+using QuasaVik.Online;
+using UnityEngine;
+
+namespace QuasaVik.Client.UI
+{
+    public enum EmailCodePurpose : byte
+    {
+        Verify,
+        Change,
+        Restart,
+    }
+
+    public enum EmailSectionState : byte
+    {
+        Summary,
+        Editing,
+        Code,
+    }
+}

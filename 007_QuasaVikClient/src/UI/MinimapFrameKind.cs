@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace QuasaVik.Client.UI
+{
+    public enum MinimapFrameKind : byte
+    {
+        None,
+        Layout,
+        Zone,
+    }
+}

@@ -1,0 +1,6 @@
+namespace QuasaVik.Client.UI;
+
+/// <summary>
+/// Values are implicit bytes, so inserting a member renumbers later ones.
+/// </summary>
+internal enum StatusTone : byte { Neutral, Info, Ok, Error }

@@ -1,0 +1,10 @@
+using QuasaVik.Contracts.Fleet;
+
+namespace QuasaVik.Networking.Allocated
+{
+    public enum ServerRunMode : byte
+    {
+        DevLobby = 0,
+        Allocated = 1
+    }
+}
