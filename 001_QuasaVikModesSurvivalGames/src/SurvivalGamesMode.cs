@@ -1,4 +1,3 @@
-using QuasaVik.Core.Activity;
 
 namespace QuasaVik.Modes.SurvivalGames
 {

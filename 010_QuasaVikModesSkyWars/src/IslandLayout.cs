@@ -61,7 +61,7 @@ namespace QuasaVik.Modes.SkyWars
 
             // No wired spawns — lay a ring so smoke tests and half-built arenas still work.
             var fallback = RingLayout.Ring(focus, FallbackIslandRadius,
-                                           FallbackSlotCount, angleDegrees: 0f);
+                                           FallbackSlotCount, startAngleDeg: 0f);
             // The ring poses get the same lift as wired spawns, keeping both paths consistent.
             for (int i = 0; i < fallback.Length; i++)
                 fallback[i].position += Vector3.up * spawnHeightOffset;

@@ -22,7 +22,7 @@ namespace QuasaVik.Modes.SkyWars
             var settings = modeSettings as SkyWarsSettings ??
                 SkyWarsSettings.Resolve(
                     skyWarsConfig != null ? skyWarsConfig.settings : null, core,
-                    Networking.LaunchArguments.Current.Values, Core.Config.SettingSource.Mode);
+                    Networking.LaunchArguments.Current.Values, Core.Config.SettingSource.LaunchArgument);
             // Kept so phase announcements can read the validated core copy the rules hold.
             m_Rules = new SkyWarsRules(core, settings);
             return m_Rules;
@@ -35,11 +35,11 @@ namespace QuasaVik.Modes.SkyWars
                 case SkyWarsPhase.PreGame:
                     // Announces the configured countdown, not the time left, so a late phase event
                     // still quotes the full duration.
-                    ServerAnnounce(AnnouncementType.Important,
+                    ServerAnnounce(AnnouncementType.PhaseChange,
                         "The match starts in " + FormatSeconds(m_Rules.Core.preGameCountdownSeconds) + " seconds!");
                     break;
                 case SkyWarsPhase.Fight:
-                    ServerAnnounce(AnnouncementType.Important, "Fight! PvP is enabled.");
+                    ServerAnnounce(AnnouncementType.PhaseChange, "Fight! PvP is enabled.");
                     break;
             }
         }

@@ -45,7 +45,7 @@ namespace QuasaVik.Modes.SkyWars
         public bool IsRunning => Phase == SkyWarsPhase.PreGame || Phase == SkyWarsPhase.Fight;
         public MatchRulesState State => new MatchRulesState
         {
-            Stage = Phase == SkyWarsPhase.None ? MatchStage.Waiting
+            Stage = Phase == SkyWarsPhase.None ? MatchStage.None
                   : IsRunning ? MatchStage.Running
                   : MatchStage.Ended,
             Phase = (byte)Phase,
@@ -106,7 +106,7 @@ namespace QuasaVik.Modes.SkyWars
                     return true;
                 case SkyWarsPhase.Fight:
                     if (now < PhaseEndTime) return false;
-                    End(MatchEndReason.GameLengthLimit, PhaseEndTime, events);
+                    End(MatchEndReason.TimeLimit, PhaseEndTime, events);
                     return false;
                 default: return false;
             }
@@ -115,8 +115,8 @@ namespace QuasaVik.Modes.SkyWars
         static MatchEndReason DecidedReason(AliveSummary alive)
         {
             // Zero players with at most one unit counts as everyone leaving, not as a win.
-            if (alive.Players <= 0) return MatchEndReason.Abandoned;
-            return alive.TeamMode ? MatchEndReason.TeamAnnihilation : MatchEndReason.LastPlayerStanding;
+            if (alive.Players <= 0) return MatchEndReason.NoPlayersLeft;
+            return alive.TeamMode ? MatchEndReason.LastTeamStanding : MatchEndReason.LastPlayerStanding;
         }
 
         void End(MatchEndReason reason, double time, List<MatchRulesEvent> events)

@@ -39,19 +39,19 @@ namespace QuasaVik.Modes.SurvivalGames.Config
         /// </summary>
         public static IReadOnlyList<SettingKey> All { get; } = new SettingKey[]
         {
-            SettingKey<SurvivalGamesSettings>.Float(GraceSeconds, SettingScope.Server,
+            SettingKey<SurvivalGamesSettings>.Float(GraceSeconds, SettingScope.Tunable,
                 (settings, value) => settings.gracePeriodSeconds = value),
-            SettingKey<SurvivalGamesSettings>.Float(DeathmatchReserve, SettingScope.Server,
+            SettingKey<SurvivalGamesSettings>.Float(DeathmatchReserve, SettingScope.Tunable,
                 (settings, value) => settings.deathmatchReservedSeconds = value),
-            SettingKey<SurvivalGamesSettings>.Float(DeathmatchCountdown, SettingScope.Server,
+            SettingKey<SurvivalGamesSettings>.Float(DeathmatchCountdown, SettingScope.Tunable,
                 (settings, value) => settings.deathmatchCountdownSeconds = value),
-            SettingKey<SurvivalGamesSettings>.Int(DeathmatchThreshold, SettingScope.Server,
+            SettingKey<SurvivalGamesSettings>.Int(DeathmatchThreshold, SettingScope.Tunable,
                 (settings, value) => settings.deathmatchPlayerThreshold = value),
-            SettingKey<SurvivalGamesSettings>.Float(RefillFraction, SettingScope.Server,
+            SettingKey<SurvivalGamesSettings>.Float(RefillFraction, SettingScope.Tunable,
                 (settings, value) => settings.chestRefillAtFraction = value),
-            SettingKey<SurvivalGamesSettings>.Int(DeathmatchTeamThreshold, SettingScope.Server,
+            SettingKey<SurvivalGamesSettings>.Int(DeathmatchTeamThreshold, SettingScope.Tunable,
                 (settings, value) => settings.deathmatchTeamThreshold = value),
-            SettingKey<SurvivalGamesSettings>.Bool(EndWithoutHumans, SettingScope.Server,
+            SettingKey<SurvivalGamesSettings>.Bool(EndWithoutHumans, SettingScope.Tunable,
                 (settings, value) => settings.endWithoutHumans = value),
         };
     }

@@ -1,7 +1,5 @@
 using QuasaVik.Core.Config;
-using QuasaVik.Core.Save;
 using UnityEngine;
-using CoreMatchPlayerEntry = QuasaVik.Core.Match.MatchPlayerEntry;
 using CoreMatchRulesEvent = QuasaVik.Core.Match.MatchRulesEvent;
 using CoreAliveSummary = QuasaVik.Core.Match.AliveSummary;
 

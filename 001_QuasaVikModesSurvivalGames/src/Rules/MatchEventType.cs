@@ -1,15 +1,9 @@
 using QuasaVik.Core.Config;
-using QuasaVik.Core.Save;
 using QuasaVik.Gameplay.Combat;
-using QuasaVik.Gameplay.Health;
-using QuasaVik.Gameplay.Survival;
-using QuasaVik.Gameplay.World;
 using QuasaVik.Networking;
 using Unity.Netcode;
 using UnityEngine;
 using CoreAliveSummary = QuasaVik.Core.Match.AliveSummary;
-using CoreBotOpponentSource = QuasaVik.Core.Match.IBotOpponentSource;
-using CoreMatchPlayerEntry = QuasaVik.Core.Match.MatchPlayerEntry;
 using CoreMatchRulesEvent = QuasaVik.Core.Match.MatchRulesEvent;
 
 namespace QuasaVik.Modes.SurvivalGames.Rules

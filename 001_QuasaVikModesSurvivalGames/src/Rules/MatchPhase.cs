@@ -1,7 +1,6 @@
 using QuasaVik.Core.Config;
 using Unity.Netcode;
 using UnityEngine;
-using CoreMatchPlayerEntry = QuasaVik.Core.Match.MatchPlayerEntry;
 using CoreMatchRulesEvent = QuasaVik.Core.Match.MatchRulesEvent;
 using CoreAliveSummary = QuasaVik.Core.Match.AliveSummary;
 

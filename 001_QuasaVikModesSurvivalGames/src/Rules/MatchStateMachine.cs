@@ -196,12 +196,12 @@ namespace QuasaVik.Modes.SurvivalGames.Rules
                 return false;
             }
 
-            // One unit left ends the match with a winner. Zero left ends it with NoPlayers.
+            // One unit left ends the match with a winner. Zero left ends it with NoPlayersLeft.
             if (players <= 0 || units <= 1)
             {
                 MatchEndReason emptyReason = players <= 0 || units <= 0
-                    ? MatchEndReason.NoPlayers
-                    : teamMode ? MatchEndReason.LastTeam : MatchEndReason.LastPlayer;
+                    ? MatchEndReason.NoPlayersLeft
+                    : teamMode ? MatchEndReason.LastTeamStanding : MatchEndReason.LastPlayerStanding;
                 // The end time is clamped to the phase start, so events never go back before the
                 // current phase.
                 End(emptyReason, Math.Max(now, PhaseStartTime), events);
@@ -210,7 +210,7 @@ namespace QuasaVik.Modes.SurvivalGames.Rules
 
             if (_sg.endWithoutHumans && humans == 0)
             {
-                End(MatchEndReason.NoHumans, Math.Max(now, PhaseStartTime), events);
+                End(MatchEndReason.NoHumansLeft, Math.Max(now, PhaseStartTime), events);
                 return false;
             }
 

@@ -26,12 +26,12 @@ namespace QuasaVik.Modes.SurvivalGames.Rules
         {
             get
             {
-                // Stage is Idle only before the machine's first phase; once running stops it
+                // Stage is None only before the machine's first phase; once running stops it
                 // reports Ended, even if the phase never reached Ended.
                 MatchPhase phase = m_Machine.Phase;
                 CoreMatchStage stage =
-                    phase == MatchPhase.None ? CoreMatchStage.Idle :
-                    m_Machine.IsRunning ? CoreMatchStage.InProgress : CoreMatchStage.Ended;
+                    phase == MatchPhase.None ? CoreMatchStage.None :
+                    m_Machine.IsRunning ? CoreMatchStage.Running : CoreMatchStage.Ended;
                 // A fresh struct each read, so callers never see later machine changes through a
                 // held copy.
                 return new CoreMatchRulesState

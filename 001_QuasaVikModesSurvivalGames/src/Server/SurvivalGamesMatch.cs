@@ -7,8 +7,6 @@ using QuasaVik.Core.Config;
 using QuasaVik.Core.Match;
 using QuasaVik.Core.Modes;
 using QuasaVik.Core.Spawning;
-using QuasaVik.Gameplay.Avatar.Common;
-using QuasaVik.Gameplay.Avatar.Server;
 using QuasaVik.Gameplay.Match;
 using QuasaVik.Modes.SurvivalGames.Config;
 using QuasaVik.Modes.SurvivalGames.Rules;
@@ -199,7 +197,7 @@ namespace QuasaVik.Modes.SurvivalGames.Server
                 fallback != null ? fallback.settings : null,
                 core,
                 launchValues,
-                SettingSource.Default);
+                SettingSource.LaunchArgument);
         }
 
         protected override IMatchRules ServerCreateRules(MatchSettings core, IModeRuntimeSettings modeSettings)
@@ -243,13 +241,13 @@ namespace QuasaVik.Modes.SurvivalGames.Server
             switch ((MatchPhase)phase)
             {
                 case MatchPhase.PreGame:
-                    ServerAnnounce(AnnouncementType.StateChange, "The match starts in " + FormatSeconds(m_Machine.Settings.preGameCountdownSeconds) + " seconds!");
+                    ServerAnnounce(AnnouncementType.PhaseChange, "The match starts in " + FormatSeconds(m_Machine.Settings.preGameCountdownSeconds) + " seconds!");
                     break;
                 case MatchPhase.Grace:
-                    ServerAnnounce(AnnouncementType.StateChange, "Go! Grace period: PvP is off for " + FormatSeconds(sg.gracePeriodSeconds) + " seconds.");
+                    ServerAnnounce(AnnouncementType.PhaseChange, "Go! Grace period: PvP is off for " + FormatSeconds(sg.gracePeriodSeconds) + " seconds.");
                     break;
                 case MatchPhase.Exploration:
-                    ServerAnnounce(AnnouncementType.StateChange, "The grace period is over. PvP is enabled!");
+                    ServerAnnounce(AnnouncementType.PhaseChange, "The grace period is over. PvP is enabled!");
                     break;
                 case MatchPhase.DeathmatchCountdown:
                     ServerAnnounce(AnnouncementType.Deathmatch, "Deathmatch begins in " + FormatSeconds(sg.deathmatchCountdownSeconds) + " seconds!");
@@ -385,7 +383,7 @@ namespace QuasaVik.Modes.SurvivalGames.Server
                 MatchParticipant p = participants[i];
                 if (p.Alive && p.Avatar != null && p.Avatar.Vitals != null && m_Zone.IsOutside(p.Avatar.transform.position, now))
                 {
-                    p.Avatar.Vitals.ServerApplyDamage(damage, DamageType.Zone);
+                    p.Avatar.Vitals.ServerApplyDamage(damage, DamageType.Zone, null);
                 }
             }
         }

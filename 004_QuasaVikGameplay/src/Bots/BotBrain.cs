@@ -107,7 +107,7 @@ namespace QuasaVik.Gameplay.Bots
                 match.ServerCanHarm(
                     m_Avatar.PlayerClientId.Value,
                     m_Enemy.PlayerClientId.Value,
-                    DamageType.Melee) != HarmReason.Permitted)
+                    DamageType.Melee) != DamageVerdict.Allow)
             {
                 m_Enemy = null;
                 m_Action = BotAction.Idle;
@@ -239,7 +239,7 @@ namespace QuasaVik.Gameplay.Bots
             }
             if (now < m_RangedReleaseAt)
             {
-                input = new MotorInput(Vector2.zero, turnedYaw, MotorButtons.PrimaryAction);
+                input = new MotorInput(Vector2.zero, turnedYaw, MotorButtons.Attack);
                 return true;
             }
             // The yaw is the exact aim, not the turned body yaw. The pitch uses the ballistic
@@ -605,7 +605,7 @@ namespace QuasaVik.Gameplay.Bots
                 FinishConsume();
                 return MotorInput.Idle(yaw);
             }
-            return new MotorInput(Vector2.zero, yaw, MotorButtons.PrimaryAction);
+            return new MotorInput(Vector2.zero, yaw, MotorButtons.Attack);
         }
 
         private void EnsureSelected(int slot)
@@ -681,7 +681,7 @@ namespace QuasaVik.Gameplay.Bots
                     : catalog.Get(stack.itemId);
                 // Only ranged equipment counts. An ammo-using weapon is skipped when its ammo id
                 // cannot be resolved or none is carried.
-                if (definition == null || definition.category != ItemCategory.Equipment ||
+                if (definition == null || definition.category != ItemCategory.Weapon ||
                     !definition.weapon.IsRanged) continue;
                 if (definition.weapon.UsesAmmo &&
                     (!catalog.TryGetById(
@@ -717,7 +717,7 @@ namespace QuasaVik.Gameplay.Bots
                     ? null
                     : catalog.Get(stack.itemId);
                 if (definition == null ||
-                    UseRules.ActionFor(definition) != UseAction.Consume)
+                    UseRules.ActionFor(definition) != UseAction.Eat)
                 {
                     continue;
                 }
@@ -1271,11 +1271,11 @@ namespace QuasaVik.Gameplay.Bots
                     " is missing from the catalogue.");
                 return;
             }
-            AddFailure failure = m_Inventory.ServerTryGive(
+            int remainder = m_Inventory.ServerTryGive(
                 weaponId,
                 1,
-                LedgerSource.DevTools);
-            if (failure != AddFailure.None)
+                LedgerSource.DevGrant);
+            if (remainder != 0)
             {
                 GqLog.Error(
                     LogCategory,

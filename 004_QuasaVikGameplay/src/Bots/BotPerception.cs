@@ -58,7 +58,7 @@ namespace QuasaVik.Gameplay.Bots
             for (int i = 0; i < count; i++)
             {
                 if (!candidates.TryDescribe(i, out RelevanceTier tier, out DamageVerdict harm, out float d)
-                    || tier == RelevanceTier.None || harm != DamageVerdict.Allow || d > maxDistance || d >= distance)
+                    || tier == RelevanceTier.Hidden || harm != DamageVerdict.Allow || d > maxDistance || d >= distance)
                 {
                     continue;
                 }
@@ -217,7 +217,7 @@ namespace QuasaVik.Gameplay.Bots
                 PlayerAvatar candidate = All[index];
                 if (candidate == null || candidate == m_Self || !candidate.IsSpawned || !candidate.IsAlive.Value)
                 {
-                    tier = RelevanceTier.None;
+                    tier = RelevanceTier.Hidden;
                     harm = DamageVerdict.NotRunning;
                     planarDistance = float.MaxValue;
                     return false;
@@ -225,7 +225,7 @@ namespace QuasaVik.Gameplay.Bots
 
                 // The relevance tier stands for "could this bot's own client plausibly know" about the candidate.
                 tier = AvatarRelevance.TierBetween(m_Self, candidate);
-                harm = m_Match.ServerCanHarm(m_Self.PlayerClientId.Value, candidate.PlayerClientId.Value);
+                harm = m_Match.ServerCanHarm(m_Self.PlayerClientId.Value, candidate.PlayerClientId.Value, DamageType.Melee);
                 planarDistance = PlanarDistance(m_SelfFeet, ServerFeet(candidate));
                 return true;
             }
@@ -283,7 +283,7 @@ namespace QuasaVik.Gameplay.Bots
             public bool IsHarmable(int newestIndex, bool victim)
             {
                 return ServerCombatNoise.TryGetNewest(newestIndex, out ServerCombatNoiseEvent n)
-                    && IsHarmable(m_Self, victim ? n.Victim : n.Source, m_Match);
+                    && BotPerception.IsHarmable(m_Self, victim ? n.Victim : n.Source, m_Match);
             }
         }
 
@@ -296,7 +296,7 @@ namespace QuasaVik.Gameplay.Bots
                 && candidate != self
                 && candidate.IsSpawned
                 && candidate.IsAlive.Value
-                && match.ServerCanHarm(self.PlayerClientId.Value, candidate.PlayerClientId.Value) == DamageVerdict.Allow;
+                && match.ServerCanHarm(self.PlayerClientId.Value, candidate.PlayerClientId.Value, DamageType.Melee) == DamageVerdict.Allow;
         }
 
         /// <summary>

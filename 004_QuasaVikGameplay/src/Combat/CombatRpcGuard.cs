@@ -15,11 +15,11 @@ namespace QuasaVik.Gameplay.Combat
         /// <summary>The IntentGuard vocabulary bucket for a combat reject.</summary>
         public static ViolationKind KindOf(CombatRejectReason r) => r switch
         {
-            CombatRejectReason.ImpossibleReach => ViolationKind.MeleeReach,
-            CombatRejectReason.NoLineOfSight => ViolationKind.MeleeLineOfSight,
-            CombatRejectReason.GrossAim or CombatRejectReason.RangedInvalid => ViolationKind.Aimbot,
-            CombatRejectReason.ViewInFuture => ViolationKind.ClockAbuse,
-            CombatRejectReason.ClickRegularity => ViolationKind.FireRate,
+            CombatRejectReason.ImpossibleReach => ViolationKind.OutOfRange,
+            CombatRejectReason.NoLineOfSight => ViolationKind.NoLineOfSight,
+            CombatRejectReason.GrossAim or CombatRejectReason.RangedInvalid => ViolationKind.InvalidRequest,
+            CombatRejectReason.ViewInFuture => ViolationKind.ClockFast,
+            CombatRejectReason.ClickRegularity => ViolationKind.ClickRegularity,
             _ => ViolationKind.None
         };
 

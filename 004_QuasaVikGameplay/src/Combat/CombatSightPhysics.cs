@@ -84,7 +84,7 @@ namespace QuasaVik.Gameplay.Combat
                 Victim = victim,
                 VictimCurrent = victim
             };
-            return MeleeSightline.Evaluate(ref query, Instance).Verdict == SightVerdict.Clear;
+            return MeleeSightline.Evaluate(ref query, Instance).Verdict == SightVerdict.Visible;
         }
 
         internal static bool IsTransparent(Collider collider)

@@ -215,12 +215,12 @@ namespace QuasaVik.Gameplay.Combat
                 // the motor's feet position.
                 if (candidate == null || !candidate.ServerIsAlive || candidate.Motor == null ||
                     candidate.Vitals == null || !Contains(area.Center, area.Radius, candidate.Motor.State.Position)) continue;
-                float applied = candidate.Vitals.ServerApplyDamage(damage, DamageType.Corruption, area.Source, out _);
+                float applied = candidate.Vitals.ServerApplyDamage(damage, DamageType.Fire, area.Source, out _);
                 // Only damage actually applied is counted and notified, so absorbed or ignored
                 // hits send no message.
                 if (applied <= 0f) continue;
                 PlayerCombat.CountFireTick();
-                candidate.ServerNotifyDamage(applied, DamageType.Corruption, area.Center, HitFlags.Reacting);
+                candidate.ServerNotifyDamage(applied, DamageType.Fire, area.Center, HitFlags.Damaged);
             }
         }
 

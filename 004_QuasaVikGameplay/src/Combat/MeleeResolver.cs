@@ -37,7 +37,7 @@ namespace QuasaVik.Gameplay.Combat
             v.Test = hit; // diagnostics
             switch (hit.Reason)
             {
-                case MeleeHitReason.Hit:
+                case MeleeHitReason.Ok:
                     break;
                 case MeleeHitReason.Marginal:
                     v.Reason = CombatRejectReason.Marginal;
@@ -77,9 +77,9 @@ namespace QuasaVik.Gameplay.Combat
             // The cast requires world to implement ISightWorld; an ICombatWorld that does not
             // throws InvalidCastException.
             v.Sight = MeleeSightline.Evaluate(ref sq, (ISightWorld)world);
-            if (v.Sight.Verdict != SightVerdict.Allow)
+            if (v.Sight.Verdict != SightVerdict.Visible)
             {
-                v.Reason = v.Sight.Verdict == SightVerdict.NoLineOfSight
+                v.Reason = v.Sight.Verdict == SightVerdict.Blocked
                     ? CombatRejectReason.NoLineOfSight
                     : CombatRejectReason.Obstructed;
                 return v;
@@ -88,18 +88,18 @@ namespace QuasaVik.Gameplay.Combat
             // 4. The credit window, then the pair's interval (§11.8).
             MeleeTimingVerdict timing = MeleeTiming.Check(
                 q.Now, q.VictimLastHurt, q.AttackerLastDamage, settings.damageWindowSeconds, q.Weapon.Interval);
-            // InWindow hits earn Credit without damage; Interval hits are flagged Rejected. Both
+            // InWindow hits are flagged InWindow without damage, InInterval hits InInterval. Both
             // stop before damage and knockback.
             if (timing == MeleeTimingVerdict.InWindow)
             {
                 v.Reason = CombatRejectReason.InWindow;
-                v.Flags |= HitFlags.Credit;
+                v.Flags |= HitFlags.InWindow;
                 return v;
             }
-            if (timing == MeleeTimingVerdict.Interval)
+            if (timing == MeleeTimingVerdict.InInterval)
             {
                 v.Reason = CombatRejectReason.InInterval;
-                v.Flags |= HitFlags.Rejected;
+                v.Flags |= HitFlags.InInterval;
                 return v;
             }
 
@@ -120,7 +120,7 @@ namespace QuasaVik.Gameplay.Combat
 
             // Assigned rather than OR-ed, so all flag bits are rebuilt here.
             v.Flags = (v.Damage > 0f ? HitFlags.Damaged : 0)
-                    | (v.SprintHit ? HitFlags.Sprint : 0)
+                    | (v.SprintHit ? HitFlags.SprintHit : 0)
                     | (blockedHit ? HitFlags.Blocked : 0);
             return v;
         }
@@ -143,7 +143,7 @@ namespace QuasaVik.Gameplay.Combat
                     settings.damageWindowSeconds, 0f) == MeleeTimingVerdict.InWindow)
             {
                 v.Reason = CombatRejectReason.InWindow;
-                v.Flags |= HitFlags.Credit;
+                v.Flags |= HitFlags.InWindow;
                 return v;
             }
 

@@ -101,7 +101,7 @@ namespace QuasaVik.Gameplay.Combat
             get
             {
                 var action = m_Use.Action;
-                return action == UseAction.Blocking && ServerNow < m_BlockDisabledUntil
+                return action == UseAction.Block && ServerNow < m_BlockDisabledUntil
                     ? UseAction.None : action;
             }
         }
@@ -109,8 +109,7 @@ namespace QuasaVik.Gameplay.Combat
         /// <summary>Server-tracked hold time of the current bow draw / food chew;
         /// 0 otherwise.</summary>
         public float ServerUseHeldSeconds =>
-            m_Use.Action == UseAction.Drawing || m_Use.Action == UseAction.Eating ||
-                m_Use.Action == UseAction.EatDone
+            m_Use.Action == UseAction.Draw || m_Use.Action == UseAction.Eat
                 ? m_Use.HeldSeconds : 0f;
 
         /// <summary>Server swing counter.</summary>
@@ -444,13 +443,13 @@ namespace QuasaVik.Gameplay.Combat
                 var catalog = m_Inventory.Catalog;
                 if (catalog == null ||
                     !catalog.TryGetById(weapon.ammoItemId, out _, out markerItemId) ||
-                    !m_Inventory.ServerTryConsumeItem(weapon.ammoItemId, 1, LedgerSource.Combat))
+                    !m_Inventory.ServerTryConsumeItem(weapon.ammoItemId, 1, LedgerSource.Consumed))
                 {
                     ServerRejectShot(CombatRejectReason.RangedInvalid, "ammo", true);
                     return;
                 }
             }
-            else if (!m_Inventory.ServerTryConsume(slot, 1, LedgerSource.Combat))
+            else if (!m_Inventory.ServerTryConsume(slot, 1, LedgerSource.Consumed))
             {
                 ServerRejectShot(CombatRejectReason.RangedInvalid, "ammo", true);
                 return;
@@ -536,7 +535,7 @@ namespace QuasaVik.Gameplay.Combat
             // If the food cannot be consumed from the slot, for example because it has been moved,
             // no effects are applied.
             if (item == null || m_Vitals == null ||
-                !m_Inventory.ServerTryConsume(slot, 1, LedgerSource.Combat)) return;
+                !m_Inventory.ServerTryConsume(slot, 1, LedgerSource.Consumed)) return;
             m_Vitals.ServerEat(item.food);
             s_Stats.Eats++;
             GqLog.Info(LogCategory, string.Format(CultureInfo.InvariantCulture,
@@ -549,7 +548,7 @@ namespace QuasaVik.Gameplay.Combat
         UseAction ServerEffectiveUseAction(double now)
         {
             var action = m_Use.Action;
-            return action == UseAction.Blocking && now < m_BlockDisabledUntil
+            return action == UseAction.Block && now < m_BlockDisabledUntil
                 ? UseAction.None : action;
         }
 
@@ -744,8 +743,8 @@ namespace QuasaVik.Gameplay.Combat
                 // changes.
                 if (!intent.IsWellFormed)
                 {
-                    IntentGuard.ReportIfActive(sender, ViolationKind.Malformed, pointsOverride: 1,
-                        details: "channel=Attack reason=field");
+                    IntentGuard.ReportIfActive(sender, ViolationKind.Malformed, weightOverride: 1,
+                        detail: "channel=Attack reason=field");
                     return;
                 }
                 combat.ServerSubmitAttack(in intent);
@@ -761,8 +760,8 @@ namespace QuasaVik.Gameplay.Combat
             {
                 if (!intent.IsWellFormed)
                 {
-                    IntentGuard.ReportIfActive(sender, ViolationKind.Malformed, pointsOverride: 1,
-                        details: "channel=Ranged reason=field");
+                    IntentGuard.ReportIfActive(sender, ViolationKind.Malformed, weightOverride: 1,
+                        detail: "channel=Ranged reason=field");
                     return;
                 }
                 combat.ServerSubmitRanged(in intent);
@@ -823,7 +822,7 @@ namespace QuasaVik.Gameplay.Combat
             {
                 Seq = seq,
                 VictimId = victimObjectId,
-                DamageX10 = (flags & HitFlags.Hit) != 0 ? CombatWire.QuantizeDamage(damage) : (ushort)0,
+                DamageX10 = (flags & HitFlags.Damaged) != 0 ? CombatWire.QuantizeDamage(damage) : (ushort)0,
                 Flags = flags,
             };
             if (confirm.IsWellFormed) CombatSend.ToClient("gq.s.hit", client, in confirm);
@@ -858,9 +857,9 @@ namespace QuasaVik.Gameplay.Combat
         internal float ServerApplyVerdict(in HitVerdict verdict, DamageType type,
             ulong? sourceClientId, double now, out HitFlags flags)
         {
-            // Hit and Killed are cleared from the verdict's flags and only set again from what
+            // Damaged and Killed are cleared from the verdict's flags and only set again from what
             // actually happened here.
-            flags = (HitFlags)((byte)verdict.Flags & ~(byte)(HitFlags.Hit | HitFlags.Killed));
+            flags = (HitFlags)((byte)verdict.Flags & ~(byte)(HitFlags.Damaged | HitFlags.Killed));
             var applied = verdict;
             if (!applied.Applies || verdict.Damage <= 0f || m_Vitals == null) return 0f;
             float dealt = m_Vitals.ServerApplyDamage(verdict.Damage, type, sourceClientId,
@@ -868,7 +867,7 @@ namespace QuasaVik.Gameplay.Combat
             // This return comes before the hurt timer is set, so fully absorbed damage does not
             // start the victim's hurt window.
             if (dealt <= 0f) return 0f;
-            flags |= HitFlags.Hit;
+            flags |= HitFlags.Damaged;
             m_LastHurt = now;
             // The axe disable only applies when damage actually got through.
             if (verdict.DisableBlock)

@@ -15,11 +15,9 @@ namespace QuasaVik.Gameplay.Combat
         public static bool SegmentHitsCapsule(Vector3 from, Vector3 to, float radius,
             in CombatCapsule capsule, out float t)
         {
-            float segmentParam = 0f, axisParam = 0f;
-            Vector3 segmentPoint = default, axisPoint = default;
             float distance = CombatGeometry.SegmentSegmentDistanceSqr(
                 from, to, capsule.Bottom, capsule.Top,
-                ref segmentParam, ref axisParam, ref segmentPoint, ref axisPoint);
+                out float segmentParam, out float axisParam, out Vector3 segmentPoint, out Vector3 axisPoint);
             // A negative or NaN projectile radius is treated as a point, leaving only the capsule
             // radius.
             float reach = capsule.Radius + (float.IsNaN(radius) || radius < 0f ? 0f : radius);

@@ -4,6 +4,7 @@ using System.Globalization;
 using QuasaVik.Core;
 using QuasaVik.Core.Combat;
 using QuasaVik.Core.Config;
+using QuasaVik.Core.Security;
 using QuasaVik.Gameplay.Loot;
 using QuasaVik.Gameplay.Match;
 using QuasaVik.Gameplay.Player;
@@ -284,7 +285,7 @@ namespace QuasaVik.Gameplay.Combat
             Vector3 sourcePosition = horizontal.sqrMagnitude > 0.0001f ? feet - horizontal.normalized : p.Shot.Origin;
             var query = new ProjectileHitQuery
             {
-                Harm = match != null ? match.ServerCanHarm(p.ShooterSourceId, victim.ServerSourceId, DamageType.Ranged) : DamageVerdict.NotRunning,
+                Harm = match != null ? match.ServerCanHarm(p.ShooterSourceId, victim.ServerSourceId, DamageType.Projectile) : DamageVerdict.NotRunning,
                 SourcePosition = sourcePosition,
                 VictimFeet = feet,
                 VictimYaw = victim.Motor.State.Yaw,
@@ -301,13 +302,13 @@ namespace QuasaVik.Gameplay.Combat
             HitFlags flags = verdict.Flags;
             if (verdict.Applies)
             {
-                applied = victim.ServerApplyVerdict(verdict, DamageType.Ranged, p.ShooterSourceId, now, out flags);
+                applied = victim.ServerApplyVerdict(verdict, DamageType.Projectile, p.ShooterSourceId, now, out flags);
                 if ((flags & HitFlags.Blocked) != 0) PlayerCombat.CountBlocked();
                 if (applied > 0.0f)
                 {
                     PlayerCombat.CountProjectileHit();
                     ServerCombatNoise.Emit(p.Shooter != null ? p.Shooter.Avatar : null, victim.Avatar, point, now);
-                    victim.ServerNotifyDamage(applied, DamageType.Ranged, sourcePosition, flags);
+                    victim.ServerNotifyDamage(applied, DamageType.Projectile, sourcePosition, flags);
                 }
                 // Only damaging or blocked hits are logged; rewind is shown in milliseconds.
                 if (applied > 0.0f || (flags & HitFlags.Blocked) != 0)
@@ -369,7 +370,7 @@ namespace QuasaVik.Gameplay.Combat
                 // exactly once, whatever its relevance tier.
                 if (hasOwner && clientId == owner) continue;
                 if (sourceAvatar != null &&
-                    AvatarRelevance.TierFor(clientId, sourceAvatar) != AvatarRelevance.Tier.Far)
+                    AvatarRelevance.TierFor(clientId, sourceAvatar) != RelevanceTier.Hidden)
                     receivers.Add(clientId);
             }
         }

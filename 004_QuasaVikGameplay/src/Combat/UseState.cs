@@ -51,9 +51,9 @@ namespace QuasaVik.Gameplay.Combat
 
             if (m_Held)
             {
-                bool ranged = Action == UseAction.Bow || Action == UseAction.Throw;
-                // A release is recorded only for bow or throw and only when the same item is still
-                // selected; switching items cancels the shot.
+                bool ranged = Action == UseAction.Draw || Action == UseAction.Load;
+                // A release is recorded only for a draw or load (bow, throwable, crossbow) and only
+                // when the same item is still selected; switching items cancels the shot.
                 if (!useHeld && ranged && !m_HoldShot && slot == Slot && itemId == ItemId)
                 {
                     m_HasRelease = true;
@@ -66,6 +66,39 @@ namespace QuasaVik.Gameplay.Combat
                 EndHold();
             }
             return UseEvent.None;
+        }
+
+        /// <summary>
+        /// Takes the shot of a draw on this slot and item: the stored release when it is no older
+        /// than the window (it is cleared either way), else a ranged hold still running, which is
+        /// shot once so its later release stores nothing.
+        /// </summary>
+        public bool TryTakeShot(int slot, ushort itemId, double now, double window, out UseAction action, out float heldSeconds)
+        {
+            if (m_HasRelease)
+            {
+                m_HasRelease = false;
+                double age = now - m_ReleaseTime;
+                if (m_ReleaseSlot == slot && m_ReleaseItemId == itemId && age >= 0.0 && age <= window)
+                {
+                    action = m_ReleaseAction;
+                    heldSeconds = m_ReleaseSeconds;
+                    return true;
+                }
+            }
+
+            if (m_Held && !m_HoldShot && (Action == UseAction.Draw || Action == UseAction.Load)
+                && slot == Slot && itemId == ItemId)
+            {
+                m_HoldShot = true;
+                action = Action;
+                heldSeconds = HeldSeconds;
+                return true;
+            }
+
+            action = UseAction.None;
+            heldSeconds = 0f;
+            return false;
         }
 
         public void Reset()

@@ -159,7 +159,7 @@ namespace QuasaVik.Gameplay.Gathering
             // times rather than an exception.
             if (!IsServer || !IsSpawned || m_ServerState == null)
             {
-                return new GatherResult(GatherReject.InvalidRequest, 0, 0, true,
+                return new GatherResult(GatherReject.InvalidNode, 0, 0, true,
                     double.PositiveInfinity, double.PositiveInfinity);
             }
 
@@ -176,7 +176,7 @@ namespace QuasaVik.Gameplay.Gathering
         {
             if (!IsServer || !IsSpawned || m_ServerState == null)
             {
-                return new GatherResult(GatherReject.InvalidRequest, 0, 0, true,
+                return new GatherResult(GatherReject.InvalidNode, 0, 0, true,
                     double.PositiveInfinity, double.PositiveInfinity);
             }
 

@@ -13,12 +13,12 @@ namespace QuasaVik.Gameplay.Items
         /// <summary>The violation kind; <see cref="ViolationKind.None"/> records nothing.</summary>
         public static ViolationKind KindOf(LootViolation v) => v switch
         {
-            LootViolation.ForeignSender or LootViolation.WrongTarget => ViolationKind.TargetSenderMismatch,
+            LootViolation.ForeignSender or LootViolation.WrongTarget => ViolationKind.ForeignSender,
             LootViolation.Malformed => ViolationKind.Malformed,
-            LootViolation.ImpossibleReach or LootViolation.OutOfRange => ViolationKind.ImpossibleReach,
+            LootViolation.ImpossibleReach or LootViolation.OutOfRange => ViolationKind.OutOfRange,
             LootViolation.NoLineOfSight => ViolationKind.NoLineOfSight,
-            LootViolation.NotViewing or LootViolation.FutureGeneration => ViolationKind.WorldTampering,
-            LootViolation.PhaseLocked => ViolationKind.ObjectiveSkip,
+            LootViolation.NotViewing or LootViolation.FutureGeneration => ViolationKind.InvalidRequest,
+            LootViolation.PhaseLocked => ViolationKind.WrongPhase,
             _ => ViolationKind.None,
         };
 

@@ -271,7 +271,7 @@ namespace QuasaVik.Gameplay.Items
             if (cSlot < 0 || cSlot >= contents.SlotCount || tSlot != AutoSlot && !InventoryLayout.IsValid(tSlot))
             {
                 ServerLogTxRejected("take", "Malformed", c, cSlot);
-                return ServerViolation(InventoryAction.Take, InteractionReject.WrongTarget, LootViolation.Malformed);
+                return ServerViolation(InventoryAction.Take, InteractionReject.Malformed, LootViolation.Malformed);
             }
             InteractionReject view = ServerCheckView(InventoryAction.Take, "take", c, cSlot, generation);
             if (view != InteractionReject.None) return view;
@@ -312,8 +312,8 @@ namespace QuasaVik.Gameplay.Items
         {
             if (c == null || !c.IsSpawned || c.Contents == null)
             {
-                ServerLogOpenRejected(InteractionReject.UnknownId, c, float.NaN);
-                return ServerReject(InventoryAction.Open, InteractionReject.UnknownId);
+                ServerLogOpenRejected(InteractionReject.Stale, c, float.NaN);
+                return ServerReject(InventoryAction.Open, InteractionReject.Stale);
             }
 
             InteractionSettings s = ServerSettings;
@@ -322,15 +322,15 @@ namespace QuasaVik.Gameplay.Items
             ReachVerdict reach = InteractionValidator.CheckReach(
                 Avatar, point, s.interactRange, s,
                 ServerSuppressImpossible(s), out float dist);
-            if (reach != ReachVerdict.Ok)
+            if (reach != ReachVerdict.InRange)
             {
-                ServerLogOpenRejected(InteractionReject.ImpossibleReach, c, dist);
+                ServerLogOpenRejected(InteractionReject.OutOfRange, c, dist);
                 // Unlike gather and pickup, open records a violation for any failed reach:
                 // Impossible as ImpossibleReach, anything else as OutOfRange.
                 LootViolation violation = reach == ReachVerdict.Impossible
                     ? LootViolation.ImpossibleReach
                     : LootViolation.OutOfRange;
-                return ServerViolation(InventoryAction.Open, InteractionReject.ImpossibleReach, violation, DistContext(dist));
+                return ServerViolation(InventoryAction.Open, InteractionReject.OutOfRange, violation, DistContext(dist));
             }
             // Line of sight passes if either the closest point or the container's InteractionPoint
             // is visible from the eye.
@@ -363,8 +363,8 @@ namespace QuasaVik.Gameplay.Items
             {
                 ServerViewing = null;
                 m_ViewingRef = default;
-                ServerLogOpenRejected(InteractionReject.UnknownId, c, dist);
-                return ServerReject(InventoryAction.Open, InteractionReject.UnknownId);
+                ServerLogOpenRejected(InteractionReject.Stale, c, dist);
+                return ServerReject(InventoryAction.Open, InteractionReject.Stale);
             }
             ServerLogOpenOk(c);
             ServerRaiseContainerOpened(c);
@@ -381,7 +381,7 @@ namespace QuasaVik.Gameplay.Items
             if (!InventoryLayout.IsValid(iSlot) || cSlot != AutoSlot && (cSlot < 0 || cSlot >= contents.SlotCount))
             {
                 ServerLogTxRejected("put", "Malformed", c, cSlot);
-                return ServerViolation(action, InteractionReject.WrongTarget, LootViolation.Malformed);
+                return ServerViolation(action, InteractionReject.Malformed, LootViolation.Malformed);
             }
             InteractionReject view = ServerCheckView(action, "put", c, cSlot, generation);
             if (view != InteractionReject.None) return view;
@@ -424,7 +424,7 @@ namespace QuasaVik.Gameplay.Items
             if (generation > current)
             {
                 ServerLogTxRejected(verb, "FutureGeneration", c, cSlot);
-                return ServerViolation(action, InteractionReject.UnknownId, LootViolation.FutureGeneration);
+                return ServerViolation(action, InteractionReject.Stale, LootViolation.FutureGeneration);
             }
             if (generation < current)
             {
@@ -434,23 +434,23 @@ namespace QuasaVik.Gameplay.Items
                 if (c.ServerTryMarkStaleResend(this, generation))
                     ServerSendSnapshot(c);
                 ServerLogTxRejected(verb, "Stale", c, cSlot);
-                return ServerReject(action, InteractionReject.UnknownId);
+                return ServerReject(action, InteractionReject.Stale);
             }
 
             InteractionSettings s = ServerSettings;
             Vector3 eye = InteractionValidator.EyeOf(Avatar, s);
             // A transaction on an open container uses keepOpenRange, not the interactRange used to
-            // open it. Only an Impossible verdict counts as a violation; TooFar is a plain reject.
+            // open it. Only an Impossible verdict counts as a violation; OutOfRange is a plain reject.
             ReachVerdict reach = InteractionValidator.CheckReach(
                 Avatar, c.ClosestPoint(eye), s.keepOpenRange, s,
                 ServerSuppressImpossible(s), out float dist);
-            if (reach == ReachVerdict.Ok)
+            if (reach == ReachVerdict.InRange)
                 return InteractionReject.None;
 
             ServerLogTxRejected(verb, "OutOfRange", c, cSlot);
             if (reach != ReachVerdict.Impossible)
-                return ServerReject(action, InteractionReject.ImpossibleReach);
-            return ServerViolation(action, InteractionReject.ImpossibleReach, LootViolation.ImpossibleReach, DistContext(dist));
+                return ServerReject(action, InteractionReject.OutOfRange);
+            return ServerViolation(action, InteractionReject.OutOfRange, LootViolation.ImpossibleReach, DistContext(dist));
         }
 
         bool ServerTryGetView(out LootContainer c)
@@ -642,21 +642,20 @@ namespace QuasaVik.Gameplay.Items
                 case ContainerTxResult.Ok:
                 case ContainerTxResult.Partial:
                     return InteractionReject.None;
-                case ContainerTxResult.StaleGeneration:
-                case ContainerTxResult.ItemMismatch:
-                    return InteractionReject.UnknownId;
+                case ContainerTxResult.Stale:
+                    return InteractionReject.Stale;
                 case ContainerTxResult.InventoryFull:
-                    return InteractionReject.Full;
+                    return InteractionReject.InventoryFull;
                 case ContainerTxResult.ContainerFull:
-                    return InteractionReject.TargetFull;
-                case ContainerTxResult.NotAccepted:
-                    return InteractionReject.NotAllowed;
-                case ContainerTxResult.WrongSlot:
-                    return InteractionReject.WrongSlot;
-                case ContainerTxResult.EmptySlot:
-                    return InteractionReject.EmptySlot;
+                    return InteractionReject.ContainerFull;
+                case ContainerTxResult.PutNotAllowed:
+                    return InteractionReject.PutNotAllowed;
+                case ContainerTxResult.InvalidSlot:
+                    return InteractionReject.Malformed;
+                case ContainerTxResult.Empty:
+                    return InteractionReject.Stale;
                 default:
-                    return InteractionReject.WrongTarget;
+                    return InteractionReject.Malformed;
             }
         }
 
@@ -734,11 +733,11 @@ namespace QuasaVik.Gameplay.Items
         InteractionReject ServerStartCraft(ushort recipeId, CraftingStation station)
         {
             if (IsCrafting)
-                return ServerCraftReject(InteractionReject.Busy);
+                return ServerCraftReject(InteractionReject.AlreadyCrafting);
 
             RecipeDefinition recipe = recipeDatabase != null ? recipeDatabase.Get(recipeId) : null;
             if (recipe == null)
-                return ServerCraftReject(InteractionReject.UnknownId);
+                return ServerCraftReject(InteractionReject.Stale);
 
             InteractionReject station_gate = ServerValidateCraftContext(recipe, station, CraftCheck.Intent);
             if (station_gate != InteractionReject.None)
@@ -774,7 +773,7 @@ namespace QuasaVik.Gameplay.Items
                 : null;
             if (recipe == null)
             {
-                ServerAbortCraft(InteractionReject.UnknownId);
+                ServerAbortCraft(InteractionReject.Stale);
                 return;
             }
             // Validation has already rejected and logged the reason, so the craft is only cleared
@@ -832,7 +831,7 @@ namespace QuasaVik.Gameplay.Items
                 Avatar, point, settings.interactRange,
                 settings, ServerSuppressImpossible(settings), out float dist);
             // Line of sight is only tested when reach is Ok.
-            bool lineOfSight = reach == ReachVerdict.Ok &&
+            bool lineOfSight = reach == ReachVerdict.InRange &&
                 InteractionValidator.HasLineOfSight(eye, point, station.transform);
             InteractionReject rejection = ClassifyCraftReach(
                 reach, lineOfSight, check, out LootViolation violation,
@@ -860,15 +859,15 @@ namespace QuasaVik.Gameplay.Items
             // caller does not use it then.
             violation = LootViolation.ForeignSender;
             recorded = false;
-            // TooFar is a silent reject. Impossible reach and missing line of sight are
+            // OutOfRange is a silent reject. Impossible reach and missing line of sight are
             // violations, but only for fresh intents.
-            if (reach == ReachVerdict.TooFar)
-                return InteractionReject.ImpossibleReach;
+            if (reach == ReachVerdict.OutOfRange)
+                return InteractionReject.OutOfRange;
             if (reach == ReachVerdict.Impossible)
             {
                 violation = LootViolation.ImpossibleReach;
                 recorded = RecordsViolation(check);
-                return InteractionReject.ImpossibleReach;
+                return InteractionReject.OutOfRange;
             }
             if (lineOfSight)
                 return InteractionReject.None;
@@ -932,14 +931,14 @@ namespace QuasaVik.Gameplay.Items
                     itemDatabase.TryGetNetworkId(ingredient.item, out ushort inputId))
                 {
                     ledger.Destroyed(inputId,
-                        Math.Max(1, ingredient.count), LedgerSource.Crafting);
+                        Math.Max(1, ingredient.count), LedgerSource.Crafted);
                 }
             }
             if (recipe.output != null &&
                 itemDatabase.TryGetNetworkId(recipe.output, out ushort outputId))
             {
                 ledger.Created(outputId,
-                    Math.Max(1, recipe.outputCount), LedgerSource.Crafting);
+                    Math.Max(1, recipe.outputCount), LedgerSource.Crafted);
             }
         }
 
@@ -953,10 +952,10 @@ namespace QuasaVik.Gameplay.Items
             if (reason.StartsWith("Requires", StringComparison.Ordinal))
                 return InteractionReject.WrongStation;
             if (reason.StartsWith("Missing", StringComparison.Ordinal))
-                return InteractionReject.MissingMaterial;
+                return InteractionReject.MissingIngredients;
             if (reason.StartsWith("Not enough inventory", StringComparison.Ordinal))
-                return InteractionReject.Full;
-            return InteractionReject.UnknownId;
+                return InteractionReject.InventoryFull;
+            return InteractionReject.Stale;
         }
 
         /// <summary>
@@ -1037,9 +1036,9 @@ namespace QuasaVik.Gameplay.Items
                     if (client == OwnerClientId) continue;
                     RelevanceTier tier = AvatarRelevance.TierFor(client, Avatar);
                     bool dueCatchUp = m_HeldFanout.Update(client, tier);
-                    // On a change every client not in the Skip tier gets the item. On a poll, only
+                    // On a change every client not in the Hidden tier gets the item. On a poll, only
                     // those the fanout reports as due a catch-up get it.
-                    if (tier != RelevanceTier.Skip && (changed || dueCatchUp)) m_HeldTargets.Add(client);
+                    if (tier != RelevanceTier.Hidden && (changed || dueCatchUp)) m_HeldTargets.Add(client);
                 }
                 // Each poll also prunes fanout entries for clients that are no longer connected.
                 if (poll) { m_NextHeldPoll = now + 0.2f; m_HeldFanout.Prune(clients); }
@@ -1118,7 +1117,7 @@ namespace QuasaVik.Gameplay.Items
         InteractionReject ServerGather(GatherableNode node)
         {
             if (node == null || !node.IsSpawned || node.Definition == null)
-                return ServerReject(InventoryAction.Gather, InteractionReject.UnknownId);
+                return ServerReject(InventoryAction.Gather, InteractionReject.Stale);
 
             InteractionSettings s = ServerSettings;
             Vector3 eye = InteractionValidator.EyeOf(Avatar, s);
@@ -1126,15 +1125,15 @@ namespace QuasaVik.Gameplay.Items
             ReachVerdict reach = InteractionValidator.CheckReach(
                 Avatar, point, s.interactRange, s,
                 ServerSuppressImpossible(s), out float dist);
-            // Impossible reach is a violation, TooFar a plain reject, and missing line of sight a
+            // Impossible reach is a violation, OutOfRange a plain reject, and missing line of sight a
             // violation again.
             if (reach == ReachVerdict.Impossible)
             {
-                return ServerViolation(InventoryAction.Gather, InteractionReject.ImpossibleReach,
+                return ServerViolation(InventoryAction.Gather, InteractionReject.OutOfRange,
                     LootViolation.ImpossibleReach, DistContext(dist));
             }
-            if (reach == ReachVerdict.TooFar)
-                return ServerReject(InventoryAction.Gather, InteractionReject.ImpossibleReach);
+            if (reach == ReachVerdict.OutOfRange)
+                return ServerReject(InventoryAction.Gather, InteractionReject.OutOfRange);
             if (!InteractionValidator.HasLineOfSight(eye, point, node.transform))
             {
                 return ServerViolation(InventoryAction.Gather, InteractionReject.NoLineOfSight,
@@ -1155,20 +1154,20 @@ namespace QuasaVik.Gameplay.Items
             if (!itemDatabase.TryGetNetworkId(node.Definition.output, out ushort itemId))
             {
                 GqLog.Error(LogCategory, $"Gather node '{node.Definition.id}' output is not in ItemDatabase.");
-                return ServerReject(InventoryAction.Gather, InteractionReject.UnknownId);
+                return ServerReject(InventoryAction.Gather, InteractionReject.Stale);
             }
             if (!CanReceiveAll(ServerModel, itemId, result.Yield))
-                return ServerReject(InventoryAction.Gather, InteractionReject.Full);
+                return ServerReject(InventoryAction.Gather, InteractionReject.InventoryFull);
 
             GatherResult commit = node.ServerCommit(now, tool);
             if (!commit.Accepted)
                 return ServerReject(InventoryAction.Gather, MapGatherReject(commit.Reject));
             // The node is already committed at this point, so a non-zero remainder is logged as an
             // error and answered as Full.
-            if (ServerTryGive(itemId, commit.Yield, LedgerSource.Gathering) != 0)
+            if (ServerTryGive(itemId, commit.Yield, LedgerSource.Gathered) != 0)
             {
                 GqLog.Error(LogCategory, "Gather transaction lost capacity after validation.");
-                return ServerReject(InventoryAction.Gather, InteractionReject.Full);
+                return ServerReject(InventoryAction.Gather, InteractionReject.InventoryFull);
             }
             s_Stats.Gathers++;
             GqLog.Info(LogCategory,
@@ -1194,11 +1193,11 @@ namespace QuasaVik.Gameplay.Items
             switch (reject)
             {
                 case GatherReject.None: return InteractionReject.None;
-                case GatherReject.LockedByTool: return InteractionReject.Locked;
-                case GatherReject.TooSoon: return InteractionReject.OnCooldown;
+                case GatherReject.WrongTool: return InteractionReject.RequiredTool;
+                case GatherReject.Cooldown: return InteractionReject.Cooldown;
                 case GatherReject.Depleted: return InteractionReject.Depleted;
-                case GatherReject.Respawning: return InteractionReject.Respawning;
-                default: return InteractionReject.UnknownId;
+                case GatherReject.ToolTooWeak: return InteractionReject.ToolTooWeak;
+                default: return InteractionReject.Stale;
             }
         }
 
@@ -1432,7 +1431,7 @@ namespace QuasaVik.Gameplay.Items
                 // Only slots from FirstArmorSlot on count, and only a wearable item sitting in the
                 // slot its armor kind maps to.
                 for (int slot = FirstArmorSlot;
-                     slot < InventoryLayout.SlotCount;
+                     slot < InventoryLayout.TotalSlots;
                      slot++)
                 {
                     ItemStack stack = Slots[slot];
@@ -1466,7 +1465,7 @@ namespace QuasaVik.Gameplay.Items
 
         /// <summary>Owner-only: whether the originated slot op is still awaiting confirmation (HUD hint only).</summary>
         public bool IsPending(int slot) =>
-            (uint)slot < InventoryLayout.SlotCount &&
+            (uint)slot < InventoryLayout.TotalSlots &&
             (m_PendingMask & (1u << slot)) != 0 &&
             Slots.Revision == m_PendingRevision &&
             Now - m_PendingAt <= PendingSeconds;
@@ -1540,7 +1539,7 @@ namespace QuasaVik.Gameplay.Items
             for (int i = 0; i < merged.Count; i++) total += merged[i].count;
 
             // This snapshot is the rollback source if the spawn returns null or throws.
-            ItemStack[] before = new ItemStack[InventoryLayout.SlotCount];
+            ItemStack[] before = new ItemStack[InventoryLayout.TotalSlots];
             ServerModel.CopyTo(before);
             // All slots cleared BEFORE any spawn.
             ServerModel.Clear();
@@ -1567,10 +1566,10 @@ namespace QuasaVik.Gameplay.Items
                 }
                 else
                 {
-                    // On a void loss the items leave the game and are recorded as LossOnDeath.
+                    // On a void loss the items leave the game and are recorded as VoidLoss.
                     ItemLedger ledger = director.Ledger;
                     for (int i = 0; i < merged.Count; i++)
-                        ledger?.Destroyed(merged[i].itemId, merged[i].count, LedgerSource.LossOnDeath);
+                        ledger?.Destroyed(merged[i].itemId, merged[i].count, LedgerSource.VoidLoss);
                     GqLog.Info(LootLogCategory,
                         $"Void loss name={AvatarName} items={total}");
                 }
@@ -1599,9 +1598,9 @@ namespace QuasaVik.Gameplay.Items
         {
             // Example with max stack 64: slots of 40 wood, 40 wood and 10 stone give 64 wood, 16
             // wood and 10 stone.
-            List<ItemStack> merged = new List<ItemStack>(InventoryLayout.SlotCount);
+            List<ItemStack> merged = new List<ItemStack>(InventoryLayout.TotalSlots);
             IItemCatalog catalog = ServerModel.Catalog;
-            for (int slot = 0; slot < InventoryLayout.SlotCount; slot++)
+            for (int slot = 0; slot < InventoryLayout.TotalSlots; slot++)
             {
                 ItemStack stack = ServerModel.Get(slot);
                 if (stack.IsEmpty) continue;
@@ -1637,7 +1636,7 @@ namespace QuasaVik.Gameplay.Items
         InteractionReject ServerPrecheck(InventoryAction action, bool world, bool recordViolation = true)
         {
             if (!IsServer || !IsSpawned || ServerModel == null)
-                return InteractionReject.UnknownId;
+                return InteractionReject.Stale;
             if (Avatar == null || !Avatar.IsAlive.Value)
                 return ServerReject(action, InteractionReject.Dead);
             // World actions use WorldInteractionAllowed; inventory-only actions use
@@ -1656,7 +1655,7 @@ namespace QuasaVik.Gameplay.Items
         InteractionReject ServerReject(InventoryAction action, InteractionReject reason)
         {
             // UnknownId is counted as stale; every other reason counts as a reject.
-            if (reason == InteractionReject.UnknownId) s_Stats.Stale++; else s_Stats.Rejects++;
+            if (reason == InteractionReject.Stale) s_Stats.Stale++; else s_Stats.Rejects++;
             ServerSendFeedback(action, reason);
             return reason;
         }
@@ -1697,7 +1696,7 @@ namespace QuasaVik.Gameplay.Items
         InteractionReject ServerPickup(WorldItem w)
         {
             if (w == null || !w.IsSpawned || w.Claimed || w.ServerStack.IsEmpty)
-                return ServerReject(InventoryAction.Pickup, InteractionReject.UnknownId);
+                return ServerReject(InventoryAction.Pickup, InteractionReject.Stale);
 
             InteractionSettings s = ServerSettings;
             Vector3 eye = InteractionValidator.EyeOf(Avatar, s);
@@ -1707,11 +1706,11 @@ namespace QuasaVik.Gameplay.Items
                 ServerSuppressImpossible(s), out float dist);
             if (reach == ReachVerdict.Impossible)
             {
-                return ServerViolation(InventoryAction.Pickup, InteractionReject.ImpossibleReach,
+                return ServerViolation(InventoryAction.Pickup, InteractionReject.OutOfRange,
                     LootViolation.ImpossibleReach, DistContext(dist));
             }
-            if (reach == ReachVerdict.TooFar)
-                return ServerReject(InventoryAction.Pickup, InteractionReject.ImpossibleReach);
+            if (reach == ReachVerdict.OutOfRange)
+                return ServerReject(InventoryAction.Pickup, InteractionReject.OutOfRange);
             if (!InteractionValidator.HasLineOfSight(eye, point, w.transform))
             {
                 return ServerViolation(InventoryAction.Pickup, InteractionReject.NoLineOfSight,
@@ -1732,7 +1731,7 @@ namespace QuasaVik.Gameplay.Items
             ushort itemId = w.ServerStack.itemId;
             int stored = w.ServerTryPickup(this);
             if (stored <= 0)
-                return feedback ? ServerReject(InventoryAction.Pickup, InteractionReject.Full) : InteractionReject.Full;
+                return feedback ? ServerReject(InventoryAction.Pickup, InteractionReject.InventoryFull) : InteractionReject.InventoryFull;
             // After a full take the pickup may be despawned or claimed, and then left is 0.
             int left = w != null && w.IsSpawned && !w.Claimed ? w.ServerStack.count : 0;
             GqLog.Info(LootLogCategory,
@@ -1769,7 +1768,7 @@ namespace QuasaVik.Gameplay.Items
             InteractionReject gate = ServerPrecheck(InventoryAction.Select, world: false);
             if (gate != InteractionReject.None) return gate;
             if (!InventoryLayout.IsHotbar(index))
-                return ServerViolation(InventoryAction.Select, InteractionReject.WrongTarget, LootViolation.Malformed);
+                return ServerViolation(InventoryAction.Select, InteractionReject.Malformed, LootViolation.Malformed);
             if (SelectedHotbar.Value != (byte)index)
             {
                 SelectedHotbar.Value = (byte)index;   // server-only var: after this line the shadow already says `index`
@@ -1792,18 +1791,18 @@ namespace QuasaVik.Gameplay.Items
         /// </summary>
         internal InteractionReject ServerExecuteAutoPickup(WorldItem w)
         {
-            if (!IsServer || !IsSpawned || ServerModel == null) return InteractionReject.UnknownId;
+            if (!IsServer || !IsSpawned || ServerModel == null) return InteractionReject.Stale;
             if (Avatar == null || !Avatar.IsAlive.Value) return InteractionReject.Dead;
             InteractionSettings s = ServerSettings;
             // Auto pickup only returns codes; it sends no feedback and records no violation.
             if (!s.autoPickup || !LootMatchGate.WorldInteractionAllowed) return InteractionReject.PhaseLocked;
-            if (w == null || !w.IsSpawned || w.Claimed || w.ServerStack.IsEmpty) return InteractionReject.UnknownId;
+            if (w == null || !w.IsSpawned || w.Claimed || w.ServerStack.IsEmpty) return InteractionReject.Stale;
             Vector3 center = Avatar.transform.position +
                 Vector3.up * (Avatar.Controller != null ? Avatar.Controller.height * 0.5f : 0.9f);
             // Squared distances are compared. Example: a radius of 1.5 compares against 2.25.
             // Without a controller the center sits 0.9 above the feet.
             if ((ClosestPointOf(w, center) - center).sqrMagnitude > s.autoPickupRadius * s.autoPickupRadius)
-                return InteractionReject.ImpossibleReach;
+                return InteractionReject.OutOfRange;
             Vector3 eye = InteractionValidator.EyeOf(Avatar, s);
             if (!InteractionValidator.HasLineOfSight(eye, ClosestPointOf(w, eye), w.transform))
                 return InteractionReject.NoLineOfSight;
@@ -1954,12 +1953,12 @@ namespace QuasaVik.Gameplay.Items
                 if (!ServerModel.IsEmpty)
                 {
                     ItemLedger ledger = ServerLedger;
-                    // Items still held at despawn leave the game and are recorded as Disconnect.
-                    for (int i = 0; i < InventoryLayout.SlotCount; i++)
+                    // Items still held at despawn leave the game and are recorded as AvatarDespawned.
+                    for (int i = 0; i < InventoryLayout.TotalSlots; i++)
                     {
                         ItemStack stack = ServerModel.Get(i);
                         if (!stack.IsEmpty)
-                            ledger?.Destroyed(stack.itemId, stack.count, LedgerSource.Disconnect);
+                            ledger?.Destroyed(stack.itemId, stack.count, LedgerSource.AvatarDespawned);
                     }
                     ServerModel.Clear();
                 }
@@ -2051,8 +2050,8 @@ namespace QuasaVik.Gameplay.Items
         {
             uint mask = 0;
             // The uint cast drops -1 and out-of-range slots from the mask.
-            if ((uint)a < InventoryLayout.SlotCount) mask |= 1u << a;
-            if ((uint)b < InventoryLayout.SlotCount) mask |= 1u << b;
+            if ((uint)a < InventoryLayout.TotalSlots) mask |= 1u << a;
+            if ((uint)b < InventoryLayout.TotalSlots) mask |= 1u << b;
             // Hints from an older revision, or older than PendingSeconds, are dropped before the
             // new slots are added.
             if (m_PendingRevision != Slots.Revision || Now - m_PendingAt > PendingSeconds) m_PendingMask = 0;
@@ -2085,12 +2084,12 @@ namespace QuasaVik.Gameplay.Items
             InteractionReject gate = ServerPrecheck(InventoryAction.Move, world: false);
             if (gate != InteractionReject.None) return gate;
             if (!InventoryLayout.IsValid(from) || !InventoryLayout.IsValid(to) || from == to)
-                return ServerViolation(InventoryAction.Move, InteractionReject.WrongTarget, LootViolation.Malformed);
+                return ServerViolation(InventoryAction.Move, InteractionReject.Malformed, LootViolation.Malformed);
             ItemStack stack = ServerModel.Get(from);
             // A slot that no longer holds the expected item is a stale race (UnknownId), not a
             // violation.
-            if (stack.IsEmpty || stack.itemId != expectItemId) return ServerReject(InventoryAction.Move, InteractionReject.UnknownId);
-            if (!ServerModel.TryMove(from, to)) return ServerReject(InventoryAction.Move, InteractionReject.NotAllowed);   // armor/count mismatch = permissions
+            if (stack.IsEmpty || stack.itemId != expectItemId) return ServerReject(InventoryAction.Move, InteractionReject.Stale);
+            if (!ServerModel.TryMove(from, to)) return ServerReject(InventoryAction.Move, InteractionReject.PutNotAllowed);   // armor/count mismatch = permissions
             s_Stats.Moves++;
             ServerCommit();
             return InteractionReject.None;
@@ -2101,14 +2100,14 @@ namespace QuasaVik.Gameplay.Items
             InteractionReject gate = ServerPrecheck(InventoryAction.Split, world: false);
             if (gate != InteractionReject.None) return gate;
             if (!InventoryLayout.IsValid(from) || !InventoryLayout.IsValid(to) || from == to || amount < 1)
-                return ServerViolation(InventoryAction.Split, InteractionReject.WrongTarget, LootViolation.Malformed);
+                return ServerViolation(InventoryAction.Split, InteractionReject.Malformed, LootViolation.Malformed);
             ItemStack stack = ServerModel.Get(from);
-            if (stack.IsEmpty || stack.itemId != expectItemId) return ServerReject(InventoryAction.Split, InteractionReject.UnknownId);
+            if (stack.IsEmpty || stack.itemId != expectItemId) return ServerReject(InventoryAction.Split, InteractionReject.Stale);
             // An amount above a max stack cannot come from a real client and is a violation. An
             // amount above the current count is only stale.
             if (amount > ServerModel.Catalog.MaxStack(stack.itemId))
-                return ServerViolation(InventoryAction.Split, InteractionReject.WrongTarget, LootViolation.Malformed);
-            if (amount > stack.count) return ServerReject(InventoryAction.Split, InteractionReject.UnknownId);
+                return ServerViolation(InventoryAction.Split, InteractionReject.Malformed, LootViolation.Malformed);
+            if (amount > stack.count) return ServerReject(InventoryAction.Split, InteractionReject.Stale);
             if (!ServerModel.TrySplit(from, to, amount))
             {
                 // classify TargetFull vs NotAllowed: occupied destination that cannot hold amount:TargetFull; else permissions
@@ -2116,7 +2115,7 @@ namespace QuasaVik.Gameplay.Items
                 // An occupied destination holding another item, or one without room for the
                 // amount, is TargetFull. Anything else is NotAllowed.
                 bool full = !dest.IsEmpty && (dest.itemId != stack.itemId || dest.count + amount > ServerModel.SlotCapacity(to, stack.itemId));
-                return ServerReject(InventoryAction.Split, full ? InteractionReject.TargetFull : InteractionReject.NotAllowed);
+                return ServerReject(InventoryAction.Split, full ? InteractionReject.ContainerFull : InteractionReject.PutNotAllowed);
             }
             s_Stats.Splits++;
             ServerCommit();
@@ -2128,11 +2127,11 @@ namespace QuasaVik.Gameplay.Items
             InteractionReject gate = ServerPrecheck(InventoryAction.QuickMove, world: false);
             if (gate != InteractionReject.None) return gate;
             if (!InventoryLayout.IsValid(slot))
-                return ServerViolation(InventoryAction.QuickMove, InteractionReject.WrongTarget, LootViolation.Malformed);
+                return ServerViolation(InventoryAction.QuickMove, InteractionReject.Malformed, LootViolation.Malformed);
             ItemStack stack = ServerModel.Get(slot);
-            if (stack.IsEmpty || stack.itemId != expectItemId) return ServerReject(InventoryAction.QuickMove, InteractionReject.UnknownId);
+            if (stack.IsEmpty || stack.itemId != expectItemId) return ServerReject(InventoryAction.QuickMove, InteractionReject.Stale);
             // Quick-move inside the inventory reports any failure as Full.
-            if (!InventoryRules.TryQuickMove(ServerModel, slot)) return ServerReject(InventoryAction.QuickMove, InteractionReject.Full);
+            if (!InventoryRules.TryQuickMove(ServerModel, slot)) return ServerReject(InventoryAction.QuickMove, InteractionReject.InventoryFull);
             s_Stats.Quick++;
             ServerCommit();
             return InteractionReject.None;
@@ -2143,14 +2142,14 @@ namespace QuasaVik.Gameplay.Items
             InteractionReject gate = ServerPrecheck(InventoryAction.Drop, world: true);
             if (gate != InteractionReject.None) return gate;
             if (!InventoryLayout.IsValid(slot) || amount < 1)
-                return ServerViolation(InventoryAction.Drop, InteractionReject.WrongTarget, LootViolation.Malformed);
+                return ServerViolation(InventoryAction.Drop, InteractionReject.Malformed, LootViolation.Malformed);
             ItemStack stack = ServerModel.Get(slot);
-            if (stack.IsEmpty || stack.itemId != expectItemId) return ServerReject(InventoryAction.Drop, InteractionReject.UnknownId);
+            if (stack.IsEmpty || stack.itemId != expectItemId) return ServerReject(InventoryAction.Drop, InteractionReject.Stale);
             if (amount > ServerModel.Catalog.MaxStack(stack.itemId))
-                return ServerViolation(InventoryAction.Drop, InteractionReject.WrongTarget, LootViolation.Malformed);
-            if (amount > stack.count) return ServerReject(InventoryAction.Drop, InteractionReject.UnknownId);
+                return ServerViolation(InventoryAction.Drop, InteractionReject.Malformed, LootViolation.Malformed);
+            if (amount > stack.count) return ServerReject(InventoryAction.Drop, InteractionReject.Stale);
             WorldItemService svc = LootDirector.Server != null ? LootDirector.Server.WorldItems : null;
-            if (svc == null) return ServerReject(InventoryAction.Drop, InteractionReject.NotAllowed);
+            if (svc == null) return ServerReject(InventoryAction.Drop, InteractionReject.PutNotAllowed);
             s_DropScratch.Clear();
             // A list of the live items taken before the spawn shows whether SpawnDrop merged into
             // an existing item ("merged"), made a new one ("placed") or returned null ("void").
@@ -2171,7 +2170,7 @@ namespace QuasaVik.Gameplay.Items
                 ServerCommit();
                 s_DropScratch.Clear();
                 Debug.LogException(e);
-                return ServerReject(InventoryAction.Drop, InteractionReject.NotAllowed);
+                return ServerReject(InventoryAction.Drop, InteractionReject.PutNotAllowed);
             }
             string how = result == null ? "void" : s_DropScratch.Contains(result) ? "merged" : "placed";
             s_DropScratch.Clear();
@@ -2354,9 +2353,9 @@ namespace QuasaVik.Gameplay.Items
                         // An id that is not spawned is a stale reject. A spawned object that is
                         // not a station is a violation.
                         if (!inventory.TryResolveObject(intent.StationId, out NetworkObject no))
-                        { inventory.ServerReject(InventoryAction.Craft, InteractionReject.UnknownId); return; }
+                        { inventory.ServerReject(InventoryAction.Craft, InteractionReject.Stale); return; }
                         if (!no.TryGetComponent(out station))
-                        { inventory.ServerViolation(InventoryAction.Craft, InteractionReject.WrongTarget, LootViolation.WrongTarget); return; }
+                        { inventory.ServerViolation(InventoryAction.Craft, InteractionReject.Malformed, LootViolation.WrongTarget); return; }
                     }
                     inventory.ServerExecuteCraft(intent.RecipeId, station);
                 }
@@ -2375,17 +2374,17 @@ namespace QuasaVik.Gameplay.Items
         bool CanSendIntents() => IsSpawned && IsClient && IsOwner;
 
         void ServerMalformed(InventoryAction action)
-            => ServerViolation(action, InteractionReject.WrongTarget, LootViolation.Malformed);
+            => ServerViolation(action, InteractionReject.Malformed, LootViolation.Malformed);
 
         InteractionReject ServerOpenById(ulong targetId)
         {
             InteractionReject gate = ServerPrecheck(InventoryAction.Open, world: true);
             if (gate != InteractionReject.None) { ServerLogOpenRejected(gate, null, float.NaN); return gate; }
             if (!TryResolveObject(targetId, out NetworkObject no))
-            { ServerLogOpenRejected(InteractionReject.UnknownId, null, float.NaN); return ServerReject(InventoryAction.Open, InteractionReject.UnknownId); }
+            { ServerLogOpenRejected(InteractionReject.Stale, null, float.NaN); return ServerReject(InventoryAction.Open, InteractionReject.Stale); }
             // A spawned target that is not a container is a violation.
             if (!no.TryGetComponent(out LootContainer c))
-            { ServerLogOpenRejected(InteractionReject.WrongTarget, null, float.NaN); return ServerViolation(InventoryAction.Open, InteractionReject.WrongTarget, LootViolation.WrongTarget); }
+            { ServerLogOpenRejected(InteractionReject.Malformed, null, float.NaN); return ServerViolation(InventoryAction.Open, InteractionReject.Malformed, LootViolation.WrongTarget); }
             return ServerOpen(c);
         }
 
@@ -2393,8 +2392,8 @@ namespace QuasaVik.Gameplay.Items
         {
             InteractionReject gate = ServerPrecheck(InventoryAction.Pickup, world: true);
             if (gate != InteractionReject.None) return gate;
-            if (!TryResolveObject(targetId, out NetworkObject no)) return ServerReject(InventoryAction.Pickup, InteractionReject.UnknownId);
-            if (!no.TryGetComponent(out WorldItem w)) return ServerViolation(InventoryAction.Pickup, InteractionReject.WrongTarget, LootViolation.WrongTarget);
+            if (!TryResolveObject(targetId, out NetworkObject no)) return ServerReject(InventoryAction.Pickup, InteractionReject.Stale);
+            if (!no.TryGetComponent(out WorldItem w)) return ServerViolation(InventoryAction.Pickup, InteractionReject.Malformed, LootViolation.WrongTarget);
             return ServerPickup(w);
         }
 
@@ -2402,9 +2401,9 @@ namespace QuasaVik.Gameplay.Items
         {
             InteractionReject gate = ServerPrecheck(InventoryAction.Gather, world: true);
             if (gate != InteractionReject.None) return gate;
-            if (!TryResolveObject(targetId, out NetworkObject no)) return ServerReject(InventoryAction.Gather, InteractionReject.UnknownId);
+            if (!TryResolveObject(targetId, out NetworkObject no)) return ServerReject(InventoryAction.Gather, InteractionReject.Stale);
             if (!no.TryGetComponent(out GatherableNode node))
-                return ServerViolation(InventoryAction.Gather, InteractionReject.WrongTarget, LootViolation.WrongTarget);
+                return ServerViolation(InventoryAction.Gather, InteractionReject.Malformed, LootViolation.WrongTarget);
             return ServerGather(node);
         }
 

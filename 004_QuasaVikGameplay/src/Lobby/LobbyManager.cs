@@ -381,7 +381,7 @@ namespace QuasaVik.Gameplay.Lobby
             }
 
             // Gone, or already handed off to the arena: the frame is moot.
-            if (!session.Connected || session.State != SessionState.InLobby)
+            if (!session.Connected || session.State != SessionState.Lobby)
             {
                 WarnUnknownSenderOnce(sender);
                 return;
@@ -515,7 +515,7 @@ namespace QuasaVik.Gameplay.Lobby
         {
             var bootstrap = GameNetworkBootstrap.Instance;
             var held = 0;
-            var dropped = bootstrap != null ? bootstrap.DropStaleLobbySessions(ref held) : 0;
+            var dropped = bootstrap != null ? bootstrap.DropStaleLobbySessions(out held) : 0;
             var wasHeld = m_StartHeld;
             // Rebuilds when sessions were dropped, or when a hold just released, so the ready
             // count used below reflects the cleaned roster.
@@ -556,9 +556,9 @@ namespace QuasaVik.Gameplay.Lobby
         private void UpdateStaging()
         {
             m_Staging.Update(NetworkManager.ServerTime.Time);
-            // Once staging leaves its Staging state, only the countdown fields are cleared; the
+            // Once staging leaves its Open state, only the countdown fields are cleared; the
             // player list and deadline keep their last values.
-            if (m_Staging.State != StagingState.Staging)
+            if (m_Staging.State != StagingRoom.RoomState.Open)
             {
                 CountdownActive.Value = false;
                 CountdownEndTime.Value = 0;
@@ -585,9 +585,9 @@ namespace QuasaVik.Gameplay.Lobby
             StagingDeadline.Value = 0;
             MinPlayers.Value = allocated.MinPlayers;
             MaxPlayers.Value = rosterSize;
-            // Any policy other than StartShorthanded requires full teams when the roster is
+            // Any policy other than PlayShort requires full teams when the roster is
             // validated in AssignTeams.
-            m_RequireCompleteTeams = allocated.NoShowPolicy != NoShowPolicy.StartShorthanded;
+            m_RequireCompleteTeams = allocated.NoShowPolicy != NoShowPolicy.PlayShort;
 
             var bots = new List<StagingRoom.StagingBot>(allocated.Bots.Count);
             // Without a registry no bot sessions are created, so the staging room opens with an
@@ -648,7 +648,7 @@ namespace QuasaVik.Gameplay.Lobby
                 }
             }
 
-            // On failure the sessions already moved to InMatch are put back by RevertMatchStart.
+            // On failure the sessions already moved to InMatchAlive are put back by RevertMatchStart.
             if (!AssignTeams(m_Joined, out var teamCount, out var fromRoster))
             {
                 m_Joined.Clear();
@@ -657,7 +657,7 @@ namespace QuasaVik.Gameplay.Lobby
             }
 
             // Set before the scene load so sessions added during loading are parked as
-            // AwaitingNextMatch instead of joining the lobby.
+            // Spectating instead of joining the lobby.
             m_LoadingArena = true;
             GameNetworkBootstrap.IsMatchInProgress = MatchStarting;
 
@@ -686,12 +686,12 @@ namespace QuasaVik.Gameplay.Lobby
         {
             // Skips sessions that are disconnected or no longer in the lobby, so the staging list
             // and the connected set may both yield fewer sessions than were passed in.
-            if (!session.Connected || session.State != SessionState.InLobby)
+            if (!session.Connected || session.State != SessionState.Lobby)
             {
                 return;
             }
 
-            session.State = SessionState.InMatch;
+            session.State = SessionState.InMatchAlive;
             // Kill counts restart at zero for every match.
             session.Kills = 0;
             m_Joined.Add(session);
@@ -859,11 +859,11 @@ namespace QuasaVik.Gameplay.Lobby
             {
                 foreach (var session in m_Registry.Connected)
                 {
-                    // Only connected InMatch sessions go back to the lobby; disconnected ones are
+                    // Only connected InMatchAlive sessions go back to the lobby; disconnected ones are
                     // left as they are.
-                    if (session.State == SessionState.InMatch)
+                    if (session.State == SessionState.InMatchAlive)
                     {
-                        session.State = SessionState.InLobby;
+                        session.State = SessionState.Lobby;
                         session.ResetTeam();
                     }
                 }
@@ -887,7 +887,7 @@ namespace QuasaVik.Gameplay.Lobby
             for (var i = 0; i < m_SessionScratch.Count; i++)
             {
                 var session = m_SessionScratch[i];
-                // Disconnected sessions are dropped; connected ones return to InLobby with their
+                // Disconnected sessions are dropped; connected ones return to Lobby with their
                 // kills and team cleared.
                 if (!session.Connected)
                 {
@@ -895,7 +895,7 @@ namespace QuasaVik.Gameplay.Lobby
                 }
                 else
                 {
-                    session.State = SessionState.InLobby;
+                    session.State = SessionState.Lobby;
                     session.Kills = 0;
                     session.ResetTeam();
                 }
@@ -933,7 +933,7 @@ namespace QuasaVik.Gameplay.Lobby
             {
                 foreach (var session in m_Registry.Connected)
                 {
-                    if (session.State == SessionState.InLobby)
+                    if (session.State == SessionState.Lobby)
                     {
                         m_Ready.TryGetValue(session.ClientId, out var ready);
                         m_Desired.Add(new LobbyPlayerEntry(session.ClientId, FixedStrings.To32(session.Name), ready));
@@ -1014,9 +1014,9 @@ namespace QuasaVik.Gameplay.Lobby
         {
             // A client that connects while the arena is loading waits for the next match instead
             // of showing up in the lobby list.
-            if (m_LoadingArena && session.State == SessionState.InLobby)
+            if (m_LoadingArena && session.State == SessionState.Lobby)
             {
-                session.State = SessionState.AwaitingNextMatch;
+                session.State = SessionState.Spectating;
                 session.ResetTeam();
             }
 
@@ -1083,9 +1083,9 @@ namespace QuasaVik.Gameplay.Lobby
                 for (var i = 0; i < all.Count; i++)
                 {
                     var session = all[i];
-                    // Only connected InLobby sessions with an account id count; bots and anonymous
+                    // Only connected Lobby sessions with an account id count; bots and anonymous
                     // sessions are never reported to staging as connected.
-                    if (session.Connected && session.State == SessionState.InLobby && session.AccountId != Guid.Empty)
+                    if (session.Connected && session.State == SessionState.Lobby && session.AccountId != Guid.Empty)
                     {
                         connected[session.AccountId] = session.ClientId;
                     }
@@ -1095,14 +1095,14 @@ namespace QuasaVik.Gameplay.Lobby
             public LobbyConnectionHealth Health(ulong clientId)
             {
                 var bootstrap = GameNetworkBootstrap.Instance;
-                return bootstrap != null ? bootstrap.GetLobbyConnectionHealth(clientId) : LobbyConnectionHealth.Healthy;
+                return bootstrap != null ? bootstrap.GetLobbyConnectionHealth(clientId) : LobbyConnectionHealth.Live;
             }
 
             public int DropStaleSessions(out int held)
             {
                 held = 0;
                 var bootstrap = GameNetworkBootstrap.Instance;
-                return bootstrap != null ? bootstrap.DropStaleLobbySessions(ref held) : 0;
+                return bootstrap != null ? bootstrap.DropStaleLobbySessions(out held) : 0;
             }
 
             public void Disconnect(ulong clientId, string reason)

@@ -86,7 +86,7 @@ namespace QuasaVik.Gameplay.Lobby
 
             // With no players there is nothing to pack; the empty result then yields zero teams
             // and a false return.
-            int[] assignment = sizes.Length == 0 ? Array.Empty<int>() : TeamPacker.Build(sizes, teamSize, frontFill: true);
+            int[] assignment = sizes.Length == 0 ? Array.Empty<int>() : TeamPacker.Build(sizes, teamSize, allowIncompleteTeams: true);
 
             var distinct = new SortedSet<int>();
             for (int i = 0; i < parties.Count; i++)

@@ -227,9 +227,9 @@ namespace QuasaVik.Gameplay.Lobby
                 {
                     LobbyConnectionHealth health = m_Host.Health(clientId);
                     TrackHealth(i, health);
-                    // Only Ready and Suspect sessions fill a slot; Stale and Replacing leave it
+                    // Only Live and Suspect sessions fill a slot; Stale and Replacing leave it
                     // empty even though a session exists.
-                    slotAvailable = health == LobbyConnectionHealth.Ready
+                    slotAvailable = health == LobbyConnectionHealth.Live
                         || health == LobbyConnectionHealth.Suspect;
                     if (health == LobbyConnectionHealth.Suspect) suspect++;
                     else if (health == LobbyConnectionHealth.Replacing) replacing++;
@@ -335,13 +335,13 @@ namespace QuasaVik.Gameplay.Lobby
             StagingDecision decision = StagingRules.Evaluate(m_Input);
             Deadline = decision.Deadline;
 
-            if (decision.Verdict == StagingVerdict.AllIn)
+            if (decision.Verdict == StagingVerdict.AllConnected)
             {
                 int total = m_Total;
                 bool wasCounting = m_Countdown.IsCounting;
                 // With every slot filled, connected and player count both equal the total, so only
                 // the countdown gates the start.
-                bool elapsed = m_Countdown.Update(now, connected: total, playerCount: total);
+                bool elapsed = m_Countdown.Update(now, connectedCount: total, readyCount: total);
 
                 if (!wasCounting && m_Countdown.IsCounting)
                 {
@@ -361,7 +361,7 @@ namespace QuasaVik.Gameplay.Lobby
             {
                 GqLog.Info(LobbyLogCategory, "Countdown cancelled");
             }
-            // Any verdict other than AllIn resets the countdown, so a brief dip restarts it from
+            // Any verdict other than AllConnected resets the countdown, so a brief dip restarts it from
             // the beginning.
             m_Countdown.Reset();
 

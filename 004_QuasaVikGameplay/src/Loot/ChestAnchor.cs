@@ -12,6 +12,6 @@ namespace QuasaVik.Gameplay.Loot
         /// Identifies the anchor for the server loot controller.
         /// </summary>
         public int anchorIndex;
-        public ChestTier tier = ChestTier.T1;
+        public ChestTier tier = ChestTier.Tier1;
     }
 }

@@ -68,8 +68,8 @@ namespace QuasaVik.Gameplay.Loot
                                               out float distance)
         {
             s = s ?? s_Defaults;
-            // A missing avatar yields NaN distance and MissingState, never a reach result.
-            if (a == null) { distance = float.NaN; return ReachVerdict.MissingState; }
+            // A missing avatar yields NaN distance and OutOfRange, never a measured reach.
+            if (a == null) { distance = float.NaN; return ReachVerdict.OutOfRange; }
             distance = Vector3.Distance(EyeOf(a, s), target);
             return ReachCheck.Evaluate(distance, range, LagSlack(a, s), s.impossibleMargin, suppressImpossible);
         }

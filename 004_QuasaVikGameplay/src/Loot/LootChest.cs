@@ -17,7 +17,7 @@ namespace QuasaVik.Gameplay.Loot
 		/// </summary>
 		[SerializeField]
 		[Tooltip("Tier of this chest prefab.")]
-		private ChestTier tier = ChestTier.Copper;
+		private ChestTier tier = ChestTier.Tier1;
 
 		/// <summary>The tier this chest's prefab represents.</summary>
 		public ChestTier Tier => tier;

@@ -169,7 +169,7 @@ namespace QuasaVik.Gameplay.Loot
                 for (int slot = 0; slot < contents.SlotCount; slot++)
                 {
                     ItemStack held = contents.Get(slot);
-                    if (!held.IsEmpty) { Ledger.Destroyed(held.itemId, held.count, LedgerSource.Refill); }
+                    if (!held.IsEmpty) { Ledger.Destroyed(held.itemId, held.count, LedgerSource.ChestRefillDiscard); }
                 }
                 FillChest(chest);
             }
@@ -461,12 +461,12 @@ namespace QuasaVik.Gameplay.Loot
                 m_Chests.Add(chest);
                 m_Containers.Add(chest);
                 // Only T1 to T3 are counted; any other tier value is left out of the log tally.
-                if (chest.Tier >= ChestTier.T1 && chest.Tier <= ChestTier.T3)
+                if (chest.Tier >= ChestTier.Tier1 && chest.Tier <= ChestTier.Tier3)
                 {
                     switch (chest.Tier)
                     {
-                        case ChestTier.T1: t1++; break;
-                        case ChestTier.T2: t2++; break;
+                        case ChestTier.Tier1: t1++; break;
+                        case ChestTier.Tier2: t2++; break;
                         default: t3++; break;
                     }
                 }
@@ -779,7 +779,7 @@ namespace QuasaVik.Gameplay.Loot
             Vector3 eye = InteractionValidator.EyeOf(avatar, settings);
             Vector3 surface = container.ClosestPoint(eye);
             if (InteractionValidator.CheckReach(avatar, surface, settings.keepOpenRange, settings, true,
-                                                out _) != ReachVerdict.Accepted
+                                                out _) != ReachVerdict.InRange
                 || (!InteractionValidator.HasLineOfSight(eye, surface, container_)
                     && !InteractionValidator.HasLineOfSight(eye, container.InteractionPoint, container_)))
             {

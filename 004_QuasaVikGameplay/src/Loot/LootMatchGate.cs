@@ -37,7 +37,7 @@ namespace QuasaVik.Gameplay.Loot
             {
                 MatchControllerBase match = ActiveController;
                 // False without a spawned controller, so a torn-down match never reads as ended.
-                return match != null && match.Stage.Value == MatchStage.End;
+                return match != null && match.Stage.Value == MatchStage.Ended;
             }
         }
 

@@ -43,8 +43,8 @@ namespace QuasaVik.Gameplay.Loot
             // remaining stacks stay unconsumed in the buffer, so Malformed must be checked before
             // trusting anything after this struct.
             int count = System.Math.Min((int)wireCount, 32);
-            // Kind was already read before this point; a value past CorpseBag is kept but flagged.
-            Malformed = wireCount > 32 || (byte)Kind > (byte)ContainerKind.CorpseBag;
+            // Kind was already read before this point; a value past Bag is kept but flagged.
+            Malformed = wireCount > 32 || (byte)Kind > (byte)ContainerKind.Bag;
             SlotCount = (byte)count;
             Slots = new ItemStack[count];
             for (int i = 0; i < count; i++)

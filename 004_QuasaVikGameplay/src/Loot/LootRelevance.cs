@@ -8,7 +8,7 @@ using QuasaVik.Gameplay.Player;
 namespace QuasaVik.Gameplay.Loot
 {
     // How far a client holds a loot object's state. The tier derives from the client's nearest
-    // alive viewpoint; objects in the Far tier are hidden from that client. Gated objects are shown
+    // alive viewpoint; objects in the Hidden tier are hidden from that client. Gated objects are shown
     // and hidden through SyncVisibility, ungated ones only report tier edges through CollectEdges.
     public static class LootRelevance
     {
@@ -37,8 +37,8 @@ namespace QuasaVik.Gameplay.Loot
             // A negative count marks an observer with no alive viewpoint at all; it is treated as
             // Near, not hidden.
             if (settings == null || !settings.enabled || count < 0) return RelevanceTier.Near;
-            // Zero viewpoints, for example a provider whose avatars are all unspawned, means Far.
-            if (viewpoints == null || count == 0) return RelevanceTier.Far;
+            // Zero viewpoints, for example a provider whose avatars are all unspawned, means Hidden.
+            if (viewpoints == null || count == 0) return RelevanceTier.Hidden;
             float nearest = float.PositiveInfinity;
             // Start and end are clamped to the list, so a stale range from the per-frame cache
             // cannot index out of bounds.
@@ -50,11 +50,11 @@ namespace QuasaVik.Gameplay.Loot
                 if (squared < nearest) nearest = squared;
             }
             return float.IsPositiveInfinity(nearest)
-                ? RelevanceTier.Far
+                ? RelevanceTier.Hidden
                 : RelevanceRules.Classify(nearest, previous, settings);
         }
 
-        // Every connected client the object is visible to whose tier stepped up out of Far is
+        // Every connected client the object is visible to whose tier stepped up out of Hidden is
         // added to edges.
         internal static void CollectEdges(
             NetworkObject networkObject, Vector3 point, RelevanceFanout fanout, List<ulong> edges,
@@ -76,15 +76,15 @@ namespace QuasaVik.Gameplay.Loot
         }
 
         // Installs the visibility check: the server always sees the object, clients only outside
-        // the Far tier.
+        // the Hidden tier.
         internal static void GateByRelevance(NetworkObject networkObject)
         {
             if (networkObject == null) return;
-            // The check passes Far as previous tier, so a client becoming an observer must meet
+            // The check passes Hidden as previous tier, so a client becoming an observer must meet
             // the entry threshold, not the exit one.
             networkObject.CheckObjectVisibility = clientId =>
                 clientId == NetworkManager.ServerClientId
-                || TierFor(clientId, networkObject.transform.position, RelevanceTier.Far) != RelevanceTier.Far;
+                || TierFor(clientId, networkObject.transform.position, RelevanceTier.Hidden) != RelevanceTier.Hidden;
         }
 
         internal static bool IsGated(NetworkObject networkObject)
@@ -92,8 +92,8 @@ namespace QuasaVik.Gameplay.Loot
             return networkObject != null && networkObject.CheckObjectVisibility != null;
         }
 
-        // Shows the object to clients that entered Near or Mid and hides it from clients that fell
-        // to Far. Clients that became visible again are added to edges so they get a fresh state.
+        // Shows the object to clients that entered Near or Far and hides it from clients that fell
+        // to Hidden. Clients that became visible again are added to edges so they get a fresh state.
         internal static void SyncVisibility(
             NetworkObject networkObject, Vector3 point, RelevanceFanout fanout, List<ulong> edges,
             bool prune)
@@ -108,9 +108,9 @@ namespace QuasaVik.Gameplay.Loot
                 ulong observer = connected[i];
                 if (observer == NetworkManager.ServerClientId) continue;
                 bool isObserver = networkObject.IsNetworkVisibleTo(observer);
-                // A client the object is hidden from is classified as coming from Far, so
+                // A client the object is hidden from is classified as coming from Hidden, so
                 // hysteresis only holds objects that are already shown.
-                RelevanceTier tier = TierFor(observer, point, isObserver ? fanout.TierOf(observer) : RelevanceTier.Far);
+                RelevanceTier tier = TierFor(observer, point, isObserver ? fanout.TierOf(observer) : RelevanceTier.Hidden);
                 switch (DecideVisibility(isObserver, tier))
                 {
                     case VisibilityChange.Show: networkObject.NetworkShow(observer); s_Shows++; break;
@@ -132,15 +132,15 @@ namespace QuasaVik.Gameplay.Loot
             s_Hides = 0;
         }
 
-        // Far clients must be hidden, every other tier must be shown.
+        // Clients in the Hidden tier must be hidden, every other tier must be shown.
         internal static VisibilityChange DecideVisibility(bool isObserver, RelevanceTier tier)
         {
-            bool keep = tier != RelevanceTier.Far;
+            bool keep = tier != RelevanceTier.Hidden;
             if (keep == isObserver) return VisibilityChange.None;
             return keep ? VisibilityChange.Show : VisibilityChange.Hide;
         }
 
-        // The fan-out set for one object: every client recorded above Far, minus the server and
+        // The fan-out set for one object: every client recorded above Hidden, minus the server and
         // any client the object is no longer visible to.
         internal static void CollectRecipients(
             NetworkObject networkObject, RelevanceFanout fanout, List<ulong> result)
@@ -224,13 +224,13 @@ namespace QuasaVik.Gameplay.Loot
                 added++;
             }
             s_Viewpoints.Clear();
-            // Can return 0 if every provided avatar is unspawned, which TierOver reads as Far.
+            // Can return 0 if every provided avatar is unspawned, which TierOver reads as Hidden.
             return added;
         }
     }
 
-    // Per-object map of observer to last recorded tier. Untracked observers count as Far; a step
-    // up out of Far is reported by Update so the caller can send a fresh state. The class does
+    // Per-object map of observer to last recorded tier. Untracked observers count as Hidden; a step
+    // up out of Hidden is reported by Update so the caller can send a fresh state. The class does
     // not use Unity.
     sealed class RelevanceFanout
     {
@@ -242,29 +242,29 @@ namespace QuasaVik.Gameplay.Loot
 
         internal int Count { get { return m_Tiers.Count; } }
 
-        // Recorded tier for one observer; untracked observers are Far.
+        // Recorded tier for one observer; untracked observers are Hidden.
         internal RelevanceTier TierOf(ulong observer)
         {
-            return m_Tiers.TryGetValue(observer, out RelevanceTier tier) ? tier : RelevanceTier.Far;
+            return m_Tiers.TryGetValue(observer, out RelevanceTier tier) ? tier : RelevanceTier.Hidden;
         }
 
-        // Records the freshly computed tier and reports a step up out of Far (including first
+        // Records the freshly computed tier and reports a step up out of Hidden (including first
         // entry).
         internal bool Update(ulong observer, RelevanceTier tier)
         {
             bool tracked = m_Tiers.TryGetValue(observer, out RelevanceTier previous);
             m_Tiers[observer] = tier;
-            // True on first entry above Far or on a step up from Far; moves between Near and Mid,
-            // or into Far, return false.
-            return tier != RelevanceTier.Far && (!tracked || previous == RelevanceTier.Far);
+            // True on first entry above Hidden or on a step up from Hidden; moves between Near and Far,
+            // or into Hidden, return false.
+            return tier != RelevanceTier.Hidden && (!tracked || previous == RelevanceTier.Hidden);
         }
 
-        // Appends every observer recorded above Far.
+        // Appends every observer recorded above Hidden.
         internal void CollectVisible(List<ulong> result)
         {
             if (result == null) return;
             foreach (KeyValuePair<ulong, RelevanceTier> pair in m_Tiers)
-                if (pair.Value != RelevanceTier.Far)
+                if (pair.Value != RelevanceTier.Hidden)
                     result.Add(pair.Key);
         }
 

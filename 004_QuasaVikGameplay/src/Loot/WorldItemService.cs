@@ -55,7 +55,7 @@ namespace QuasaVik.Gameplay.Loot
             if (c == null || maxStack <= 0)
             {
                 // Unplaceable config: the ledger sees the loss rather than a leak.
-                m_Director.Ledger.Destroyed(stack.itemId, stack.count, LedgerSource.Miscount);
+                m_Director.Ledger.Destroyed(stack.itemId, stack.count, LedgerSource.VoidLoss);
                 return null;
             }
 
@@ -69,11 +69,11 @@ namespace QuasaVik.Gameplay.Loot
             if (!InteractionValidator.TryProbeGround(end, ProbeDrop, out Vector3 grounded)
                 || grounded.y <= LootMatchGate.KillHeight + 1f)
             {
-                if (c.unreachableDropPolicy == UnreachableDropPolicy.SpawnAtMobPosition)
+                if (c.unreachableDropPolicy == UnreachableDropPolicy.PlaceAtOrigin)
                     grounded = origin;
                 else
                 {
-                    m_Director.Ledger.Destroyed(stack.itemId, stack.count, LedgerSource.Miscount);
+                    m_Director.Ledger.Destroyed(stack.itemId, stack.count, LedgerSource.VoidLoss);
                     return null;
                 }
             }
@@ -142,7 +142,7 @@ namespace QuasaVik.Gameplay.Loot
                 // keeps each loss recorded only once.
                 if (w == null || w.Claimed || !w.IsSpawned || now < w.ExpiresAt) continue;
                 ItemStack lost = w.ServerStack;
-                m_Director.Ledger.Destroyed(lost.itemId, lost.count, LedgerSource.WorldItem);
+                m_Director.Ledger.Destroyed(lost.itemId, lost.count, LedgerSource.WorldItemExpired);
                 w.ServerClaimAndDespawn();
             }
             m_ItemScratch.Clear();
@@ -250,7 +250,7 @@ namespace QuasaVik.Gameplay.Loot
             // calls harmless.
             if (w == null || w.Claimed) return;
             ItemStack lost = w.ServerStack;
-            m_Director.Ledger.Destroyed(lost.itemId, lost.count, LedgerSource.WorldItemCap);
+            m_Director.Ledger.Destroyed(lost.itemId, lost.count, LedgerSource.WorldItemEvicted);
             GqLog.Info(LogCategory, $"World item evicted item={lost.itemId} n={lost.count}");
             w.ServerClaimAndDespawn();
         }

@@ -57,7 +57,7 @@ namespace QuasaVik.Gameplay.Match
         [SerializeField]
         protected NetworkObject playerPrefab;
 
-        public readonly NetworkVariable<MatchStage> Stage = new NetworkVariable<MatchStage>(MatchStage.Lobby);
+        public readonly NetworkVariable<MatchStage> Stage = new NetworkVariable<MatchStage>(MatchStage.None);
         public readonly NetworkVariable<byte> Phase = new NetworkVariable<byte>(0);
         public readonly NetworkVariable<double> PhaseEndTime = new NetworkVariable<double>(double.PositiveInfinity);
         public readonly NetworkVariable<double> MatchEndTime = new NetworkVariable<double>(double.PositiveInfinity);
@@ -182,9 +182,9 @@ namespace QuasaVik.Gameplay.Match
                 {
                     MatchRulesState s = m_Rules.State;
                     // The lobby stage always counts as frozen, whatever the rules flag says.
-                    return s.MovementFrozen || s.Stage == MatchStage.Lobby;
+                    return s.MovementFrozen || s.Stage == MatchStage.None;
                 }
-                return Stage.Value == MatchStage.Lobby || MovementFrozen.Value;
+                return Stage.Value == MatchStage.None || MovementFrozen.Value;
             }
         }
 
@@ -263,7 +263,7 @@ namespace QuasaVik.Gameplay.Match
                     secondsLeft = MatchHudInfo.CeilSeconds(MatchEndTime.Value - serverNow);
                     warn = secondsLeft <= 30;
                     break;
-                case MatchStage.Results:
+                case MatchStage.Ended:
                     // -2 and -1 are sentinel keys: 00:00 during results, --:-- otherwise. Both are
                     // distinct from any real second count, so the cached text changes with the
                     // stage.
@@ -319,7 +319,7 @@ namespace QuasaVik.Gameplay.Match
         {
             // A leave request eliminates only while players are spawned and before results or the
             // lobby return. At other times it is ignored.
-            return participantAlive && playersSpawned && stage != MatchStage.Results && !returningToLobby;
+            return participantAlive && playersSpawned && stage != MatchStage.Ended && !returningToLobby;
         }
 
         /// <summary>The log line written when an avatar is handed back to its client.</summary>
@@ -690,7 +690,7 @@ namespace QuasaVik.Gameplay.Match
                 for (int i = 0; i < sessions.Count; i++)
                 {
                     PlayerSession s = sessions[i];
-                    if (s.State != SessionState.Playing)
+                    if (s.State != SessionState.InMatchAlive)
                         continue;
 
                     // Participant ids start at 1 and follow registry order. Zero is left free,
@@ -757,7 +757,7 @@ namespace QuasaVik.Gameplay.Match
             // Timed-out players are eliminated before the rules begin. They count as eliminated
             // with order 1..k, and not as starters who left mid-match.
             for (int i = 0; i < timedOut.Count; i++)
-                Eliminate(timedOut[i], null, DamageType.Environment, true, false, false);
+                Eliminate(timedOut[i], null, DamageType.Hazard, true, false, false);
 
             // Begin comes last so that the first tick sees the final participant list and alive
             // counts.
@@ -798,14 +798,14 @@ namespace QuasaVik.Gameplay.Match
             Stage.Value = state.Stage;
             Phase.Value = state.Phase;
             // While the results screen shows, the phase timer counts down to the lobby return.
-            PhaseEndTime.Value = state.Stage == MatchStage.Results && m_ResultsSent
+            PhaseEndTime.Value = state.Stage == MatchStage.Ended && m_ResultsSent
                 ? m_ReturnToLobbyAt : state.PhaseEndTime;
             MatchEndTime.Value = state.MatchEndTime;
             AliveSummary alive = CurrentAlive();
             AliveCount.Value = alive.Players;
             AliveTeams.Value = alive.TeamMode ? alive.Teams : 0;
             PvpEnabled.Value = state.PvpEnabled;
-            MovementFrozen.Value = state.MovementFrozen || state.Stage == MatchStage.Lobby;
+            MovementFrozen.Value = state.MovementFrozen || state.Stage == MatchStage.None;
         }
 
         static bool Contains(IReadOnlyList<ulong> list, ulong value)
@@ -858,7 +858,7 @@ namespace QuasaVik.Gameplay.Match
             reader.ReadByteSafe(out byte value);
             if (value != 1)
             {
-                IntentGuard.ReportIfActive(sender, ViolationKind.InvalidValue, 1, "channel=Leave reason=value", float.NaN);
+                IntentGuard.ReportIfActive(sender, ViolationKind.Malformed, 1, "channel=Leave reason=value", float.NaN);
                 return;
             }
 
@@ -874,7 +874,7 @@ namespace QuasaVik.Gameplay.Match
                 return;
 
             GqLog.Info(LogCategory, p.Name + " left the match on purpose");
-            Eliminate(p, null, DamageType.Environment, true, false, true);
+            Eliminate(p, null, DamageType.Hazard, true, false, true);
         }
 
         /// <summary>SERVER. A participant's transport dropped mid-match: start its reconnect window.</summary>
@@ -892,7 +892,7 @@ namespace QuasaVik.Gameplay.Match
             p.OwnershipTransferPending = false;
             // Drops before players spawn, after death or during results start no reconnect window.
             // The participant stays as it is.
-            if (!p.Alive || m_Rules.State.Stage == MatchStage.Results || !m_PlayersSpawned)
+            if (!p.Alive || m_Rules.State.Stage == MatchStage.Ended || !m_PlayersSpawned)
                 return;
 
             p.Disconnected = true;
@@ -924,7 +924,7 @@ namespace QuasaVik.Gameplay.Match
                 // this match.
                 session.Team = 0;
                 if (m_PlayersSpawned && session.State == SessionState.Lobby)
-                    session.State = SessionState.LeftMatch;
+                    session.State = SessionState.Spectating;
                 return;
             }
 
@@ -955,11 +955,11 @@ namespace QuasaVik.Gameplay.Match
         /// <summary>SERVER. A session joining during the match does not take part in it.</summary>
         void OnSessionAdded(PlayerSession session)
         {
-            // A session that joins mid-match is marked LeftMatch and teamless, so it stays out of
+            // A session that joins mid-match is marked Spectating and teamless, so it stays out of
             // play until the return to the lobby resets it.
             if (!m_ReturningToLobby && session.State == SessionState.Lobby)
             {
-                session.State = SessionState.LeftMatch;
+                session.State = SessionState.Spectating;
                 session.Team = 0;
             }
         }
@@ -972,7 +972,7 @@ namespace QuasaVik.Gameplay.Match
             MatchParticipant p = FindParticipant(session);
             // A removed session is eliminated as a disconnect, with no reconnect window.
             if (p != null && p.Alive && m_PlayersSpawned)
-                Eliminate(p, null, DamageType.Environment, true, false, false);
+                Eliminate(p, null, DamageType.Hazard, true, false, false);
         }
 
         bool IsBackendKicked(PlayerSession session)
@@ -989,8 +989,8 @@ namespace QuasaVik.Gameplay.Match
             {
                 MatchParticipant p = m_Participants[i];
                 // This catches an avatar that reverted to server ownership after a successful
-                // hand-back. The check only applies to connected participants whose client id is
-                // not the server.
+                // hand-back. The check only applies to connected human participants whose client
+                // id is not the server; a server bot's avatar always stays with the server.
                 if (!p.OwnershipTransferPending && LostAvatarToServer(p))
                 {
                     GqLog.Info(LogCategory, "Avatar of " + p.Name + " went to the server after its hand-back (stale connection cleanup); handing it back");
@@ -1005,7 +1005,7 @@ namespace QuasaVik.Gameplay.Match
         {
             PlayerAvatar avatar = p.Avatar;
             if (avatar == null || p.Disconnected || p.Session == null || !p.Session.Connected
-                || p.Session.ClientId == NetworkManager.ServerClientId)
+                || p.Session.IsBot || p.Session.ClientId == NetworkManager.ServerClientId)
                 return false;
             NetworkObject netObject = avatar.NetworkObject;
             return netObject != null && netObject.IsSpawned && netObject.OwnerClientId == NetworkManager.ServerClientId;
@@ -1499,8 +1499,8 @@ namespace QuasaVik.Gameplay.Match
                 // The avatar is killed through its vitals first, so its health matches the
                 // elimination recorded next.
                 if (p.Avatar.Vitals != null)
-                    p.Avatar.Vitals.ServerKill(DamageType.Environment);
-                Eliminate(p, null, DamageType.Environment, false);
+                    p.Avatar.Vitals.ServerKill(DamageType.Hazard);
+                Eliminate(p, null, DamageType.Hazard, false);
             }
         }
 
@@ -1529,7 +1529,7 @@ namespace QuasaVik.Gameplay.Match
                     GqLog.Info(LogCategory, kicked
                         ? p.Name + " was removed by the server"
                         : p.Name + " did not reconnect within " + FormatSeconds(window) + "s");
-                    Eliminate(p, null, DamageType.Environment, true, kicked, false);
+                    Eliminate(p, null, DamageType.Hazard, true, kicked, false);
                 }
             }
         }
@@ -1541,7 +1541,7 @@ namespace QuasaVik.Gameplay.Match
             // Eliminations are idempotent: a second report for the same participant, or any report
             // once the results stage is reached, changes nothing. EliminationOrder therefore stays
             // a dense 1..n sequence.
-            if (p == null || !p.Alive || m_Rules.State.Stage == MatchStage.Results)
+            if (p == null || !p.Alive || m_Rules.State.Stage == MatchStage.Ended)
                 return;
 
             double now = NetworkManager.ServerTime.Time;
@@ -1551,7 +1551,7 @@ namespace QuasaVik.Gameplay.Match
             // Numbers grow with each elimination, so the first player out gets 1. The same counter
             // is passed to ResultsInvariants.Check as the expected total.
             p.EliminationOrder = m_EliminationCount;
-            if (p.Session.State == SessionState.Playing)
+            if (p.Session.State == SessionState.InMatchAlive)
                 p.Session.State = SessionState.Eliminated;
 
             // A self-inflicted kill is a death, not a KO.
@@ -1716,7 +1716,7 @@ namespace QuasaVik.Gameplay.Match
             {
                 case DamageType.Fall:        return victim + " fell to their death.";
                 case DamageType.Fire:        return victim + " burned to death.";
-                case DamageType.Environment: return victim + " fell out of the world.";
+                case DamageType.Hazard:      return victim + " fell out of the world.";
                 case DamageType.Zone:        return victim + " was caught by the zone.";
                 case DamageType.Starvation:  return victim + " starved to death.";
             }
@@ -1945,7 +1945,7 @@ namespace QuasaVik.Gameplay.Match
             FlushPendingRosters();
             // Rosters are delivered even in the lobby stage, but status broadcasts wait until the
             // match leaves it. They are throttled to one pass per TeamStatusIntervalSeconds.
-            if (m_Rules == null || m_Rules.State.Stage == MatchStage.Lobby
+            if (m_Rules == null || m_Rules.State.Stage == MatchStage.None
                 || now < m_NextTeamStatusAt)
                 return;
             m_NextTeamStatusAt = now + TeamStatusIntervalSeconds;
@@ -2093,7 +2093,7 @@ namespace QuasaVik.Gameplay.Match
             // Teamless members, disconnected sessions and players who left the match never receive
             // team traffic.
             if (p.Team != team || team == 0
-                || !p.Session.Connected || p.Session.State == SessionState.LeftMatch)
+                || !p.Session.Connected || p.Session.State == SessionState.Spectating)
                 return false;
             ulong targetId = p.ClientId;
             if (targetId == NetworkManager.ServerClientId && !IsHost)

@@ -3,14 +3,6 @@ using UnityEngine;
 
 namespace QuasaVik.Gameplay.Match
 {
-    /// One landmark of the move-timeout map: a short name plus the arena position the map draws it
-    /// at. Meters, arena coordinates, centre origin; the UI does the projection onto its canvas.
-    public struct MapLandmark
-    {
-        public string name;
-        public Vector3 position;
-    }
-
     /// Scene-placed anchors the server uses to position a match: the spawn spot of every player
     /// (or of every team, when the layout distinguishes them) and a focus point for the drop when
     /// the layout has nothing better. One per gameplay scene; place it at the arena centre, like

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Text;
+using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -186,10 +187,10 @@ namespace QuasaVik.Gameplay.Match
                 instance.DontDestroyWithOwner = true;
 
                 var avatar = instance.GetComponent<PlayerAvatar>();
-                // Only a human avatar that is not player-owned is marked as observed by its owner;
-                // bots never are.
+                // Only a human avatar that is not player-owned (its player is offline) is marked
+                // disconnected; bots never are.
                 avatar.ServerInitialize(session.Name, session.ClientId,
-                    observedByOwner: !ownedByPlayer && !session.IsBot, isBot: session.IsBot);
+                    disconnected: !ownedByPlayer && !session.IsBot, isBot: session.IsBot);
 
                 if (session.IsBot)
                 {

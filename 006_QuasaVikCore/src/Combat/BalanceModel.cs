@@ -324,7 +324,7 @@ namespace QuasaVik.Core.Combat
                         if (recipe == null || recipe.output == null || obtainable.Contains(recipe.output.id)) continue;
                         // Recipes from the inventory need no station. Any other station must
                         // appear in the caller's list, and a null list owns none.
-                        if (recipe.station != CraftingStationType.Inventory && (stations == null || !stations.Contains(recipe.station))) continue;
+                        if (recipe.station != CraftingStationType.None && (stations == null || !stations.Contains(recipe.station))) continue;
                         if (!InputsObtainable(recipe, obtainable)) continue;
                         obtainable.Add(recipe.output.id);
                         grew = true;

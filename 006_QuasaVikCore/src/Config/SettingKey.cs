@@ -128,7 +128,7 @@ namespace QuasaVik.Core.Config
             // A null target also fails this pattern and is reported as "null".
             if (target is not T typed)
             {
-                throw new ArgumentException($"Setting key '{Name}' writes to {typeof(T).Name}, not {target?.GetType().Name ?? "null"}.", nameof(target));
+                throw new ArgumentException($"Setting key '{base.Name}' writes to {typeof(T).Name}, not {target?.GetType().Name ?? "null"}.", nameof(target));
             }
             return _apply(typed, raw, source);
         }

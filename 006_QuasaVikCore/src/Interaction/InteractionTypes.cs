@@ -27,14 +27,4 @@ namespace QuasaVik.Core.Interaction
         MissingIngredients = 19,
         AlreadyCrafting = 20,
     }
-
-    public enum ReachVerdict : byte
-    {
-        /// <summary>
-        /// Impossible is separate from OutOfRange for a distance no legitimate client could reach.
-        /// </summary>
-        InRange = 0,
-        OutOfRange = 1,
-        Impossible = 2,
-    }
 }

@@ -2,21 +2,6 @@ using System;
 
 namespace QuasaVik.Core.Items
 {
-    /// <summary>The shape of an attack. This decides what server-side geometry we validate
-    /// (a swing cone, a flight path, a thrown arc, a beam), so it is the most important field on
-    /// an item — DESIGN.md §18. New kinds extend this and add an AttackValidator case.</summary>
-    public enum WeaponKind
-    {
-        Melee,
-        Staff,
-        Bow,
-        Crossbow,
-        /// <summary>Thrown — alchemy vials (DESIGN.md §8 / §20).</summary>
-        Throwable,
-        /// <summary>Continuous beam — source wands (DESIGN.md §8). Valid only while held still.</summary>
-        Channel,
-    }
-
     /// <summary>
     /// The shared combat math for a weapon (DESIGN.md §18). Item data and tuning live on
     /// <see cref="ItemDefinition"/>; this carries the numbers so a <see cref="WeaponCatalog"/>

@@ -4,21 +4,6 @@ using System.Globalization;
 
 namespace QuasaVik.Core.Loot
 {
-    /// <summary>Every authoritative creation/destruction path, attributed.</summary>
-    public enum LedgerSource : byte
-    {
-        Reward = 0,        // match-start loadouts
-        ChestRoll = 1,
-        OpenedDrain = 2,   // OPENED_SINCE_FILL refiller
-        FullDrain = 3,     // ALL refiller
-        WorldSpawn = 4,
-        WorldCap = 5,      // cap eviction
-        WorldLifetime = 6,
-        Consumed = 7,      // out of a container/inventory
-        EliminationDrop = 8,
-        RoundEnd = 9,
-    }
-
     /// <summary>
     /// The "no creation/destruction bugs" proof. Every path that creates or destroys an
     /// item contributes here, tagged with its <see cref="LedgerSource"/>:

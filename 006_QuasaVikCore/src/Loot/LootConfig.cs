@@ -48,7 +48,7 @@ namespace QuasaVik.Core.Loot
         public int maxWorldItemsPerDropper = 16;
 
         public bool dropInventoryOnElimination = true;
-        public UnreachableDropPolicy unreachableDropPolicy = UnreachableDropPolicy.NudgeToReachableTriangle;
+        public UnreachableDropPolicy unreachableDropPolicy = UnreachableDropPolicy.PlaceAtOrigin;
 
         /// <summary>
         /// Authoritative capacity computed from
@@ -70,7 +70,7 @@ namespace QuasaVik.Core.Loot
             // Out-of-range serialized enum values fall back to the defaults.
             if ((byte)refillPolicy > (byte)ChestRefillPolicy.All) refillPolicy = ChestRefillPolicy.OpenedSinceFill;
             if ((byte)unreachableDropPolicy > (byte)UnreachableDropPolicy.Destroy)
-                unreachableDropPolicy = UnreachableDropPolicy.Destroy;
+                unreachableDropPolicy = UnreachableDropPolicy.PlaceAtOrigin;
             worldItemLifetimeSeconds = Mathf.Max(1f, ConfigMath.NonNegative(worldItemLifetimeSeconds, 300f));
             worldItemMergeRadius = ConfigMath.NonNegative(worldItemMergeRadius, 1f);
             if (maxWorldItems < 1) maxWorldItems = 1;

@@ -26,13 +26,6 @@ namespace QuasaVik.Core.Match
         NoHumansLeft = 5,
     }
 
-    public enum MatchRulesEventKind : byte
-    {
-        PhaseChanged = 0,
-        ModeEvent = 1,
-        MatchEnded = 2,
-    }
-
     public struct MatchRulesState
     {
         public MatchStage Stage;

@@ -77,6 +77,21 @@ namespace QuasaVik.Core.Movement
         public int WrongEpochOutsideGrace;
     }
 
+    public struct MotorMoveResult
+    {
+        /// <summary>
+        /// Where the mover ended up after the world resolved the displacement, and what it touched.
+        /// </summary>
+        public Vector3 Position;
+        public MotorCollisionFlags Flags;
+
+        public MotorMoveResult(Vector3 position, MotorCollisionFlags flags)
+        {
+            Position = position;
+            Flags = flags;
+        }
+    }
+
     public struct MotorReconcileResult
     {
         public bool Corrected;

@@ -45,6 +45,17 @@ namespace QuasaVik.Core.Security
         ClickRegularity = 16,
     }
 
+    public struct ViolationRecord
+    {
+        public ViolationKind Kind;
+        public int Count;
+        public string Detail;
+        /// <summary>
+        /// Set for drops that network lag alone can cause, so a systemic filter may suppress them.
+        /// </summary>
+        public bool LagProne;
+    }
+
     public enum ViolationVerdict : byte
     {
         /// <summary>

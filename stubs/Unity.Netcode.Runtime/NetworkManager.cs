@@ -1,0 +1,443 @@
+// Stand-in for Netcode's NetworkManager: the server, host and client roles of one process. A server or
+// host approves connections (the approval callback sees the connection payload), keeps the connected
+// clients, raises the connection events, owns the messaging, spawning, scene and tick parts, and shuts
+// down at the end of the frame Shutdown is called in. Its frame work runs before the game's scripts
+// (receive, approvals, scene events, ticks) as the engine's network update stage does. Traffic to
+// clients of other processes goes through NetworkTransport, whose cross-process part is not built:
+// a pure client's connect attempt runs out after the transport's connect time.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace Unity.Netcode
+{
+    [DefaultExecutionOrder(-32000)]
+    public class NetworkManager : MonoBehaviour
+    {
+        public const ulong ServerClientId = 0;
+
+        public class ConnectionApprovalRequest
+        {
+            public byte[] Payload;
+            public ulong ClientNetworkId;
+        }
+
+        public class ConnectionApprovalResponse
+        {
+            public bool Approved;
+            public bool CreatePlayerObject;
+            public uint? PlayerPrefabHash;
+            public Vector3? Position;
+            public Quaternion? Rotation;
+            public bool Pending;
+            public string Reason;
+        }
+
+        private struct PendingApproval
+        {
+            public ulong ClientId;
+            public ConnectionApprovalResponse Response;
+            public double Deadline;
+        }
+
+        public static NetworkManager Singleton { get; private set; }
+
+        public NetworkConfig NetworkConfig = new NetworkConfig();
+        public LogLevel LogLevel = LogLevel.Normal;
+        public Action<ConnectionApprovalRequest, ConnectionApprovalResponse> ConnectionApprovalCallback;
+
+        public event Action OnServerStarted;
+        public event Action<bool> OnServerStopped;
+        public event Action OnClientStarted;
+        public event Action<bool> OnClientStopped;
+        public event Action OnTransportFailure;
+        public event Action<NetworkManager, ConnectionEventData> OnConnectionEvent;
+        public event Action<ulong> OnClientConnectedCallback;
+        public event Action<ulong> OnClientDisconnectCallback;
+
+        private readonly Dictionary<ulong, NetworkClient> m_ConnectedClients = new Dictionary<ulong, NetworkClient>();
+        private readonly List<ulong> m_ConnectedClientIds = new List<ulong>();
+        private readonly List<PendingApproval> m_PendingApprovals = new List<PendingApproval>();
+        private NetworkTransport m_Transport;
+        private bool m_ShutdownRequested;
+        private double m_ConnectDeadline;
+
+        public bool IsServer { get; private set; }
+        public bool IsClient { get; private set; }
+        public bool IsHost => IsServer && IsClient;
+        public bool IsListening { get; private set; }
+        public bool IsConnectedClient { get; private set; }
+        public bool ShutdownInProgress { get; private set; }
+        public ulong LocalClientId { get; private set; }
+
+        /// <summary> The reason the server gave when it disconnected or refused this client. </summary>
+        public string DisconnectReason { get; private set; } = string.Empty;
+
+        public IReadOnlyDictionary<ulong, NetworkClient> ConnectedClients => m_ConnectedClients;
+        public IReadOnlyList<ulong> ConnectedClientsIds => m_ConnectedClientIds;
+        public CustomMessagingManager CustomMessagingManager { get; private set; }
+        public NetworkSceneManager SceneManager { get; private set; }
+        public NetworkSpawnManager SpawnManager { get; private set; }
+        public NetworkTickSystem NetworkTickSystem { get; private set; }
+        public NetworkTime ServerTime => NetworkTickSystem != null ? NetworkTickSystem.Now : default;
+        public NetworkTime LocalTime => ServerTime;
+
+        private void Awake()
+        {
+            if (Singleton == null)
+            {
+                Singleton = this;
+            }
+        }
+
+        public bool StartServer() => StartRole(true, false);
+        public bool StartHost() => StartRole(true, true);
+        public bool StartClient() => StartRole(false, true);
+
+        private bool StartRole(bool server, bool client)
+        {
+            if (IsListening || ShutdownInProgress)
+            {
+                Debug.LogWarning("[Netcode] Cannot start while an instance is already running");
+                return false;
+            }
+            m_Transport = NetworkConfig.NetworkTransport;
+            if (m_Transport == null)
+            {
+                Debug.LogError("[Netcode] No transport has been selected!");
+                return false;
+            }
+            if (!(server ? m_Transport.StartServer() : m_Transport.StartClient()))
+            {
+                Debug.LogError("[Netcode] The transport failed to start");
+                return false;
+            }
+
+            Singleton = this;
+            DisconnectReason = string.Empty;
+            IsServer = server;
+            IsClient = client;
+            IsListening = true;
+            LocalClientId = ServerClientId;
+            NetworkTickSystem = new NetworkTickSystem(NetworkConfig.TickRate);
+            CustomMessagingManager = new CustomMessagingManager(this);
+            SpawnManager = new NetworkSpawnManager(this);
+            SceneManager = new NetworkSceneManager(this);
+
+            if (!server)
+            {
+                m_ConnectDeadline = Time.realtimeSinceStartupAsDouble + m_Transport.ConnectTimeoutSeconds;
+                InvokeEach(OnClientStarted);
+                return true;
+            }
+            if (client)
+            {
+                HandleConnectionRequest(LocalClientId, NetworkConfig.ConnectionData);
+                if (m_ShutdownRequested)
+                {
+                    ShutdownNow();
+                    return false;
+                }
+            }
+            SpawnManager.SpawnSceneObjects(null);
+            InvokeEach(OnServerStarted);
+            if (client)
+            {
+                InvokeEach(OnClientStarted);
+            }
+            return true;
+        }
+
+        /// <summary> Server: runs connection approval for a client that asks to join with `payload`. </summary>
+        internal void HandleConnectionRequest(ulong clientId, byte[] payload)
+        {
+            var response = new ConnectionApprovalResponse { Approved = true, CreatePlayerObject = NetworkConfig.PlayerPrefab != null };
+            if (NetworkConfig.ConnectionApproval && ConnectionApprovalCallback != null)
+            {
+                response.Approved = false;
+                response.CreatePlayerObject = false;
+                try
+                {
+                    ConnectionApprovalCallback(new ConnectionApprovalRequest { Payload = payload, ClientNetworkId = clientId }, response);
+                }
+                catch (Exception exception)
+                {
+                    Debug.LogException(exception);
+                    response.Approved = false;
+                    response.Pending = false;
+                }
+                if (response.Pending)
+                {
+                    m_PendingApprovals.Add(new PendingApproval
+                    {
+                        ClientId = clientId,
+                        Response = response,
+                        Deadline = Time.realtimeSinceStartupAsDouble + NetworkConfig.ClientConnectionBufferTimeout
+                    });
+                    return;
+                }
+            }
+            ResolveApproval(clientId, response);
+        }
+
+        private void ResolveApproval(ulong clientId, ConnectionApprovalResponse response)
+        {
+            if (!response.Approved)
+            {
+                RefuseClient(clientId, response.Reason);
+                return;
+            }
+            var client = new NetworkClient { ClientId = clientId };
+            m_ConnectedClients[clientId] = client;
+            m_ConnectedClientIds.Add(clientId);
+            if (clientId == LocalClientId)
+            {
+                IsConnectedClient = true;
+            }
+            SpawnManager.OnClientConnected(clientId);
+            if (response.CreatePlayerObject && NetworkConfig.PlayerPrefab != null)
+            {
+                GameObject player = Instantiate(NetworkConfig.PlayerPrefab,
+                    response.Position ?? Vector3.zero, response.Rotation ?? Quaternion.identity);
+                player.GetComponent<NetworkObject>().SpawnAsPlayerObject(clientId);
+            }
+            InvokeEach(OnClientConnectedCallback, clientId);
+            RaiseConnectionEvent(ConnectionEvent.ClientConnected, clientId);
+        }
+
+        private void RefuseClient(ulong clientId, string reason)
+        {
+            if (clientId == LocalClientId)
+            {
+                DisconnectReason = reason ?? string.Empty;
+                Debug.LogWarning("[Netcode] The host's own client was not approved: " + DisconnectReason);
+                Shutdown();
+                return;
+            }
+            m_Transport.DisconnectRemoteClient(clientId, reason ?? string.Empty);
+        }
+
+        public void DisconnectClient(ulong clientId, string reason)
+        {
+            if (!IsServer)
+            {
+                throw new InvalidOperationException("Only the server can disconnect remote clients");
+            }
+            if (clientId == ServerClientId)
+            {
+                Debug.LogWarning("[Netcode] Disconnecting the local server-host client is not allowed. Use NetworkManager.Shutdown instead.");
+                return;
+            }
+            m_PendingApprovals.RemoveAll(p => p.ClientId == clientId);
+            if (!m_ConnectedClients.ContainsKey(clientId))
+            {
+                return;
+            }
+            m_Transport.DisconnectRemoteClient(clientId, reason ?? string.Empty);
+            OnClientLeft(clientId);
+        }
+
+        /// <summary> Server: forgets a client that left, hands its objects to the server or despawns them. </summary>
+        internal void OnClientLeft(ulong clientId)
+        {
+            if (!m_ConnectedClients.Remove(clientId))
+            {
+                return;
+            }
+            m_ConnectedClientIds.Remove(clientId);
+            SpawnManager.OnClientDisconnected(clientId);
+            InvokeEach(OnClientDisconnectCallback, clientId);
+            RaiseConnectionEvent(ConnectionEvent.ClientDisconnected, clientId);
+        }
+
+        private void RaiseConnectionEvent(ConnectionEvent type, ulong clientId)
+        {
+            var data = new ConnectionEventData { EventType = type, ClientId = clientId };
+            if (OnConnectionEvent == null)
+            {
+                return;
+            }
+            foreach (Action<NetworkManager, ConnectionEventData> handler in OnConnectionEvent.GetInvocationList())
+            {
+                try
+                {
+                    handler(this, data);
+                }
+                catch (Exception exception)
+                {
+                    Debug.LogException(exception);
+                }
+            }
+        }
+
+        /// <summary> Stops every role at the end of this frame. </summary>
+        public void Shutdown(bool discardMessageQueue = false)
+        {
+            if (!IsServer && !IsClient)
+            {
+                return;
+            }
+            ShutdownInProgress = true;
+            m_ShutdownRequested = true;
+        }
+
+        private void ShutdownNow()
+        {
+            m_ShutdownRequested = false;
+            bool wasServer = IsServer;
+            bool wasClient = IsClient;
+            bool wasHost = IsHost;
+            ShutdownInProgress = true;
+            if (wasServer)
+            {
+                foreach (ulong clientId in m_ConnectedClientIds.ToArray())
+                {
+                    if (clientId != LocalClientId)
+                    {
+                        m_Transport.DisconnectRemoteClient(clientId, string.Empty);
+                    }
+                    OnClientLeft(clientId);
+                }
+            }
+            else if (IsConnectedClient)
+            {
+                InvokeEach(OnClientDisconnectCallback, LocalClientId);
+                RaiseConnectionEvent(ConnectionEvent.ClientDisconnected, LocalClientId);
+            }
+            SpawnManager.DespawnAll();
+            m_PendingApprovals.Clear();
+            CustomMessagingManager.Clear();
+            SceneManager.Dispose();
+            m_Transport.Shutdown();
+            m_ConnectedClients.Clear();
+            m_ConnectedClientIds.Clear();
+            IsServer = false;
+            IsClient = false;
+            IsListening = false;
+            IsConnectedClient = false;
+            ShutdownInProgress = false;
+            if (wasClient)
+            {
+                InvokeEach(OnClientStopped, wasHost);
+            }
+            if (wasServer)
+            {
+                InvokeEach(OnServerStopped, wasHost);
+            }
+        }
+
+        /// <summary> Receive and tick stage, before the game's Updates. </summary>
+        private void Update()
+        {
+            if (m_ShutdownRequested)
+            {
+                ShutdownNow();
+            }
+            if (!IsListening)
+            {
+                return;
+            }
+            if (!IsServer && !IsConnectedClient && Time.realtimeSinceStartupAsDouble >= m_ConnectDeadline)
+            {
+                Debug.LogWarning("[Netcode] Failed to connect to server.");
+                InvokeEach(OnClientDisconnectCallback, LocalClientId);
+                RaiseConnectionEvent(ConnectionEvent.ClientDisconnected, LocalClientId);
+                ShutdownNow();
+                return;
+            }
+            UpdatePendingApprovals();
+            CustomMessagingManager.ProcessIncoming();
+            SceneManager.Update();
+            NetworkTickSystem.Advance(Time.unscaledDeltaTime);
+        }
+
+        /// <summary> Send stage: dirty network state goes out, a requested shutdown completes. </summary>
+        private void LateUpdate()
+        {
+            if (IsListening && IsServer)
+            {
+                SpawnManager.SendDirtyState();
+            }
+            if (m_ShutdownRequested)
+            {
+                ShutdownNow();
+            }
+        }
+
+        private void UpdatePendingApprovals()
+        {
+            for (int i = m_PendingApprovals.Count - 1; i >= 0 && i < m_PendingApprovals.Count; i--)
+            {
+                PendingApproval pending = m_PendingApprovals[i];
+                if (pending.Response.Pending && Time.realtimeSinceStartupAsDouble < pending.Deadline)
+                {
+                    continue;
+                }
+                m_PendingApprovals.RemoveAt(i);
+                if (pending.Response.Pending)
+                {
+                    pending.Response.Approved = false;
+                }
+                ResolveApproval(pending.ClientId, pending.Response);
+            }
+        }
+
+        private void OnApplicationQuit()
+        {
+            if (IsServer || IsClient)
+            {
+                ShutdownNow();
+            }
+        }
+
+        private void OnDestroy()
+        {
+            if (IsServer || IsClient)
+            {
+                ShutdownNow();
+            }
+            if (Singleton == this)
+            {
+                Singleton = null;
+            }
+        }
+
+        internal static void InvokeEach(Action handlers)
+        {
+            if (handlers == null)
+            {
+                return;
+            }
+            foreach (Action handler in handlers.GetInvocationList())
+            {
+                try
+                {
+                    handler();
+                }
+                catch (Exception exception)
+                {
+                    Debug.LogException(exception);
+                }
+            }
+        }
+
+        internal static void InvokeEach<T>(Action<T> handlers, T argument)
+        {
+            if (handlers == null)
+            {
+                return;
+            }
+            foreach (Action<T> handler in handlers.GetInvocationList())
+            {
+                try
+                {
+                    handler(argument);
+                }
+                catch (Exception exception)
+                {
+                    Debug.LogException(exception);
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,161 @@
+// Stand-in for Unity Transport's driver side (NetworkDriver, NetworkSettings, NetworkPipeline,
+// NetworkPipelineStageId, the network interface and pipeline stage markers): a driver is a handle to
+// its settings, its pipelines and its traffic counters. Nothing here opens a socket: a driver counts
+// what is sent and received through it.
+using System;
+using System.Collections.Generic;
+using Unity.Collections;
+using Unity.Networking.Transport.Analytics;
+
+namespace Unity.Networking.Transport
+{
+    public interface INetworkInterface
+    {
+    }
+
+    public interface INetworkPipelineStage
+    {
+    }
+
+    /// <summary> The plain UDP socket interface. </summary>
+    public struct UDPNetworkInterface : INetworkInterface
+    {
+    }
+
+    /// <summary> Pipeline stages a default configuration is built from. </summary>
+    public struct FragmentationPipelineStage : INetworkPipelineStage
+    {
+    }
+
+    public struct UnreliableSequencedPipelineStage : INetworkPipelineStage
+    {
+    }
+
+    public struct ReliableSequencedPipelineStage : INetworkPipelineStage
+    {
+    }
+
+    /// <summary> Settings a driver is created with: named integer parameters, shared by copies. </summary>
+    public struct NetworkSettings : IDisposable
+    {
+        private Dictionary<string, long> m_Parameters;
+
+        public NetworkSettings(Allocator allocator)
+        {
+            m_Parameters = new Dictionary<string, long>();
+        }
+
+        public bool IsCreated => m_Parameters != null;
+
+        internal void Set(string name, long value)
+        {
+            m_Parameters ??= new Dictionary<string, long>();
+            m_Parameters[name] = value;
+        }
+
+        internal bool TryGet(string name, out long value)
+        {
+            value = 0;
+            return m_Parameters != null && m_Parameters.TryGetValue(name, out value);
+        }
+
+        public void Dispose() => m_Parameters = null;
+    }
+
+    public struct NetworkPipelineStageId : IEquatable<NetworkPipelineStageId>
+    {
+        private static readonly Dictionary<Type, int> s_Ids = new Dictionary<Type, int>();
+        private int m_Id;
+
+        public static NetworkPipelineStageId Get<T>() where T : unmanaged, INetworkPipelineStage
+        {
+            lock (s_Ids)
+            {
+                if (!s_Ids.TryGetValue(typeof(T), out int id))
+                {
+                    id = s_Ids.Count + 1;
+                    s_Ids.Add(typeof(T), id);
+                }
+                return new NetworkPipelineStageId { m_Id = id };
+            }
+        }
+
+        public bool Equals(NetworkPipelineStageId other) => m_Id == other.m_Id;
+        public override bool Equals(object obj) => obj is NetworkPipelineStageId other && Equals(other);
+        public override int GetHashCode() => m_Id;
+    }
+
+    public struct NetworkPipeline : IEquatable<NetworkPipeline>
+    {
+        internal int Id;
+
+        public static NetworkPipeline Null => default;
+
+        public bool Equals(NetworkPipeline other) => Id == other.Id;
+        public override bool Equals(object obj) => obj is NetworkPipeline other && Equals(other);
+        public override int GetHashCode() => Id;
+    }
+
+    public struct NetworkDriver : IDisposable
+    {
+        private sealed class State
+        {
+            public NetworkSettings Settings;
+            public readonly List<NetworkPipelineStageId[]> Pipelines = new List<NetworkPipelineStageId[]>();
+            public ulong TxBytes;
+            public ulong RxBytes;
+        }
+
+        private State m_State;
+
+        public static NetworkDriver Create<N>(N networkInterface, NetworkSettings settings) where N : unmanaged, INetworkInterface
+        {
+            return new NetworkDriver { m_State = new State { Settings = settings } };
+        }
+
+        public bool IsCreated => m_State != null;
+
+        /// <summary> A pipeline running `stages` in order; pipeline ids start at 1 (0 is the null pipeline). </summary>
+        public NetworkPipeline CreatePipeline(NativeArray<NetworkPipelineStageId> stages)
+        {
+            var copy = new NetworkPipelineStageId[stages.Length];
+            for (int i = 0; i < copy.Length; i++)
+            {
+                copy[i] = stages[i];
+            }
+            m_State.Pipelines.Add(copy);
+            return new NetworkPipeline { Id = m_State.Pipelines.Count };
+        }
+
+        /// <summary> Counts bytes the driver sent (`sent` true) or received. </summary>
+        internal void Count(int bytes, bool sent)
+        {
+            if (sent)
+            {
+                m_State.TxBytes += (ulong)bytes;
+            }
+            else
+            {
+                m_State.RxBytes += (ulong)bytes;
+            }
+        }
+
+        public DriverStatistics GetStatistics()
+        {
+            return m_State == null
+                ? default
+                : new DriverStatistics { TxTotalBytes = m_State.TxBytes, RxTotalBytes = m_State.RxBytes };
+        }
+
+        public void Dispose() => m_State = null;
+    }
+}
+
+namespace Unity.Networking.Transport.Analytics
+{
+    public struct DriverStatistics
+    {
+        public ulong RxTotalBytes;
+        public ulong TxTotalBytes;
+    }
+}
