@@ -82,11 +82,16 @@ namespace Unity.Netcode
         public NetworkTime ServerTime => NetworkTickSystem != null ? NetworkTickSystem.Now : default;
         public NetworkTime LocalTime => ServerTime;
 
+        /// <summary> The manager outlives scene loads, as the session it runs does. </summary>
         private void Awake()
         {
             if (Singleton == null)
             {
                 Singleton = this;
+            }
+            if (transform.parent == null)
+            {
+                DontDestroyOnLoad(gameObject);
             }
         }
 
@@ -126,7 +131,7 @@ namespace Unity.Netcode
 
             if (!server)
             {
-                m_ConnectDeadline = Time.realtimeSinceStartupAsDouble + m_Transport.ConnectTimeoutSeconds;
+                m_ConnectDeadline = Time.unscaledTimeAsDouble + m_Transport.ConnectTimeoutSeconds;
                 InvokeEach(OnClientStarted);
                 return true;
             }
@@ -172,7 +177,7 @@ namespace Unity.Netcode
                     {
                         ClientId = clientId,
                         Response = response,
-                        Deadline = Time.realtimeSinceStartupAsDouble + NetworkConfig.ClientConnectionBufferTimeout
+                        Deadline = Time.unscaledTimeAsDouble + NetworkConfig.ClientConnectionBufferTimeout
                     });
                     return;
                 }
@@ -337,7 +342,7 @@ namespace Unity.Netcode
             {
                 return;
             }
-            if (!IsServer && !IsConnectedClient && Time.realtimeSinceStartupAsDouble >= m_ConnectDeadline)
+            if (!IsServer && !IsConnectedClient && Time.unscaledTimeAsDouble >= m_ConnectDeadline)
             {
                 Debug.LogWarning("[Netcode] Failed to connect to server.");
                 InvokeEach(OnClientDisconnectCallback, LocalClientId);
@@ -369,7 +374,7 @@ namespace Unity.Netcode
             for (int i = m_PendingApprovals.Count - 1; i >= 0 && i < m_PendingApprovals.Count; i--)
             {
                 PendingApproval pending = m_PendingApprovals[i];
-                if (pending.Response.Pending && Time.realtimeSinceStartupAsDouble < pending.Deadline)
+                if (pending.Response.Pending && Time.unscaledTimeAsDouble < pending.Deadline)
                 {
                     continue;
                 }

@@ -74,7 +74,7 @@ namespace Unity.Netcode
             m_Loading = sceneName;
             m_Mode = loadSceneMode;
             m_Loaded = false;
-            m_Deadline = Time.realtimeSinceStartupAsDouble + m_NetworkManager.NetworkConfig.LoadSceneTimeOut;
+            m_Deadline = Time.unscaledTimeAsDouble + m_NetworkManager.NetworkConfig.LoadSceneTimeOut;
             Raise(new SceneEvent { SceneEventType = SceneEventType.Load, SceneName = sceneName, LoadSceneMode = loadSceneMode });
             EngineSceneManager.LoadScene(sceneName, loadSceneMode);
             return SceneEventProgressStatus.Started;
@@ -98,7 +98,7 @@ namespace Unity.Netcode
             }
             if (!m_Loaded)
             {
-                if (Time.realtimeSinceStartupAsDouble >= m_Deadline)
+                if (Time.unscaledTimeAsDouble >= m_Deadline)
                 {
                     Debug.LogWarning("[Netcode] Loading scene " + m_Loading + " timed out");
                     m_Loading = null;

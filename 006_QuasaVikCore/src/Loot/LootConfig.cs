@@ -69,7 +69,7 @@ namespace QuasaVik.Core.Loot
             if (chestSlotCount < 1) chestSlotCount = 1; // inspector may exceed; payload never does
             // Out-of-range serialized enum values fall back to the defaults.
             if ((byte)refillPolicy > (byte)ChestRefillPolicy.All) refillPolicy = ChestRefillPolicy.OpenedSinceFill;
-            if ((byte)unreachableDropPolicy > (byte)UnreachableDropPolicy.Destroy)
+            if ((byte)unreachableDropPolicy > (byte)UnreachableDropPolicy.PlaceAtOrigin)
                 unreachableDropPolicy = UnreachableDropPolicy.PlaceAtOrigin;
             worldItemLifetimeSeconds = Mathf.Max(1f, ConfigMath.NonNegative(worldItemLifetimeSeconds, 300f));
             worldItemMergeRadius = ConfigMath.NonNegative(worldItemMergeRadius, 1f);

@@ -110,7 +110,7 @@ namespace QuasaVik.Core.Movement
         /// True when tick <paramref name="a"/> comes after <paramref name="b"/>, across uint
         /// wrap: 2 is after 0xFFFFFFFE.
         /// </summary>
-        public static bool IsAfter(uint a, uint b) => (a > b);
+        public static bool IsAfter(uint a, uint b) => unchecked((int)(a - b)) > 0;
 
         private int Slot(int index) => (_head + index) % _entries.Length;
 

@@ -35,7 +35,7 @@ namespace QuasaVik.Core.Security
             else if (now > _last)
             {
                 // A clock that steps back refills nothing.
-                _tokens = _tokens + (now - _last) * _perSecond;
+                _tokens = Math.Min(_burst, _tokens + (now - _last) * _perSecond);
                 _last = now;
             }
 
