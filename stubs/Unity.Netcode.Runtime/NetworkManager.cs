@@ -48,7 +48,6 @@ namespace Unity.Netcode
 
         public event Action OnServerStarted;
         public event Action<bool> OnServerStopped;
-        public event Action OnClientStarted;
         public event Action<bool> OnClientStopped;
         public event Action OnTransportFailure;
         public event Action<NetworkManager, ConnectionEventData> OnConnectionEvent;
@@ -82,6 +81,9 @@ namespace Unity.Netcode
         public NetworkTime ServerTime => NetworkTickSystem != null ? NetworkTickSystem.Now : default;
         public NetworkTime LocalTime => ServerTime;
 
+        /// <summary> Maps transport connections to clients (the game reads it through reflection). </summary>
+        internal NetworkConnectionManager ConnectionManager { get; } = new NetworkConnectionManager();
+
         /// <summary> The manager outlives scene loads, as the session it runs does. </summary>
         private void Awake()
         {
@@ -103,18 +105,18 @@ namespace Unity.Netcode
         {
             if (IsListening || ShutdownInProgress)
             {
-                Debug.LogWarning("[Netcode] Cannot start while an instance is already running");
+                Log(LogLevel.Normal, "[Netcode] Cannot start while an instance is already running");
                 return false;
             }
             m_Transport = NetworkConfig.NetworkTransport;
             if (m_Transport == null)
             {
-                Debug.LogError("[Netcode] No transport has been selected!");
+                Log(LogLevel.Error, "[Netcode] No transport has been selected!");
                 return false;
             }
             if (!(server ? m_Transport.StartServer() : m_Transport.StartClient()))
             {
-                Debug.LogError("[Netcode] The transport failed to start");
+                Log(LogLevel.Error, "[Netcode] The transport failed to start");
                 return false;
             }
 
@@ -132,7 +134,6 @@ namespace Unity.Netcode
             if (!server)
             {
                 m_ConnectDeadline = Time.unscaledTimeAsDouble + m_Transport.ConnectTimeoutSeconds;
-                InvokeEach(OnClientStarted);
                 return true;
             }
             if (client)
@@ -146,10 +147,6 @@ namespace Unity.Netcode
             }
             SpawnManager.SpawnSceneObjects(null);
             InvokeEach(OnServerStarted);
-            if (client)
-            {
-                InvokeEach(OnClientStarted);
-            }
             return true;
         }
 
@@ -215,7 +212,7 @@ namespace Unity.Netcode
             if (clientId == LocalClientId)
             {
                 DisconnectReason = reason ?? string.Empty;
-                Debug.LogWarning("[Netcode] The host's own client was not approved: " + DisconnectReason);
+                Log(LogLevel.Normal, "[Netcode] The host's own client was not approved: " + DisconnectReason);
                 Shutdown();
                 return;
             }
@@ -230,7 +227,7 @@ namespace Unity.Netcode
             }
             if (clientId == ServerClientId)
             {
-                Debug.LogWarning("[Netcode] Disconnecting the local server-host client is not allowed. Use NetworkManager.Shutdown instead.");
+                Log(LogLevel.Normal, "[Netcode] Disconnecting the local server-host client is not allowed. Use NetworkManager.Shutdown instead.");
                 return;
             }
             m_PendingApprovals.RemoveAll(p => p.ClientId == clientId);
@@ -344,7 +341,8 @@ namespace Unity.Netcode
             }
             if (!IsServer && !IsConnectedClient && Time.unscaledTimeAsDouble >= m_ConnectDeadline)
             {
-                Debug.LogWarning("[Netcode] Failed to connect to server.");
+                DisconnectReason = "[Disconnect Event] Failed to connect to server.";
+                Log(LogLevel.Normal, DisconnectReason);
                 InvokeEach(OnClientDisconnectCallback, LocalClientId);
                 RaiseConnectionEvent(ConnectionEvent.ClientDisconnected, LocalClientId);
                 ShutdownNow();
@@ -407,6 +405,23 @@ namespace Unity.Netcode
             }
         }
 
+        /// <summary> A warning (Normal) or error (Error) of the netcode, shown when LogLevel lets it through. </summary>
+        internal void Log(LogLevel level, string message)
+        {
+            if (LogLevel > level)
+            {
+                return;
+            }
+            if (level >= LogLevel.Error)
+            {
+                Debug.LogError(message);
+            }
+            else
+            {
+                Debug.LogWarning(message);
+            }
+        }
+
         internal static void InvokeEach(Action handlers)
         {
             if (handlers == null)
@@ -444,5 +459,14 @@ namespace Unity.Netcode
                 }
             }
         }
+    }
+
+    /// <summary> The transport connection of each remote client; in one process there is none. </summary>
+    internal sealed class NetworkConnectionManager
+    {
+        internal readonly Dictionary<ulong, ulong> TransportIdToClient = new Dictionary<ulong, ulong>();
+
+        internal (ulong, bool) TransportIdToClientId(ulong transportId) =>
+            TransportIdToClient.TryGetValue(transportId, out ulong clientId) ? (clientId, true) : (0UL, false);
     }
 }

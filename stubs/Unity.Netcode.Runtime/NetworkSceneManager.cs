@@ -100,7 +100,7 @@ namespace Unity.Netcode
             {
                 if (Time.unscaledTimeAsDouble >= m_Deadline)
                 {
-                    Debug.LogWarning("[Netcode] Loading scene " + m_Loading + " timed out");
+                    m_NetworkManager.Log(LogLevel.Normal, "[Netcode] Loading scene " + m_Loading + " timed out");
                     m_Loading = null;
                 }
                 return;

@@ -1,7 +1,7 @@
 // Stand-in for Unity Transport's driver side (NetworkDriver, NetworkSettings, NetworkPipeline,
 // NetworkPipelineStageId, the network interface and pipeline stage markers): a driver is a handle to
-// its settings, its pipelines and its traffic counters. Nothing here opens a socket: a driver counts
-// what is sent and received through it.
+// its settings and its pipelines. Nothing here opens a socket, so no bytes cross a driver and its
+// statistics stay at zero.
 using System;
 using System.Collections.Generic;
 using Unity.Collections;
@@ -45,18 +45,10 @@ namespace Unity.Networking.Transport
             m_Parameters = new Dictionary<string, long>();
         }
 
-        public bool IsCreated => m_Parameters != null;
-
         internal void Set(string name, long value)
         {
             m_Parameters ??= new Dictionary<string, long>();
             m_Parameters[name] = value;
-        }
-
-        internal bool TryGet(string name, out long value)
-        {
-            value = 0;
-            return m_Parameters != null && m_Parameters.TryGetValue(name, out value);
         }
 
         public void Dispose() => m_Parameters = null;
@@ -89,8 +81,6 @@ namespace Unity.Networking.Transport
     {
         internal int Id;
 
-        public static NetworkPipeline Null => default;
-
         public bool Equals(NetworkPipeline other) => Id == other.Id;
         public override bool Equals(object obj) => obj is NetworkPipeline other && Equals(other);
         public override int GetHashCode() => Id;
@@ -102,8 +92,6 @@ namespace Unity.Networking.Transport
         {
             public NetworkSettings Settings;
             public readonly List<NetworkPipelineStageId[]> Pipelines = new List<NetworkPipelineStageId[]>();
-            public ulong TxBytes;
-            public ulong RxBytes;
         }
 
         private State m_State;
@@ -127,25 +115,8 @@ namespace Unity.Networking.Transport
             return new NetworkPipeline { Id = m_State.Pipelines.Count };
         }
 
-        /// <summary> Counts bytes the driver sent (`sent` true) or received. </summary>
-        internal void Count(int bytes, bool sent)
-        {
-            if (sent)
-            {
-                m_State.TxBytes += (ulong)bytes;
-            }
-            else
-            {
-                m_State.RxBytes += (ulong)bytes;
-            }
-        }
-
-        public DriverStatistics GetStatistics()
-        {
-            return m_State == null
-                ? default
-                : new DriverStatistics { TxTotalBytes = m_State.TxBytes, RxTotalBytes = m_State.RxBytes };
-        }
+        /// <summary> Bytes sent and received so far: none, as no socket is opened. </summary>
+        public DriverStatistics GetStatistics() => default;
 
         public void Dispose() => m_State = null;
     }

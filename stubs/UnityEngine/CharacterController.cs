@@ -64,15 +64,27 @@ namespace UnityEngine
             return Shapes.RayCapsule(origin, dir, a, b, r + radius, out t);
         }
 
-        // Moves in steps no longer than half the radius; after each step the capsule is pushed out of whatever it
-        // overlaps, and the rest of the motion loses its part into those surfaces, so it slides along them.
+        // Moves the horizontal part of the motion first, then the vertical part, each in steps no longer than half the
+        // radius. After each step the capsule is pushed out of what it overlaps: walkable ground (up to slopeLimit) and
+        // ledges up to stepOffset lift it, walls and steeper ground push it sideways, ceilings push it down; the rest of
+        // the step loses its part into those surfaces, so the capsule slides along them.
         public CollisionFlags Move(Vector3 motion)
         {
             if (!IsLive || motion.magnitude < m_MinMoveDistance) return m_Flags = CollisionFlags.None;
-            Segment(Vector3.zero, out Vector3 _, out Vector3 _, out float r);
             CollisionFlags flags = CollisionFlags.None;
             Vector3 position = transform.position;
-            int steps = Mathf.Clamp(Mathf.CeilToInt(motion.magnitude / Math.Max(r * 0.5f, 0.01f)), 1, 64);
+            position = Sweep(position, new Vector3(motion.x, 0f, motion.z), true, ref flags);
+            position = Sweep(position, new Vector3(0f, motion.y, 0f), false, ref flags);
+            transform.position = position;
+            return m_Flags = flags;
+        }
+
+        Vector3 Sweep(Vector3 position, Vector3 motion, bool horizontal, ref CollisionFlags flags)
+        {
+            float length = motion.magnitude;
+            if (length < 1E-07f) return position;
+            Segment(position, out Vector3 _, out Vector3 _, out float r);
+            int steps = Mathf.Clamp(Mathf.CeilToInt(length / Math.Max(r * 0.5f, 0.01f)), 1, 64);
             Vector3 step = motion / steps;
             float walkable = Mathf.Cos(m_SlopeLimit * Mathf.Deg2Rad);
             for (int i = 0; i < steps; i++)
@@ -86,30 +98,43 @@ namespace UnityEngine
                         if (other == (object)this || other.isTrigger || Physics.Ignored(this, other)) continue;
                         if (!Penetration(other, position, out Vector3 normal, out float depth, out Vector3 contact)) continue;
                         Segment(position, out Vector3 a, out Vector3 b, out float _);
-                        CollisionFlags hit = contact.y < a.y - 1E-04f ? CollisionFlags.Below : contact.y > b.y + 1E-04f ? CollisionFlags.Above : CollisionFlags.Sides;
-                        if (hit == CollisionFlags.Below && normal.y < walkable)
+                        bool below = contact.y < a.y - 1E-04f, above = contact.y > b.y + 1E-04f;
+                        Vector3 flat = new Vector3(normal.x, 0f, normal.z);
+                        if (below && normal.y >= walkable)
                         {
-                            // Too steep to stand on: it holds the capsule back like a wall.
-                            hit = CollisionFlags.Sides;
-                            Vector3 flat = new Vector3(normal.x, 0f, normal.z);
-                            if (flat.sqrMagnitude > 1E-08f)
+                            position += Vector3.up * (depth / normal.y);
+                            if (!horizontal && step.y < 0f) step.y = 0f;
+                            flags |= CollisionFlags.Below;
+                        }
+                        else if (below && horizontal && contact.y - (a.y - r) <= m_StepOffset)
+                        {
+                            // A ledge low enough to step onto: rise until the lower sphere clears its edge.
+                            Vector3 across = new Vector3(contact.x - a.x, 0f, contact.z - a.z);
+                            float lift = contact.y - a.y + (float)Math.Sqrt(Math.Max(r * r - across.sqrMagnitude, 0f));
+                            position += Vector3.up * Mathf.Clamp(lift, 0f, m_StepOffset + r);
+                            flags |= CollisionFlags.Below;
+                        }
+                        else
+                        {
+                            // Walls and too-steep ground hold the capsule back sideways while it moves across; falling onto
+                            // steep ground it is pushed along the surface normal and slides down.
+                            if (horizontal && !above && flat.sqrMagnitude > 1E-08f)
                             {
                                 float cos = Math.Max(Vector3.Dot(normal, flat.normalized), 0.05f);
                                 depth = Math.Min(depth / cos, r);
                                 normal = flat.normalized;
                             }
+                            position += normal * depth;
+                            float into = Vector3.Dot(step, normal);
+                            if (into < 0f) step -= normal * into;
+                            flags |= above ? CollisionFlags.Above : CollisionFlags.Sides;
                         }
-                        flags |= hit;
-                        position += normal * depth;
-                        float into = Vector3.Dot(step, normal);
-                        if (into < 0f) step -= normal * into;
                         pushed = true;
                     }
                     if (!pushed) break;
                 }
             }
-            transform.position = position;
-            return m_Flags = flags;
+            return position;
         }
 
         // How far and along which normal the capsule at position must move to leave other; contact is the touching point.

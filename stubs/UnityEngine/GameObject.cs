@@ -40,8 +40,6 @@ namespace UnityEngine
             }
         }
 
-        public GameObject() : this("New Game Object") { }
-
         public Transform transform => m_Transform;
 
         public int layer
@@ -142,8 +140,6 @@ namespace UnityEngine
             return default;
         }
 
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
         {
             results.Clear();
@@ -217,7 +213,6 @@ namespace UnityEngine
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
         public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
         public T GetComponentInChildren<T>(bool includeInactive) => m_GameObject.GetComponentInChildren<T>(includeInactive);
-        public T GetComponentInChildren<T>() => m_GameObject.GetComponentInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => m_GameObject.GetComponentsInChildren(includeInactive, result);
         public T GetComponentInParent<T>() => m_GameObject.GetComponentInParent<T>();

@@ -17,8 +17,6 @@ namespace UnityEngine
         MinMaxGradient m_StartColor = new MinMaxGradient(Color.white);
 
         public MainModule main => new MainModule(this);
-        internal bool isPlaying => m_Playing;
-        internal int emitted => m_Emitted;
 
         public void Play(bool withChildren)
         {

@@ -202,15 +202,14 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 1 << 2;
+        const int IgnoreRaycastLayer = 1 << 2;
         public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
-        public const int AllLayers = ~0;
 
         static readonly List<Collider> s_Colliders = new List<Collider>();
         static readonly HashSet<(Collider, Collider)> s_Ignored = new HashSet<(Collider, Collider)>();
         static readonly List<RaycastHit> s_Hits = new List<RaycastHit>();
 
-        public static bool queriesHitTriggers { get; set; } = true;
+        static bool queriesHitTriggers => true;
 
         internal static void Register(Collider c) => s_Colliders.Add(c);
 

@@ -150,7 +150,7 @@ namespace UnityEngine
             Lifecycle.RunApplicationQuit();
             Application.RaiseQuitting();
             Lifecycle.DestroyAll();
-            MainThread.Pump();
+            SceneManager.Reset();
             DebugLogHandler.Flush();
             PlayerPrefs.Save();
             Application.s_Playing = false;

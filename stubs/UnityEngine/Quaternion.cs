@@ -33,7 +33,7 @@ namespace UnityEngine
                 (xz - wy) * point.x + (yz + wx) * point.y + (1f - (xx + yy)) * point.z);
         }
 
-        public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
+        internal static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 
         public static bool operator ==(Quaternion lhs, Quaternion rhs) => Dot(lhs, rhs) > 0.999999f;
         public static bool operator !=(Quaternion lhs, Quaternion rhs) => !(lhs == rhs);
@@ -54,8 +54,6 @@ namespace UnityEngine
             Quaternion qz = AngleAxis(z, Vector3.forward);
             return qy * qx * qz;
         }
-
-        public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
 
         public Vector3 eulerAngles
         {
@@ -88,7 +86,7 @@ namespace UnityEngine
             return r >= 360f ? 0f : r;
         }
 
-        public static Quaternion Normalize(Quaternion q)
+        internal static Quaternion Normalize(Quaternion q)
         {
             float m = (float)Math.Sqrt(Dot(q, q));
             if (m < float.Epsilon) return identity;

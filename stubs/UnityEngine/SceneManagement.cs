@@ -106,6 +106,14 @@ namespace UnityEngine.SceneManagement
 
         internal static void Register(string name, Action<Scene> build) => s_Builders[name] = build;
 
+        // Forgets the loaded scenes (after the player destroyed every object), so a new start begins from nothing.
+        internal static void Reset()
+        {
+            s_Loaded.Clear();
+            s_Pending.Clear();
+            s_Active = null;
+        }
+
         internal static bool HasPending => s_Pending.Count > 0;
 
         public static Scene GetActiveScene() => new Scene(s_Active ?? Placeholder(string.Empty));

@@ -114,11 +114,6 @@ namespace UnityEngine
             }
         }
 
-        internal int childCount => m_Children.Count;
-        internal Transform GetChild(int index) => m_Children[index];
-
-        public void SetParent(Transform parent) => SetParent(parent, true);
-
         public void SetParent(Transform parent, bool worldPositionStays)
         {
             if ((object)parent == null || parent.m_Destroyed) parent = null;

@@ -104,6 +104,20 @@ public sealed class UpdateEngineTests : IDisposable
         await AssertRefused<InvalidDataException>();
     }
 
+    [Theory]
+    [InlineData("sleep", 1, "Killed")]
+    [InlineData("other", 1, "Exited")]
+    [InlineData("sleep", -60, "Exited")]
+    public async Task OnlyTheLauncherThatStartedBeforeTheUpdaterIsWaitedForAndEnded(string name, int updaterStartedSeconds, string expected)
+    {
+        using var launcher = System.Diagnostics.Process.Start("sleep", "30");
+        var exit = await UpdateEngine.WaitForParentAsync(launcher.Id, name, DateTime.Now.AddSeconds(updaterStartedSeconds), TimeSpan.FromMilliseconds(300), CancellationToken.None);
+
+        Assert.Equal(expected, exit.ToString());
+        Assert.Equal(exit == ParentExit.Killed, launcher.HasExited);
+        if (!launcher.HasExited) launcher.Kill();
+    }
+
     async Task AssertRefused<T>() where T : Exception
     {
         await Assert.ThrowsAsync<T>(Update);

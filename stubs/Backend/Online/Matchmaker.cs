@@ -48,7 +48,7 @@ public sealed class MatchRecord
     public string QueueId => Mode + "/" + Variant;
     public required string RegionId { get; init; }
     /// <summary>The allocation's key: join tickets are minted with it and the match server checks them with it.</summary>
-    public byte[] TicketKey { get; } = RandomNumberGenerator.GetBytes(JoinTicketCodec.KeySize);
+    public byte[] TicketKey { get; } = RandomNumberGenerator.GetBytes(32);
     public List<RosterEntry> Roster { get; } = [];
     public List<MatchBot> Bots { get; } = [];
     public string State { get; set; } = MatchStates.Allocating;
