@@ -321,12 +321,12 @@ namespace QuasaVik.Client.Bots
 
         void OnHitConfirm(in HitConfirm message)
         {
-            if ((message.Flags & HitConfirmFlags.DamageApplied) == 0)
+            if ((message.Flags & HitFlags.Damaged) == 0)
             {
                 return;
             }
             m_Damaged++;
-            // Every third damaging hit triggers a W-tap. Confirms without DamageApplied are not
+            // Every third damaging hit triggers a W-tap. Confirms without Damaged are not
             // counted as hits.
             if (m_Damaged % WTapEveryHits == 0)
             {

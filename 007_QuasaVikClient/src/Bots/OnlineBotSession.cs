@@ -12,12 +12,4 @@ namespace QuasaVik.Client.Bots
         Eliminated,
         Results,
     }
-
-    public enum OnlineBotVerdict : byte
-    {
-        Continue,
-        MatchesDone,
-        IdleTimeout,
-        Stopped,
-    }
 }

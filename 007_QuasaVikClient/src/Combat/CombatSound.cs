@@ -1,5 +1,3 @@
-using QuasaVik.Protocol.Contracts;
-
 namespace QuasaVik.Client.Combat
 {
     public enum CombatSound : byte

@@ -1,5 +1,3 @@
-using QuasaVik.Protocol.Contracts;
-
 namespace QuasaVik.Client.UI
 {
     public enum ErrorContext : byte

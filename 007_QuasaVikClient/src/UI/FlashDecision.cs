@@ -1,4 +1,3 @@
-using QuasaVik.Protocol.Contracts;
 using QuasaVik.Online;
 using UnityEngine;
 

@@ -1,5 +1,4 @@
 using System.Threading.Tasks;
-using QuasaVik.Protocol.Contracts;
 using QuasaVik.Online;
 
 namespace QuasaVik.Client.UI

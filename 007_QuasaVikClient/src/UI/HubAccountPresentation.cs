@@ -1,5 +1,4 @@
 using QuasaVik.Client.Audio;
-using QuasaVik.Protocol.Contracts;
 
 namespace QuasaVik.Client.UI
 {

@@ -333,7 +333,7 @@ namespace QuasaVik.Client.UI
             // error class to the verify row only.
             row.Text.EnableInClassList(ErrorClass, false);
 
-            bool actionRow = model.VerifyActions || model.Dismiss != DismissPolicy.None;
+            bool actionRow = model.VerifyActions || model.Dismiss != NoticeDismiss.None;
             SetButtonText(row.Action,
                 model.VerifyActions ? SendCodeText :
                 (model.Kind == HubNoticeKind.Warning ? GotItText : DismissText));
@@ -427,7 +427,7 @@ namespace QuasaVik.Client.UI
             }
             // A notice with no dismiss policy, or a panel built without dismissals, never
             // dismisses.
-            if (model.Dismiss == DismissPolicy.None || m_Dismissals == null)
+            if (model.Dismiss == NoticeDismiss.None || m_Dismissals == null)
                 return;
             m_Dismissals.Dismiss(model);
             // The rebuild runs immediately instead of waiting for the next Render, which reuses

@@ -16,7 +16,7 @@ namespace QuasaVik.Client.UI
         /// Looks up a child by its UXML <c>name</c>. Logs a warning if it is missing so a renamed element
         /// fails loudly at bind rather than silently no-opping. Returns null when missing — callers null-guard.
         /// </summary>
-        public static T Require<T>(VisualElement root, string name, string owner) where T : VisualElement
+        public static T Require<T>(this VisualElement root, string name, string owner) where T : VisualElement
         {
             // A null root returns null without a warning, since nothing has been bound yet.
             var element = root?.Q<T>(name);
@@ -29,7 +29,7 @@ namespace QuasaVik.Client.UI
         }
 
         /// <summary>Shows or hides via display (not visibility), so a hidden panel takes no layout space.</summary>
-        public static void SetVisible(VisualElement element, bool visible)
+        public static void SetVisible(this VisualElement element, bool visible)
         {
             if (element == null)
             {
@@ -49,7 +49,7 @@ namespace QuasaVik.Client.UI
 
         /// <summary>Writes a label only when it changes, so the per-frame Refresh doesn't dirty the panel
         /// every frame.</summary>
-        public static void SetText(Label label, string text)
+        public static void SetText(this Label label, string text)
         {
             // A null label is ignored, matching Require's null return for missing elements.
             if (label != null && label.text != text)

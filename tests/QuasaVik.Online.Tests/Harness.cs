@@ -1,0 +1,129 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using QuasaVik.Backend.Online;
+using QuasaVik.Contracts.Api;
+using QuasaVik.Online;
+using UnityEngine;
+using ApiResult = QuasaVik.Online.ApiResult;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace QuasaVik.Online.Tests
+{
+    /// <summary>The backend stand-in's online services on a free 127.0.0.1 port, in this process.</summary>
+    sealed class BackendHost : IDisposable
+    {
+        readonly WebApplication m_App;
+
+        public BackendHost(params string[] args)
+        {
+            var builder = WebApplication.CreateBuilder(new[] { "--urls", "http://127.0.0.1:0", "--pow-difficulty", "8", "--qos-port", "0" }
+                .Concat(args).ToArray());
+            builder.Logging.ClearProviders();
+            builder.Services.AddOnlineServices();
+            m_App = builder.Build();
+            m_App.MapOnlineApi();
+            m_App.StartAsync().Wait();
+            Url = new Uri(m_App.Urls.First());
+        }
+
+        public Uri Url { get; }
+
+        public T Get<T>() where T : notnull => m_App.Services.GetRequiredService<T>();
+
+        public void Dispose() => m_App.DisposeAsync().AsTask().Wait();
+    }
+
+    /// <summary>A second player outside the engine: BackendClient and TokenSet as OnlineSession joins them.</summary>
+    sealed class RawPlayer
+    {
+        public RawPlayer(Uri backend)
+        {
+            Tokens = new TokenSet(SessionKind.Client);
+            Client = new BackendClient(backend, new UnityWebRequestTransport(), Tokens);
+            Tokens.Refresher = refresh => Client.PostAnonymousAsync<RefreshRequest, RefreshResponse>("/v1/auth/refresh", new RefreshRequest { RefreshToken = refresh });
+        }
+
+        public TokenSet Tokens { get; }
+        public BackendClient Client { get; }
+        public Guid Id { get; private set; }
+
+        public static RawPlayer SignUp(Uri backend, string name)
+        {
+            var player = new RawPlayer(backend);
+            var request = new RegisterRequest { Username = name, Email = name + "@example.com", Password = "correct horse battery", SessionKind = "client" };
+            var result = player.Client.PostAnonymousAsync<RegisterRequest, AuthResponse>("/v1/auth/register", request).Result;
+            if (result.Status == 428)
+            {
+                request.Pow = PowSolver.Solve(result.Error.Details.Challenge, CancellationToken.None);
+                result = player.Client.PostAnonymousAsync<RegisterRequest, AuthResponse>("/v1/auth/register", request).Result;
+            }
+            Assert.True(result.Ok, result.Error?.Code);
+            player.Tokens.Adopt(result.Value.Tokens);
+            player.Id = result.Value.Account.Id;
+            return player;
+        }
+
+        public T Get<T>(string path) => Client.GetAsync<T>(path).Result.Value;
+
+        public ApiResult Post(string path) => Client.PostAsync<object, BackendClient.NoBody>(path, null, null).Result;
+    }
+
+    /// <summary>One OnlineSession in the engine stand-in, as the Bootstrap scene holds it, pointed at the backend.</summary>
+    sealed class GamePlayer : IDisposable
+    {
+        readonly string m_Folder = Directory.CreateTempSubdirectory("quasavik-online-").FullName;
+
+        public GamePlayer(Uri backend)
+        {
+            PlayerLoopDriver.Initialize(Array.Empty<string>(), false, false, m_Folder);
+            PlayerLoopDriver.Build(() =>
+            {
+                Session = new GameObject("Bootstrap").AddComponent<OnlineSession>();
+                JsonUtility.FromJsonOverwrite("{\"backendSettings\":{\"developmentUrl\":\"" + backend + "\"}}", Session);
+            });
+            PlayerLoopDriver.Frame(0.02f);
+            Session.ActivateDevOnline();
+        }
+
+        public OnlineSession Session { get; private set; }
+
+        public T Run<T>(Task<T> task)
+        {
+            Until(() => task.IsCompleted);
+            return task.Result;
+        }
+
+        public void Until(Func<bool> condition, double seconds = 20)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition())
+            {
+                Assert.True(DateTime.UtcNow < deadline, "timed out");
+                PlayerLoopDriver.Frame(0.02f);
+                Thread.Sleep(5);
+            }
+        }
+
+        public void SignUp(string name)
+        {
+            var result = Run(Session.RegisterAsync(name, name + "@example.com", "correct horse battery"));
+            Assert.True(result.Ok, result.Error?.Code);
+            Until(() => Session.State.Account != null && Session.State.ConnectionState == OnlineConnectionState.Connected);
+        }
+
+        public void Dispose()
+        {
+            UnityEngine.Object.Destroy(Session.gameObject);
+            PlayerLoopDriver.Frame(0.02f);
+            Directory.Delete(m_Folder, true);
+        }
+    }
+}
