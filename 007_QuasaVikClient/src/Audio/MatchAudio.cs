@@ -248,7 +248,7 @@ namespace QuasaVik.Client.Audio
             DamageType type = message.Type;
             if (type == DamageType.PlayAreaSnap)
             {
-                GameAudio.Play(GameSound.PlayAreaSnap, ZoneHumFadeSeconds);
+                GameAudio.Play(GameSound.PlayAreaSnap);
             }
         }
 

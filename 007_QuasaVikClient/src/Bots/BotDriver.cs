@@ -303,7 +303,7 @@ namespace QuasaVik.Client.Bots
             if (match != null && match.IsSpawned)
             {
                 var stage = match.Stage.Value;
-                if (stage == MatchStage.PostMatchLobby)
+                if (stage == MatchStage.Ended)
                 {
                     return BotState.Results;
                 }
@@ -314,8 +314,8 @@ namespace QuasaVik.Client.Bots
                     return avatar.IsAlive.Value ? BotState.Alive : BotState.Eliminated;
                 }
 
-                // Before the avatar spawns during ArenaLoading the bot is loading, not dead.
-                return stage == MatchStage.ArenaLoading ? BotState.ArenaLoading : BotState.Eliminated;
+                // Before the avatar spawns, while the match has not started, the bot is loading, not dead.
+                return stage == MatchStage.None ? BotState.ArenaLoading : BotState.Eliminated;
             }
 
             return BotState.Connected;

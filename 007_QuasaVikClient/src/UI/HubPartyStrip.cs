@@ -181,7 +181,7 @@ namespace QuasaVik.Client.UI
                     bool canKick = localIsLeader && !isLocal;
                     slots.Add(new PartySlotModel(
                         kind: PartySlotKind.Member,
-                        entityId: member.AccountId,
+                        accountId: member.AccountId,
                         name: member.Username,
                         detail: HubFriendsPanel.PresenceText(member.Presence),
                         online: HubFriendsPanel.IsOnline(member.Presence),
@@ -201,18 +201,18 @@ namespace QuasaVik.Client.UI
                 {
                     if (bot == null) continue;
                     // Only the leader sees the action on bot seats. Bind shows it through the
-                    // promote button.
+                    // kick button, captioned REMOVE.
                     bool canRemove = localIsLeader;
                     slots.Add(new PartySlotModel(
                         kind: PartySlotKind.Bot,
-                        entityId: bot.BotId,
+                        accountId: bot.BotId,
                         name: bot.Name,
                         detail: "BOT · " + bot.Difficulty,
                         online: true,
                         isLeader: false,
                         isLocal: false,
-                        canPromote: canRemove,
-                        canKick: false,
+                        canPromote: false,
+                        canKick: canRemove,
                         canAddBot: false,
                         inviteId: default,
                         canCancelInvite: false));
@@ -228,7 +228,7 @@ namespace QuasaVik.Client.UI
                     if (invite == null || invite.To == null) continue;
                     slots.Add(new PartySlotModel(
                         kind: PartySlotKind.Invited,
-                        entityId: invite.To.AccountId,
+                        accountId: invite.To.AccountId,
                         name: invite.To.Username,
                         detail: "Invite pending",
                         online: false,
@@ -250,7 +250,7 @@ namespace QuasaVik.Client.UI
             {
                 slots.Add(new PartySlotModel(
                     kind: PartySlotKind.Empty,
-                    entityId: Guid.Empty,
+                    accountId: Guid.Empty,
                     name: string.Empty,
                     detail: "Open slot",
                     online: false,
@@ -310,11 +310,11 @@ namespace QuasaVik.Client.UI
             {
                 rows.Add(new HubRowModel(
                     kind: HubRowKind.PartyInvite,
-                    entityId: invite.InviteId,
-                    otherId: invite.From.AccountId,
-                    title: invite.From.Username,
-                    subtitle: "Invites you to their party",
-                    disabled: false,
+                    id: invite.InviteId,
+                    accountId: invite.From.AccountId,
+                    name: invite.From.Username,
+                    detail: "Invites you to their party",
+                    online: false,
                     actions: new[] { HubRowAction.Accept, HubRowAction.Decline }));
             }
             return rows;

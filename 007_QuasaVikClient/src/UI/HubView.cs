@@ -476,7 +476,7 @@ namespace QuasaVik.Client.UI
             // what was clicked.
             Guid occupant = slot.AccountId;
             string name = slot.Name;
-            if (slot.Kind == PartySlotKind.Open)
+            if (slot.Kind == PartySlotKind.Empty)
             {
                 // Add a bot at normal difficulty.
                 Act(session => session.AddPartyBotAsync("normal"), "A bot joined the party.");

@@ -219,9 +219,9 @@ namespace QuasaVik.Client.UI
                 match = null;
             }
 
-            // While the match is in progress the banner is cleared every frame, so announcements
-            // play only outside that stage.
-            if (match != null && match.Stage.Value == MatchStage.InProgress)
+            // With no match there is nothing to announce, so leftover banners are dropped; a live
+            // match plays its queue.
+            if (match == null)
             {
                 m_Banner.Clear();
             }
@@ -649,7 +649,7 @@ namespace QuasaVik.Client.UI
         {
             // Only claim "Spectating" once the avatar exists or the match has left the waiting
             // stage, so the label does not flash at connect.
-            bool shown = !alive && (local != null || (match != null && match.Stage.Value != MatchStage.Waiting));
+            bool shown = !alive && (local != null || (match != null && match.Stage.Value != MatchStage.None));
             PlayerAvatar target = null;
             Unity.Collections.FixedString32Bytes name = default;
             if (shown)

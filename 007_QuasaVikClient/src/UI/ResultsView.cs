@@ -15,7 +15,7 @@ using UnityEngine.UIElements;
 namespace QuasaVik.Client.UI
 {
     /// <summary>
-    /// The results screen for MatchStage.Results: a winner card and a placement / kills / survived /
+    /// The results screen for MatchStage.Ended: a winner card and a placement / kills / survived /
     /// damage table of every player. Results come from the ResultsReceived event, or are pulled off
     /// the spawned match controller when the event was missed. In an online match the card offers
     /// Back to Hub and, when the session allows it, Play again; both leave by shutting the network down.
@@ -379,9 +379,9 @@ namespace QuasaVik.Client.UI
         private double ReturnTime()
         {
             var match = m_ResultsMatch != null ? m_ResultsMatch : MatchControllerBase.Active;
-            // The live phase end is used only during MatchStage.Results and only when it is
+            // The live phase end is used only during MatchStage.Ended and only when it is
             // finite; otherwise the fallback stamp from Show is used.
-            if (match != null && match.IsSpawned && match.Stage.Value == MatchStage.Results)
+            if (match != null && match.IsSpawned && match.Stage.Value == MatchStage.Ended)
             {
                 double end = match.PhaseEndTime.Value;
                 if (!double.IsNaN(end) && !double.IsInfinity(end)) { return end; }

@@ -1,4 +1,4 @@
-using QuasaVik.Contracts.Ticket;
+using QuasaVik.Contracts.Tickets;
 using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;

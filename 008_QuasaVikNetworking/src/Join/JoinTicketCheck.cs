@@ -3,16 +3,6 @@ using QuasaVik.Contracts.Tickets;
 
 namespace QuasaVik.Networking.Join
 {
-    public enum JoinTicketOutcome
-    {
-        Valid,
-        Invalid,
-        WrongMatch,
-        Expired,
-        Used,
-        NotInRoster,
-    }
-
     /// <summary>
     /// The result of the ticket checks, testable without Unity: the verdict, the decoded
     /// ticket when there is one, the roster member on success, and the redacted log id.

@@ -1,5 +1,5 @@
 using QuasaVik.Contracts.Rules;
-using QuasaVik.Contracts.Ticket;
+using QuasaVik.Contracts.Tickets;
 using QuasaVik.Core.Config;
 using Newtonsoft.Json;
 

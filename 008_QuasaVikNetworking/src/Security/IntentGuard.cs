@@ -156,7 +156,7 @@ namespace QuasaVik.Networking.Security
             // An admitted message from a client with no session is recorded as an identity spoof,
             // throttled to once a second in Record.
             if (m_Specs[c].ReportUnknownSender && m_SessionByClient(sender) == null)
-                Record(sender, state, ViolationKind.IdentitySpoof, 1, s_ChannelDetails[c], float.NaN, lagProne: false, now);
+                Record(sender, state, ViolationKind.UnknownSender, 1, s_ChannelDetails[c], float.NaN, lagProne: false, now);
             return true;
         }
 
@@ -352,7 +352,7 @@ namespace QuasaVik.Networking.Security
         private void Record(ulong clientId, ClientGuardState state, ViolationKind kind, int count,
             string detail, float weightOverride, bool lagProne, double now)
         {
-            if (kind == ViolationKind.IdentitySpoof)
+            if (kind == ViolationKind.UnknownSender)
             {
                 // Spoof reports are throttled before the session lookup so a flood costs one
                 // lookup a second.
@@ -362,7 +362,7 @@ namespace QuasaVik.Networking.Security
 
             PlayerSession session = m_SessionByClient(clientId);
             // The session may have appeared since Admit checked; then it is no longer a spoof.
-            if (kind == ViolationKind.IdentitySpoof && session != null) return;
+            if (kind == ViolationKind.UnknownSender && session != null) return;
             bool kickable;
             ViolationEntry entry = ResolveEntry(state, session, now, out kickable);
             entry.LastActivity = now;
@@ -391,7 +391,7 @@ namespace QuasaVik.Networking.Security
 
             // The flagged transition is also checked because Record may set Flagged without
             // returning a Flag verdict.
-            if (verdict == ViolationVerdict.Flag || (!wasFlagged && entry.Score.Flagged))
+            if (verdict == ViolationVerdict.Flagged || (!wasFlagged && entry.Score.Flagged))
             {
                 m_FlaggedTotal++;
                 GqLog.Warn(LogCategory, string.Format(CultureInfo.InvariantCulture,
@@ -486,12 +486,12 @@ namespace QuasaVik.Networking.Security
                     if (m_Specs[c].RateDropsLagProne)
                     {
                         m_RateWindow.Add(new ValueTuple<ulong, ViolationRecord>(m_Scratch[i],
-                            new ViolationRecord { Kind = ViolationKind.RateLimit, Count = total,
+                            new ViolationRecord { Kind = ViolationKind.RateLimited, Count = total,
                                 Detail = detail, LagProne = true }));
                     }
                     else
                     {
-                        Record(m_Scratch[i], state, ViolationKind.RateLimit, total, detail,
+                        Record(m_Scratch[i], state, ViolationKind.RateLimited, total, detail,
                             float.NaN, lagProne: false, now);
                     }
                 }
