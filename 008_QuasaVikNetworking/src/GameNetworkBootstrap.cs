@@ -1591,7 +1591,7 @@ namespace QuasaVik.Networking
                 var settings = BuildCoreSettings(BaseMatchSettings(), mode, m_SettingOverrides);
                 m_MatchSettings = settings;
                 m_ModeSettings = definitionSettings != null
-                    ? definitionSettings.CreateRuntime(settings, m_SettingOverrides, SettingSource.Server)
+                    ? definitionSettings.CreateRuntime(settings, m_SettingOverrides, SettingSource.LaunchArgument)
                     : null;
                 LogGameMode();
             }
@@ -1652,7 +1652,7 @@ namespace QuasaVik.Networking
             // Team size comes from the mode first; launch values can then change it, and the check
             // below forces free-for-all back to 1.
             core.teamSize = mode.IsTeamMode ? mode.TeamSize : 1;
-            SettingsOverrides.Apply(values, CoreSettingKeys.All, core, SettingSource.Server);
+            SettingsOverrides.Apply(values, CoreSettingKeys.All, core, SettingSource.LaunchArgument);
             // A free-for-all variant always plays with a team size of one.
             if (!mode.IsTeamMode && core.teamSize != 1)
             {
@@ -1694,7 +1694,7 @@ namespace QuasaVik.Networking
                         ?? SettingsOverrides.Find(modeKeys, key);
                     // A default with an invalid value is dropped, while an unknown key (no
                     // definition) is kept as it stands.
-                    if (definition != null && !SettingsOverrides.IsValidValue(definition, value.value, SettingSource.ModeDefaults))
+                    if (definition != null && !SettingsOverrides.IsValidValue(definition, value.value, SettingSource.VariantDefault))
                     {
                         merged.Remove(key);
                         continue;
@@ -2207,7 +2207,7 @@ namespace QuasaVik.Networking
                     GqLog.Info(LogCategory, takeover == TakeoverCheck.RefuseInMatch
                         ? $"Client {clientId} may not replace {owner.Name}: the session entered the match meanwhile."
                         : $"Client {clientId} may not resume {owner.Name}: client {owner.ClientId} is active again.");
-                    QueueDrop(clientId, owner.State == PlayerSessionState.Connecting
+                    QueueDrop(clientId, owner.State == SessionState.Lobby
                         ? "This player token is already in use by another client."
                         : "This player is already connected.");
                     return;
@@ -2295,8 +2295,8 @@ namespace QuasaVik.Networking
             {
                 OnAllocatedClientDisconnected(session, clientId);
             }
-            // A session that never got past connecting is removed outright.
-            if (session.State == PlayerSessionState.Connecting)
+            // A session that never got past the lobby is removed outright.
+            if (session.State == SessionState.Lobby)
             {
                 m_Registry.Remove(session);
                 GqLog.Info(LogCategory, $"Client {clientId} left name={session.Name}");

@@ -66,7 +66,7 @@ namespace UnityEngine.InputSystem
             s_Queue.AddRange(later);
             foreach (Action apply in due) apply();
             foreach (InputAction action in s_EnabledActions.ToArray()) action.Evaluate();
-            foreach (InputControl control in Keyboard.current.controls)
+            foreach (InputControl control in new List<InputControl>(Keyboard.current.controls))
             {
                 if (control is KeyControl key && key.wasPressedThisFrame && KeyCodeOf(key.name) is KeyCode code) UiInput.Key(code);
             }

@@ -9,6 +9,7 @@ using QuasaVik.Core.Gathering;
 using QuasaVik.Core.Items;
 using QuasaVik.Core.Loot;
 using QuasaVik.Core.Modes;
+using QuasaVik.Gameplay.Bots;
 using QuasaVik.Gameplay.Combat;
 using QuasaVik.Gameplay.Common;
 using QuasaVik.Gameplay.Crafting;

@@ -220,12 +220,12 @@ namespace QuasaVik.Client.Audio
                 var phase = (double)n / length;
                 var partial = 0.0;
                 for (var k = 0; k < s_HumPartials.Length; k++)
-                    partial += s_HumGains[k] * Math.Sin(SynthKit.Tau * s_HumPartials[k] * t + k * 0.9);
+                    partial += s_HumGains[k] * Math.Sin(SynthKit.TwoPi * s_HumPartials[k] * t + k * 0.9);
                 var drone = SoftClip.Tanh((float)(partial / humGain), 3.0f);
                 // Whole cycles per loop (3 swells, 24 tremors) keep both modulations continuous
                 // across the wrap.
-                var swell = 0.75 + 0.25 * Math.Sin(SynthKit.Tau * 3.0 * phase);
-                var tremor = 0.5 + 0.5 * Math.Sin(SynthKit.Tau * 24.0 * phase + 1.1);
+                var swell = 0.75 + 0.25 * Math.Sin(SynthKit.TwoPi * 3.0 * phase);
+                var tremor = 0.5 + 0.5 * Math.Sin(SynthKit.TwoPi * 24.0 * phase + 1.1);
                 // The tremor is squared so the grain gate stays near zero for longer and then
                 // snaps open.
                 hum[n] = (float)(swell * drone + 3.2 * tremor * tremor * air[n]);
@@ -284,7 +284,7 @@ namespace QuasaVik.Client.Audio
                 {
                     // Raised cosine over two chord lengths; overlapping windows of neighbouring
                     // chords add to a steady level.
-                    var window = 0.5 - 0.5 * Math.Cos(SynthKit.Tau * i / span);
+                    var window = 0.5 - 0.5 * Math.Cos(SynthKit.TwoPi * i / span);
                     if (i % FilterStride == 0) lowpass.SetCutoff(PadCutoffLowHz + 750.0 * window, sampleRate);
                     var raw = 0.0;
                     for (var v = 0; v < saws.Length; v++) raw += gains[v] * saws[v].Tick();
@@ -307,9 +307,9 @@ namespace QuasaVik.Client.Audio
                 for (var i = 0; i < span; i++)
                 {
                     var t = i / rate;
-                    var window = 0.5 - 0.5 * Math.Cos(SynthKit.Tau * i / span);
-                    var wave = Math.Sin(SynthKit.Tau * frequency * t)
-                        + 0.6 * Math.Sin(2 * SynthKit.Tau * frequency * t + 0.5);
+                    var window = 0.5 - 0.5 * Math.Cos(SynthKit.TwoPi * i / span);
+                    var wave = Math.Sin(SynthKit.TwoPi * frequency * t)
+                        + 0.6 * Math.Sin(2 * SynthKit.TwoPi * frequency * t + 0.5);
                     buffer[SynthKit.Wrap(start + i, length)] += (float)(BassGain * window * wave);
                 }
             }
@@ -390,7 +390,7 @@ namespace QuasaVik.Client.Audio
                 {
                     var t = i / rate;
                     var envelope = SynthKit.Adsr(t, 0.12, HarpFadeSeconds, 0.7, noteLength, 0.4);
-                    var rocking = 1.0 + 0.004 * Math.Min(1.0, t / 0.4) * Math.Sin(SynthKit.Tau * 5.2 * t);
+                    var rocking = 1.0 + 0.004 * Math.Min(1.0, t / 0.4) * Math.Sin(SynthKit.TwoPi * 5.2 * t);
                     // The phase is accumulated rather than computed from time, so the vibrato
                     // bends the pitch without jumps.
                     phase += 2.0 * Math.PI * hz * rocking / rate;
@@ -408,12 +408,12 @@ namespace QuasaVik.Client.Audio
 
         private static double GustA(double u)
         {
-            return 0.6 + 0.4 * Math.Sin(SynthKit.Tau * 3.0 * u + 0.4);
+            return 0.6 + 0.4 * Math.Sin(SynthKit.TwoPi * 3.0 * u + 0.4);
         }
 
         private static double GustB(double u)
         {
-            return 0.6 + 0.4 * Math.Sin(SynthKit.Tau * 7.0 * u + 2.1);
+            return 0.6 + 0.4 * Math.Sin(SynthKit.TwoPi * 7.0 * u + 2.1);
         }
 
         private static double Gust(double u)
@@ -506,8 +506,8 @@ namespace QuasaVik.Client.Audio
                 {
                     var v = (double)n / count;
                     var t = n / rate;
-                    var frequency = f0 + (f1 - f0) * v + wobble * Math.Sin(SynthKit.Tau * freq * t);
-                    phase += SynthKit.Tau * frequency / rate;
+                    var frequency = f0 + (f1 - f0) * v + wobble * Math.Sin(SynthKit.TwoPi * freq * t);
+                    phase += SynthKit.TwoPi * frequency / rate;
                     var window = Math.Sin(Math.PI * v);
                     SynthKit.AddWrapped(buffer, start + n, (float)(amp * window * window * Math.Sin(phase)));
                 }
@@ -546,7 +546,7 @@ namespace QuasaVik.Client.Audio
                 var t = i / rate;
                 var envelope = Math.Min(1.0, t / attack) * Math.Exp(-t / 0.055);
                 var pitch = frequency * (1.0 + 0.12 * Math.Exp(-t / 0.030));
-                phase += SynthKit.Tau * pitch / rate;
+                phase += SynthKit.TwoPi * pitch / rate;
 
                 var body = Math.Sin(phase)
                     + 0.30 * Math.Sin(2 * phase)
@@ -555,7 +555,7 @@ namespace QuasaVik.Client.Audio
                     + 0.45 * Math.Sin(6 * phase) * Math.Exp(-t / 0.015);
 
                 // The modal bank is struck once, over the first four milliseconds, and then rings freely.
-                var pluck = i < strike ? 0.5 - 0.5 * Math.Cos(SynthKit.Tau * i / strike) : 0.0;
+                var pluck = i < strike ? 0.5 - 0.5 * Math.Cos(SynthKit.TwoPi * i / strike) : 0.0;
                 // Dividing by the strike length keeps the total energy of the strike the same at
                 // any sample rate.
                 var tone = under.Tick((float)(pluck / strike));

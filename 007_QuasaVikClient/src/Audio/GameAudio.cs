@@ -213,8 +213,8 @@ namespace QuasaVik.Client.Audio
         {
             switch (sound)
             {
-                case >= GameSound.Footstep and <= GameSound.UseKey:
-                case >= GameSound.Death and <= GameSound.Horn:
+                case >= GameSound.Footstep and <= GameSound.Land:
+                case >= GameSound.Death and <= GameSound.FootstepRight:
                     return AudioCategory.Sfx;
                 default:
                     return AudioCategory.Ui;
@@ -820,7 +820,7 @@ namespace QuasaVik.Client.Audio
             }
             else
             {
-                Play(GameSound.UiMove, 0.64f);
+                Play(GameSound.UiClick, 0.64f);
             }
         }
 

@@ -239,7 +239,7 @@ namespace QuasaVik.Client.Audio
         {
             if (IsKillConfirm(message.Flags))
             {
-                GameAudio.Play(GameSound.EliminationConfirmed, 0.85f);
+                GameAudio.Play(GameSound.KillConfirm, 0.85f);
             }
         }
 
@@ -248,7 +248,7 @@ namespace QuasaVik.Client.Audio
             DamageType type = message.Type;
             if (type == DamageType.PlayAreaSnap)
             {
-                GameAudio.Play(GameSound.PlayAreaSnap);
+                GameAudio.Play(GameSound.ZoneTick);
             }
         }
 

@@ -182,22 +182,22 @@ namespace QuasaVik.Client.Controls
                 m_NextInteractAt = now + InteractIntervalSeconds;
                 if (target is LootContainer container)
                 {
-                    GameAudio.Play(GameSound.ContainerOpen, 0.72f);
+                    GameAudio.Play(GameSound.Interact, 0.72f);
                     inventory.RequestOpenContainer(container);
                 }
                 else if (w != null)
                 {
-                    GameAudio.Play(GameSound.ItemPickup, 0.82f);
+                    GameAudio.Play(GameSound.Pickup, 0.82f);
                     inventory.RequestPickup(w);
                 }
                 else if (target is GatherableNode node)
                 {
-                    GameAudio.Play(GameSound.ContainerOpen, 0.78f);
+                    GameAudio.Play(GameSound.Interact, 0.78f);
                     inventory.RequestGather(node);
                 }
                 else if (target is CraftingStation station)
                 {
-                    GameAudio.Play(GameSound.ContainerOpen, 0.78f);
+                    GameAudio.Play(GameSound.Interact, 0.78f);
                     // Crafting opens only a local view, with no server request; without an
                     // inventory view the press just plays the sound.
                     InventoryView.Instance?.OpenCrafting(station);
@@ -225,7 +225,7 @@ namespace QuasaVik.Client.Controls
             // The cooldown is only started once a drop will actually be requested, so an empty
             // slot does not block the next press.
             m_NextDropAt = now + DropIntervalSeconds;
-            GameAudio.Play(GameSound.ItemDrop, 0.78f);
+            GameAudio.Play(GameSound.InventoryDrop, 0.78f);
             inventory.RequestDrop(slot, all ? held.count : 1);
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using QuasaVik.Contracts.Api;
 using QuasaVik.Online;
+using ApiError = QuasaVik.Online.ApiError;
 
 namespace QuasaVik.Client.UI
 {

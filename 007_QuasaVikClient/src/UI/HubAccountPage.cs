@@ -532,7 +532,7 @@ namespace QuasaVik.Client.UI
             }
             HubSettingsUi.SetStatus(
                 m_SummaryStatus,
-                "Couldn't load your account. " + ErrorTexts.Describe(result.Error, ErrorContext.Synchronizing, m_Owner.ServerNow),
+                "Couldn't load your account. " + ErrorTexts.Describe(result.Error, ErrorContext.General, m_Owner.ServerNow),
                 StatusTone.Error);
             UiElements.SetVisible(m_Retry, true);
         }
@@ -554,7 +554,7 @@ namespace QuasaVik.Client.UI
                     StatusTone.Ok);
                 return;
             }
-            HubSettingsUi.SetStatus(m_RenameStatus, ErrorTexts.Describe(result.Error, ErrorContext.Account, m_Owner.ServerNow), StatusTone.Error);
+            HubSettingsUi.SetStatus(m_RenameStatus, ErrorTexts.Describe(result.Error, ErrorContext.Rename, m_Owner.ServerNow), StatusTone.Error);
             // Only errors about the name itself put the focus back on the field. Other failures
             // leave it where it is.
             if (result.Error.Code == "invalid_username" || result.Error.Code == "username_taken")
@@ -600,7 +600,7 @@ namespace QuasaVik.Client.UI
             {
                 HubSettingsUi.SetStatus(
                     m_EmailStatus,
-                    ErrorTexts.Describe(result.Error, ErrorContext.StartingVerification, m_Owner.ServerNow),
+                    ErrorTexts.Describe(result.Error, ErrorContext.CodeSend, m_Owner.ServerNow),
                     StatusTone.Error);
                 return;
             }
@@ -631,7 +631,7 @@ namespace QuasaVik.Client.UI
             ApiResult result = await m_Owner.SubmitAsync(request, m_CodeSubmit, "CONFIRMING…");
             if (!result.Ok)
             {
-                HubSettingsUi.SetStatus(m_EmailStatus, ErrorTexts.Describe(result.Error, ErrorContext.ConfirmingCode, m_Owner.ServerNow), StatusTone.Error);
+                HubSettingsUi.SetStatus(m_EmailStatus, ErrorTexts.Describe(result.Error, ErrorContext.CodeConfirm, m_Owner.ServerNow), StatusTone.Error);
                 Focus(m_CodeField);
                 return;
             }

@@ -4,6 +4,7 @@ using System.Globalization;
 using QuasaVik.Contracts.Api;
 using QuasaVik.Contracts.Modes;
 using QuasaVik.Online;
+using ApiError = QuasaVik.Online.ApiError;
 
 namespace QuasaVik.Client.UI
 {
@@ -266,7 +267,7 @@ namespace QuasaVik.Client.UI
                 || (error.Code != "queue_cooldown" && error.Code != "queue_restricted")
                 || error.Details == null || !error.Details.AccountId.HasValue || !error.Details.Until.HasValue)
             {
-                return ErrorTexts.Describe(error, ErrorContext.QueueEntry, serverNow);
+                return ErrorTexts.Describe(error, ErrorContext.Queue, serverNow);
             }
             Guid id = error.Details.AccountId.Value;
             // Guid.Empty never counts as the local player, even when localId is also empty.

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using QuasaVik.Contracts.Api;
 using QuasaVik.Online;
 using UnityEngine.UIElements;
+using ApiError = QuasaVik.Online.ApiError;
 
 namespace QuasaVik.Client.UI
 {
@@ -211,7 +212,7 @@ namespace QuasaVik.Client.UI
             {
                 HubSettingsUi.SetStatus(
                     m_SessionsStatus,
-                    ErrorTexts.Describe(new ApiError(0, "current_session"), ErrorContext.Capsule, m_Owner.ServerNow),
+                    ErrorTexts.Describe(new ApiError(0, "current_session", 0, null), ErrorContext.Sessions, m_Owner.ServerNow),
                     StatusTone.Error);
                 return;
             }
@@ -415,7 +416,7 @@ namespace QuasaVik.Client.UI
 
             HubSettingsUi.SetStatus(
                 m_SessionsStatus,
-                "Couldn't load your devices. " + ErrorTexts.Describe(result.Error, ErrorContext.Server, m_Owner.ServerNow),
+                "Couldn't load your devices. " + ErrorTexts.Describe(result.Error, ErrorContext.Sessions, m_Owner.ServerNow),
                 StatusTone.Error);
             UiElements.SetVisible(m_SessionsRetry, true);
         }
@@ -460,7 +461,7 @@ namespace QuasaVik.Client.UI
             var gone = result.Error.Code == "not_found";
             HubSettingsUi.SetStatus(
                 m_SessionsStatus,
-                ErrorTexts.Describe(result.Error, ErrorContext.Capsule, m_Owner.ServerNow),
+                ErrorTexts.Describe(result.Error, ErrorContext.Sessions, m_Owner.ServerNow),
                 gone ? StatusTone.Info : StatusTone.Error);
         }
 
@@ -482,7 +483,7 @@ namespace QuasaVik.Client.UI
             {
                 HubSettingsUi.SetStatus(
                     m_SessionsStatus,
-                    ErrorTexts.Describe(result.Error, ErrorContext.Server, m_Owner.ServerNow),
+                    ErrorTexts.Describe(result.Error, ErrorContext.Sessions, m_Owner.ServerNow),
                     StatusTone.Error);
             }
         }

@@ -6,6 +6,7 @@ using QuasaVik.Core;
 using QuasaVik.Online;
 using UnityEngine;
 using UnityEngine.UIElements;
+using ApiError = QuasaVik.Online.ApiError;
 
 namespace QuasaVik.Client.UI
 {
@@ -468,7 +469,7 @@ namespace QuasaVik.Client.UI
             }
             else
             {
-                HubSettingsUi.SetStatus(m_Status, "Couldn't load your visibility settings. " + ErrorTexts.Describe(result.Error, ErrorContext.None, ServerNow), StatusTone.Error);
+                HubSettingsUi.SetStatus(m_Status, "Couldn't load your visibility settings. " + ErrorTexts.Describe(result.Error, ErrorContext.General, ServerNow), StatusTone.Error);
             }
             RefreshSubmits();
         }
@@ -498,7 +499,7 @@ namespace QuasaVik.Client.UI
             }
             else
             {
-                HubSettingsUi.SetStatus(m_Status, ErrorTexts.Describe(result.Error, ErrorContext.None, ServerNow), StatusTone.Error);
+                HubSettingsUi.SetStatus(m_Status, ErrorTexts.Describe(result.Error, ErrorContext.General, ServerNow), StatusTone.Error);
             }
         }
 

@@ -11,6 +11,7 @@ using QuasaVik.Online;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;
+using ApiError = QuasaVik.Online.ApiError;
 
 namespace QuasaVik.Client.UI
 {
@@ -805,7 +806,7 @@ namespace QuasaVik.Client.UI
             // at 12:00:00 blocks until 12:00:30 and shows error feedback. Zero or less returns
             // false.
             int wait = result?.Error != null ? result.Error.RetryAfterSeconds : 0;
-            feedback = wait > 0 ? ErrorTexts.Describe(result.Error, ErrorContext.AuthAction, serverNow) : null;
+            feedback = wait > 0 ? ErrorTexts.Describe(result.Error, ErrorContext.CodeSend, serverNow) : null;
             isError = wait > 0;
             blockedUntil = wait > 0 ? serverNow.AddSeconds(wait) : (DateTime?)null;
             return wait > 0;
@@ -849,7 +850,7 @@ namespace QuasaVik.Client.UI
             {
                 OnlineState state = session.State;
                 DateTime failedAt = state != null ? state.ServerNow(DateTime.UtcNow) : DateTime.UtcNow;
-                SetVerifyState(ErrorTexts.Describe(result.Error, ErrorContext.AuthAction, failedAt), true, null);
+                SetVerifyState(ErrorTexts.Describe(result.Error, ErrorContext.CodeSend, failedAt), true, null);
             }
         }
 

@@ -110,7 +110,7 @@ namespace QuasaVik.Client.UI
             }
             m_Selected = index;
             ApplyClasses();
-            GameAudio.Play(GameSound.Click, 0.46f);
+            GameAudio.Play(GameSound.UiClick, 0.46f);
             SelectionChanged?.Invoke(m_Selected);
         }
 

@@ -183,7 +183,7 @@ namespace QuasaVik.Client.UI
             m_LastArmor = -1;
             ApplyOpenState();
             PlayEnter();
-            GameAudio.Play(GameSound.ButtonConfirm, 0.72f);
+            GameAudio.Play(GameSound.InventoryOpen, 0.72f);
         }
 
         /// <summary>Opens on a workbench or furnace: adds the recipe panel to the open backpack. Invalid use is silent,
@@ -222,7 +222,7 @@ namespace QuasaVik.Client.UI
             }
             m_ContainerDirty = true;
             ApplyOpenState();
-            GameAudio.Play(GameSound.ButtonCancel, 0.68f);
+            GameAudio.Play(GameSound.InventoryClose, 0.68f);
         }
 
         public void Toggle()
@@ -729,7 +729,7 @@ namespace QuasaVik.Client.UI
                     // after a request.
                     if (m_Inventory == null || m_CraftStation == null || Time.unscaledTime < m_CraftPendingUntil) return;
                     m_CraftPendingUntil = Time.unscaledTime + CraftRequestSeconds;
-                    GameAudio.Play(GameSound.WorkbenchOpen, 0.7f);
+                    GameAudio.Play(GameSound.UiConfirm, 0.7f);
                     m_Inventory.RequestCraft(requested, m_CraftStation);
                     m_CraftingDirty = true; // Re-evaluate hasAll and the busy lock on the next frame.
                 };
@@ -905,7 +905,7 @@ namespace QuasaVik.Client.UI
                 // send for them.
                 if (target == null || target.InContainer) return;
                 if (m_View == null || !TryPace(ref m_SlotBucket)) return;
-                GameAudio.Play(GameSound.Clack, 0.68f);
+                GameAudio.Play(GameSound.InventoryMove, 0.68f);
                 inventory.RequestTake(source.SlotIndex, target.SlotIndex);
                 MarkContainerPending(source.SlotIndex);
                 return;
@@ -917,7 +917,7 @@ namespace QuasaVik.Client.UI
                 // one item, otherwise the whole stack, with its own slower bucket (3 burst, 1.5
                 // per second).
                 if (!outside || !TryPace(ref m_DropBucket)) return;
-                GameAudio.Play(GameSound.Tink, 0.78f);
+                GameAudio.Play(GameSound.InventoryDrop, 0.78f);
                 inventory.RequestDrop(source.SlotIndex, ctrl ? 1 : source.Stack.count);
                 return;
             }
@@ -925,7 +925,7 @@ namespace QuasaVik.Client.UI
             if (!target.InContainer)
             {
                 if (!TryPace(ref m_SlotBucket)) return;
-                GameAudio.Play(GameSound.Clack, 0.62f);
+                GameAudio.Play(GameSound.InventoryMove, 0.62f);
                 inventory.RequestMove(source.SlotIndex, target.SlotIndex);
                 return;
             }
@@ -936,7 +936,7 @@ namespace QuasaVik.Client.UI
             // the slot as not a target.
             if (accepts && TryPace(ref m_SlotBucket))
             {
-                GameAudio.Play(GameSound.Clack, 0.68f);
+                GameAudio.Play(GameSound.InventoryMove, 0.68f);
                 inventory.RequestPut(source.SlotIndex, target.SlotIndex);
             }
         }
@@ -950,14 +950,14 @@ namespace QuasaVik.Client.UI
             if (slot.InContainer)
             {
                 if (m_View == null) return;
-                GameAudio.Play(GameSound.Clack, 0.68f);
+                GameAudio.Play(GameSound.InventoryMove, 0.68f);
                 // Target -1 leaves the destination to the server.
                 inventory.RequestTake(slot.SlotIndex, -1);
                 MarkContainerPending(slot.SlotIndex);
             }
             else
             {
-                GameAudio.Play(GameSound.Clack, 0.64f);
+                GameAudio.Play(GameSound.InventoryMove, 0.64f);
                 inventory.RequestQuickMove(slot.SlotIndex);
             }
         }
@@ -976,7 +976,7 @@ namespace QuasaVik.Client.UI
                 return;
             }
             if (!TryPace(ref m_SlotBucket)) return;
-            GameAudio.Play(GameSound.Clack, 0.58f);
+            GameAudio.Play(GameSound.InventoryMove, 0.58f);
             // The moved half rounds up: 5 moves 3 and leaves 2. The destination is the first empty
             // hotbar or backpack slot, checked before spending a pacing token.
             inventory.RequestSplit(slot.SlotIndex, empty, (slot.Stack.count + 1) / 2);

@@ -5,6 +5,7 @@ using QuasaVik.Core;
 using QuasaVik.Online;
 using UnityEngine;
 using UnityEngine.UIElements;
+using ApiError = QuasaVik.Online.ApiError;
 
 namespace QuasaVik.Client.UI
 {

@@ -10,7 +10,7 @@ namespace QuasaVik.Client.UI
     /// <summary>
     /// "Match found" alert for the player waiting in the Arena queue (docs/realtime.md ->
     /// MatchFound; docs/game-design.md -> Arena): the one-shot sound
-    /// <see cref="GameSound.Notification"/> and, when the game window is not focused, a taskbar
+    /// <see cref="GameSound.MatchFound"/> and, when the game window is not focused, a taskbar
     /// flash of the OS window. The alert fires once per match id. A real client whose game
     /// window IS focused gets no flash: the player is already there and the loud cue would be
     /// noise.
@@ -103,7 +103,7 @@ namespace QuasaVik.Client.UI
             s_LastAlerted = found.MatchId;
 
             // One-shot UI sound (SFX bus).
-            GameAudio.Play(GameSound.Notification);
+            GameAudio.Play(GameSound.MatchFound);
 
             LaunchArguments launch = LaunchArguments.Current;
             FlashDecision decision = Decide(Application.isFocused, launch.IsBot, launch.DevTaskbarFlash);

@@ -106,7 +106,7 @@ namespace QuasaVik.Client.UI
             // The lease is taken before ShowPage, so ShowPage does not acquire a second one.
             m_Lease = CursorLease.Acquire(nameof(PauseView));
             ShowPage(PausePage.Menu);
-            GameAudio.Play(GameSound.MenuOpen, 0.6f);
+            GameAudio.Play(GameSound.UiConfirm, 0.6f);
         }
 
         // Hides the menu, releasing the cursor.
@@ -118,7 +118,7 @@ namespace QuasaVik.Client.UI
             }
 
             ShowPage(PausePage.Closed);
-            GameAudio.Play(GameSound.MenuClose, 0.6f);
+            GameAudio.Play(GameSound.UiCancel, 0.6f);
         }
 
         // Switches the menu page; opening settings opens the settings view on its controls tab.

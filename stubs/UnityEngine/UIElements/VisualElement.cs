@@ -20,7 +20,7 @@ namespace UnityEngine.UIElements
 
         public void Focus()
         {
-            if (!canGrabFocus || !(this is VisualElement element)) return;
+            if (!canGrabFocus || !(this is VisualElement element) || !element.enabledInHierarchy) return;
             if (element.panel is Panel panel) panel.focusedElement = element;
         }
     }
