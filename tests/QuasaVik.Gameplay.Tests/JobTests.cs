@@ -4,6 +4,7 @@ using QuasaVik.Core.Combat;
 using QuasaVik.Core.Crafting;
 using QuasaVik.Core.Interaction;
 using QuasaVik.Core.Items;
+using QuasaVik.Core.Loot;
 using QuasaVik.Core.Match;
 using QuasaVik.Core.Movement;
 using QuasaVik.Gameplay.Combat;
@@ -142,7 +143,7 @@ namespace QuasaVik.Gameplay.Tests
             using var world = InMatch(2, pvp: false);
             PlayerAvatar avatar = world.Participant(world.Bots[0]).Avatar;
             var inventory = avatar.GetComponent<PlayerInventory>();
-            GatherableNode tree = Object.FindObjectsByType<GatherableNode>(FindObjectsSortMode.None).First(n => n.name == "Tree");
+            GatherableNode tree = Object.FindObjectsByType<GatherableNode>(FindObjectsInactive.Exclude).First(n => n.name == "Tree");
             Assert.True(inventory.Catalog.TryGetById("stone_axe", out _, out ushort axe));
             Assert.Equal(0, inventory.ServerTryGive(axe, 1, LedgerSource.DevGrant));
             int slot = Enumerable.Range(0, InventoryLayout.HotbarSize).First(s => inventory.ServerModel.Get(s).itemId == axe);

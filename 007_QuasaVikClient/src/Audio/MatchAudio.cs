@@ -105,7 +105,7 @@ namespace QuasaVik.Client.Audio
         /// <summary>Whether a hit message is the killing blow, read off the message's flags.</summary>
         public static bool IsKillConfirm(HitFlags flags)
         {
-            return (flags & HitFlags.Hit) != 0 && (flags & HitFlags.Killed) != 0;
+            return (flags & HitFlags.Damaged) != 0 && (flags & HitFlags.Killed) != 0;
         }
 
         /// <summary>Whether the match at this stage has ended.</summary>
@@ -246,7 +246,7 @@ namespace QuasaVik.Client.Audio
         private void OnDamageTaken(in DamageTaken message)
         {
             DamageType type = message.Type;
-            if (type == DamageType.PlayAreaSnap)
+            if (type == DamageType.Zone)
             {
                 GameAudio.Play(GameSound.ZoneTick);
             }

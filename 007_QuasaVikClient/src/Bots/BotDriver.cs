@@ -611,7 +611,7 @@ namespace QuasaVik.Client.Bots
 
             if (m_OnlineStage == OnlineStage.Running && session != null)
             {
-                bool idleInHub = session.Status == OnlineSessionState.InHub
+                bool idleInHub = session.Status == OnlineSessionState.Hub
                     && !session.Joiner.CurrentMatchId.HasValue
                     && session.State.Queue == null;
                 ApplyOnline(m_OnlineFlow.Tick(Time.unscaledTime, idleInHub));
@@ -725,7 +725,7 @@ namespace QuasaVik.Client.Bots
             // Without a configured mode and variant, or when not idle in the hub or already
             // queued, nothing is queued. The flow simply runs and waits.
             if (string.IsNullOrEmpty(m_Args.HubMode) || string.IsNullOrEmpty(m_Args.HubVariant)
-                || session.Status != OnlineSessionState.InHub || session.State.Queue != null)
+                || session.Status != OnlineSessionState.Hub || session.State.Queue != null)
             {
                 m_OnlineStage = OnlineStage.Running;
                 return;

@@ -221,7 +221,7 @@ namespace QuasaVik.Client.Bots
                 // WTapSeconds.
                 if (m_Now >= m_WTapUntil)
                 {
-                    buttons |= MotorButtons.SprintHold;
+                    buttons |= MotorButtons.Sprint;
                 }
                 if (UpdateStuck(target.NetworkObjectId, surface))
                 {

@@ -530,10 +530,10 @@ namespace QuasaVik.Client.Bots
                     container = null;
             }
             if (container == null)
-                container = NearestContainer(in context, eye, ContainerKind.Coffer);
+                container = NearestContainer(in context, eye, ContainerKind.Chest);
             // Coffers are always preferred; corpses are looted only once no unvisited coffer
             // remains in the leash.
-            LootContainer target = container != null ? container : NearestContainer(in context, eye, ContainerKind.Corpse);
+            LootContainer target = container != null ? container : NearestContainer(in context, eye, ContainerKind.Bag);
             if (target == null)
                 return false;
             SetTarget(target, null);
@@ -782,7 +782,7 @@ namespace QuasaVik.Client.Bots
             {
                 ulong id = m_Target.NetworkObjectId;
                 m_Visited.Add(id);
-                if (m_Target.Kind == ContainerKind.Coffer)
+                if (m_Target.Kind == ContainerKind.Chest)
                     GqLog.Info(LogCategory, string.Format(CultureInfo.InvariantCulture,
                         "Loot chest visited index={0} result={1}", ChestIndexOf(m_Target), result));
                 else
@@ -1004,7 +1004,7 @@ namespace QuasaVik.Client.Bots
                 for (int i = 0; i < all.Count; i++)
                 {
                     LootContainer c = all[i];
-                    if (c != null && c.IsSpawned && c.Kind == ContainerKind.Coffer && c.NetworkObjectId < id)
+                    if (c != null && c.IsSpawned && c.Kind == ContainerKind.Chest && c.NetworkObjectId < id)
                         index++;
                 }
             }
@@ -1018,7 +1018,7 @@ namespace QuasaVik.Client.Bots
             for (int i = 0; i < all.Count; i++)
             {
                 LootContainer c = all[i];
-                if (c != null && c.IsSpawned && c.Kind == ContainerKind.Coffer && ChestIndexOf(c) == index)
+                if (c != null && c.IsSpawned && c.Kind == ContainerKind.Chest && ChestIndexOf(c) == index)
                     return c;
             }
             return null;
@@ -1119,7 +1119,7 @@ namespace QuasaVik.Client.Bots
             for (int i = 0; i < all.Count; i++)
             {
                 LootContainer c = all[i];
-                if (c == null || !c.IsSpawned || c.Kind != ContainerKind.Coffer)
+                if (c == null || !c.IsSpawned || c.Kind != ContainerKind.Chest)
                     continue;
                 float d = Vector3.Distance(position, c.transform.position);
                 if (best == null || d > distance)

@@ -96,9 +96,9 @@ namespace QuasaVik.Client.Bots
         /// <summary>Whether a session state is a signed-in one.</summary>
         public static bool CountsAsSignedIn(OnlineSessionState status)
         {
-            return status == OnlineSessionState.SignedIn
-                || status == OnlineSessionState.ConnectingRealtime
-                || status == OnlineSessionState.Authenticated;
+            return status == OnlineSessionState.Hub
+                || status == OnlineSessionState.Joining
+                || status == OnlineSessionState.InMatch;
         }
 
         /// <summary>

@@ -387,7 +387,7 @@ namespace QuasaVik.Client.CameraControl
             if (stateHash == s_HitState) { return FirstPersonArmAction.Hit; }
             if (stateHash == s_DrawState)
             {
-                return use == UseAction.LoadCrossbow ? FirstPersonArmAction.Load : FirstPersonArmAction.Draw;
+                return use == UseAction.Load ? FirstPersonArmAction.Load : FirstPersonArmAction.Draw;
             }
             if (stateHash == s_BlockState) { return FirstPersonArmAction.Block; }
             if (stateHash == s_EatState) { return FirstPersonArmAction.Eat; }

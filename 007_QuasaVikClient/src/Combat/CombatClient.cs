@@ -203,7 +203,7 @@ namespace QuasaVik.Client.Combat
         {
             if (!TryGetLocal(out var combat, out var avatar, out var rig)) return;
             var action = UseRules.ActionFor(LocalHeld());
-            if (action == QuasaVik.Core.Combat.UseAction.DrawBow || action == QuasaVik.Core.Combat.UseAction.DrawPopgun)
+            if (action == QuasaVik.Core.Combat.UseAction.Draw)
                 CombatPresentation.Active?.Audio.Play2D(CombatSound.BowDraw, 0.8f);
             // The first eat sound is delayed 0.15 s after the press, and later ones come every
             // EatSoundInterval.
@@ -267,8 +267,7 @@ namespace QuasaVik.Client.Combat
             if (held == null || float.IsNaN(seconds)) return -1f;
             switch (action)
             {
-                case QuasaVik.Core.Combat.UseAction.DrawBow:
-                case QuasaVik.Core.Combat.UseAction.DrawPopgun:
+                case QuasaVik.Core.Combat.UseAction.Draw:
                     return UseRules.Charge(seconds, held.weapon.drawSeconds);
                 case QuasaVik.Core.Combat.UseAction.Eat:
                 {
@@ -290,7 +289,7 @@ namespace QuasaVik.Client.Combat
             // The pending slot is consumed before the miss check, so a miss also frees its
             // sequence.
             bool pending = TakePending(message.Seq, out var attack);
-            if ((message.Flags & HitFlags.WasHit) == 0) return; // a miss is decorated by its cooldown
+            if ((message.Flags & HitFlags.Damaged) == 0) return; // a miss is decorated by its cooldown
 
             ConfirmedHits++;
             var self = PlayerAvatar.Local;
@@ -310,9 +309,9 @@ namespace QuasaVik.Client.Combat
                 : pending && attack.Victim != 0 ? attack.Point : Vector3.zero;
             if (victim == null && !(pending && attack.Victim != 0)) return;
 
-            bool crit = (message.Flags & HitFlags.Critical) != 0;
+            bool crit = (message.Flags & HitFlags.SprintHit) != 0;
             bool block = (message.Flags & HitFlags.Blocked) != 0;
-            bool kill = (message.Flags & HitFlags.Kill) != 0;
+            bool kill = (message.Flags & HitFlags.Killed) != 0;
             var presentation = CombatPresentation.Active;
             if (presentation != null)
             {

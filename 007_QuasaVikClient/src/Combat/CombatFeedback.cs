@@ -342,9 +342,9 @@ namespace QuasaVik.Client.Combat
             var sound = swings > 0 ? RemoteSwingSound(in t) : CombatSound.SwingLight;
             for (int i = 0; i < swings; i++) m_Audio.Play3D(sound, at, 0.7f);
             UseAction last = CombatActionByte.Use(previous), state = CombatActionByte.Use(current);
-            // The draw sound plays once on entering Bow or Crossbow, including a switch from one
+            // The draw sound plays once on entering Draw or Load, including a switch from one
             // to the other.
-            if ((state is UseAction.Bow or UseAction.Crossbow) && last != state)
+            if ((state is UseAction.Draw or UseAction.Load) && last != state)
                 m_Audio.Play3D(CombatSound.BowDraw, at, 0.7f);
             // While eating continues the crunch repeats at most every EatSoundInterval seconds;
             // NextEat is not reset when eating stops.

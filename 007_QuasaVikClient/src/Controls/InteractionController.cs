@@ -478,7 +478,7 @@ namespace QuasaVik.Client.Controls
             if (target is LootContainer container)
             {
                 // The player's own dropped bag is searched; every other container is a chest.
-                return container.Kind == ContainerKind.Self
+                return container.Kind == ContainerKind.Bag
                     ? "E Search bag"
                     : "E Open chest";
             }

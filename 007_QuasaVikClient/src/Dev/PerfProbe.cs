@@ -862,7 +862,7 @@ namespace QuasaVik.Client.Dev
 
         private void OnAnnouncement(Announcement announcement)
         {
-            if (FlowRunning && announcement.type == AnnouncementType.RoundWindow)
+            if (FlowRunning && announcement.type == AnnouncementType.PhaseChange)
                 m_Flow.MarkWindow(Time.realtimeSinceStartupAsDouble);
         }
 

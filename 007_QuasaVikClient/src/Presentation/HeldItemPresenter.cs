@@ -36,7 +36,7 @@ namespace QuasaVik.Client.Presentation
         {
             // Only an off-hand rule selects the left socket; every other rule, including unknown
             // ones, lands in the right hand.
-            return ItemHandRule.For(def) == ItemHand.Off
+            return ItemHandRule.For(def) == ItemHand.Left
                 ? HeldItemSocket.HandSide.Left
                 : HeldItemSocket.HandSide.Right;
         }

@@ -81,10 +81,10 @@ namespace QuasaVik.Client.Presentation
         public static HitStrength StrengthFor(DamageType type, HitFlags flags, float damage)
         {
             // A block, or any damage that is neither melee nor projectile, always reads as light,
-            // even when critical.
+            // even on a sprint hit.
             if ((flags & HitFlags.Blocked) != 0 || (type != DamageType.Melee && type != DamageType.Projectile))
                 return HitStrength.Light;
-            if ((flags & (HitFlags.Critical | HitFlags.Headshot)) != 0 || damage >= HeavyDamage)
+            if ((flags & HitFlags.SprintHit) != 0 || damage >= HeavyDamage)
                 return HitStrength.Heavy;
             return HitStrength.Normal;
         }

@@ -125,7 +125,7 @@ namespace QuasaVik.Client.Presentation
             {
                 return 0f;
             }
-            var drawing = m_Driver.ShownUse == UseAction.Aim;
+            var drawing = m_Driver.ShownUse == UseAction.Draw;
             if (drawing)
             {
                 m_FollowingLoad = true; // keep following while the Draw state winds out

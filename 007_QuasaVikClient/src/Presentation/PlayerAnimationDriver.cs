@@ -207,13 +207,13 @@ namespace QuasaVik.Client.Presentation {
             // A dead avatar shows no held use. It also drops any queued swings and any hit still
             // waiting for a direction, so nothing plays after death.
             if (!alive) {
-                renderedUse = UseAction.Nothing;
+                renderedUse = UseAction.None;
                 m_PendingSwings = 0;
                 m_HitPending = false;
             }
             UpdateDrawPose(renderedUse);
             ShownUse = renderedUse;
-            SetBool(PlayerAnimatorIds.UseHeld, renderedUse != UseAction.Nothing);
+            SetBool(PlayerAnimatorIds.UseHeld, renderedUse != UseAction.None);
             SetInt(PlayerAnimatorIds.UseAction, (byte)renderedUse);
             // At most one queued swing leaves the backlog per frame, and only once
             // QueuedSwingSpacing has passed since the last swing. With a spacing of 0.07 s and a
@@ -304,10 +304,10 @@ namespace QuasaVik.Client.Presentation {
         /// <see cref="QueuedSwingSpacing"/>.</summary>
         public static int StepRemoteAction(bool hasPrevious, byte previous, byte current,
             int pending, out UseAction use) {
-            // Any decoded use beyond Eat is shown as Nothing, so unknown action values never drive
+            // Any decoded use beyond Eat is shown as None, so unknown action values never drive
             // a hold state.
             use = CombatActionByte.Use(current);
-            if (use > UseAction.Eat) use = UseAction.Nothing;
+            if (use > UseAction.Eat) use = UseAction.None;
             int transitions = hasPrevious ? CombatActionByte.SwingsBetween(previous, current) : 0;
             // A negative backlog is treated as zero before the new swings are added. The result
             // always lies in 0..MaxQueuedSwings. For example, 2 pending plus 3 new swings gives 3.
@@ -319,7 +319,7 @@ namespace QuasaVik.Client.Presentation {
         /// none: draw and charge both hold on the Draw clip.</summary>
         public static string HoldStateFor(UseAction use) {
             switch (use) {
-                case UseAction.Draw: case UseAction.Charging: return "Draw";
+                case UseAction.Draw: case UseAction.Load: return "Draw";
                 case UseAction.Block: return "Block";
                 case UseAction.Eat: return "Eat";
                 default: return null;
@@ -452,7 +452,7 @@ namespace QuasaVik.Client.Presentation {
         /// <summary>Which drawn-pose table a hold state shows: 2 while
         /// charging, 1 when drawing a spear, 0 otherwise.</summary>
         public static float DrawPoseFor(UseAction use, ItemDefinition held) {
-            if (use == UseAction.Charging) return 2f;
+            if (use == UseAction.Load) return 2f;
             bool spear = held != null && held.category == ItemCategory.Weapon
                 && held.weapon.kind == WeaponKind.Spear;
             if (use == UseAction.Draw && spear) return 1f;
@@ -538,7 +538,7 @@ namespace QuasaVik.Client.Presentation {
         }
 
         private void UpdateDrawPose(UseAction use) {
-            if (use != UseAction.Draw && use != UseAction.Charging) return;
+            if (use != UseAction.Draw && use != UseAction.Load) return;
             ushort heldId = m_Inventory != null ? m_Inventory.ClientHeldItemId : (ushort)0;
             // Idempotent: only a change of use or held item re-sends.
             if (m_HasDrawPose && use == ShownUse && heldId == m_PoseItemId) return;

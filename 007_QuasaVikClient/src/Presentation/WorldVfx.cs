@@ -147,8 +147,8 @@ namespace QuasaVik.Client.Presentation
         {
             return tier switch
             {
-                ChestTier.Rare => s_Tier2,
-                ChestTier.Epic => s_Tier3,
+                ChestTier.Tier2 => s_Tier2,
+                ChestTier.Tier3 => s_Tier3,
                 _ => s_Tier1,
             };
         }

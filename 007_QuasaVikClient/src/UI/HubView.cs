@@ -255,11 +255,11 @@ namespace QuasaVik.Client.UI
 
             OnlineSessionState status = session != null && session.IsActive
                 ? session.Status
-                : OnlineSessionState.Disconnected;
-            // InMatch and Returning count as wanting the hub. The clientConnected check below is
+                : OnlineSessionState.SignedOut;
+            // InMatch and Joining count as wanting the hub. The clientConnected check below is
             // what hides it while the match scene actually runs.
-            bool sessionWantsHub = status == OnlineSessionState.Queued
-                || status == OnlineSessionState.Returning
+            bool sessionWantsHub = status == OnlineSessionState.Hub
+                || status == OnlineSessionState.Joining
                 || status == OnlineSessionState.InMatch;
 
             // Hide the menu whenever this process is connected as a match client outside the Bootstrap scene.
@@ -267,9 +267,9 @@ namespace QuasaVik.Client.UI
                 && SceneManager.GetActiveScene().name != "Bootstrap";
             bool show = sessionWantsHub && !clientConnected;
 
-            // This fires only on the frame the status changes to Queued, not on every Queued
-            // frame, so recent players load once per entry.
-            if (status == OnlineSessionState.Queued && m_LastStatus != OnlineSessionState.Queued)
+            // This fires only on the frame the status changes to Hub, not on every Hub frame, so
+            // recent players load once per entry.
+            if (status == OnlineSessionState.Hub && m_LastStatus != OnlineSessionState.Hub)
             {
                 // Entering this state by any route: recent players are refreshed then.
                 m_RecentDue = true;
@@ -295,7 +295,7 @@ namespace QuasaVik.Client.UI
 
             OnlineState state = session.State;
 
-            if (m_RecentDue && status == OnlineSessionState.Queued)
+            if (m_RecentDue && status == OnlineSessionState.Hub)
             {
                 m_RecentDue = false;
                 LoadRecentAsync(session);
@@ -376,7 +376,7 @@ namespace QuasaVik.Client.UI
         public static string StatusText(OnlineSessionState status, bool matchFound, string lastReturnReason,
             string noticeText, string queueCancellationReason = null)
         {
-            if (status == OnlineSessionState.Returning)
+            if (status == OnlineSessionState.Joining)
             {
                 return "Joining the match...";
             }

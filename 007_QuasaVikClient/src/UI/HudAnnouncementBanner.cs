@@ -137,7 +137,7 @@ namespace QuasaVik.Client.UI
             m_Label.RemoveFromClassList(HiddenClass);
 
             // Danger types play the warning sound; priority types play louder.
-            // EliminationMilestone is both, so it plays the warning at the higher volume.
+            // Elimination is both, so it plays the warning at the higher volume.
             GameAudio.Play(
                 IsDanger(announcement.type) ? GameSound.Warning : GameSound.Announcement,
                 IsPriority(announcement.type) ? 0.82f : 0.58f);
@@ -152,20 +152,20 @@ namespace QuasaVik.Client.UI
         }
 
         private static bool IsPriority(AnnouncementType type)
-            => type == AnnouncementType.ObjectiveComplete
-               || type == AnnouncementType.ZoneProgress
-               || type == AnnouncementType.SuddenDeath
-               || type == AnnouncementType.EliminationMilestone
-               || type == AnnouncementType.KillStreak;
+            => type == AnnouncementType.ChestRefill
+               || type == AnnouncementType.PhaseChange
+               || type == AnnouncementType.Deathmatch
+               || type == AnnouncementType.Elimination
+               || type == AnnouncementType.MatchEnd;
 
         private static bool IsGold(AnnouncementType type)
-            => type == AnnouncementType.ObjectiveComplete
-               || type == AnnouncementType.ZoneProgress
-               || type == AnnouncementType.SuddenDeath
-               || type == AnnouncementType.KillStreak;
+            => type == AnnouncementType.ChestRefill
+               || type == AnnouncementType.PhaseChange
+               || type == AnnouncementType.Deathmatch
+               || type == AnnouncementType.MatchEnd;
 
         private static bool IsDanger(AnnouncementType type)
-            => type == AnnouncementType.EliminationMilestone
-               || type == AnnouncementType.LastFiveMinutes;
+            => type == AnnouncementType.Elimination
+               || type == AnnouncementType.ChestRefillWarning;
     }
 }

@@ -226,9 +226,9 @@ namespace QuasaVik.Client.UI
             // -1 hides the ring; it is used when not playing or with no combat client.
             float progress = playing && client != null ? client.UseProgress : -1f;
             var localUse = (UseAction)(client != null ? (byte)client.LocalUse : 0u);
-            bool reloading = localUse == UseAction.Reload || localUse == UseAction.MedSpray;
+            bool reloading = localUse == UseAction.Load || localUse == UseAction.Eat;
             SetRing(progress);
-            // During reload or med spray the dot grows with progress, reusing PulsePeakOpacity as
+            // While loading or eating the dot grows with progress, reusing PulsePeakOpacity as
             // the growth factor: at progress 0.5 it scales to 1.45, at 1 to 1.9.
             SetDotScale(reloading && progress >= 0f
                 ? 1f + PulsePeakOpacity * progress
@@ -260,8 +260,8 @@ namespace QuasaVik.Client.UI
         /// </summary>
         public static HitMarkerKind MarkerKindFor(HitFlags flags)
         {
-            // Without the Hit flag no marker shows, even if Killed or Sprint is set.
-            if ((flags & HitFlags.Hit) == 0)
+            // Without the Damaged flag no marker shows, even if Killed or SprintHit is set.
+            if ((flags & HitFlags.Damaged) == 0)
             {
                 return HitMarkerKind.None;
             }
@@ -272,7 +272,7 @@ namespace QuasaVik.Client.UI
                 return HitMarkerKind.Kill;
             }
 
-            return (flags & HitFlags.Sprint) == 0 ? HitMarkerKind.Hit : HitMarkerKind.Sprint;
+            return (flags & HitFlags.SprintHit) == 0 ? HitMarkerKind.Hit : HitMarkerKind.Sprint;
         }
 
         /// <summary>

@@ -158,10 +158,10 @@ namespace QuasaVik.Client.UI
         {
             switch (cause)
             {
-                case DamageType.Snowball: return "slew";
-                case DamageType.Gun: return "shot";
+                case DamageType.Melee: return "slew";
+                case DamageType.Projectile: return "shot";
                 case DamageType.Fall: return "knocked down";
-                case DamageType.Applink: return "burned";
+                case DamageType.Fire: return "burned";
                 default: return "eliminated";
             }
         }
@@ -176,10 +176,10 @@ namespace QuasaVik.Client.UI
             switch (cause)
             {
                 case DamageType.Fall: return "fell to their death";
-                case DamageType.Applink: return "burned to death";
-                case DamageType.StormWall: return "was caught by the zone";
+                case DamageType.Fire: return "burned to death";
+                case DamageType.Zone: return "was caught by the zone";
                 case DamageType.Starvation: return "starved";
-                case DamageType.Environment: return "was claimed by the arena";
+                case DamageType.Hazard: return "was claimed by the arena";
                 default: return "was eliminated";
             }
         }

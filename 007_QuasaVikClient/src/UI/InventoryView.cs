@@ -592,7 +592,7 @@ namespace QuasaVik.Client.UI
             for (int i = 0; i < slots.Length; i++)
                 m_ContainerSlots[i].SetStack(slots[i], DefinitionOf(catalog, slots[i]));
 
-            UiElements.SetText(m_ContainerTitle, view.Kind == ContainerKind.LootBag
+            UiElements.SetText(m_ContainerTitle, view.Kind == ContainerKind.Bag
                 ? "Loot Bag"
                 : "Tier " + ((int)view.Tier).ToString(CultureInfo.InvariantCulture) + " Chest");
         }
@@ -716,7 +716,7 @@ namespace QuasaVik.Client.UI
                 RecipeDefinition recipe = recipes.Get(recipeId);
                 if (recipe == null) continue;
                 // Recipe filter: the hand recipes everywhere, staffed recipes only at the station that runs them.
-                if (recipe.station != CraftingStationType.Hand && recipe.station != station.StationType) continue;
+                if (recipe.station != CraftingStationType.None && recipe.station != station.StationType) continue;
 
                 bool hasAll = HasIngredients(inventory, items, recipe);
                 var row = BuildRecipeRow(recipe, inventory, items, hasAll, recipeId == activeRecipe);
@@ -1041,23 +1041,23 @@ namespace QuasaVik.Client.UI
             switch (reason)
             {
                 case QuasaVik.Core.Interaction.InteractionReject.None: return null;
-                case QuasaVik.Core.Interaction.InteractionReject.Eliminated: return "You are eliminated";
-                case QuasaVik.Core.Interaction.InteractionReject.NotAvailable: return "Not right now";
+                case QuasaVik.Core.Interaction.InteractionReject.Dead: return "You are eliminated";
+                case QuasaVik.Core.Interaction.InteractionReject.PhaseLocked: return "Not right now";
                 case QuasaVik.Core.Interaction.InteractionReject.OutOfRange: return "Too far away";
-                case QuasaVik.Core.Interaction.InteractionReject.NotReachable: return "Can't reach that";
-                case QuasaVik.Core.Interaction.InteractionReject.ContainerClosed: return "The container is closed";
-                case QuasaVik.Core.Interaction.InteractionReject.Conflict: return "That changed, try again";
-                case QuasaVik.Core.Interaction.InteractionReject.InvalidRequest: return "Not possible";
-                case QuasaVik.Core.Interaction.InteractionReject.Cooldown: return "Slow down";
-                case QuasaVik.Core.Interaction.InteractionReject.NoFreeSlot: return "Inventory full";
-                case QuasaVik.Core.Interaction.InteractionReject.SlotOccupied: return "That slot is taken";
-                case QuasaVik.Core.Interaction.InteractionReject.WrongSlot: return "That doesn't go there";
+                case QuasaVik.Core.Interaction.InteractionReject.NoLineOfSight: return "Can't reach that";
+                case QuasaVik.Core.Interaction.InteractionReject.NotViewing: return "The container is closed";
+                case QuasaVik.Core.Interaction.InteractionReject.Stale: return "That changed, try again";
+                case QuasaVik.Core.Interaction.InteractionReject.Malformed: return "Not possible";
+                case QuasaVik.Core.Interaction.InteractionReject.RateLimited: return "Slow down";
+                case QuasaVik.Core.Interaction.InteractionReject.InventoryFull: return "Inventory full";
+                case QuasaVik.Core.Interaction.InteractionReject.TargetOccupied: return "That slot is taken";
+                case QuasaVik.Core.Interaction.InteractionReject.InvalidPlacement: return "That doesn't go there";
                 case QuasaVik.Core.Interaction.InteractionReject.ContainerFull: return "The container is full";
-                case QuasaVik.Core.Interaction.InteractionReject.NotEmpty: return "You can only take from a bag";
-                case QuasaVik.Core.Interaction.InteractionReject.MissingTool: return "You need the right tool";
+                case QuasaVik.Core.Interaction.InteractionReject.PutNotAllowed: return "You can only take from a bag";
+                case QuasaVik.Core.Interaction.InteractionReject.RequiredTool: return "You need the right tool";
                 case QuasaVik.Core.Interaction.InteractionReject.ToolTooWeak: return "That tool is too weak";
-                case QuasaVik.Core.Interaction.InteractionReject.NodeDepleted: return "That resource is depleted";
-                case QuasaVik.Core.Interaction.InteractionReject.NodeOnCooldown: return "Wait before gathering again";
+                case QuasaVik.Core.Interaction.InteractionReject.Depleted: return "That resource is depleted";
+                case QuasaVik.Core.Interaction.InteractionReject.Cooldown: return "Wait before gathering again";
                 case QuasaVik.Core.Interaction.InteractionReject.WrongStation: return "Use the required crafting station";
                 case QuasaVik.Core.Interaction.InteractionReject.MissingIngredients: return "Missing ingredients";
                 case QuasaVik.Core.Interaction.InteractionReject.AlreadyCrafting: return "Already crafting";

@@ -335,7 +335,7 @@ namespace QuasaVik.Client.UI
 
             // Signed in but unverified only stays on the code screen once the player
             // asked for it. A sign-in that never chose verification carries on.
-            verifyOnly = status == OnlineSessionState.SignedIn && verifyRequested && !emailVerified;
+            verifyOnly = status == OnlineSessionState.Hub && verifyRequested && !emailVerified;
             return verifyOnly;
         }
 

@@ -72,7 +72,7 @@ namespace QuasaVik.Client.UI
             DateTime utcNow = DateTime.UtcNow;
             // Prompts only in a ready online session while the client is not connected to any
             // match.
-            if (session != null && session.IsActive && session.Status == OnlineSessionState.Ready
+            if (session != null && session.IsActive && session.Status == OnlineSessionState.Hub
                 && !QuasaVik.Client.Presentation.ClientContext.IsClientConnected
                 && session.Joiner != null && session.State != null)
             {

@@ -548,11 +548,11 @@ namespace QuasaVik.Client.UI
             string duration = matchSeconds > 0f ? " after " + TimeFormat.MinutesSeconds(matchSeconds) : string.Empty;
             switch (reason)
             {
-                case MatchEndReason.LastOneStanding: return "Last player standing" + duration;
+                case MatchEndReason.LastPlayerStanding: return "Last player standing" + duration;
                 case MatchEndReason.LastTeamStanding: return "Last team standing" + duration;
                 case MatchEndReason.TimeLimit: return "Time limit reached" + duration;
-                case MatchEndReason.NoSurvivors: return "No survivors" + duration;
-                case MatchEndReason.Unrecorded: return "Training over" + duration;
+                case MatchEndReason.NoPlayersLeft: return "No survivors" + duration;
+                case MatchEndReason.NoHumansLeft: return "Training over" + duration;
                 default: return "Match over";
             }
         }
