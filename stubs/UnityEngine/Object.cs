@@ -62,6 +62,9 @@ namespace UnityEngine
 
         public static bool operator !=(Object x, Object y) => !(x == y);
 
+        // `if (obj)`: alive and not destroyed.
+        public static implicit operator bool(Object exists) => !IsNull(exists);
+
         public override bool Equals(object other)
         {
             if (other is Object o) return this == o;

@@ -23,6 +23,7 @@ namespace UnityEngine
         }
 
         public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
+        public static implicit operator int(LayerMask mask) => mask.m_Mask;
     }
 
     public struct RaycastHit

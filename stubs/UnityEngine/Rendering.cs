@@ -268,6 +268,8 @@ namespace UnityEngine
 
     public sealed class Camera : Behaviour
     {
+        public float fieldOfView { get; set; } = 60f;
+
         // The first enabled camera on an active object.
         public static Camera main
         {

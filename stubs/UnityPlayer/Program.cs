@@ -57,7 +57,7 @@ namespace UnityPlayer
                 double wait = last + 1d / frameRate - clock.Elapsed.TotalSeconds;
                 if (wait > 0d)
                 {
-                    Thread.Sleep(TimeSpan.FromSeconds(wait));
+                    Thread.Sleep((int)Math.Ceiling(wait * 1000d));
                 }
             }
         }

@@ -36,7 +36,8 @@ namespace QuasaVik.Gameplay.Tests
         {
             var world = new ServerWorld(modeId);
             world.StartServer(bots);
-            Assert.True(world.RunUntil(() => Started(world) && (!pvp || ServerWorld.Match.IsPvpActive), 60f));
+            Assert.True(world.RunUntil(() => Started(world)
+                && (pvp ? ServerWorld.Match.IsPvpActive : !ServerWorld.Match.IsMovementFrozen), 60f));
             world.HoldBots();
             return world;
         }
@@ -46,6 +47,15 @@ namespace QuasaVik.Gameplay.Tests
         {
             Vector3 at = point + Vector3.back * distance;
             avatar.ServerTeleport(new Vector3(at.x, 0f, at.z), Quaternion.identity);
+            for (int i = 0; i < 4; i++) world.Frame();
+        }
+
+        // The victim one step in front of the attacker, both facing along +z (knockback moves it away).
+        static void Face(ServerWorld world, PlayerAvatar attacker, PlayerAvatar victim)
+        {
+            Vector3 at = attacker.transform.position;
+            attacker.ServerTeleport(new Vector3(at.x, 0f, at.z), Quaternion.identity);
+            victim.ServerTeleport(new Vector3(at.x, 0f, at.z + 1.5f), Quaternion.identity);
             for (int i = 0; i < 4; i++) world.Frame();
         }
 
@@ -80,6 +90,9 @@ namespace QuasaVik.Gameplay.Tests
             Assert.True(world.RunUntil(() => Started(world), 60f));
             Assert.All(world.Bots, b => Assert.Equal(SessionState.InMatchAlive, b.State));
             Assert.Equal(3, PlayerAvatar.All.Count(a => a != null && a.IsSpawned && a.IsAlive.Value));
+            // A server bot's avatar belongs to the server; it is never handed back to a client.
+            world.RunUntil(() => false, 1f);
+            Assert.DoesNotContain(world.Log, l => l.Contains("went to the server after its hand-back"));
         }
 
         [Fact]
@@ -89,15 +102,15 @@ namespace QuasaVik.Gameplay.Tests
             List<PlayerSession> bots = world.Bots;
             PlayerAvatar attacker = world.Participant(bots[0]).Avatar;
             PlayerAvatar victim = world.Participant(bots[1]).Avatar;
-            StandBefore(world, victim, attacker.transform.position + Vector3.forward * 3f, 0f);
-            StandBefore(world, attacker, victim.transform.position, 1.5f);
             float full = victim.Vitals.ServerHealth;
 
+            Face(world, attacker, victim);
             Swing(attacker, victim);
             Assert.True(victim.Vitals.ServerHealth < full);
 
             victim.Vitals.ServerApplyDamage(victim.Vitals.ServerHealth - 0.5f, DamageType.Hazard, null);
             world.RunUntil(() => false, 1f);
+            Face(world, attacker, victim);
             Swing(attacker, victim);
             world.Frame();
             Assert.False(world.Participant(bots[1]).Alive);
@@ -161,29 +174,20 @@ namespace QuasaVik.Gameplay.Tests
         [InlineData("skywars")]
         public void TheLastPlayerStandingWinsAndTheServerReturnsToTheLobby(string modeId)
         {
-            var log = new List<string>();
-            void Capture(string message, string stack, LogType type) => log.Add(message);
-            Application.logMessageReceived += Capture;
-            try
+            using var world = InMatch(3, pvp: true, modeId);
+            List<PlayerSession> bots = world.Bots;
+            foreach (PlayerSession loser in bots.Take(2))
             {
-                using var world = InMatch(3, pvp: true, modeId);
-                List<PlayerSession> bots = world.Bots;
-                foreach (PlayerSession loser in bots.Take(2))
-                {
-                    world.Participant(loser).Avatar.Vitals.ServerApplyDamage(1000f, DamageType.Hazard, null);
-                    world.Frame();
-                }
+                world.Participant(loser).Avatar.Vitals.ServerApplyDamage(1000f, DamageType.Hazard, null);
+                world.Frame();
+            }
 
-                Assert.True(world.RunUntil(() => ServerWorld.Match == null || ServerWorld.Match.Stage.Value == MatchStage.Ended, 5f));
-                Assert.Contains(log, l => l.Contains("Ended reason=" + MatchEndReason.LastPlayerStanding + " winner=" + bots[2].Name));
-                Assert.Contains(log, l => l.Contains("Results mode=") && l.Contains("valid=true"));
-                Assert.True(world.RunUntil(() => LobbyManager.Instance != null && LobbyManager.Instance.IsSpawned
-                    && bots.All(b => b.State == SessionState.Lobby), 30f));
-            }
-            finally
-            {
-                Application.logMessageReceived -= Capture;
-            }
+            Assert.True(world.RunUntil(() => ServerWorld.Match == null || ServerWorld.Match.Stage.Value == MatchStage.Ended, 5f));
+            Assert.Contains(world.Log, l => l.Contains("Ended reason=" + MatchEndReason.LastPlayerStanding + " winner=" + bots[2].Name));
+            Assert.Contains(world.Log, l => l.Contains("Results mode=") && l.Contains("valid=true"));
+            Assert.True(world.RunUntil(() => LobbyManager.Instance != null && LobbyManager.Instance.IsSpawned
+                && bots.All(b => b.State == SessionState.Lobby), 30f));
         }
+
     }
 }

@@ -28,6 +28,8 @@ namespace QuasaVik.Gameplay.Tests
             return all;
         }
 
+        static MatchRulesEvent End(List<MatchRulesEvent> events) => events.Single(e => e.Kind == MatchRulesEventKind.MatchEnded);
+
         static string Describe(MatchRulesEvent e) => e.Kind switch
         {
             MatchRulesEventKind.PhaseChanged => "phase " + (MatchPhase)e.Phase,
@@ -49,7 +51,7 @@ namespace QuasaVik.Gameplay.Tests
                 "phase PreGame", "phase Grace", "phase Exploration",
                 "mode " + SurvivalGamesMode.ChestRefillWarning, "mode " + SurvivalGamesMode.ChestRefill,
                 "mode " + SurvivalGamesMode.DeathmatchTriggered, "phase DeathmatchCountdown", "phase Deathmatch",
-                "ended LastPlayerStanding",
+                "ended LastPlayerStanding", "phase Ended",
             }, events.Select(Describe).ToArray());
             Assert.Equal(MatchStage.Ended, rules.State.Stage);
         }
@@ -66,7 +68,7 @@ namespace QuasaVik.Gameplay.Tests
             var alive = new AliveSummary(players, teams, teamSize > 1, humans);
             List<MatchRulesEvent> events = Run(rules, (20, alive));
 
-            Assert.Equal(reason, events.Last().EndReason);
+            Assert.Equal(reason, End(events).EndReason);
         }
 
         [Fact]
@@ -76,10 +78,10 @@ namespace QuasaVik.Gameplay.Tests
             var four = AliveSummary.Ffa(4);
             List<MatchRulesEvent> events = Run(rules, (0, four), (10, four), (609, four), (611, four));
 
-            Assert.Equal(new[] { (byte)SkyWarsPhase.PreGame, (byte)SkyWarsPhase.Fight },
+            Assert.Equal(new[] { (byte)SkyWarsPhase.PreGame, (byte)SkyWarsPhase.Fight, (byte)SkyWarsPhase.Ended },
                 events.Where(e => e.Kind == MatchRulesEventKind.PhaseChanged).Select(e => e.Phase).ToArray());
-            Assert.Equal(MatchEndReason.TimeLimit, events.Last().EndReason);
-            Assert.Equal(610, events.Last().Time);
+            Assert.Equal(MatchEndReason.TimeLimit, End(events).EndReason);
+            Assert.Equal(610, End(events).Time);
         }
 
         [Theory]
@@ -91,7 +93,7 @@ namespace QuasaVik.Gameplay.Tests
             var rules = new SkyWarsRules(Core(teamSize), new SkyWarsSettings());
             List<MatchRulesEvent> events = Run(rules, (20, new AliveSummary(players, teams, teamSize > 1)));
 
-            Assert.Equal(reason, events.Last().EndReason);
+            Assert.Equal(reason, End(events).EndReason);
         }
     }
 }

@@ -9,7 +9,6 @@ using QuasaVik.Core.Gathering;
 using QuasaVik.Core.Items;
 using QuasaVik.Core.Loot;
 using QuasaVik.Core.Modes;
-using QuasaVik.Gameplay.Bots;
 using QuasaVik.Gameplay.Combat;
 using QuasaVik.Gameplay.Common;
 using QuasaVik.Gameplay.Crafting;
@@ -40,12 +39,14 @@ namespace QuasaVik.Gameplay.Tests
         readonly List<NetworkObject> m_Prefabs = new List<NetworkObject>();
 
         public GameNetworkBootstrap Bootstrap { get; private set; }
+        public List<string> Log { get; } = new List<string>();
         public PlayerSessionRegistry Registry => PlayerSessionRegistry.Instance;
 
         public T Asset<T>(string name) where T : ScriptableObject => (T)m_Assets[name];
 
         public ServerWorld(string modeId = "survival-games")
         {
+            Application.logMessageReceived += OnLog;
             string data = Path.Combine(Path.GetTempPath(), "quasavik-gameplay-tests");
             PlayerLoopDriver.Initialize(new string[0], true, true, data);
             var assemblies = new[]
@@ -68,6 +69,7 @@ namespace QuasaVik.Gameplay.Tests
             sg.deathmatchReservedSeconds = 60f;
             sg.deathmatchCountdownSeconds = 2f;
             sg.chestRefillWarningSeconds = 2f;
+            sg.deathmatchPlayerThreshold = 1;
 
             BuildPrefabs(out NetworkObject lobby, out NetworkObject sgMatch, out NetworkObject swMatch);
             PlayerLoopDriver.RegisterScene(SceneNames.Lobby, scene => Spawner(lobby));
@@ -90,10 +92,11 @@ namespace QuasaVik.Gameplay.Tests
             Frame();
         }
 
-        // Starts the server and seats the bots before the lobby opens, as -serverBots does.
+        // Starts the server (a batch-mode process already has) and seats the bots before the lobby
+        // opens, as -serverBots does.
         public void StartServer(int bots)
         {
-            Assert.True(Bootstrap.StartServer());
+            if (!NetworkManager.Singleton.IsListening) Assert.True(Bootstrap.StartServer());
             for (int i = 0; i < bots; i++)
                 Registry.RegisterBot(null, 0, Guid.NewGuid(), "normal", Guid.Empty);
         }
@@ -120,18 +123,27 @@ namespace QuasaVik.Gameplay.Tests
             return Match != null && Match.ServerTryResolveParticipant(session.ClientId, out MatchParticipant p) ? p : null;
         }
 
-        // Stops the bot brains, so a test drives the avatars alone.
+        // Unhooks the bot brains from the motors (which then step idle), so a test drives the
+        // avatars alone.
         public void HoldBots()
         {
+            FieldInfo source = typeof(PlayerMotor).GetField("m_ServerBotSource", BindingFlags.Instance | BindingFlags.NonPublic);
             foreach (PlayerAvatar avatar in PlayerAvatar.All)
-                if (avatar != null && avatar.TryGetComponent(out BotBrain brain)) brain.enabled = false;
+            {
+                if (avatar == null) continue;
+                source.SetValue(avatar.GetComponent<PlayerMotor>(), null);
+                if (avatar.TryGetComponent(out PlayerInventory inventory)) inventory.ServerObserver = null;
+            }
         }
+
+        void OnLog(string message, string stack, LogType type) => Log.Add(message);
 
         public void Dispose()
         {
             if (NetworkManager.Singleton != null) NetworkManager.Singleton.Shutdown();
             Frame();
             PlayerLoopDriver.Shutdown();
+            Application.logMessageReceived -= OnLog;
         }
 
         static void Set(object target, string field, object value)

@@ -722,7 +722,7 @@ namespace QuasaVik.Client.Bots
                 m_TakenMask |= 1u << next;
                 m_NextTake = m_Now + TakeIntervalSeconds;
                 m_LastTakeAt = m_Now;
-                inventory.RequestTake(next);
+                inventory.RequestTake(next, -1);
                 return true;
             }
 
@@ -1102,7 +1102,7 @@ namespace QuasaVik.Client.Bots
             if (!m_ProbeMalformedSent)
             {
                 m_ProbeMalformedSent = true;
-                inventory.RequestMoveRaw(ProbeMalformedSlot, 1);
+                inventory.RequestMoveRaw(ProbeMalformedSlot, 1, 0);
                 GqLog.Info(LogCategory, string.Format(CultureInfo.InvariantCulture,
                     "Loot probe move from={0} to=1", ProbeMalformedSlot));
             }

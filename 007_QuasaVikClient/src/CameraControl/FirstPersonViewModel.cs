@@ -187,10 +187,10 @@ namespace QuasaVik.Client.CameraControl
             // the rest pose for what is held now.
             FirstPersonArmPoses.Sample(FirstPersonArmAction.Rest, 0f, leftHasItem, rightHasItem,
                 out FirstPersonHandPose restRight, out FirstPersonHandPose restLeft,
-                elongatedAhead: leftElongated);
+                leftElongated: leftElongated);
             FirstPersonArmPoses.Sample(action, t, leftHasItem, rightHasItem,
                 out FirstPersonHandPose right, out FirstPersonHandPose left,
-                elongatedAhead: leftElongated);
+                leftElongated: leftElongated);
 
             // Clamped so a weight above one cannot extrapolate past the action pose.
             weight = Mathf.Clamp01(weight);

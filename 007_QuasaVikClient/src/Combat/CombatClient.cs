@@ -348,7 +348,7 @@ namespace QuasaVik.Client.Combat
             // The damage value arrives in tenths and is dequantized before strength is derived.
             var strength = HitReactionModel.StrengthFor(type, networkFlags, CombatWire.DequantizeDamage(damageX10));
             HitReactionHints.Record(self.NetworkObjectId, TowardSource(in message), strength,
-                selfReceivedHit: true, now);
+                exact: true, now);
             LastDamagedAt = now;
 
             float fromYaw = 0f;

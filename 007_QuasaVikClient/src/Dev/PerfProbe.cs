@@ -657,7 +657,7 @@ namespace QuasaVik.Client.Dev
                     controller != null && controller.IsPvpActive, Application.isFocused);
             }
             var done = default(FrameFlowSegment);
-            if (m_Flow.TryCompleteWindow(now, ref done))
+            if (m_Flow.TryCompleteWindow(now, out done))
                 GqLog.Info(LogCategory, FrameFlowTally.Format(done));
 
             // Relabel on the first frame, or when the scene, the loading state, the controller or

@@ -122,7 +122,7 @@ namespace QuasaVik.Client.Dev
             ShaderCompileStats unused;
             // Opens the boot bucket so that compiles before the first scene callback are
             // attributed to "boot".
-            s_Tally.Enter(s_Tally.SlotFor(BootLabel), Time.realtimeSinceStartupAsDouble, out ignored, out unused);
+            s_Tally.Enter(s_Tally.SlotFor(BootLabel, false), Time.realtimeSinceStartupAsDouble, out ignored, out unused);
             GqLog.Info(LogCategory,
                 "shaderCompiles counter on markers=" + MarkerList() +
                 " logShaderCompiles=" + (GraphicsSettings.logWhenShaderIsCompiled ? "1" : "0") +

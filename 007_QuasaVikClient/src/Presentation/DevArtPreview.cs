@@ -87,7 +87,7 @@ namespace QuasaVik.Client.Presentation
                 GameObject instance = Instantiate(prefab, at, Quaternion.LookRotation(-forward, Vector3.up));
                 m_Spawned.Add(instance);
                 if (alternateOpen && instance.TryGetComponent(out ChestVisual chest))
-                    chest.SetOpen(index % 2 == 1, animate: true);
+                    chest.SetOpen(index % 2 == 1, instant: false);
                 offset += step;
                 index++;
             }

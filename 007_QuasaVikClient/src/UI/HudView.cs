@@ -414,7 +414,7 @@ namespace QuasaVik.Client.UI
             MatchHudInfo info = MatchHudInfo.None;
             if (match != null)
             {
-                match.GetHudInfo(serverNow, out info);
+                match.GetHudInfo(serverNow, ref info);
             }
 
             // The timer text and warning class are rewritten only when MatchHudInfo reports a new

@@ -493,7 +493,7 @@ namespace QuasaVik.Client.UI
             parent?.Clear();
             for (int i = 0; i < count; i++)
             {
-                var slot = new InventorySlotElement(start + i);
+                var slot = new InventorySlotElement(start + i, false);
                 m_Slots[start + i] = slot;
                 parent?.Add(slot);
             }
@@ -584,7 +584,7 @@ namespace QuasaVik.Client.UI
                 m_ContainerSlots = new InventorySlotElement[slots.Length];
                 for (int i = 0; i < slots.Length; i++)
                 {
-                    m_ContainerSlots[i] = new InventorySlotElement(i, fromContainer: true);
+                    m_ContainerSlots[i] = new InventorySlotElement(i, inContainer: true);
                     m_ContainerGrid?.Add(m_ContainerSlots[i]);
                 }
             }

@@ -1,0 +1,96 @@
+using QuasaVik.Client.UI;
+using QuasaVik.Core.Match;
+using QuasaVik.Gameplay.Common;
+using QuasaVik.Gameplay.Match;
+using QuasaVik.Online;
+using Unity.Collections;
+using UnityEngine;
+using UnityEngine.UIElements;
+using static QuasaVik.Client.Tests.ClientWorld;
+
+namespace QuasaVik.Client.Tests
+{
+    /// <summary>Each job of the client's screens, driven through their shipped UXML as the player clicks and types.</summary>
+    public class ClientJobsTests
+    {
+        /// <summary>Creates an account on the sign-in screen, skips the code and lands in the hub.</summary>
+        static void SignUpToHub(ClientWorld world, string name)
+        {
+            Assert.True(UiInput.Click("register-tab-button"));
+            Frame();
+            Submit("register-submit-button", ("register-username-field", name),
+                ("register-email-field", name + "@example.com"), ("register-password-field", "correct horse battery"));
+            Until(() => UiInput.Find("verify-later-button") != null);
+            Assert.True(UiInput.Click("verify-later-button"));
+            Until(() => UiInput.Find("hub-root") != null && Text("hub-account-label")?.Contains(name) == true);
+        }
+
+        [Fact]
+        public void SigningUpAndInOnTheLoginScreenReachesTheHub()
+        {
+            using var backend = new BackendHost();
+            using var world = new ClientWorld(backend.Url);
+            Until(() => UiInput.Find("login-panel") != null);
+            Assert.Null(UiInput.Find("hub-root"));
+
+            SignUpToHub(world, "alice");
+            Until(() => UiInput.Find("login-card") == null);
+            Assert.True(UiInput.Click("hub-logout-button"));
+            Until(() => UiInput.Find("login-panel") != null);
+
+            Submit("login-submit-button", ("login-username-field", "alice"), ("login-password-field", "correct horse battery"));
+            Until(() => UiInput.Find("hub-root") != null);
+            Assert.Equal(OnlineSessionState.Hub, world.Session.Status);
+        }
+
+        [Fact]
+        public void PlayInTheHubQueuesAndShowsTheQueue()
+        {
+            using var backend = new BackendHost();
+            using var world = new ClientWorld(backend.Url);
+            Until(() => UiInput.Find("login-panel") != null);
+            SignUpToHub(world, "alice");
+            Assert.Null(UiInput.Find("hub-queue-widget"));
+
+            Button play = null;
+            Until(() => (play = UiInput.Find("hub-mode-list")?.Q<Button>(className: "hub-variant__play")) != null && play.enabledInHierarchy);
+            play.Focus();
+            UiInput.Key(KeyCode.Return);
+
+            Until(() => UiInput.Find("hub-queue-widget") != null);
+            Assert.NotNull(world.Session.State.Queue);
+        }
+
+        static FixedString32Bytes Fixed(string text)
+        {
+            var value = default(FixedString32Bytes);
+            value.CopyFromTruncated(text);
+            return value;
+        }
+
+        [Fact]
+        public void TheMatchResultsShowTheWinnerTheReasonAndThePlacements()
+        {
+            using var world = new ClientWorld(null);
+            PlayerLoopDriver.Build(() => View<ResultsView>("Results"));
+            Frame();
+            Assert.Null(UiInput.Find("results-root"));
+
+            GameplayEvents.RaiseResults(new MatchResults
+            {
+                hasWinner = true, winnerClientId = 7, winnerName = Fixed("bob"), reason = MatchEndReason.LastPlayerStanding, matchSeconds = 95f, teamSize = 1,
+                rows = new[]
+                {
+                    new MatchResultRow { clientId = 3, name = Fixed("alice"), placement = 2, kills = 1, survivalSeconds = 80f },
+                    new MatchResultRow { clientId = 7, name = Fixed("bob"), placement = 1, kills = 2, survivalSeconds = 95f, alive = true },
+                },
+            });
+            Frame();
+
+            Assert.Equal("bob", Text("winner-label"));
+            Assert.StartsWith("Last player standing", Text("reason-label"));
+            string table = UiTreeText.Print(UiInput.Find("results-table"));
+            Assert.True(table.IndexOf("bob") < table.IndexOf("alice"), table);
+        }
+    }
+}
