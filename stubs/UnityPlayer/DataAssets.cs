@@ -28,7 +28,8 @@ namespace UnityPlayer
                 foreach (string path in Directory.EnumerateFiles(root, "*.json", SearchOption.AllDirectories))
                 {
                     string name = Path.GetFileNameWithoutExtension(path);
-                    if (!m_Files.TryAdd(name, path))
+                    // A part that copies its own Data folder beside the player gives the same file twice.
+                    if (!m_Files.TryAdd(name, path) && File.ReadAllText(path) != File.ReadAllText(m_Files[name]))
                     {
                         Debug.LogWarning($"Data asset '{name}' is defined twice; using {m_Files[name]}");
                     }

@@ -26,25 +26,23 @@ namespace QuasaVik.Client.Tests
         }
 
         [Fact]
-        public void SigningUpAndInOnTheLoginScreenReachesTheHub()
+        public void SigningInOnTheLoginScreenReachesTheHub()
         {
             using var backend = new BackendHost();
+            backend.SignUp("alice");
             using var world = new ClientWorld(backend.Url);
             Until(() => UiInput.Find("login-panel") != null);
             Assert.Null(UiInput.Find("hub-root"));
 
-            SignUpToHub(world, "alice");
-            Until(() => UiInput.Find("login-card") == null);
-            Assert.True(UiInput.Click("hub-logout-button"));
-            Until(() => UiInput.Find("login-panel") != null);
-
             Submit("login-submit-button", ("login-username-field", "alice"), ("login-password-field", "correct horse battery"));
-            Until(() => UiInput.Find("hub-root") != null);
+
+            Until(() => UiInput.Find("hub-root") != null && Text("hub-account-label")?.Contains("alice") == true);
+            Until(() => UiInput.Find("login-card") == null);
             Assert.Equal(OnlineSessionState.Hub, world.Session.Status);
         }
 
         [Fact]
-        public void PlayInTheHubQueuesAndShowsTheQueue()
+        public void SigningUpAndPlayingInTheHubQueues()
         {
             using var backend = new BackendHost();
             using var world = new ClientWorld(backend.Url);

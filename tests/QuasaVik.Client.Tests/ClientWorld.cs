@@ -1,12 +1,16 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Text.Json;
 using System.Threading;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using QuasaVik.Backend.Online;
 using QuasaVik.Client.UI;
+using QuasaVik.Contracts.Api;
 using QuasaVik.Online;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -33,6 +37,22 @@ namespace QuasaVik.Client.Tests
 
         public Uri Url { get; }
 
+        /// <summary>An account made straight through the API, as another device would make it.</summary>
+        public void SignUp(string name)
+        {
+            using var http = new HttpClient { BaseAddress = Url };
+            var json = new JsonSerializerOptions(JsonSerializerDefaults.Web);
+            var request = new RegisterRequest { Username = name, Email = name + "@example.com", Password = "correct horse battery", SessionKind = "client" };
+            HttpResponseMessage response = http.PostAsJsonAsync("/v1/auth/register", request, json).Result;
+            if ((int)response.StatusCode == 428)
+            {
+                var refusal = response.Content.ReadFromJsonAsync<ErrorResponse>(json).Result;
+                request.Pow = PowSolver.Solve(refusal.Error.Details.Challenge, CancellationToken.None);
+                response = http.PostAsJsonAsync("/v1/auth/register", request, json).Result;
+            }
+            Assert.True(response.IsSuccessStatusCode, response.StatusCode.ToString());
+        }
+
         public void Dispose() => m_App.DisposeAsync().AsTask().Wait();
     }
 
@@ -42,12 +62,13 @@ namespace QuasaVik.Client.Tests
     /// </summary>
     sealed class ClientWorld : IDisposable
     {
-        readonly string m_Folder = Directory.CreateTempSubdirectory("quasavik-client-").FullName;
+        // One data folder for the process: the engine keeps its preferences file where it first opened it.
+        public static readonly string Folder = Directory.CreateTempSubdirectory("quasavik-client-").FullName;
 
         /// <summary>With no backend, an offline client with no views yet.</summary>
         public ClientWorld(Uri backend)
         {
-            PlayerLoopDriver.Initialize(Array.Empty<string>(), false, false, m_Folder);
+            PlayerLoopDriver.Initialize(Array.Empty<string>(), false, false, Folder);
             PlayerLoopDriver.RunInitializeHooks(new[] { typeof(HubView).Assembly }, RuntimeInitializeLoadType.SubsystemRegistration);
             PlayerLoopDriver.Build(() =>
             {
@@ -95,7 +116,6 @@ namespace QuasaVik.Client.Tests
         public void Dispose()
         {
             PlayerLoopDriver.Shutdown();
-            Directory.Delete(m_Folder, true);
         }
     }
 }

@@ -182,12 +182,12 @@ namespace QuasaVik.Gameplay.Tests
                 world.Frame();
             }
 
-            Assert.True(world.RunUntil(() => ServerWorld.Match == null || ServerWorld.Match.Stage.Value == MatchStage.Ended, 5f));
+            Assert.True(world.RunUntil(() => ServerWorld.Match.Stage.Value == MatchStage.Ended, 5f));
+            Assert.Equal(new[] { 1, 2 }, bots.Take(2).Select(b => world.Participant(b).EliminationOrder).ToArray());
             Assert.Contains(world.Log, l => l.Contains("Ended reason=" + MatchEndReason.LastPlayerStanding + " winner=" + bots[2].Name));
             Assert.Contains(world.Log, l => l.Contains("Results mode=") && l.Contains("valid=true"));
             Assert.True(world.RunUntil(() => LobbyManager.Instance != null && LobbyManager.Instance.IsSpawned
                 && bots.All(b => b.State == SessionState.Lobby), 30f));
         }
-
     }
 }

@@ -63,6 +63,22 @@ namespace QuasaVik.Networking.Tests
         }
 
         [Fact]
+        public void AViolationMostClientsShareInOneWindowIsSuppressed()
+        {
+            var registry = new PlayerSessionRegistry();
+            var sessions = new List<PlayerSession>();
+            for (ulong id = 1; id <= 4; id++) sessions.Add(registry.Register("tok-" + id, id, "P" + id));
+            IntentGuard guard = NewGuard(registry, ViolationPolicy.CreateDefault(), out _);
+
+            for (ulong id = 1; id <= 3; id++) guard.ReportWindow(id, ViolationKind.InputStarved);
+            guard.ReportWindow(4, ViolationKind.Cooldown);
+            guard.FlushWindow(4);
+
+            Assert.Equal(0, guard.Summarize(sessions[0]).Counts[(int)ViolationKind.InputStarved]);
+            Assert.Equal(1, guard.Summarize(sessions[3]).Counts[(int)ViolationKind.Cooldown]);
+        }
+
+        [Fact]
         public void RoutingDropsFloodsAndShortPayloads()
         {
             var registry = new PlayerSessionRegistry();

@@ -447,7 +447,7 @@ namespace QuasaVik.Gameplay.Bots
                 HungerFraction = hungerFraction,
                 HasHealing = healingSlot >= 0,
                 HasFood = foodSlot >= 0,
-                HasLootTarget = loot != null && (m_Enemy == null || enemyDistance > FightPriorityRadius),
+                HasLootTarget = loot && (m_Enemy == null || enemyDistance > FightPriorityRadius),
                 HasTeammate = m_Teammate != null,
                 TeammateDistance = teammateDistance
             };
@@ -471,7 +471,7 @@ namespace QuasaVik.Gameplay.Bots
                 case BotAction.Loot:
                     // SetContainer clears m_Enemy and closes any open view, so it is only
                     // re-entered on a real target or action change.
-                    if (loot != null && (m_Container != loot || m_Action != BotAction.Loot))
+                    if (loot && (m_Container != loot || m_Action != BotAction.Loot))
                         SetContainer(loot, now);
                     break;
                 default:

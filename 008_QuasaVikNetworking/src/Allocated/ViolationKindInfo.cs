@@ -21,13 +21,13 @@ namespace QuasaVik.Networking.Allocated
                 case ViolationKind.InputBurst:
                     return ViolationKinds.RateLimit;
                 case ViolationKind.Malformed:
-                case ViolationKind.ForeignSender:
                     return ViolationKinds.PayloadRejected;
                 case ViolationKind.TickAhead:
                 case ViolationKind.EpochMismatch:
                     return ViolationKinds.BadSequence;
                 case ViolationKind.ClockFast:
                     return ViolationKinds.MovementRejected;
+                case ViolationKind.ForeignSender:
                 case ViolationKind.InvalidRequest:
                     return ViolationKinds.InvalidRequest;
                 case ViolationKind.OutOfRange:
