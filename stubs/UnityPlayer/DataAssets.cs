@@ -12,7 +12,7 @@ using UnityEngine;
 
 namespace UnityPlayer
 {
-    internal sealed class DataAssets
+    public sealed class DataAssets
     {
         private const BindingFlags InstanceFields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
         private const int MaxDepth = 10;

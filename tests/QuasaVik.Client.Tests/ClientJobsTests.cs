@@ -90,5 +90,36 @@ namespace QuasaVik.Client.Tests
             string table = UiTreeText.Print(UiInput.Find("results-table"));
             Assert.True(table.IndexOf("bob") < table.IndexOf("alice"), table);
         }
+
+        [Fact]
+        public void EveryViewFindsItsElementsInItsShippedUxml()
+        {
+            var missing = new System.Collections.Generic.List<string>();
+            Application.LogCallback log = (message, stack, type) => { if (message.Contains("not found")) missing.Add(message); };
+            Application.logMessageReceived += log;
+            try
+            {
+                using var world = new ClientWorld(null);
+                PlayerLoopDriver.Build(() =>
+                {
+                    View<LoginView>("Login");
+                    View<MainMenuView>("MainMenu");
+                    View<HubView>("Hub");
+                    View<ReconnectModal>("Reconnect");
+                    View<LobbyView>("Lobby");
+                    View<HudView>("Hud");
+                    View<InventoryView>("Inventory");
+                    View<PauseView>("Pause");
+                    View<ResultsView>("Results");
+                });
+                Frame();
+                Frame();
+            }
+            finally
+            {
+                Application.logMessageReceived -= log;
+            }
+            Assert.Empty(missing);
+        }
     }
 }

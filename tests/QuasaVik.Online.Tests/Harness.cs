@@ -30,7 +30,8 @@ namespace QuasaVik.Online.Tests
             builder.Services.AddOnlineServices();
             m_App = builder.Build();
             m_App.MapOnlineApi();
-            m_App.StartAsync().Wait();
+            // Started and stopped off this thread, whose context belongs to the engine's main thread.
+            Task.Run(() => m_App.StartAsync()).Wait();
             Url = new Uri(m_App.Urls.First());
         }
 
@@ -38,7 +39,7 @@ namespace QuasaVik.Online.Tests
 
         public T Get<T>() where T : notnull => m_App.Services.GetRequiredService<T>();
 
-        public void Dispose() => m_App.DisposeAsync().AsTask().Wait();
+        public void Dispose() => Task.Run(() => m_App.DisposeAsync().AsTask()).Wait();
     }
 
     /// <summary>A second player outside the engine: BackendClient and TokenSet as OnlineSession joins them.</summary>
@@ -59,11 +60,11 @@ namespace QuasaVik.Online.Tests
         {
             var player = new RawPlayer(backend);
             var request = new RegisterRequest { Username = name, Email = name + "@example.com", Password = "correct horse battery", SessionKind = "client" };
-            var result = player.Client.PostAnonymousAsync<RegisterRequest, AuthResponse>("/v1/auth/register", request).Result;
+            var result = OffMainThread(() => player.Client.PostAnonymousAsync<RegisterRequest, AuthResponse>("/v1/auth/register", request));
             if (result.Status == 428)
             {
                 request.Pow = PowSolver.Solve(result.Error.Details.Challenge, CancellationToken.None);
-                result = player.Client.PostAnonymousAsync<RegisterRequest, AuthResponse>("/v1/auth/register", request).Result;
+                result = OffMainThread(() => player.Client.PostAnonymousAsync<RegisterRequest, AuthResponse>("/v1/auth/register", request));
             }
             Assert.True(result.Ok, result.Error?.Code);
             player.Tokens.Adopt(result.Value.Tokens);
@@ -71,9 +72,12 @@ namespace QuasaVik.Online.Tests
             return player;
         }
 
-        public T Get<T>(string path) => Client.GetAsync<T>(path).Result.Value;
+        public T Get<T>(string path) => OffMainThread(() => Client.GetAsync<T>(path)).Value;
 
-        public ApiResult Post(string path) => Client.PostAsync<object, BackendClient.NoBody>(path, null, null).Result;
+        public ApiResult Post(string path) => OffMainThread(() => Client.PostAsync<object, BackendClient.NoBody>(path, null, null));
+
+        // This player is not on the engine's main thread, whose context the test thread carries.
+        static T OffMainThread<T>(Func<Task<T>> call) => Task.Run(call).Result;
     }
 
     /// <summary>One OnlineSession in the engine stand-in, as the Bootstrap scene holds it, pointed at the backend.</summary>

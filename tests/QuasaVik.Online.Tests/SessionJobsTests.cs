@@ -38,15 +38,18 @@ namespace QuasaVik.Online.Tests
         }
 
         [Fact]
-        public void AnExpiredAccessTokenIsRefreshedAndTheCallGoesThrough()
+        public void TheTokenPairIsRefreshedAMinuteBeforeItExpires()
         {
-            using var backend = new BackendHost("--access-token-seconds", "1");
+            using var backend = new BackendHost("--access-token-seconds", "61");
             using var player = new GamePlayer(backend.Url);
             player.SignUp("alice");
-            System.Threading.Thread.Sleep(1100);
+            var store = backend.Get<OnlineStore>();
+            int Rotations() { lock (store.Gate) return store.Sessions.Values.Single().SpentRefreshHashes.Count; }
+            Assert.Equal(0, Rotations());
+
+            player.Until(() => Rotations() == 1);
 
             Assert.True(player.Run(player.Session.LoadAccountAsync()).Ok);
-            Assert.NotEmpty(backend.Get<OnlineStore>().Sessions.Values.Single().SpentRefreshHashes);
         }
 
         [Fact]

@@ -37,8 +37,8 @@ public sealed class OnlineServices(OnlineStore store, RealtimeHub hub, Matchmake
         refusal = null;
         var header = http.Request.Headers.Authorization.ToString();
         if (!header.StartsWith("Bearer ", StringComparison.Ordinal)
-            || !Store.SessionByAccess.TryGetValue(OnlineStore.Digest(header[7..].Trim()), out var sessionId)
-            || !Store.Sessions.TryGetValue(sessionId, out var session))
+            || !Store.SessionByAccess.TryGetValue(OnlineStore.Digest(header[7..].Trim()), out var access)
+            || !Store.Sessions.TryGetValue(access.SessionId, out var session))
         {
             refusal = OnlineApi.Error(401, ErrorCodes.Unauthorized, "Sign in first.");
             return null;
@@ -48,7 +48,7 @@ public sealed class OnlineServices(OnlineStore store, RealtimeHub hub, Matchmake
             refusal = OnlineApi.Error(401, ErrorCodes.SessionRevoked, "This session has ended.");
             return null;
         }
-        if (session.AccessExpiresAt <= DateTime.UtcNow)
+        if (access.ExpiresAt <= DateTime.UtcNow)
         {
             refusal = OnlineApi.Error(401, ErrorCodes.TokenExpired, "The access token has expired.");
             return null;
@@ -100,7 +100,6 @@ public sealed class OnlineServices(OnlineStore store, RealtimeHub hub, Matchmake
             return;
         }
         session.Revoked = true;
-        Store.SessionByAccess.Remove(session.AccessHash);
         Hub.CloseSession(session.Id, reason);
     }
 
@@ -233,12 +232,15 @@ public static class OnlineApi
         services.AddSingleton<QosResponder>();
         services.AddHostedService(provider => provider.GetRequiredService<QosResponder>());
         services.AddSingleton<OnlineServices>();
+        services.AddSingleton<IdempotencyCache>();
         return services;
     }
 
     public static void MapOnlineApi(this WebApplication app)
     {
         app.UseWebSockets();
+        var idempotency = app.Services.GetRequiredService<IdempotencyCache>();
+        app.Use((http, next) => idempotency.InvokeAsync(http, next));
         var v1 = app.MapGroup("/v1");
         AuthApi.Map(v1);
         AccountApi.Map(v1);

@@ -43,7 +43,6 @@ public sealed class Session
     public string RefreshHash { get; set; } = "";
     /// <summary>Refresh tokens this session already rotated away; presenting one again is theft.</summary>
     public HashSet<string> SpentRefreshHashes { get; } = [];
-    public string AccessHash { get; set; } = "";
     public DateTime AccessExpiresAt { get; set; }
     public bool Revoked { get; set; }
     public DateTime StepUpUntil { get; set; }
@@ -92,7 +91,8 @@ public sealed class OnlineStore
     public object Gate { get; } = new();
     public Dictionary<Guid, Account> Accounts { get; } = [];
     public Dictionary<Guid, Session> Sessions { get; } = [];
-    public Dictionary<string, Guid> SessionByAccess { get; } = new(StringComparer.Ordinal);
+    /// <summary>Every access token stays good until its own expiry, even after a refresh issued the next one.</summary>
+    public Dictionary<string, (Guid SessionId, DateTime ExpiresAt)> SessionByAccess { get; } = new(StringComparer.Ordinal);
     public Dictionary<string, Guid> SessionByRefresh { get; } = new(StringComparer.Ordinal);
     public List<FriendRequest> FriendRequests { get; } = [];
     public Dictionary<Guid, Party> Parties { get; } = [];
@@ -134,11 +134,13 @@ public sealed class OnlineStore
     /// <summary>A fresh access token (and, when asked, refresh token) for the session.</summary>
     public TokenPair Issue(Session session, TimeSpan accessLifetime, bool rotateRefresh)
     {
-        SessionByAccess.Remove(session.AccessHash);
+        foreach (var expired in SessionByAccess.Where(e => e.Value.ExpiresAt < DateTime.UtcNow.AddMinutes(-5)).Select(e => e.Key).ToList())
+        {
+            SessionByAccess.Remove(expired);
+        }
         var access = NewToken();
-        session.AccessHash = Digest(access);
         session.AccessExpiresAt = DateTime.UtcNow + accessLifetime;
-        SessionByAccess[session.AccessHash] = session.Id;
+        SessionByAccess[Digest(access)] = (session.Id, session.AccessExpiresAt);
         string? refresh = null;
         if (rotateRefresh)
         {
