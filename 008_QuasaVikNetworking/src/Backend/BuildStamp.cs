@@ -6,7 +6,7 @@ using UnityEngine;
 namespace QuasaVik.Networking.Backend
 {
     /// <summary>
-    /// The X-Game-Client self-report, in one place for all senders. The build id comes from
+    /// The X-GQ-Client self-report, in one place for all senders. The build id comes from
     /// buildinfo.json beside the build's data folder, so production and local clients can
     /// be told apart from data instead of guessed at.
     /// </summary>
