@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using System.Linq;
 using QuasaVik.Contracts.Fleet;
+using QuasaVik.Core.Config;
+using QuasaVik.Core.Match;
 using QuasaVik.Networking.Allocated;
 
 namespace QuasaVik.Networking.Tests
@@ -50,6 +53,47 @@ namespace QuasaVik.Networking.Tests
             Assert.Equal(detail, check.Detail);
             Assert.Equal(ok, check.TicketKey != null && check.ReportKey != null);
             if (ok) Assert.Equal(1, check.Roster.Count);
+        }
+
+        [Fact]
+        public void ManifestSettingsKeepTheDerivedCapacityAndDropUnknownKeys()
+        {
+            MatchManifest manifest = Manifest();
+            manifest.Bots.Add(new BotEntry { BotId = Guid.NewGuid(), Name = "Rook", Difficulty = "normal" });
+            manifest.Bots.Add(new BotEntry { BotId = Guid.NewGuid(), Name = "Wren", Difficulty = "hard" });
+            manifest.Settings = new Dictionary<string, string>
+            {
+                ["maxPlayers"] = "99", ["teamSize"] = "3", ["minPlayers"] = "9", ["matchSeconds"] = "120", ["noShowPolicy"] = "playShort", ["bogus"] = "1",
+            };
+            Assert.True(ManifestValidation.Check(manifest, Allocation, 6, null, out ManifestCheck check), check.Detail);
+
+            MappedSettings mapped = ManifestSettingsMapper.Map(manifest, check.Mode, new MatchSettings());
+            Assert.Equal((3, 1, 3), (mapped.Core.maxPlayers, mapped.Core.teamSize, mapped.MinPlayers));
+            Assert.Equal(120f, mapped.Core.matchDurationSeconds);
+            Assert.Equal(NoShowPolicy.PlayShort, mapped.Core.noShowPolicy);
+            Assert.Equal(new[] { "bogus" }, mapped.Ignored);
+        }
+
+        // A roster is written member by member: team digit, h(uman) or b(ot), + connected or - not.
+        [Theory]
+        [InlineData(NoShowPolicy.FfaMinimum, 1, 2, 0, 5, "0h-,0b+", StagingVerdict.Waiting, 0, null)]
+        [InlineData(NoShowPolicy.FfaMinimum, 1, 2, 0, 5, "0h+,0b+", StagingVerdict.AllConnected, 0, null)]
+        [InlineData(NoShowPolicy.FfaMinimum, 1, 2, 0, 50, "0h-,0b+,0b+,0b+", StagingVerdict.Abort, 0, "no_quorum")]
+        [InlineData(NoShowPolicy.FfaMinimum, 1, 2, 0, 50, "0h+,0h-,0b+", StagingVerdict.Start, 2, null)]
+        [InlineData(NoShowPolicy.DropIncompleteTeams, 2, 2, 1, 50, "1h+,1h+,2h+,2h-", StagingVerdict.Start, 2, null)]
+        [InlineData(NoShowPolicy.DropIncompleteTeams, 2, 4, 2, 50, "1h+,1h+,2h+,2h-", StagingVerdict.Abort, 0, "no_quorum")]
+        [InlineData(NoShowPolicy.PlayShort, 2, 3, 2, 50, "1h+,1h+,2h+,2h-", StagingVerdict.Start, 3, null)]
+        public void StagingStartsShortOrAbortsByTheNoShowPolicy(NoShowPolicy policy, int teamSize, int minPlayers, int minTeams, double now,
+            string roster, StagingVerdict verdict, int playing, string abortReason)
+        {
+            StagingDecision decision = StagingRules.Evaluate(new StagingInput
+            {
+                Roster = roster.Split(',').Select(m => new StagingMember(m[0] - '0', m[2] == '+', m[1] == 'b')).ToList(),
+                Now = now, ReadyAt = 0, JoinDeadlineSeconds = 45, MinPlayers = minPlayers, TeamSize = teamSize, MinTeams = minTeams, Policy = policy,
+            });
+            Assert.Equal(verdict, decision.Verdict);
+            Assert.Equal(playing, decision.Playing.Count);
+            Assert.Equal(abortReason, decision.AbortReason);
         }
 
         [Fact]

@@ -420,10 +420,10 @@ public static class AccountApi
         => online.Matchmaker.Matches.Values.Where(m => m.EndedAt != null && m.Roster.Any(r => r.AccountId == accountId))
             .OrderByDescending(m => m.EndedAt);
 
-    /// <summary>Totals and per-mode lines over the account's finished matches.</summary>
+    /// <summary>Totals and per-mode lines over the account's completed matches.</summary>
     public static StatsResponse Stats(OnlineServices online, Guid accountId)
     {
-        var lines = Finished(online, accountId).Select(m => (Match: m, Result: m.Results.GetValueOrDefault(accountId) ?? new ParticipantResult())).ToList();
+        var lines = Finished(online, accountId).Where(m => m.State == MatchStates.Completed).Select(m => (Match: m, Result: m.Results.GetValueOrDefault(accountId) ?? new ParticipantResult())).ToList();
         return new StatsResponse
         {
             Total = new StatsTotal

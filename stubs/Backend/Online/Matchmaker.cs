@@ -25,7 +25,7 @@ public sealed class QueueEntry
 
 public sealed record RosterEntry(Guid AccountId, string Username, int Team);
 
-public sealed record MatchBot(string Name, string Difficulty, int Team);
+public sealed record MatchBot(Guid BotId, string Name, string Difficulty, int Team);
 
 /// <summary>One account's line of a finished match, as the match server reports it.</summary>
 public sealed class ParticipantResult
@@ -188,6 +188,8 @@ public sealed class Matchmaker
         var first = entries[0];
         var match = new MatchRecord { Mode = first.Mode, Variant = first.Variant, RegionId = first.RegionId };
         var teamSize = Math.Max(1, variant.TeamSize);
+        // Teams count from 1 in a team mode; free-for-all seats all carry team 0.
+        int TeamOf(int seat) => teamSize > 1 ? seat / teamSize + 1 : 0;
         var slot = 0;
         foreach (var entry in entries)
         {
@@ -195,11 +197,11 @@ public sealed class Matchmaker
             slot = (slot + teamSize - 1) / teamSize * teamSize;
             foreach (var member in entry.Members)
             {
-                match.Roster.Add(new RosterEntry(member, m_Store.Find(member)?.Username ?? "", slot++ / teamSize));
+                match.Roster.Add(new RosterEntry(member, m_Store.Find(member)?.Username ?? "", TeamOf(slot++)));
             }
             foreach (var bot in entry.Bots.Take(Math.Max(0, variant.MaxPlayers - match.Roster.Count - match.Bots.Count)))
             {
-                match.Bots.Add(new MatchBot(bot.Name, bot.Difficulty, slot++ / teamSize));
+                match.Bots.Add(new MatchBot(bot.BotId, bot.Name, bot.Difficulty, TeamOf(slot++)));
             }
             Queue.Remove(entry);
             m_Waits.Add((DateTime.UtcNow - entry.CreatedAt).TotalSeconds);

@@ -1,9 +1,10 @@
 // Stands in for the game's online services: the REST API under /v1 and /dev/v1 that the game's
 // online client calls, the realtime socket and the QoS responder, all computing their answers
-// from the requests and the state in OnlineStore. JSON is lowerCamelCase with nulls left out;
-// every failure is {"error":{code,message,retryAfterSeconds,details}}.
+// from the requests and the state in OnlineStore, and the fleet agent's local API. JSON is
+// lowerCamelCase with nulls left out; every failure is {"error":{code,message,retryAfterSeconds,details}}.
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using QuasaVik.Backend.Fleet;
 using QuasaVik.Contracts.Api;
 using QuasaVik.Contracts.Rules;
 
@@ -233,6 +234,7 @@ public static class OnlineApi
         services.AddHostedService(provider => provider.GetRequiredService<QosResponder>());
         services.AddSingleton<OnlineServices>();
         services.AddSingleton<IdempotencyCache>();
+        services.AddSingleton<FleetAgent>();
         return services;
     }
 
@@ -246,6 +248,7 @@ public static class OnlineApi
         AccountApi.Map(v1);
         SocialApi.Map(v1);
         MatchmakingApi.Map(v1, app.MapGroup("/dev/v1"));
+        LocalApi.Map(app);
 
         v1.Map("/realtime", async (HttpContext http, OnlineServices online) =>
         {
