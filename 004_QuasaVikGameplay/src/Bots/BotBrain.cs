@@ -239,7 +239,7 @@ namespace QuasaVik.Gameplay.Bots
             }
             if (now < m_RangedReleaseAt)
             {
-                input = new MotorInput(Vector2.zero, turnedYaw, MotorButtons.Attack);
+                input = new MotorInput(Vector2.zero, turnedYaw, MotorButtons.Use);
                 return true;
             }
             // The yaw is the exact aim, not the turned body yaw. The pitch uses the ballistic
@@ -605,7 +605,7 @@ namespace QuasaVik.Gameplay.Bots
                 FinishConsume();
                 return MotorInput.Idle(yaw);
             }
-            return new MotorInput(Vector2.zero, yaw, MotorButtons.Attack);
+            return new MotorInput(Vector2.zero, yaw, MotorButtons.Use);
         }
 
         private void EnsureSelected(int slot)
