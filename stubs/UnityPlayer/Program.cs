@@ -2,7 +2,9 @@
 // RuntimeInitializeOnLoadMethod hooks and the first scene in the engine's order, then runs frames at the target
 // frame rate until Application.Quit, and exits with its code. The command line reaches the game unchanged
 // (Environment.GetCommandLineArgs); -batchmode and -nographics switch the player to batch mode and a null
-// graphics device. SIGINT and SIGTERM quit the player the way closing it does (exit code 0).
+// graphics device. The project-wide input actions are loaded before the game starts, and each frame begins with the
+// input update. A presenting process (a client or host with graphics) shows its screen and reads its keyboard and
+// mouse through PlayerConsole. SIGINT and SIGTERM quit the player the way closing it does (exit code 0).
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -10,8 +12,10 @@ using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
+using QuasaVik.Client.Presentation;
 using QuasaVik.Networking;
 using UnityEngine;
+using UnityEngine.InputSystem;
 
 namespace UnityPlayer
 {
@@ -33,21 +37,26 @@ namespace UnityPlayer
             using PosixSignalRegistration sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, OnQuitSignal);
 
             List<Assembly> assemblies = LoadAssemblies();
+            string inputActions = Path.Combine(AppContext.BaseDirectory, "Input", "QuasaVik.inputactions");
+            InputSystem.actions = InputActionAsset.FromJson(File.ReadAllText(inputActions));
             Scenes.Register(new DataAssets(dataFolder, assemblies));
             PlayerLoopDriver.StartUp(assemblies, SceneNames.Bootstrap);
-            RunFrames();
+            RunFrames(ClientContext.ShouldPresent ? new PlayerConsole() : null);
             PlayerLoopDriver.Shutdown();
             return PlayerLoopDriver.ExitCode;
         }
 
-        private static void RunFrames()
+        private static void RunFrames(PlayerConsole console)
         {
             var clock = Stopwatch.StartNew();
             double last = 0d;
             while (!PlayerLoopDriver.QuitRequested)
             {
                 double now = clock.Elapsed.TotalSeconds;
+                console?.RunCommands(now);
+                InputSystem.Update();
                 PlayerLoopDriver.Frame((float)(now - last));
+                console?.PrintIfChanged(now);
                 last = now;
                 if (s_QuitSignalled)
                 {

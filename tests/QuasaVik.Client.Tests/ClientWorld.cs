@@ -14,6 +14,7 @@ using QuasaVik.Contracts.Api;
 using QuasaVik.Online;
 using UnityEngine;
 using UnityEngine.UIElements;
+using UnityPlayer;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -58,7 +59,7 @@ namespace QuasaVik.Client.Tests
 
     /// <summary>
     /// The client's Bootstrap scene as the player builds it: OnlineSession pointed at the backend, and the
-    /// sign-in and hub views, each a UIDocument with its shipped UXML. Frames run by hand.
+    /// main menu, sign-in, hub and reconnect views, each a UIDocument with its shipped UXML. Frames run by hand.
     /// </summary>
     sealed class ClientWorld : IDisposable
     {
@@ -73,10 +74,9 @@ namespace QuasaVik.Client.Tests
             PlayerLoopDriver.Build(() =>
             {
                 if (backend == null) return;
-                Session = new GameObject("Bootstrap").AddComponent<OnlineSession>();
-                JsonUtility.FromJsonOverwrite("{\"backendSettings\":{\"developmentUrl\":\"" + backend + "\"}}", Session);
-                View<LoginView>("Login");
-                View<HubView>("Hub");
+                var settings = ScriptableObject.CreateInstance<BackendSettings>();
+                JsonUtility.FromJsonOverwrite("{\"developmentUrl\":\"" + backend + "\"}", settings);
+                Session = ClientScenes.BuildBootstrap(settings);
             });
             Frame();
             Session?.ActivateDevOnline();
@@ -84,12 +84,7 @@ namespace QuasaVik.Client.Tests
 
         public OnlineSession Session { get; private set; }
 
-        public static T View<T>(string uxml) where T : UiDocumentView
-        {
-            var go = new GameObject(uxml);
-            go.AddComponent<UIDocument>().visualTreeAsset = VisualTreeAsset.Load(Path.Combine(AppContext.BaseDirectory, "UI", "Uxml", uxml + ".uxml"));
-            return go.AddComponent<T>();
-        }
+        public static T View<T>(string uxml) where T : UiDocumentView => ClientScenes.View<T>(uxml);
 
         public static void Frame() => PlayerLoopDriver.Frame(0.02f);
 

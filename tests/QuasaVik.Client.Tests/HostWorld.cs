@@ -15,8 +15,8 @@ using UnityPlayer;
 namespace QuasaVik.Client.Tests
 {
     /// <summary>
-    /// A host (-mode host): the player's data assets, scenes and network prefabs, the lobby, HUD and
-    /// inventory views and the camera rig kept across scenes, and one server bot so the match can start.
+    /// A host (-mode host): the player's data assets, scenes, views and network prefabs, and one server
+    /// bot so the match can start.
     /// Frames run by hand.
     /// </summary>
     sealed class HostWorld : IDisposable
@@ -38,19 +38,8 @@ namespace QuasaVik.Client.Tests
             match.lobbyAllReadyCountdownSeconds = 1f;
             match.preGameCountdownSeconds = 1f;
 
-            // The player's Bootstrap, Lobby and match scenes and network prefabs, with the client's views
-            // and camera kept across them.
+            // The player's Bootstrap, Lobby and match scenes, their views and the network prefabs.
             Scenes.Register(data);
-            PlayerLoopDriver.Build(() =>
-            {
-                UnityEngine.Object.DontDestroyOnLoad(ClientWorld.View<LobbyView>("Lobby").gameObject);
-                UnityEngine.Object.DontDestroyOnLoad(ClientWorld.View<HudView>("Hud").gameObject);
-                UnityEngine.Object.DontDestroyOnLoad(ClientWorld.View<InventoryView>("Inventory").gameObject);
-                var camera = new GameObject("Camera");
-                camera.AddComponent<Camera>();
-                camera.AddComponent<ThirdPersonCameraRig>();
-                UnityEngine.Object.DontDestroyOnLoad(camera);
-            });
             PlayerLoopDriver.LoadFirstScene(SceneNames.Bootstrap);
             Frame();
             Assert.True(GameNetworkBootstrap.Instance.StartHost("alice"));
