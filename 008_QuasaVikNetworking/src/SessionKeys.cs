@@ -1,6 +1,6 @@
-using System;
 using System.Security.Cryptography;
 using System.Text;
+using QuasaVik.Contracts;
 
 namespace QuasaVik.Networking
 {
@@ -16,7 +16,7 @@ namespace QuasaVik.Networking
             using (var sha = SHA256.Create())
             {
                 byte[] digest = sha.ComputeHash(Encoding.UTF8.GetBytes(token ?? string.Empty));
-                return BitConverter.ToString(digest).Replace("-", string.Empty).ToLowerInvariant();
+                return Bytes.ToHex(digest);
             }
         }
 

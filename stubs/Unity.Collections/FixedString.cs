@@ -88,7 +88,6 @@ namespace Unity.Collections
 
         public int Capacity => 29;
         public int Length { get => m_Length; set => m_Length = (ushort)Math.Clamp(value, 0, Capacity); }
-        public bool IsEmpty => m_Length == 0;
         public byte this[int index] { get => m_Bytes[index]; set => m_Bytes[index] = value; }
 
         public CopyError CopyFromTruncated(string source)
@@ -118,7 +117,6 @@ namespace Unity.Collections
 
         public int Capacity => 61;
         public int Length { get => m_Length; set => m_Length = (ushort)Math.Clamp(value, 0, Capacity); }
-        public bool IsEmpty => m_Length == 0;
         public byte this[int index] { get => m_Bytes[index]; set => m_Bytes[index] = value; }
 
         public CopyError CopyFromTruncated(string source)
@@ -147,7 +145,6 @@ namespace Unity.Collections
 
         public int Capacity => 125;
         public int Length { get => m_Length; set => m_Length = (ushort)Math.Clamp(value, 0, Capacity); }
-        public bool IsEmpty => m_Length == 0;
         public byte this[int index] { get => m_Bytes[index]; set => m_Bytes[index] = value; }
 
         public CopyError CopyFromTruncated(string source)

@@ -21,7 +21,7 @@ namespace Unity.Collections
         ClearMemory
     }
 
-    public struct NativeArray<T> : IDisposable, IEnumerable<T>, IEquatable<NativeArray<T>> where T : struct
+    public struct NativeArray<T> where T : struct
     {
         private T[] m_Items;
 
@@ -30,7 +30,6 @@ namespace Unity.Collections
             m_Items = new T[length];
         }
 
-        public bool IsCreated => m_Items != null;
         public int Length => m_Items == null ? 0 : m_Items.Length;
 
         public T this[int index]
@@ -38,14 +37,6 @@ namespace Unity.Collections
             get => m_Items[index];
             set => m_Items[index] = value;
         }
-
-        public void Dispose() => m_Items = null;
-
-        public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)(m_Items ?? Array.Empty<T>())).GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-        public bool Equals(NativeArray<T> other) => ReferenceEquals(m_Items, other.m_Items);
-        public override bool Equals(object obj) => obj is NativeArray<T> other && Equals(other);
-        public override int GetHashCode() => m_Items == null ? 0 : m_Items.GetHashCode();
     }
 
     public struct NativeList<T> : IDisposable, IEnumerable<T> where T : unmanaged
@@ -59,12 +50,6 @@ namespace Unity.Collections
 
         public bool IsCreated => m_Items != null;
         public int Length => m_Items.Count;
-
-        public T this[int index]
-        {
-            get => m_Items[index];
-            set => m_Items[index] = value;
-        }
 
         public void Add(in T value) => m_Items.Add(value);
         public void Clear() => m_Items.Clear();

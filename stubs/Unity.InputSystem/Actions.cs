@@ -175,7 +175,6 @@ namespace UnityEngine.InputSystem
     {
         internal readonly List<InputBinding> m_Bindings = new List<InputBinding>();
         object m_Value;
-        float m_Magnitude;
         bool m_Pressed;
         int m_PressedInUpdate = -1;
 
@@ -229,7 +228,6 @@ namespace UnityEngine.InputSystem
                 }
             }
             m_Value = best;
-            m_Magnitude = bestMagnitude;
             activeControl = bestControl;
             bool pressed = bestMagnitude >= InputSystem.k_PressPoint;
             if (pressed && !m_Pressed) m_PressedInUpdate = InputSystem.s_UpdateCount;

@@ -93,19 +93,17 @@ namespace UnityEngine.InputSystem
     {
         internal Pointer()
         {
-            delta = new Vector2Control(this, "delta", true);
+            delta = new Vector2Control(this, "delta");
         }
 
         public Vector2Control delta { get; }
-
-        internal Vector2 position { get; set; }
     }
 
     public class Mouse : Pointer
     {
         internal Mouse()
         {
-            scroll = new Vector2Control(this, "scroll", true);
+            scroll = new Vector2Control(this, "scroll");
             Control("delta");
             Control("scroll");
         }
@@ -153,7 +151,6 @@ namespace UnityEngine.InputSystem.Controls
     {
         float m_Value;
         int m_PressedInUpdate = -1;
-        int m_ReleasedInUpdate = -1;
 
         internal ButtonControl(InputDevice device, string name) : base(device, name)
         {
@@ -161,7 +158,6 @@ namespace UnityEngine.InputSystem.Controls
 
         public bool isPressed => m_Value >= InputSystem.k_PressPoint;
         public bool wasPressedThisFrame => m_PressedInUpdate == InputSystem.s_UpdateCount;
-        internal bool wasReleasedThisFrame => m_ReleasedInUpdate == InputSystem.s_UpdateCount;
 
         public override float ReadValue() => m_Value;
 
@@ -172,7 +168,6 @@ namespace UnityEngine.InputSystem.Controls
             bool was = isPressed;
             m_Value = down ? 1f : 0f;
             if (!was && down) m_PressedInUpdate = InputSystem.s_UpdateCount;
-            if (was && !down) m_ReleasedInUpdate = InputSystem.s_UpdateCount;
         }
     }
 
@@ -185,12 +180,10 @@ namespace UnityEngine.InputSystem.Controls
 
     public class Vector2Control : InputControl<Vector2>
     {
-        readonly bool m_ResetEachUpdate;
         Vector2 m_Value;
 
-        internal Vector2Control(InputDevice device, string name, bool resetEachUpdate) : base(device, name)
+        internal Vector2Control(InputDevice device, string name) : base(device, name)
         {
-            m_ResetEachUpdate = resetEachUpdate;
         }
 
         public override Vector2 ReadValue() => m_Value;
@@ -200,9 +193,6 @@ namespace UnityEngine.InputSystem.Controls
         // Deltas (mouse motion, scroll) add up within an update and start from zero in the next.
         internal void Add(Vector2 amount) => m_Value += amount;
 
-        internal override void BeginUpdate()
-        {
-            if (m_ResetEachUpdate) m_Value = Vector2.zero;
-        }
+        internal override void BeginUpdate() => m_Value = Vector2.zero;
     }
 }

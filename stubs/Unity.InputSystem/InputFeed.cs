@@ -18,9 +18,6 @@ namespace UnityEngine.InputSystem
         // Mouse motion (pixels) delivered as the mouse delta of the next update.
         public static void MoveMouse(Vector2 delta) => InputSystem.Queue(0, () => Mouse.current.delta.Add(delta));
 
-        // Wheel motion delivered as the mouse scroll of the next update.
-        public static void Scroll(Vector2 delta) => InputSystem.Queue(0, () => Mouse.current.scroll.Add(delta));
-
         static bool Set(string path, bool down, int updatesLater)
         {
             if (!(ControlPaths.Resolve(path) is ButtonControl button)) return false;

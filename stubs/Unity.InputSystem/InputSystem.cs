@@ -134,7 +134,7 @@ namespace UnityEngine.InputSystem.LowLevel
         }
     }
 
-    // The whole mouse: position and the buttons given are down.
+    // The whole mouse: the buttons given are down, the others up.
     public struct MouseState : IInputStateTypeInfo
     {
         public Vector2 position;
@@ -150,7 +150,6 @@ namespace UnityEngine.InputSystem.LowLevel
 
         internal void ApplyTo(Mouse mouse)
         {
-            mouse.position = position;
             ((ButtonControl)mouse.Control("leftButton")).Set((m_Buttons & 1) != 0);
             ((ButtonControl)mouse.Control("rightButton")).Set((m_Buttons & 2) != 0);
             ((ButtonControl)mouse.Control("middleButton")).Set((m_Buttons & 4) != 0);

@@ -79,12 +79,6 @@ namespace Unity.Netcode
             }
         }
 
-        /// <summary> A message that arrived from `sender` (the transport's receive path). </summary>
-        internal void Receive(ulong sender, string name, byte[] payload)
-        {
-            m_Incoming.Add(new Message { Name = name, Sender = sender, Payload = payload });
-        }
-
         /// <summary> Hands every message received before this frame to its handler. </summary>
         internal void ProcessIncoming()
         {

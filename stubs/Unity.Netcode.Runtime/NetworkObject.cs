@@ -23,7 +23,6 @@ namespace Unity.Netcode
         public bool IsSpawned { get; private set; }
         public ulong NetworkObjectId { get; private set; }
         public ulong OwnerClientId { get; private set; }
-        public bool IsPlayerObject { get; private set; }
         public bool IsOwner => NetworkManager != null && OwnerClientId == NetworkManager.LocalClientId;
 
         internal NetworkBehaviour[] Behaviours
@@ -47,7 +46,6 @@ namespace Unity.Netcode
         }
 
         public void Spawn(bool destroyWithScene = false) => SpawnInternal(NetworkManager.ServerClientId, false);
-        public void SpawnWithOwnership(ulong clientId, bool destroyWithScene = false) => SpawnInternal(clientId, false);
         public void SpawnAsPlayerObject(ulong clientId, bool destroyWithScene = false) => SpawnInternal(clientId, true);
 
         private void SpawnInternal(ulong ownerClientId, bool playerObject)
@@ -69,12 +67,11 @@ namespace Unity.Netcode
         }
 
         /// <summary> Called by the spawn manager once the object is registered. </summary>
-        internal void OnSpawned(NetworkManager nm, ulong id, ulong ownerClientId, bool playerObject)
+        internal void OnSpawned(NetworkManager nm, ulong id, ulong ownerClientId)
         {
             m_NetworkManager = nm;
             NetworkObjectId = id;
             OwnerClientId = ownerClientId;
-            IsPlayerObject = playerObject;
             IsSpawned = true;
             m_Behaviours = null;
             foreach (NetworkBehaviour behaviour in Behaviours)
@@ -97,7 +94,6 @@ namespace Unity.Netcode
                 }
             }
             IsSpawned = false;
-            IsPlayerObject = false;
             Observers.Clear();
         }
 

@@ -32,11 +32,6 @@ namespace Unity.Netcode
     public class SceneEvent
     {
         public SceneEventType SceneEventType;
-        public string SceneName;
-        public LoadSceneMode LoadSceneMode;
-        public ulong ClientId;
-        public List<ulong> ClientsThatCompleted;
-        public List<ulong> ClientsThatTimedOut;
     }
 
     public class NetworkSceneManager
@@ -75,7 +70,7 @@ namespace Unity.Netcode
             m_Mode = loadSceneMode;
             m_Loaded = false;
             m_Deadline = Time.unscaledTimeAsDouble + m_NetworkManager.NetworkConfig.LoadSceneTimeOut;
-            Raise(new SceneEvent { SceneEventType = SceneEventType.Load, SceneName = sceneName, LoadSceneMode = loadSceneMode });
+            Raise(new SceneEvent { SceneEventType = SceneEventType.Load });
             EngineSceneManager.LoadScene(sceneName, loadSceneMode);
             return SceneEventProgressStatus.Started;
         }
@@ -116,16 +111,9 @@ namespace Unity.Netcode
             var timedOut = new List<ulong>();
             foreach (ulong clientId in completed)
             {
-                Raise(new SceneEvent { SceneEventType = SceneEventType.LoadComplete, SceneName = sceneName, LoadSceneMode = m_Mode, ClientId = clientId });
+                Raise(new SceneEvent { SceneEventType = SceneEventType.LoadComplete });
             }
-            Raise(new SceneEvent
-            {
-                SceneEventType = SceneEventType.LoadEventCompleted,
-                SceneName = sceneName,
-                LoadSceneMode = m_Mode,
-                ClientsThatCompleted = completed,
-                ClientsThatTimedOut = timedOut
-            });
+            Raise(new SceneEvent { SceneEventType = SceneEventType.LoadEventCompleted });
             if (OnLoadEventCompleted != null)
             {
                 foreach (OnEventCompletedDelegateHandler handler in OnLoadEventCompleted.GetInvocationList())

@@ -37,7 +37,7 @@ namespace Unity.Netcode
                     networkObject.Observers.Add(clientId);
                 }
             }
-            networkObject.OnSpawned(m_NetworkManager, id, ownerClientId, playerObject);
+            networkObject.OnSpawned(m_NetworkManager, id, ownerClientId);
         }
 
         internal void Despawn(NetworkObject networkObject, bool destroy)

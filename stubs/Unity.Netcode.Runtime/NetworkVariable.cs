@@ -25,7 +25,6 @@ namespace Unity.Netcode
 
     public abstract class NetworkVariableBase : IDisposable
     {
-        public readonly NetworkVariableReadPermission ReadPerm;
         public readonly NetworkVariableWritePermission WritePerm;
 
         private NetworkBehaviour m_Behaviour;
@@ -34,7 +33,6 @@ namespace Unity.Netcode
         protected NetworkVariableBase(NetworkVariableReadPermission readPerm = NetworkVariableReadPermission.Everyone,
             NetworkVariableWritePermission writePerm = NetworkVariableWritePermission.Server)
         {
-            ReadPerm = readPerm;
             WritePerm = writePerm;
         }
 
@@ -44,10 +42,6 @@ namespace Unity.Netcode
         public virtual void SetDirty(bool isDirty) => m_IsDirty = isDirty;
         public virtual void ResetDirty() => m_IsDirty = false;
         public virtual bool IsDirty() => m_IsDirty;
-
-        public bool CanClientRead(ulong clientId) =>
-            ReadPerm == NetworkVariableReadPermission.Everyone || clientId == NetworkManager.ServerClientId
-            || (m_Behaviour != null && clientId == m_Behaviour.OwnerClientId);
 
         /// <summary> Before spawn anyone may write; after, the server or (Owner permission) the owner. </summary>
         protected void CheckWrite()

@@ -2,8 +2,8 @@
 // RpcTarget, BaseRpcTarget, RpcParams). Netcode rewrites an [Rpc] method's calls into sends; without that
 // rewrite a call runs the method's body where it is called. Every RPC of the game goes from the server to
 // clients and its body first returns on the server, which is what the server or host of one process does
-// with its own copy, so the call is complete as it stands. The target travels in RpcParams for a future
-// transport; the receiving side's sender is this process's own id (the server).
+// with its own copy, so the call is complete as it stands; the receiving side's sender is this process's
+// own id (the server).
 using System;
 using System.Collections.Generic;
 using Unity.Collections;
@@ -53,22 +53,17 @@ namespace Unity.Netcode
     /// <summary> The clients an RPC goes to. </summary>
     public class BaseRpcTarget
     {
-        internal readonly ulong[] ClientIds;
-
-        internal BaseRpcTarget(ulong[] clientIds)
-        {
-            ClientIds = clientIds;
-        }
+        internal static readonly BaseRpcTarget Instance = new BaseRpcTarget();
     }
 
     public class RpcTarget
     {
         internal static readonly RpcTarget Instance = new RpcTarget();
 
-        public BaseRpcTarget Single(ulong clientId, RpcTargetUse use) => new BaseRpcTarget(new[] { clientId });
-        public BaseRpcTarget Group(ulong[] clientIds, RpcTargetUse use) => new BaseRpcTarget((ulong[])clientIds.Clone());
-        public BaseRpcTarget Group(NativeList<ulong> clientIds, RpcTargetUse use) => Group<NativeList<ulong>>(clientIds, use);
-        public BaseRpcTarget Group<T>(T clientIds, RpcTargetUse use) where T : IEnumerable<ulong> => new BaseRpcTarget(new List<ulong>(clientIds).ToArray());
+        public BaseRpcTarget Single(ulong clientId, RpcTargetUse use) => BaseRpcTarget.Instance;
+        public BaseRpcTarget Group(ulong[] clientIds, RpcTargetUse use) => BaseRpcTarget.Instance;
+        public BaseRpcTarget Group(NativeList<ulong> clientIds, RpcTargetUse use) => BaseRpcTarget.Instance;
+        public BaseRpcTarget Group<T>(T clientIds, RpcTargetUse use) where T : IEnumerable<ulong> => BaseRpcTarget.Instance;
     }
 
     public struct RpcReceiveParams
@@ -78,7 +73,6 @@ namespace Unity.Netcode
 
     public struct RpcParams
     {
-        internal BaseRpcTarget Target;
         public RpcReceiveParams Receive;
 
         public static implicit operator RpcParams(BaseRpcTarget target)
@@ -86,7 +80,6 @@ namespace Unity.Netcode
             NetworkManager nm = NetworkManager.Singleton;
             return new RpcParams
             {
-                Target = target,
                 Receive = new RpcReceiveParams { SenderClientId = nm != null ? nm.LocalClientId : NetworkManager.ServerClientId }
             };
         }

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.CharacterController: an upright capsule moved by Move with collision sliding against the
-// collision world, reporting CollisionFlags (Below = standing on something) and isGrounded.
+// collision world, reporting CollisionFlags (Below = standing on something).
 using System;
 
 namespace UnityEngine
@@ -22,7 +22,6 @@ namespace UnityEngine
         float m_StepOffset = 0.3f;
         float m_SkinWidth = 0.08f;
         float m_MinMoveDistance = 0.001f;
-        [NonSerialized] CollisionFlags m_Flags;
 
         public Vector3 center { get => m_Center; set => m_Center = value; }
         public float radius { get => m_Radius; set => m_Radius = value; }
@@ -31,8 +30,6 @@ namespace UnityEngine
         public float stepOffset { get => m_StepOffset; set => m_StepOffset = value; }
         public float skinWidth { get => m_SkinWidth; set => m_SkinWidth = value; }
         public float minMoveDistance { get => m_MinMoveDistance; set => m_MinMoveDistance = value; }
-        public CollisionFlags collisionFlags => m_Flags;
-        public bool isGrounded => (m_Flags & CollisionFlags.Below) != 0;
 
         internal override bool HasShape => true;
 
@@ -70,13 +67,13 @@ namespace UnityEngine
         // the step loses its part into those surfaces, so the capsule slides along them.
         public CollisionFlags Move(Vector3 motion)
         {
-            if (!IsLive || motion.magnitude < m_MinMoveDistance) return m_Flags = CollisionFlags.None;
+            if (!IsLive || motion.magnitude < m_MinMoveDistance) return CollisionFlags.None;
             CollisionFlags flags = CollisionFlags.None;
             Vector3 position = transform.position;
             position = Sweep(position, new Vector3(motion.x, 0f, motion.z), true, ref flags);
             position = Sweep(position, new Vector3(0f, motion.y, 0f), false, ref flags);
             transform.position = position;
-            return m_Flags = flags;
+            return flags;
         }
 
         Vector3 Sweep(Vector3 position, Vector3 motion, bool horizontal, ref CollisionFlags flags)

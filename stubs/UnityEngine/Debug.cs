@@ -31,7 +31,6 @@ namespace UnityEngine
     public interface ILogger : ILogHandler
     {
         ILogHandler logHandler { get; set; }
-        bool logEnabled { get; set; }
         void Log(LogType logType, object message);
         void Log(LogType logType, object message, Object context);
     }
@@ -41,11 +40,9 @@ namespace UnityEngine
         public Logger(ILogHandler logHandler)
         {
             this.logHandler = logHandler;
-            logEnabled = true;
         }
 
         public ILogHandler logHandler { get; set; }
-        public bool logEnabled { get; set; }
 
         static string GetString(object message) =>
             message == null ? "Null" : message is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : message.ToString();
@@ -54,17 +51,17 @@ namespace UnityEngine
 
         public void Log(LogType logType, object message, Object context)
         {
-            if (logEnabled) logHandler.LogFormat(logType, context, "{0}", GetString(message));
+            logHandler.LogFormat(logType, context, "{0}", GetString(message));
         }
 
         public void LogFormat(LogType logType, Object context, string format, params object[] args)
         {
-            if (logEnabled) logHandler.LogFormat(logType, context, format, args);
+            logHandler.LogFormat(logType, context, format, args);
         }
 
         public void LogException(Exception exception, Object context)
         {
-            if (logEnabled) logHandler.LogException(exception, context);
+            logHandler.LogException(exception, context);
         }
     }
 

@@ -1,7 +1,6 @@
 // Stand-in for UnityEngine's GameObject/Component model: GameObject, Component, Behaviour, MonoBehaviour.
 // AddComponent runs Awake then OnEnable at once when the object is active; SetActive and enabled raise OnEnable/OnDisable.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using UnityEngine.SceneManagement;
 
@@ -9,12 +8,8 @@ namespace UnityEngine
 {
     public enum PrimitiveType
     {
-        Sphere = 0,
         Capsule = 1,
-        Cylinder = 2,
         Cube = 3,
-        Plane = 4,
-        Quad = 5,
     }
 
     public sealed class GameObject : Object
@@ -181,9 +176,6 @@ namespace UnityEngine
             go.AddComponent<MeshRenderer>();
             switch (type)
             {
-                case PrimitiveType.Sphere:
-                    go.AddComponent<SphereCollider>();
-                    break;
                 case PrimitiveType.Capsule:
                     go.AddComponent<CapsuleCollider>();
                     break;

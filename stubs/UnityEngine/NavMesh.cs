@@ -1,13 +1,11 @@
 // Stand-in for UnityEngine.AI's NavMesh: the whole world is walkable; positions are sampled onto the ground below
 // (or kept where there is none) and paths are straight lines.
-using UnityEngine;
 
 namespace UnityEngine.AI
 {
     public enum NavMeshPathStatus
     {
         PathComplete = 0,
-        PathPartial = 1,
         PathInvalid = 2,
     }
 

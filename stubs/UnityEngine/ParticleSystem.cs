@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.ParticleSystem: play state, start colour and emit counts are kept; no particles are simulated.
+// Stand-in for UnityEngine.ParticleSystem: the start colour is kept; no particles are simulated.
 using System;
 
 namespace UnityEngine
@@ -12,40 +12,14 @@ namespace UnityEngine
 
     public sealed class ParticleSystem : Component
     {
-        [NonSerialized] bool m_Playing;
-        [NonSerialized] int m_Emitted;
         MinMaxGradient m_StartColor = new MinMaxGradient(Color.white);
 
         public MainModule main => new MainModule(this);
 
-        public void Play(bool withChildren)
-        {
-            m_Playing = true;
-            if (withChildren) ForChildren(p => p.Play(false));
-        }
-
-        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
-        {
-            m_Playing = false;
-            if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) m_Emitted = 0;
-            if (withChildren) ForChildren(p => p.Stop(false, stopBehavior));
-        }
-
-        public void Clear(bool withChildren)
-        {
-            m_Emitted = 0;
-            if (withChildren) ForChildren(p => p.Clear(false));
-        }
-
-        public void Emit(EmitParams emitParams, int count) => m_Emitted += Math.Max(0, count);
-
-        void ForChildren(Action<ParticleSystem> action)
-        {
-            foreach (ParticleSystem p in GetComponentsInChildren<ParticleSystem>(true))
-            {
-                if (p != this) action(p);
-            }
-        }
+        public void Play(bool withChildren) { }
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) { }
+        public void Clear(bool withChildren) { }
+        public void Emit(EmitParams emitParams, int count) { }
 
         public struct MainModule
         {

@@ -3,7 +3,6 @@
 // "Main Thread" (frame CPU time, ns) and "GC Allocated In Frame" (bytes).
 using System;
 using System.Collections.Generic;
-using Unity.Profiling;
 using Unity.Profiling.LowLevel.Unsafe;
 
 namespace UnityEngine.Profiling
@@ -44,11 +43,8 @@ namespace Unity.Profiling
     {
         None = 0,
         StartImmediately = 1,
-        KeepAliveDuringDomainReload = 2,
-        CollectOnlyOnCurrentThread = 4,
         WrapAroundWhenCapacityReached = 8,
         SumAllSamplesInFrame = 16,
-        GpuRecorder = 64,
         Default = 24,
     }
 

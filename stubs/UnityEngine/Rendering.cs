@@ -328,16 +328,14 @@ namespace UnityEngine.Rendering
     // Records nothing (no pipeline states exist without a device); warm-up completes at once.
     public sealed class GraphicsStateCollection : Object
     {
-        bool m_Tracing;
-
         public GraphicsDeviceType graphicsDeviceType => SystemInfo.graphicsDeviceType;
         public int totalGraphicsStateCount => 0;
         public int variantCount => 0;
         public int completedWarmupCount { get; private set; }
         public bool isWarmedUp { get; private set; }
 
-        public bool BeginTrace() => m_Tracing = true;
-        public void EndTrace() => m_Tracing = false;
+        public bool BeginTrace() => true;
+        public void EndTrace() { }
 
         public bool SaveToFile(string filePath)
         {

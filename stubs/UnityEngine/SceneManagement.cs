@@ -114,8 +114,6 @@ namespace UnityEngine.SceneManagement
             s_Active = null;
         }
 
-        internal static bool HasPending => s_Pending.Count > 0;
-
         public static Scene GetActiveScene() => new Scene(s_Active ?? Placeholder(string.Empty));
 
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);

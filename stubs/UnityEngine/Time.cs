@@ -11,7 +11,6 @@ namespace UnityEngine
         static float s_DeltaTime;
         static float s_UnscaledDeltaTime;
         static int s_FrameCount;
-        static float s_TimeScale = 1f;
         const float k_MaximumDeltaTime = 1f / 3f;
 
         public static float time => (float)s_Time;
@@ -23,12 +22,6 @@ namespace UnityEngine
         public static double realtimeSinceStartupAsDouble => s_Clock.Elapsed.TotalSeconds;
         public static int frameCount => s_FrameCount;
 
-        public static float timeScale
-        {
-            get => s_TimeScale;
-            set => s_TimeScale = value < 0f ? 0f : value;
-        }
-
         // Starts a new frame that lasted unscaledDelta seconds.
         internal static void Advance(float unscaledDelta)
         {
@@ -36,7 +29,7 @@ namespace UnityEngine
             s_FrameCount++;
             s_UnscaledDeltaTime = unscaledDelta;
             s_UnscaledTime += unscaledDelta;
-            s_DeltaTime = System.Math.Min(unscaledDelta, k_MaximumDeltaTime) * s_TimeScale;
+            s_DeltaTime = System.Math.Min(unscaledDelta, k_MaximumDeltaTime);
             s_Time += s_DeltaTime;
         }
     }

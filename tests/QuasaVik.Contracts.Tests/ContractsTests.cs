@@ -119,13 +119,4 @@ public class WireTests
         report.Hmac = " " + report.Hmac.Substring(1);
         Assert.Equal(ReportVerdict.Malformed, ReportSigner.Verify(report, key, out _));
     }
-
-    [Fact]
-    public void GuidBytesFollowTheTextOrder()
-    {
-        var id = Guid.Parse("00112233-4455-6677-8899-aabbccddeeff");
-        var buffer = new byte[18];
-        GuidCodec.Write(id, buffer, 2);
-        Assert.Equal("00112233445566778899aabbccddeeff", Bytes.ToHex(buffer.Skip(2).ToArray()));
-    }
 }

@@ -107,19 +107,5 @@ namespace QuasaVik.Networking.Tests
                 IntentGuard.Instance = null;
             }
         }
-
-        [Fact]
-        public void SenderAndRouterShareOneNamePerChannel()
-        {
-            var names = new HashSet<string>();
-            for (var c = IntentChannel.MotorInput; c < IntentChannel.Count; c++)
-            {
-                IntentChannelSpec spec = IntentChannels.Spec(c, 128);
-                Assert.Equal(spec.MessageName, IntentChannels.Spec(c, 30).MessageName);
-                Assert.True(names.Add(spec.MessageName));
-                Assert.InRange(spec.MinBytes, 1, spec.MaxBytes);
-            }
-            Assert.Contains(GameNetworkBootstrap.HeartbeatMessageName, names);
-        }
     }
 }

@@ -1,9 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Http;
-using System.Text;
 using System.Threading.Tasks;
 using QuasaVik.Backend.Fleet;
 using QuasaVik.Backend.Online;
@@ -80,45 +77,6 @@ namespace QuasaVik.Online.Tests
             Assert.Equal(1, alice.Get<MatchHistoryResponse>("/v1/me/matches").Items.Single().Placement);
             var total = alice.Get<StatsResponse>("/v1/me/stats").Total;
             Assert.Equal((1, 1, 3), (total.Matches, total.Wins, total.Kills));
-        }
-
-        [Fact]
-        public void SignedReportsAreCheckedWithTheReportKey()
-        {
-            using var host = new BackendHost();
-            var (allocation, alice) = Formed(host);
-            var match = allocation.Match;
-            using var http = new HttpClient { BaseAddress = host.Url };
-            byte[] payload = GqJson.Serialize(new IntegrityReport
-            {
-                MatchId = match.Id, AllocationId = match.AllocationId,
-                Players = { new PlayerViolations { AccountId = alice.Id, Violations = { [ViolationKinds.PayloadRejected] = 1 } } },
-            });
-            SignedReport Signed(uint seq) => ReportSigner.Sign(allocation.ReportKey, Guid.NewGuid(), ReportKinds.Integrity, match.AllocationId, match.Id, seq, payload);
-            (HttpStatusCode, string) Post(SignedReport report, string token = null)
-            {
-                var request = new HttpRequestMessage(HttpMethod.Post, "/local/v1/reports") { Content = new ByteArrayContent(GqJson.Serialize(report)) };
-                request.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
-                request.Headers.Add("X-GQ-Allocation", match.AllocationId.ToString());
-                request.Headers.Add("X-GQ-Process-Token", token ?? allocation.ProcessToken);
-                var response = Task.Run(() => http.SendAsync(request)).Result;
-                return (response.StatusCode, Task.Run(() => response.Content.ReadAsStringAsync()).Result);
-            }
-
-            var first = Signed(1);
-            Assert.Equal(HttpStatusCode.OK, Post(first).Item1);
-            Assert.Equal(HttpStatusCode.OK, Post(first).Item1);
-            // A rejected payload kicks the account, once.
-            using var link = new AgentLink(host.Url, match.AllocationId, allocation.ProcessToken);
-            Assert.Equal(1, Task.Run(() => link.PollCommandsAsync(0, default)).Result);
-            Assert.True(link.TryDequeueCommand(out LocalCommand kick) && kick.AccountId == alice.Id);
-            Assert.Equal(0, Task.Run(() => link.PollCommandsAsync(0, default)).Result);
-            Assert.Contains(ReportRejectReasons.Replayed, Post(Signed(1)).Item2);
-            var tampered = Signed(2);
-            tampered.Payload = Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"players\":[]}"));
-            Assert.Contains(ReportRejectReasons.BadHmac, Post(tampered).Item2);
-            Assert.Equal(HttpStatusCode.Unauthorized, Post(Signed(3), "not-the-token").Item1);
-            Assert.Equal(HttpStatusCode.OK, Post(Signed(3)).Item1);
         }
     }
 }

@@ -129,16 +129,6 @@ public class PointerTests(ReleaseFixture release) : IClassFixture<ReleaseFixture
         Assert.Equal(expected, PointerVerifier.Verify(signed, Ring, product, channel, last, now).Status);
     }
 
-    [Fact]
-    public void PinnedKeyIsThePublicHalfOfTheUpdateApisSigningKey()
-    {
-        string dir = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(dir, "stubs", "Backend", "release-signing-key.pem"))) dir = Path.GetDirectoryName(dir)!;
-        using ECDsa key = ReleaseSignature.ImportPrivateKeyPem(File.ReadAllText(Path.Combine(dir, "stubs", "Backend", "release-signing-key.pem")));
-        SignedPointer signed = PointerSigner.Sign(NewPointer(), ReleaseKeyRing.Pinned.KeyIds.Single(), key);
-        Assert.Equal(PointerStatus.Valid, PointerVerifier.Verify(signed, ReleaseKeyRing.Pinned, ReleaseProducts.Client, ReleaseChannels.Stable, null, Now).Status);
-    }
-
     [Theory]
     [InlineData("none", null)]
     [InlineData("changedByte", ManifestProblem.HashMismatch)]

@@ -830,7 +830,7 @@ namespace QuasaVik.Gameplay.Items
             ReachVerdict reach = InteractionValidator.CheckReach(
                 Avatar, point, settings.interactRange,
                 settings, ServerSuppressImpossible(settings), out float dist);
-            // Line of sight is only tested when reach is Ok.
+            // Line of sight is only tested when reach is InRange.
             bool lineOfSight = reach == ReachVerdict.InRange &&
                 InteractionValidator.HasLineOfSight(eye, point, station.transform);
             InteractionReject rejection = ClassifyCraftReach(

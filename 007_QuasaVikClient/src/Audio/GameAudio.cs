@@ -297,8 +297,6 @@ namespace QuasaVik.Client.Audio
             }
 
             m_Render = Task.Run(RenderAll);
-            // The master volume is the listener's, over every category and source.
-            AudioListener.volume = ClientSettings.Current.MasterVolume;
             ClientSettings.Current.Changed += OnSettingsChanged;
         }
 
@@ -497,7 +495,6 @@ namespace QuasaVik.Client.Audio
 
         private void OnSettingsChanged(ClientSettings settings)
         {
-            AudioListener.volume = settings.MasterVolume;
             if (m_Voices == null)
             {
                 return;

@@ -275,8 +275,8 @@ namespace QuasaVik.Client.Bots
 
         /// <summary>
         /// The lobby is checked before the match controller, so a spawned lobby always wins. In a
-        /// running match without a spawned local avatar, every stage except ArenaLoading reads as
-        /// Eliminated.
+        /// running match without a spawned local avatar, every stage except None (the arena still
+        /// loading) reads as Eliminated.
         /// </summary>
         private BotState Evaluate(NetworkManager nm)
         {

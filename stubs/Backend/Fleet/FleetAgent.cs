@@ -2,7 +2,7 @@
 // writes the manifest (mode, scenes and stat keys from the game's mode catalog, fresh keys), starts
 // the dedicated server with --game-server (plus -mode server -port N -agent URL -allocation ID and
 // GQ_ALLOCATION_ID / GQ_PROCESS_TOKEN), and takes its readiness, events and signed reports into the
-// match's record. Without --game-server a formed match is served at --match-server as before.
+// match's record. Without --game-server a formed match is served at --match-server.
 using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text.Json;

@@ -62,11 +62,6 @@ namespace Unity.Netcode
         public FastBufferReader GetFastBufferReader() => m_Implementation.GetFastBufferReader();
         public FastBufferWriter GetFastBufferWriter() => m_Implementation.GetFastBufferWriter();
 
-        /// <summary> Checks room for `amount` bytes before a run of unchecked reads or writes. </summary>
-        public bool PreCheck(int amount) => IsReader
-            ? GetFastBufferReader().TryBeginRead(amount)
-            : GetFastBufferWriter().TryBeginWrite(amount);
-
         private void Unmanaged<T>(ref T value) where T : unmanaged
         {
             if (IsReader)

@@ -56,16 +56,7 @@ namespace Unity.Netcode
 
         public void ReadValue<T>(out T value, ForPrimitives unused = default)
             where T : unmanaged, IComparable, IConvertible, IComparable<T>, IEquatable<T> => ReadUnmanaged(out value);
-        public void ReadValue<T>(out T value, ForEnums unused = default) where T : unmanaged, Enum => ReadUnmanaged(out value);
         public void ReadValue<T>(out T value, ForStructs unused = default) where T : unmanaged, INetworkSerializeByMemcpy => ReadUnmanaged(out value);
-
-        public void ReadValueSafe<T>(out T value, ForPrimitives unused = default)
-            where T : unmanaged, IComparable, IConvertible, IComparable<T>, IEquatable<T> => ReadUnmanaged(out value);
-        public void ReadValueSafe<T>(out T value, ForEnums unused = default) where T : unmanaged, Enum => ReadUnmanaged(out value);
-        public void ReadValueSafe<T>(out T value, ForStructs unused = default) where T : unmanaged, INetworkSerializeByMemcpy => ReadUnmanaged(out value);
-
-        public void ReadValueSafe<T>(out T value, ForNetworkSerializable unused = default) where T : INetworkSerializable, new()
-            => ReadNetworkSerializable(out value);
 
         public void ReadValueSafe<T>(out T value, ForFixedStrings unused = default) where T : unmanaged, INativeList<byte>, IUTF8Bytes
         {

@@ -41,7 +41,6 @@ namespace Unity.Netcode
         public int Position => m_Store.Position;
         public int Length => Math.Max(m_Store.Length, m_Store.Position);
         public int Capacity => m_Store.Buffer.Length;
-        public int MaxCapacity => m_Store.MaxCapacity;
 
         /// <summary> The bytes written so far (internal: what a send copies). </summary>
         internal ReadOnlySpan<byte> WrittenBytes => new ReadOnlySpan<byte>(m_Store.Buffer, 0, Length);
@@ -113,16 +112,9 @@ namespace Unity.Netcode
 
         public void WriteValue<T>(in T value, ForPrimitives unused = default)
             where T : unmanaged, IComparable, IConvertible, IComparable<T>, IEquatable<T> => WriteUnmanaged(in value);
-        public void WriteValue<T>(in T value, ForEnums unused = default) where T : unmanaged, Enum => WriteUnmanaged(in value);
         public void WriteValue<T>(in T value, ForStructs unused = default) where T : unmanaged, INetworkSerializeByMemcpy => WriteUnmanaged(in value);
 
-        public void WriteValueSafe<T>(in T value, ForPrimitives unused = default)
-            where T : unmanaged, IComparable, IConvertible, IComparable<T>, IEquatable<T> => WriteUnmanaged(in value);
-        public void WriteValueSafe<T>(in T value, ForEnums unused = default) where T : unmanaged, Enum => WriteUnmanaged(in value);
         public void WriteValueSafe<T>(in T value, ForStructs unused = default) where T : unmanaged, INetworkSerializeByMemcpy => WriteUnmanaged(in value);
-
-        public void WriteValueSafe<T>(in T value, ForNetworkSerializable unused = default) where T : INetworkSerializable, new()
-            => WriteNetworkSerializable(in value);
 
         /// <summary> Length (u16) then the UTF-8 bytes. </summary>
         public void WriteValueSafe<T>(in T value, ForFixedStrings unused = default) where T : unmanaged, INativeList<byte>, IUTF8Bytes

@@ -1,7 +1,7 @@
 // Stand-in for Netcode's UnityTransport component (Unity.Netcode.Transports.UTP): connection data,
 // connect attempts and the driver with its three pipelines, made by s_DriverConstructor when one is
-// installed. The driver counts the bytes it carries; a socket to other processes is not built, so a
-// server listens for no one outside the process and a client reaches no server.
+// installed. A socket to other processes is not built, so the driver carries no bytes, a server
+// listens for no one outside the process and a client reaches no server.
 using System.Net;
 using Unity.Collections;
 using Unity.Networking.Transport;
@@ -27,7 +27,6 @@ namespace Unity.Netcode.Transports.UTP
         public static INetworkStreamDriverConstructor s_DriverConstructor;
 
         private string m_Address = "127.0.0.1";
-        private ushort m_Port = 7777;
         private string m_ListenAddress;
         private NetworkDriver m_Driver;
         private NetworkPipeline m_UnreliableFragmented;
@@ -43,7 +42,6 @@ namespace Unity.Netcode.Transports.UTP
         public bool SetConnectionData(bool forceOverrideCommandLineArgs, string ipv4Address, ushort port, string serverListenAddress = null)
         {
             m_Address = ipv4Address;
-            m_Port = port;
             m_ListenAddress = serverListenAddress;
             return IPAddress.TryParse(ipv4Address, out _);
         }

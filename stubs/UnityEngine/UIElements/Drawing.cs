@@ -15,20 +15,17 @@ namespace UnityEngine.UIElements
     public enum LineJoin
     {
         Miter = 0,
-        Bevel = 1,
         Round = 2,
     }
 
     public enum ArcDirection
     {
         Clockwise = 0,
-        CounterClockwise = 1,
     }
 
     public enum FillRule
     {
         NonZero = 0,
-        OddEven = 1,
     }
 
     public struct Vertex

@@ -16,7 +16,6 @@ namespace UnityEngine.UIElements
     {
         LeftMouse = 0,
         RightMouse = 1,
-        MiddleMouse = 2,
     }
 
     public delegate void EventCallback<in TEventType>(TEventType evt);

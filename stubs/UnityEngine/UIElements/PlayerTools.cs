@@ -1,7 +1,6 @@
 // Not a Unity API: the UI stand-in's tools for the engine's player (stubs/UnityPlayer) - the screen (the panel's
 // visual tree) printed as text, and clicks, drags, typing and keys delivered to the elements as UI Toolkit would
 // deliver them (events from the panel root down to the target and back up).
-using System;
 using System.Globalization;
 using System.Text;
 

@@ -213,16 +213,6 @@ namespace UnityEngine.UIElements
 
         internal bool ClassListContainsInternal(string className) => m_Classes.Contains(className);
 
-        // Displayed here and in every ancestor.
-        internal bool IsDisplayed()
-        {
-            for (VisualElement e = this; e != null; e = e.m_Parent)
-            {
-                if (e.resolvedStyle.display == DisplayStyle.None) return false;
-            }
-            return true;
-        }
-
         internal Length? InlineLength(Func<IStyle, StyleLength> pick)
         {
             if (m_Style == null) return null;
