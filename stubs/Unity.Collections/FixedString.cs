@@ -85,7 +85,6 @@ namespace Unity.Collections
         private ushort m_Length;
         private Bytes30 m_Bytes;
 
-
         public int Capacity => 29;
         public int Length { get => m_Length; set => m_Length = (ushort)Math.Clamp(value, 0, Capacity); }
         public byte this[int index] { get => m_Bytes[index]; set => m_Bytes[index] = value; }
@@ -114,7 +113,6 @@ namespace Unity.Collections
         private ushort m_Length;
         private Bytes62 m_Bytes;
 
-
         public int Capacity => 61;
         public int Length { get => m_Length; set => m_Length = (ushort)Math.Clamp(value, 0, Capacity); }
         public byte this[int index] { get => m_Bytes[index]; set => m_Bytes[index] = value; }
@@ -141,7 +139,6 @@ namespace Unity.Collections
     {
         private ushort m_Length;
         private Bytes126 m_Bytes;
-
 
         public int Capacity => 125;
         public int Length { get => m_Length; set => m_Length = (ushort)Math.Clamp(value, 0, Capacity); }

@@ -13,7 +13,6 @@ using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.UIElements;
 
-
 namespace QuasaVik.Client.Tests
 {
     /// <summary>The lobby and match screens of a host (-mode host), with one server bot to play against.</summary>
