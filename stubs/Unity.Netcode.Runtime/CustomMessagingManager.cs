@@ -1,7 +1,7 @@
 // Stand-in for Netcode's CustomMessagingManager: named messages. A send copies the writer's bytes at
 // once; the message is received at the start of the next frame by the handler registered under its
 // name, with the sender's client id. Messages between the server and the host's own client stay in
-// the process (sender 0 both ways); messages to clients of other processes go to the transport.
+// the process (sender 0 both ways); messages to and from other processes pass through NetworkMessaging.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -75,8 +75,14 @@ namespace Unity.Netcode
             }
             if (nm.IsServer ? nm.ConnectedClients.ContainsKey(clientId) : clientId == NetworkManager.ServerClientId && nm.IsConnectedClient)
             {
-                nm.NetworkConfig.NetworkTransport.SendNamedMessage(clientId, name, payload);
+                nm.Messaging.SendNamed(clientId, name, payload);
             }
+        }
+
+        /// <summary> A named message from another process, handled at the next ProcessIncoming. </summary>
+        internal void Receive(string name, ulong sender, byte[] payload)
+        {
+            m_Incoming.Add(new Message { Name = name, Sender = sender, Payload = payload ?? Array.Empty<byte>() });
         }
 
         /// <summary> Hands every message received before this frame to its handler. </summary>

@@ -1,10 +1,11 @@
-// Stand-in for Netcode's NetworkManager: the server, host and client roles of one process. A server or
-// host approves connections (the approval callback sees the connection payload), keeps the connected
-// clients, raises the connection events, owns the messaging, spawning, scene and tick parts, and shuts
-// down at the end of the frame Shutdown is called in. Its frame work runs before the game's scripts
-// (receive, approvals, scene events, ticks) as the engine's network update stage does. Traffic to
-// clients of other processes goes through NetworkTransport, whose cross-process part is not built:
-// a pure client's connect attempt runs out after the transport's connect time.
+// Stand-in for Netcode's NetworkManager: the server, host and client roles. A server or host approves
+// connections (the approval callback sees the connection payload), keeps the connected clients, raises
+// the connection events, owns the messaging, spawning, scene and tick parts, and shuts down at the end
+// of the frame Shutdown is called in. Its frame work runs before the game's scripts (receive,
+// approvals, scene events, ticks) as the engine's network update stage does. Clients of other
+// processes reach it through NetworkTransport, with the messages of NetworkMessaging; a pure client
+// is connected once the server has approved and synchronized it, and gives up after the transport's
+// connect time.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -57,6 +58,7 @@ namespace Unity.Netcode
         private readonly Dictionary<ulong, NetworkClient> m_ConnectedClients = new Dictionary<ulong, NetworkClient>();
         private readonly List<ulong> m_ConnectedClientIds = new List<ulong>();
         private readonly List<PendingApproval> m_PendingApprovals = new List<PendingApproval>();
+        private readonly Dictionary<uint, GameObject> m_Prefabs = new Dictionary<uint, GameObject>();
         private NetworkTransport m_Transport;
         private bool m_ShutdownRequested;
         private double m_ConnectDeadline;
@@ -83,6 +85,8 @@ namespace Unity.Netcode
 
         /// <summary> Maps transport connections to clients (the game reads it through reflection). </summary>
         internal NetworkConnectionManager ConnectionManager { get; } = new NetworkConnectionManager();
+
+        internal NetworkMessaging Messaging { get; private set; }
 
         /// <summary> The manager outlives scene loads, as the session it runs does. </summary>
         private void Awake()
@@ -130,6 +134,14 @@ namespace Unity.Netcode
             CustomMessagingManager = new CustomMessagingManager(this);
             SpawnManager = new NetworkSpawnManager(this);
             SceneManager = new NetworkSceneManager(this);
+            Messaging = new NetworkMessaging(this);
+            ConnectionManager.TransportIdToClient.Clear();
+            m_Transport.OnTransportEvent += Messaging.OnTransportEvent;
+            RegisterPrefabs();
+            if (server)
+            {
+                RpcRouting.Install();
+            }
 
             if (!server)
             {
@@ -196,12 +208,20 @@ namespace Unity.Netcode
             {
                 IsConnectedClient = true;
             }
+            if (Messaging.IsRemote(clientId))
+            {
+                Messaging.SendApproval(clientId);
+            }
             SpawnManager.OnClientConnected(clientId);
             if (response.CreatePlayerObject && NetworkConfig.PlayerPrefab != null)
             {
                 GameObject player = Instantiate(NetworkConfig.PlayerPrefab,
                     response.Position ?? Vector3.zero, response.Rotation ?? Quaternion.identity);
                 player.GetComponent<NetworkObject>().SpawnAsPlayerObject(clientId);
+            }
+            if (Messaging.IsRemote(clientId))
+            {
+                Messaging.SendSynchronized(clientId);
             }
             InvokeEach(OnClientConnectedCallback, clientId);
             RaiseConnectionEvent(ConnectionEvent.ClientConnected, clientId);
@@ -216,7 +236,7 @@ namespace Unity.Netcode
                 Shutdown();
                 return;
             }
-            m_Transport.DisconnectRemoteClient(clientId, reason ?? string.Empty);
+            Messaging.Disconnect(clientId, reason);
         }
 
         public void DisconnectClient(ulong clientId, string reason)
@@ -235,9 +255,81 @@ namespace Unity.Netcode
             {
                 return;
             }
-            m_Transport.DisconnectRemoteClient(clientId, reason ?? string.Empty);
+            Messaging.Disconnect(clientId, reason);
             OnClientLeft(clientId);
         }
+
+        /// <summary> Server: a remote client's connection closed. </summary>
+        internal void OnRemoteClientLost(ulong clientId)
+        {
+            m_PendingApprovals.RemoveAll(p => p.ClientId == clientId);
+            OnClientLeft(clientId);
+        }
+
+        /// <summary> Client: the server approved this client as `clientId`, at its time `tick`. </summary>
+        internal void OnApproved(ulong clientId, int tick, double tickOffset)
+        {
+            LocalClientId = clientId;
+            NetworkTickSystem.Set(tick, tickOffset);
+            m_ConnectDeadline = double.PositiveInfinity;
+        }
+
+        /// <summary> Client: every object this client observes has been spawned. </summary>
+        internal void OnSynchronized()
+        {
+            IsConnectedClient = true;
+            InvokeEach(OnClientConnectedCallback, LocalClientId);
+            RaiseConnectionEvent(ConnectionEvent.ClientConnected, LocalClientId);
+        }
+
+        internal void OnDisconnectReason(string reason) => DisconnectReason = reason ?? string.Empty;
+
+        /// <summary> Client: the connection to the server closed or could not be made. </summary>
+        internal void OnServerConnectionLost()
+        {
+            if (!IsConnectedClient)
+            {
+                if (string.IsNullOrEmpty(DisconnectReason))
+                {
+                    DisconnectReason = "[Disconnect Event] Failed to connect to server.";
+                    Log(LogLevel.Normal, DisconnectReason);
+                }
+                InvokeEach(OnClientDisconnectCallback, LocalClientId);
+                RaiseConnectionEvent(ConnectionEvent.ClientDisconnected, LocalClientId);
+            }
+            ShutdownNow();
+        }
+
+        /// <summary> Gives every network prefab its hash (from its name) so that both sides name it alike. </summary>
+        private void RegisterPrefabs()
+        {
+            m_Prefabs.Clear();
+            var prefabs = new List<GameObject> { NetworkConfig.PlayerPrefab };
+            foreach (NetworkPrefabsList list in NetworkConfig.Prefabs.NetworkPrefabsLists)
+            {
+                if (list != null)
+                {
+                    prefabs.AddRange(list.PrefabList);
+                }
+            }
+            foreach (GameObject prefab in prefabs)
+            {
+                NetworkObject networkObject = prefab != null ? prefab.GetComponent<NetworkObject>() : null;
+                if (networkObject == null)
+                {
+                    continue;
+                }
+                uint hash = 2166136261;
+                foreach (char c in prefab.name)
+                {
+                    hash = (hash ^ c) * 16777619;
+                }
+                networkObject.GlobalObjectIdHash = hash;
+                m_Prefabs[hash] = prefab;
+            }
+        }
+
+        internal GameObject FindPrefab(uint hash) => m_Prefabs.TryGetValue(hash, out GameObject prefab) ? prefab : null;
 
         /// <summary> Server: forgets a client that left, hands its objects to the server or despawns them. </summary>
         internal void OnClientLeft(ulong clientId)
@@ -294,10 +386,7 @@ namespace Unity.Netcode
             {
                 foreach (ulong clientId in m_ConnectedClientIds.ToArray())
                 {
-                    if (clientId != LocalClientId)
-                    {
-                        m_Transport.DisconnectRemoteClient(clientId, string.Empty);
-                    }
+                    Messaging.Disconnect(clientId, string.Empty);
                     OnClientLeft(clientId);
                 }
             }
@@ -310,6 +399,8 @@ namespace Unity.Netcode
             m_PendingApprovals.Clear();
             CustomMessagingManager.Clear();
             SceneManager.Dispose();
+            SpawnManager.Dispose();
+            m_Transport.OnTransportEvent -= Messaging.OnTransportEvent;
             m_Transport.Shutdown();
             m_ConnectedClients.Clear();
             m_ConnectedClientIds.Clear();
@@ -339,14 +430,18 @@ namespace Unity.Netcode
             {
                 return;
             }
-            if (!IsServer && !IsConnectedClient && Time.unscaledTimeAsDouble >= m_ConnectDeadline)
+            m_Transport.PollEvents();
+            if (!IsServer)
             {
-                DisconnectReason = "[Disconnect Event] Failed to connect to server.";
-                Log(LogLevel.Normal, DisconnectReason);
-                InvokeEach(OnClientDisconnectCallback, LocalClientId);
-                RaiseConnectionEvent(ConnectionEvent.ClientDisconnected, LocalClientId);
-                ShutdownNow();
-                return;
+                Messaging.ProcessReceived();
+                if (IsListening && !IsConnectedClient && Time.unscaledTimeAsDouble >= m_ConnectDeadline)
+                {
+                    OnServerConnectionLost();
+                }
+                if (!IsListening)
+                {
+                    return;
+                }
             }
             UpdatePendingApprovals();
             CustomMessagingManager.ProcessIncoming();
@@ -461,7 +556,7 @@ namespace Unity.Netcode
         }
     }
 
-    /// <summary> The transport connection of each remote client; in one process there is none. </summary>
+    /// <summary> The transport connection of each remote client. </summary>
     internal sealed class NetworkConnectionManager
     {
         internal readonly Dictionary<ulong, ulong> TransportIdToClient = new Dictionary<ulong, ulong>();

@@ -1,6 +1,7 @@
 // Stand-in for Netcode's NetworkObject: the networked identity of a GameObject. The server spawns it
 // (an id, an owner, the clients that observe it), changes its owner and its visibility per client, and
 // despawns it; its NetworkBehaviours get OnNetworkSpawn/OnNetworkDespawn and the ownership callbacks.
+// On a client of another process the server's messages do the same to its copy.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -18,6 +19,12 @@ namespace Unity.Netcode
         private NetworkBehaviour[] m_Behaviours;
         internal readonly HashSet<ulong> Observers = new HashSet<ulong>();
         internal bool IsSceneObject;
+        internal bool IsPlayerObject;
+        /// <summary> Which of its scene's NetworkObjects a scene object is (scene objects are named so on the wire). </summary>
+        internal int SceneIndex;
+        /// <summary> The prefab it was made from, named so on the wire (copied to every instance). </summary>
+        [SerializeField]
+        internal uint GlobalObjectIdHash;
 
         public NetworkManager NetworkManager => m_NetworkManager != null ? m_NetworkManager : NetworkManager.Singleton;
         public bool IsSpawned { get; private set; }
@@ -67,7 +74,7 @@ namespace Unity.Netcode
         }
 
         /// <summary> Called by the spawn manager once the object is registered. </summary>
-        internal void OnSpawned(NetworkManager nm, ulong id, ulong ownerClientId)
+        internal void OnSpawned(NetworkManager nm, ulong id, ulong ownerClientId, FastBufferReader? state = null)
         {
             m_NetworkManager = nm;
             NetworkObjectId = id;
@@ -78,9 +85,31 @@ namespace Unity.Netcode
             {
                 behaviour.InitializeVariables();
             }
+            if (state.HasValue)
+            {
+                ReadState(state.Value);
+            }
             foreach (NetworkBehaviour behaviour in Behaviours)
             {
                 Invoke(behaviour.OnNetworkSpawn);
+            }
+        }
+
+        /// <summary> The network variables' values from a spawn message, before OnNetworkSpawn. </summary>
+        private void ReadState(FastBufferReader reader)
+        {
+            reader.ReadUnmanaged(out int behaviours);
+            for (int b = 0; b < behaviours; b++)
+            {
+                reader.ReadUnmanaged(out int count);
+                for (int v = 0; v < count; v++)
+                {
+                    byte[] field = NetworkMessaging.ReadBlob(reader);
+                    if (field != null && b < Behaviours.Length && v < Behaviours[b].Variables.Count)
+                    {
+                        Behaviours[b].Variables[v].ReadField(new FastBufferReader(field));
+                    }
+                }
             }
         }
 
@@ -122,11 +151,19 @@ namespace Unity.Netcode
             {
                 throw new InvalidOperationException("Only the server can change ownership");
             }
-            ulong previous = OwnerClientId;
-            if (previous == newOwnerClientId)
+            if (OwnerClientId == newOwnerClientId)
             {
                 return;
             }
+            ApplyOwnership(newOwnerClientId);
+            nm.Messaging.SendOwnership(this);
+        }
+
+        /// <summary> Takes the new owner and raises the ownership callbacks as this process sees them. </summary>
+        internal void ApplyOwnership(ulong newOwnerClientId)
+        {
+            NetworkManager nm = NetworkManager;
+            ulong previous = OwnerClientId;
             OwnerClientId = newOwnerClientId;
             foreach (NetworkBehaviour behaviour in Behaviours)
             {
@@ -160,7 +197,10 @@ namespace Unity.Netcode
         public void NetworkShow(ulong clientId)
         {
             CheckVisibilityChange();
-            Observers.Add(clientId);
+            if (Observers.Add(clientId))
+            {
+                NetworkManager.Messaging.SendSpawn(this, clientId);
+            }
         }
 
         public void NetworkHide(ulong clientId)
@@ -170,7 +210,10 @@ namespace Unity.Netcode
             {
                 throw new InvalidOperationException("Cannot hide an object from the server");
             }
-            Observers.Remove(clientId);
+            if (Observers.Remove(clientId) && NetworkManager.Messaging.IsRemote(clientId))
+            {
+                NetworkManager.Messaging.SendDespawn(this, clientId, true);
+            }
         }
 
         private void CheckVisibilityChange()

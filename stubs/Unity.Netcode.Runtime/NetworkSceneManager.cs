@@ -1,7 +1,8 @@
 // Stand-in for Netcode's NetworkSceneManager: the server loads a scene through the engine's
-// SceneManager; when it has loaded, the server spawns the scene's NetworkObjects and, on the next
-// network update, reports the load complete for every connected client (all of them are in this
-// process) through OnSceneEvent and OnLoadEventCompleted.
+// SceneManager and tells the clients of other processes to load it too; when it has loaded, the server
+// spawns the scene's NetworkObjects and, once every remote client has loaded it (or the load time-out
+// passed), reports the load complete through OnSceneEvent and OnLoadEventCompleted, with the clients of
+// its own process completed. A client loads what the server tells it, on connecting its active scene.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -49,6 +50,12 @@ namespace Unity.Netcode
         private LoadSceneMode m_Mode;
         private bool m_Loaded;
         private double m_Deadline;
+        private readonly HashSet<ulong> m_Waiting = new HashSet<ulong>();
+        private string m_ClientLoading;
+        private bool m_ClientSync;
+
+        /// <summary> Client: a scene the server named is still loading. </summary>
+        internal bool IsClientLoading => m_ClientLoading != null;
 
         internal NetworkSceneManager(NetworkManager networkManager)
         {
@@ -70,13 +77,56 @@ namespace Unity.Netcode
             m_Mode = loadSceneMode;
             m_Loaded = false;
             m_Deadline = Time.unscaledTimeAsDouble + m_NetworkManager.NetworkConfig.LoadSceneTimeOut;
+            m_Waiting.Clear();
+            foreach (ulong clientId in m_NetworkManager.ConnectedClientsIds)
+            {
+                if (m_NetworkManager.Messaging.IsRemote(clientId))
+                {
+                    m_Waiting.Add(clientId);
+                }
+            }
             Raise(new SceneEvent { SceneEventType = SceneEventType.Load });
+            m_NetworkManager.Messaging.SendSceneLoad(sceneName, loadSceneMode);
             EngineSceneManager.LoadScene(sceneName, loadSceneMode);
             return SceneEventProgressStatus.Started;
         }
 
+        /// <summary> Server: a remote client has loaded `sceneName`. </summary>
+        internal void OnClientLoaded(ulong clientId, string sceneName)
+        {
+            if (sceneName == m_Loading)
+            {
+                m_Waiting.Remove(clientId);
+            }
+        }
+
+        /// <summary> Client: loads a scene the server named (`sync`: the server's scene when connecting, not reported back). </summary>
+        internal void ClientLoad(string sceneName, LoadSceneMode mode, bool sync)
+        {
+            if (sync && EngineSceneManager.GetActiveScene().name == sceneName)
+            {
+                return;
+            }
+            m_ClientLoading = sceneName;
+            m_ClientSync = sync;
+            Raise(new SceneEvent { SceneEventType = sync ? SceneEventType.Synchronize : SceneEventType.Load });
+            EngineSceneManager.LoadScene(sceneName, mode);
+        }
+
         private void OnSceneLoaded(Scene scene, LoadSceneMode mode)
         {
+            if (!m_NetworkManager.IsServer && scene.name == m_ClientLoading)
+            {
+                m_ClientLoading = null;
+                if (!m_ClientSync)
+                {
+                    FastBufferWriter writer = NetworkMessaging.Begin(MessageType.SceneLoaded);
+                    writer.WriteValueSafe(scene.name);
+                    m_NetworkManager.Messaging.Send(NetworkManager.ServerClientId, writer);
+                }
+                Raise(new SceneEvent { SceneEventType = m_ClientSync ? SceneEventType.SynchronizeComplete : SceneEventType.LoadComplete });
+                return;
+            }
             if (m_Loading == null || m_Loaded || scene.name != m_Loading || !m_NetworkManager.IsListening)
             {
                 return;
@@ -91,13 +141,19 @@ namespace Unity.Netcode
             {
                 return;
             }
+            bool late = Time.unscaledTimeAsDouble >= m_Deadline;
             if (!m_Loaded)
             {
-                if (Time.unscaledTimeAsDouble >= m_Deadline)
+                if (late)
                 {
                     m_NetworkManager.Log(LogLevel.Normal, "[Netcode] Loading scene " + m_Loading + " timed out");
                     m_Loading = null;
                 }
+                return;
+            }
+            m_Waiting.RemoveWhere(clientId => !m_NetworkManager.ConnectedClients.ContainsKey(clientId));
+            if (m_Waiting.Count > 0 && !late)
+            {
                 return;
             }
             string sceneName = m_Loading;
@@ -107,8 +163,15 @@ namespace Unity.Netcode
             {
                 completed.Add(NetworkManager.ServerClientId);
             }
-            completed.AddRange(m_NetworkManager.ConnectedClientsIds);
-            var timedOut = new List<ulong>();
+            var timedOut = new List<ulong>(m_Waiting);
+            foreach (ulong clientId in m_NetworkManager.ConnectedClientsIds)
+            {
+                if (!m_Waiting.Contains(clientId))
+                {
+                    completed.Add(clientId);
+                }
+            }
+            m_Waiting.Clear();
             foreach (ulong clientId in completed)
             {
                 Raise(new SceneEvent { SceneEventType = SceneEventType.LoadComplete });

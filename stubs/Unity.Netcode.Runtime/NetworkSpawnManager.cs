@@ -1,9 +1,12 @@
 // Stand-in for Netcode's NetworkSpawnManager: the spawned objects of one session by id, their
 // observers as clients come and go, the in-scene objects a server spawns when it starts or loads a
-// scene, and the end-of-frame pass over changed network variables.
+// scene, and the end-of-frame pass over changed network variables and transforms, which go to the
+// observers of other processes. A client spawns what the server's messages name: a copy of a network
+// prefab, or one of a loaded scene's NetworkObjects, counted in the order they had when it loaded.
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using EngineSceneManager = UnityEngine.SceneManagement.SceneManager;
 
 namespace Unity.Netcode
 {
@@ -13,11 +16,53 @@ namespace Unity.Netcode
         public readonly HashSet<NetworkObject> SpawnedObjectsList = new HashSet<NetworkObject>();
 
         private readonly NetworkManager m_NetworkManager;
+        private readonly Dictionary<string, List<NetworkObject>> m_SceneObjects = new Dictionary<string, List<NetworkObject>>();
         private ulong m_LastId;
 
         internal NetworkSpawnManager(NetworkManager networkManager)
         {
             m_NetworkManager = networkManager;
+            EngineSceneManager.sceneLoaded += OnSceneLoaded;
+        }
+
+        private void OnSceneLoaded(Scene scene, LoadSceneMode mode) => m_SceneObjects[scene.name] = ListSceneObjects(scene.name);
+
+        private static List<NetworkObject> ListSceneObjects(string sceneName)
+        {
+            var found = new List<NetworkObject>();
+            foreach (NetworkObject networkObject in Object.FindObjectsByType<NetworkObject>(FindObjectsInactive.Include))
+            {
+                if (networkObject.gameObject.scene.name == sceneName)
+                {
+                    found.Add(networkObject);
+                }
+            }
+            return found;
+        }
+
+        private List<NetworkObject> SceneObjects(string sceneName)
+        {
+            if (!m_SceneObjects.TryGetValue(sceneName, out List<NetworkObject> list))
+            {
+                list = ListSceneObjects(sceneName);
+                m_SceneObjects[sceneName] = list;
+            }
+            return list;
+        }
+
+        internal NetworkObject FindSceneObject(string sceneName, int index)
+        {
+            List<NetworkObject> list = SceneObjects(sceneName);
+            return index >= 0 && index < list.Count ? list[index] : null;
+        }
+
+        /// <summary> Client: registers an object the server spawned, its variables read from the spawn message. </summary>
+        internal void SpawnReceived(NetworkObject networkObject, ulong id, ulong ownerClientId, bool playerObject, FastBufferReader state)
+        {
+            SpawnedObjects[id] = networkObject;
+            SpawnedObjectsList.Add(networkObject);
+            networkObject.IsPlayerObject = playerObject;
+            networkObject.OnSpawned(m_NetworkManager, id, ownerClientId, state);
         }
 
         internal void Spawn(NetworkObject networkObject, ulong ownerClientId, bool playerObject)
@@ -37,7 +82,12 @@ namespace Unity.Netcode
                     networkObject.Observers.Add(clientId);
                 }
             }
+            networkObject.IsPlayerObject = playerObject;
             networkObject.OnSpawned(m_NetworkManager, id, ownerClientId);
+            foreach (ulong clientId in networkObject.Observers)
+            {
+                m_NetworkManager.Messaging.SendSpawn(networkObject, clientId);
+            }
         }
 
         internal void Despawn(NetworkObject networkObject, bool destroy)
@@ -47,6 +97,16 @@ namespace Unity.Netcode
                 return;
             }
             SpawnedObjectsList.Remove(networkObject);
+            if (m_NetworkManager.IsServer)
+            {
+                foreach (ulong clientId in networkObject.Observers)
+                {
+                    if (m_NetworkManager.Messaging.IsRemote(clientId))
+                    {
+                        m_NetworkManager.Messaging.SendDespawn(networkObject, clientId, destroy);
+                    }
+                }
+            }
             foreach (NetworkClient client in m_NetworkManager.ConnectedClients.Values)
             {
                 if (client.PlayerObject == networkObject)
@@ -71,6 +131,7 @@ namespace Unity.Netcode
                     continue;
                 }
                 networkObject.IsSceneObject = true;
+                networkObject.SceneIndex = SceneObjects(networkObject.gameObject.scene.name).IndexOf(networkObject);
                 networkObject.Spawn(true);
             }
         }
@@ -79,9 +140,9 @@ namespace Unity.Netcode
         {
             foreach (NetworkObject networkObject in SpawnedObjectsList)
             {
-                if (networkObject.ShouldObserve(clientId))
+                if (networkObject.ShouldObserve(clientId) && networkObject.Observers.Add(clientId))
                 {
-                    networkObject.Observers.Add(clientId);
+                    m_NetworkManager.Messaging.SendSpawn(networkObject, clientId);
                 }
             }
         }
@@ -112,25 +173,35 @@ namespace Unity.Netcode
         }
 
         /// <summary>
-        /// Changed network variables are written for the observers that may read them; in one process
-        /// every observer is the server itself, so the change is complete once marked clean.
+        /// Changed network variables are written for the remote observers that may read them (the
+        /// server's own roles share its copy), then marked clean; changed transforms go out too.
         /// </summary>
         internal void SendDirtyState()
         {
             foreach (NetworkObject networkObject in SpawnedObjectsList)
             {
-                foreach (NetworkBehaviour behaviour in networkObject.Behaviours)
+                NetworkBehaviour[] behaviours = networkObject.Behaviours;
+                for (int b = 0; b < behaviours.Length; b++)
                 {
-                    foreach (NetworkVariableBase variable in behaviour.Variables)
+                    IReadOnlyList<NetworkVariableBase> variables = behaviours[b].Variables;
+                    for (int v = 0; v < variables.Count; v++)
                     {
-                        if (variable.IsDirty())
+                        if (variables[v].IsDirty())
                         {
-                            variable.ResetDirty();
+                            m_NetworkManager.Messaging.SendVariable(networkObject, b, v, variables[v]);
+                            variables[v].ResetDirty();
                         }
+                    }
+                    if (behaviours[b] is Components.NetworkTransform networkTransform
+                        && networkTransform.TakeChangedState(out Vector3 position, out Quaternion rotation, out Vector3 scale))
+                    {
+                        m_NetworkManager.Messaging.SendTransform(networkObject, b, position, rotation, scale);
                     }
                 }
             }
         }
+
+        internal void Dispose() => EngineSceneManager.sceneLoaded -= OnSceneLoaded;
 
         internal void DespawnAll()
         {

@@ -1,6 +1,7 @@
 // Stand-in for Netcode's time keeping (NetworkTime, NetworkTickSystem): network time advances with the
 // frames' unscaled time from 0 at start, and the tick system raises Tick once per elapsed tick at the
-// configured tick rate, with the time set to that tick while Tick runs.
+// configured tick rate, with the time set to that tick while Tick runs. A client starts from the server's
+// time when it is approved.
 using System;
 using UnityEngine;
 
@@ -43,6 +44,12 @@ namespace Unity.Netcode
         }
 
         internal NetworkTime Now => new NetworkTime(m_TickRate, m_Tick, m_Offset);
+
+        internal void Set(int tick, double offset)
+        {
+            m_Tick = tick;
+            m_Offset = offset;
+        }
 
         /// <summary> Advances by `deltaSeconds`, raising Tick for every tick boundary crossed. </summary>
         internal void Advance(double deltaSeconds)

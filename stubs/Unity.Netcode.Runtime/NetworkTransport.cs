@@ -1,5 +1,5 @@
 // Stand-in for Netcode's NetworkTransport base: what the NetworkManager asks of a transport. Traffic to
-// and from other processes would pass through these members; in one process no remote client exists.
+// and from other processes passes through these members; a client's only connection is the server's (id 0).
 using System;
 using UnityEngine;
 
@@ -16,18 +16,38 @@ namespace Unity.Netcode
         internal abstract bool StartClient();
         internal abstract void Shutdown();
 
-        /// <summary> Sends a named message to a client (server) or to the server (client) of another process. </summary>
-        internal abstract void SendNamedMessage(ulong clientId, string name, byte[] payload);
+        /// <summary> Sends one message on the connection `transportId`. </summary>
+        internal abstract void Send(ulong transportId, byte[] frame);
 
-        /// <summary> Closes a remote client's connection, telling it `reason`. </summary>
-        internal abstract void DisconnectRemoteClient(ulong clientId, string reason);
+        /// <summary> Raises OnTransportEvent for each event received since the last poll. </summary>
+        internal abstract void PollEvents();
 
-        public void DisconnectRemoteClient(ulong clientId) => DisconnectRemoteClient(clientId, null);
+        /// <summary> Closes the connection `transportId`. </summary>
+        public abstract void DisconnectRemoteClient(ulong transportId);
 
         public delegate void TransportEventDelegate(NetworkEvent eventType, ulong clientId, ArraySegment<byte> payload, float receiveTime);
 
-        /// <summary> Each event a transport of another process receives; in one process there are none. </summary>
+        /// <summary> Each connect, data and disconnect event of a connection, with its transport id. </summary>
         public event TransportEventDelegate OnTransportEvent;
+
+        protected void RaiseTransportEvent(NetworkEvent eventType, ulong transportId, ArraySegment<byte> payload, float receiveTime)
+        {
+            if (OnTransportEvent == null)
+            {
+                return;
+            }
+            foreach (TransportEventDelegate handler in OnTransportEvent.GetInvocationList())
+            {
+                try
+                {
+                    handler(eventType, transportId, payload, receiveTime);
+                }
+                catch (Exception exception)
+                {
+                    Debug.LogException(exception);
+                }
+            }
+        }
     }
 
     public enum NetworkEvent

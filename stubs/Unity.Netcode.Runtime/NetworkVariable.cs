@@ -25,6 +25,7 @@ namespace Unity.Netcode
 
     public abstract class NetworkVariableBase : IDisposable
     {
+        public readonly NetworkVariableReadPermission ReadPerm;
         public readonly NetworkVariableWritePermission WritePerm;
 
         private NetworkBehaviour m_Behaviour;
@@ -33,8 +34,13 @@ namespace Unity.Netcode
         protected NetworkVariableBase(NetworkVariableReadPermission readPerm = NetworkVariableReadPermission.Everyone,
             NetworkVariableWritePermission writePerm = NetworkVariableWritePermission.Server)
         {
+            ReadPerm = readPerm;
             WritePerm = writePerm;
         }
+
+        /// <summary> Whether the client may read the value: everyone, or (Owner permission) the owner. </summary>
+        internal bool CanClientRead(ulong clientId) =>
+            ReadPerm == NetworkVariableReadPermission.Everyone || (m_Behaviour != null && m_Behaviour.OwnerClientId == clientId);
 
         public void Initialize(NetworkBehaviour behaviour) => m_Behaviour = behaviour;
         public NetworkBehaviour GetBehaviour() => m_Behaviour;
@@ -111,7 +117,10 @@ namespace Unity.Netcode
             {
                 SetDirty(true);
             }
-            OnValueChanged?.Invoke(previous, m_Value);
+            if (!EqualityComparer<T>.Default.Equals(previous, m_Value))
+            {
+                OnValueChanged?.Invoke(previous, m_Value);
+            }
         }
     }
 
@@ -220,6 +229,15 @@ namespace Unity.Netcode
     /// <summary> How a network variable's value goes on the wire: its own NetworkSerialize, a string, or its raw bytes. </summary>
     internal static class NetworkValue<T>
     {
+        public static void WriteBoxed(FastBufferWriter writer, object value) => Write(writer, (T)value);
+
+        public static object ReadBoxed(FastBufferReader reader)
+        {
+            T value = default;
+            Read(reader, ref value);
+            return value;
+        }
+
         private static readonly bool s_Serializable = typeof(INetworkSerializable).IsAssignableFrom(typeof(T));
 
         public static void Write(FastBufferWriter writer, in T value)

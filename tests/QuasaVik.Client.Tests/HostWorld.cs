@@ -26,6 +26,7 @@ namespace QuasaVik.Client.Tests
         public HostWorld()
         {
             PlayerLoopDriver.Initialize(Array.Empty<string>(), false, false, ClientWorld.Folder);
+            TestPorts.UseFreePort();
             var assemblies = new[]
             {
                 typeof(MatchConfig).Assembly, typeof(GameNetworkBootstrap).Assembly, typeof(MatchControllerBase).Assembly,

@@ -37,6 +37,7 @@ namespace QuasaVik.Gameplay.Tests
             Application.logMessageReceived += OnLog;
             string data = Path.Combine(Path.GetTempPath(), "quasavik-gameplay-tests");
             PlayerLoopDriver.Initialize(new string[0], true, true, data);
+            TestPorts.UseFreePort();
             var assemblies = new[]
             {
                 typeof(MatchConfig).Assembly, typeof(GameNetworkBootstrap).Assembly,

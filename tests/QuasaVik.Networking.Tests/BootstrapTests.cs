@@ -24,6 +24,7 @@ namespace QuasaVik.Networking.Tests
         public BootstrapTests(DataFolder folder)
         {
             PlayerLoopDriver.Initialize(new string[0], false, false, folder.Path);
+            TestPorts.UseFreePort();
             PlayerLoopDriver.RegisterScene(SceneNames.Lobby, scene => { });
             GameNetworkBootstrap bootstrap = null;
             PlayerLoopDriver.Build(() =>
