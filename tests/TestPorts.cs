@@ -1,4 +1,4 @@
-// Gives the game's launch arguments a free TCP port: the test host's own command line carries the test
+// Free TCP ports for the game servers of tests. The test host's own command line carries the test
 // runner's --port, which the game would otherwise take for the port its server listens on.
 using System.Globalization;
 using System.Net;
@@ -8,13 +8,15 @@ using QuasaVik.Networking;
 
 static class TestPorts
 {
-    public static void UseFreePort()
+    public static string Free()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        typeof(LaunchArguments).GetField("s_Current", BindingFlags.Static | BindingFlags.NonPublic)
-            .SetValue(null, new LaunchArguments(new[] { "-port", port.ToString(CultureInfo.InvariantCulture) }));
+        return port.ToString(CultureInfo.InvariantCulture);
     }
+
+    public static void UseFreePort() => typeof(LaunchArguments).GetField("s_Current", BindingFlags.Static | BindingFlags.NonPublic)
+        .SetValue(null, new LaunchArguments(new[] { "-port", Free() }));
 }

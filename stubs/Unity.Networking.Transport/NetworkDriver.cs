@@ -1,9 +1,10 @@
 // Stand-in for Unity Transport's driver side (NetworkDriver, NetworkSettings, NetworkPipeline,
 // NetworkPipelineStageId, the network interface and pipeline stage markers): a driver is a handle to
-// its settings and its pipelines. Nothing here opens a socket, so no bytes cross a driver and its
-// statistics stay at zero.
+// its settings, its pipelines and the byte counts of its statistics. The sockets are the transport's
+// (Netcode's UnityTransport), which counts what it sends and receives here.
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using Unity.Collections;
 using Unity.Networking.Transport.Analytics;
 
@@ -92,6 +93,8 @@ namespace Unity.Networking.Transport
         {
             public NetworkSettings Settings;
             public readonly List<NetworkPipelineStageId[]> Pipelines = new List<NetworkPipelineStageId[]>();
+            public long Sent;
+            public long Received;
         }
 
         private State m_State;
@@ -115,8 +118,24 @@ namespace Unity.Networking.Transport
             return new NetworkPipeline { Id = m_State.Pipelines.Count };
         }
 
-        /// <summary> Bytes sent and received so far: none, as no socket is opened. </summary>
-        public DriverStatistics GetStatistics() => default;
+        /// <summary> Bytes sent and received so far. </summary>
+        public DriverStatistics GetStatistics() => m_State == null ? default : new DriverStatistics
+        {
+            TxTotalBytes = (ulong)Interlocked.Read(ref m_State.Sent),
+            RxTotalBytes = (ulong)Interlocked.Read(ref m_State.Received)
+        };
+
+        internal void CountSent(int bytes)
+        {
+            State state = m_State;
+            if (state != null) Interlocked.Add(ref state.Sent, bytes);
+        }
+
+        internal void CountReceived(int bytes)
+        {
+            State state = m_State;
+            if (state != null) Interlocked.Add(ref state.Received, bytes);
+        }
 
         public void Dispose() => m_State = null;
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -77,6 +78,45 @@ namespace QuasaVik.Online.Tests
             Assert.Equal(1, alice.Get<MatchHistoryResponse>("/v1/me/matches").Items.Single().Placement);
             var total = alice.Get<StatsResponse>("/v1/me/stats").Total;
             Assert.Equal((1, 1, 3), (total.Matches, total.Wins, total.Kills));
+        }
+
+        /// <summary>The player's own build, beside this test's build of the same configuration.</summary>
+        static string PlayerDll()
+        {
+            var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+            DirectoryInfo root = output;
+            while (!File.Exists(Path.Combine(root.FullName, "QuasaVik.sln"))) root = root.Parent;
+            return Path.Combine(root.FullName, "stubs", "UnityPlayer", "bin", output.Parent.Name, output.Name, "UnityPlayer.dll");
+        }
+
+        [Fact]
+        public void AnOnlineBotsQueuedMatchIsPlayedOnAnAllocatedServerAndItsSignedResultsReachTheHistory()
+        {
+            string player = PlayerDll();
+            using var host = new BackendHost("--game-server", "dotnet " + player, "--game-port", TestPorts.Free(),
+                "--match-settings:matchSeconds", "15", "--match-settings:preGameSeconds", "1", "--match-settings:graceSeconds", "2",
+                "--match-settings:resultsSeconds", "2");
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+            foreach (string arg in new[] { player, "-batchmode", "-nographics", "-bot", "-online", "-backend", host.Url.ToString(),
+                         "-botAccount", "botty", "-hubMode", "survival-games", "-hubVariant", "solo", "-hubBots", "2", "-matches", "1" })
+            {
+                start.ArgumentList.Add(arg);
+            }
+            using var bot = Process.Start(start);
+            var output = bot.StandardOutput.ReadToEndAsync();
+            bool finished = bot.WaitForExit(180_000);
+            if (!finished) bot.Kill(true);
+            Assert.True(finished, "the bot did not finish its match");
+
+            Assert.Contains("[Bot] Results winner=", output.Result);
+            var match = host.Get<FleetAgent>().Allocations.Values.Single().Match;
+            lock (host.Get<OnlineStore>().Gate)
+            {
+                Assert.Equal(MatchStates.Completed, match.State);
+                var result = match.Results[match.Roster.Single().AccountId];
+                Assert.InRange(result.Placement ?? 0, 1, 3);
+                Assert.Null(result.TeamPlacement);
+            }
         }
     }
 }

@@ -2,7 +2,8 @@
 // writes the manifest (mode, scenes and stat keys from the game's mode catalog, fresh keys), starts
 // the dedicated server with --game-server (plus -mode server -port N -agent URL -allocation ID and
 // GQ_ALLOCATION_ID / GQ_PROCESS_TOKEN), and takes its readiness, events and signed reports into the
-// match's record. Without --game-server a formed match is served at --match-server.
+// match's record, telling its players when it completes. Without --game-server a formed match is
+// served at --match-server.
 using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -38,6 +39,7 @@ public sealed class FleetAgent
 {
     readonly OnlineStore m_Store;
     readonly Matchmaker m_Matchmaker;
+    readonly RealtimeHub m_Hub;
     readonly IServer m_Server;
     readonly IConfiguration m_Configuration;
     readonly ILogger m_Log;
@@ -46,10 +48,11 @@ public sealed class FleetAgent
     int m_NextPort;
     long m_NextCommand;
 
-    public FleetAgent(OnlineStore store, Matchmaker matchmaker, IServer server, IConfiguration configuration, ILogger<FleetAgent> log)
+    public FleetAgent(OnlineStore store, Matchmaker matchmaker, RealtimeHub hub, IServer server, IConfiguration configuration, ILogger<FleetAgent> log)
     {
         m_Store = store;
         m_Matchmaker = matchmaker;
+        m_Hub = hub;
         m_Server = server;
         m_Configuration = configuration;
         m_Log = log;
@@ -278,7 +281,8 @@ public sealed class FleetAgent
             match.Results[player.AccountId] = new ParticipantResult
             {
                 Placement = player.Placement,
-                TeamPlacement = player.TeamPlacement,
+                // A solo match reports team placement 0: no team.
+                TeamPlacement = player.TeamPlacement > 0 ? player.TeamPlacement : null,
                 Won = results.Winner is { } winner
                     && (winner.AccountId == player.AccountId || (winner.Team is { } team && team == player.Team && player.Team != 0)),
                 Kills = player.Kills,
@@ -293,6 +297,10 @@ public sealed class FleetAgent
         match.EndReason = results.EndReason;
         m_Log.LogInformation("Match {Match} completed reason={Reason} players={Players} bots={Bots}", match.Id, results.EndReason,
             JsonSerializer.Serialize(match.Results, OnlineApi.Json), results.Bots.Count);
+        foreach (var member in match.Roster)
+        {
+            m_Hub.Push(member.AccountId, WsEventTypes.MatchCompleted, new MatchRefEvent { MatchId = match.Id });
+        }
     }
 
     void Kick(Allocation allocation, Guid accountId, string reason)

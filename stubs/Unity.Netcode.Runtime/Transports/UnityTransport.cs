@@ -210,6 +210,7 @@ namespace Unity.Netcode.Transports.UTP
                         stream.ReadExactly(header);
                         var frame = new byte[BitConverter.ToInt32(header, 0)];
                         stream.ReadExactly(frame);
+                        m_Driver.CountReceived(frame.Length + header.Length);
                         if (generation == m_Generation)
                         {
                             m_Events.Enqueue((NetworkEvent.Data, transportId, frame));
@@ -259,6 +260,7 @@ namespace Unity.Netcode.Transports.UTP
                     stream.Write(BitConverter.GetBytes(frame.Length));
                     stream.Write(frame);
                 }
+                m_Driver.CountSent(frame.Length + 4);
             }
             catch (Exception exception) when (exception is IOException || exception is ObjectDisposedException || exception is InvalidOperationException)
             {
