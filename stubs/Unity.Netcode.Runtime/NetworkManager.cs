@@ -250,11 +250,8 @@ namespace Unity.Netcode
                 Log(LogLevel.Normal, "[Netcode] Disconnecting the local server-host client is not allowed. Use NetworkManager.Shutdown instead.");
                 return;
             }
+            // A client still waiting for approval is refused and its connection closed as well.
             m_PendingApprovals.RemoveAll(p => p.ClientId == clientId);
-            if (!m_ConnectedClients.ContainsKey(clientId))
-            {
-                return;
-            }
             Messaging.Disconnect(clientId, reason);
             OnClientLeft(clientId);
         }

@@ -1,6 +1,6 @@
 // Stand-in for Netcode's message layer between a server and the clients of other processes (not a Unity
 // API). A client asks to join with its connection payload; the approved client gets its id, the server's
-// time and scenes, then every object it observes (prefab or scene object, owner, network variables), and
+// time and active scene, then every object it observes (prefab or scene object, owner, network variables), and
 // a last message that ends its synchronization. After that the server sends spawns, despawns, owner
 // changes, changed network variables, NetworkTransform states, scene loads, RPCs and named messages;
 // a client sends named messages and its scene loads' completion. A client applies what it receives in
@@ -333,7 +333,7 @@ namespace Unity.Netcode
             FastBufferWriter writer = Begin(MessageType.SceneLoad);
             writer.WriteValueSafe(sceneName);
             writer.WriteUnmanaged((int)mode);
-            SendToRemotes(m_ClientToTransport.Keys, writer);
+            SendToRemotes(m_Manager.ConnectedClientsIds, writer);
         }
 
         /// <summary> Client: applies the received messages in order, until one waits for a scene that is loading. </summary>

@@ -212,7 +212,7 @@ namespace Unity.Netcode
             }
             if (Observers.Remove(clientId) && NetworkManager.Messaging.IsRemote(clientId))
             {
-                NetworkManager.Messaging.SendDespawn(this, clientId, true);
+                NetworkManager.Messaging.SendDespawn(this, clientId, !IsSceneObject);
             }
         }
 

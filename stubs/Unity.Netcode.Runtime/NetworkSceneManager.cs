@@ -100,13 +100,10 @@ namespace Unity.Netcode
             }
         }
 
-        /// <summary> Client: loads a scene the server named (`sync`: the server's scene when connecting, not reported back). </summary>
+        /// <summary> Client: loads a scene the server named (`sync`: the server's scene when connecting, not reported back),
+        /// so that its scene objects are counted as the server counted them. </summary>
         internal void ClientLoad(string sceneName, LoadSceneMode mode, bool sync)
         {
-            if (sync && EngineSceneManager.GetActiveScene().name == sceneName)
-            {
-                return;
-            }
             m_ClientLoading = sceneName;
             m_ClientSync = sync;
             Raise(new SceneEvent { SceneEventType = sync ? SceneEventType.Synchronize : SceneEventType.Load });

@@ -44,6 +44,7 @@ namespace Unity.Netcode.Transports.UTP
         private TcpListener m_Listener;
         private readonly Dictionary<ulong, TcpClient> m_Connections = new Dictionary<ulong, TcpClient>();
         private readonly ConcurrentQueue<(NetworkEvent, ulong, byte[])> m_Events = new ConcurrentQueue<(NetworkEvent, ulong, byte[])>();
+        private const int MaxFrameBytes = 16 * 1024 * 1024;
         private ulong m_LastTransportId;
         private int m_Generation;
 
@@ -208,12 +209,21 @@ namespace Unity.Netcode.Transports.UTP
                     while (true)
                     {
                         stream.ReadExactly(header);
-                        var frame = new byte[BitConverter.ToInt32(header, 0)];
+                        int length = BitConverter.ToInt32(header, 0);
+                        if (length < 0 || length > MaxFrameBytes)
+                        {
+                            break;
+                        }
+                        var frame = new byte[length];
                         stream.ReadExactly(frame);
                         m_Driver.CountReceived(frame.Length + header.Length);
-                        if (generation == m_Generation)
+                        // A connection closed on this side is read until the peer closes too, its data dropped.
+                        lock (m_Connections)
                         {
-                            m_Events.Enqueue((NetworkEvent.Data, transportId, frame));
+                            if (m_Connections.TryGetValue(transportId, out TcpClient current) && current == client)
+                            {
+                                m_Events.Enqueue((NetworkEvent.Data, transportId, frame));
+                            }
                         }
                     }
                 }
@@ -277,10 +287,10 @@ namespace Unity.Netcode.Transports.UTP
                     CloseSending(client);
                 }
                 m_Connections.Clear();
+                m_Events.Clear();
             }
             m_Listener?.Stop();
             m_Listener = null;
-            m_Events.Clear();
             m_Driver.Dispose();
             m_Driver = default;
         }
