@@ -128,14 +128,14 @@ namespace Unity.Netcode
         /// <summary> Tells a remote client why it leaves, then closes its connection. </summary>
         internal void Disconnect(ulong clientId, string reason)
         {
-            if (!m_ClientToTransport.Remove(clientId, out ulong transportId))
+            if (!m_ClientToTransport.TryGetValue(clientId, out ulong transportId))
             {
                 return;
             }
             FastBufferWriter writer = Begin(MessageType.Disconnect);
             writer.WriteValueSafe(reason ?? string.Empty);
-            Transport.Send(transportId, writer.WrittenBytes.ToArray());
-            writer.Dispose();
+            Send(clientId, writer);
+            m_ClientToTransport.Remove(clientId);
             TransportToClient.Remove(transportId);
             Transport.DisconnectRemoteClient(transportId);
         }
@@ -284,7 +284,7 @@ namespace Unity.Netcode
             FastBufferWriter writer = Begin(MessageType.Despawn);
             writer.WriteUnmanaged(networkObject.NetworkObjectId);
             writer.WriteUnmanaged(destroy);
-            SendToRemotes(new[] { clientId }, writer);
+            Send(clientId, writer);
         }
 
         internal void SendOwnership(NetworkObject networkObject)

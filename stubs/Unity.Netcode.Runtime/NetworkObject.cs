@@ -210,7 +210,7 @@ namespace Unity.Netcode
             {
                 throw new InvalidOperationException("Cannot hide an object from the server");
             }
-            if (Observers.Remove(clientId) && NetworkManager.Messaging.IsRemote(clientId))
+            if (Observers.Remove(clientId))
             {
                 NetworkManager.Messaging.SendDespawn(this, clientId, !IsSceneObject);
             }

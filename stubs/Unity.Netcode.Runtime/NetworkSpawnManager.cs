@@ -101,10 +101,7 @@ namespace Unity.Netcode
             {
                 foreach (ulong clientId in networkObject.Observers)
                 {
-                    if (m_NetworkManager.Messaging.IsRemote(clientId))
-                    {
-                        m_NetworkManager.Messaging.SendDespawn(networkObject, clientId, destroy);
-                    }
+                    m_NetworkManager.Messaging.SendDespawn(networkObject, clientId, destroy);
                 }
             }
             foreach (NetworkClient client in m_NetworkManager.ConnectedClients.Values)

@@ -49,16 +49,7 @@ namespace Unity.Netcode.Components
             {
                 throw new InvalidOperationException("Teleporting on a non-authoritative side is not allowed");
             }
-            if (InLocalSpace)
-            {
-                transform.localPosition = newPosition;
-                transform.localRotation = newRotation;
-            }
-            else
-            {
-                transform.SetPositionAndRotation(newPosition, newRotation);
-            }
-            transform.localScale = newScale;
+            ApplyState(newPosition, newRotation, newScale);
         }
     }
 }
