@@ -27,6 +27,8 @@ namespace UnityEngine
             Application.s_DataPath = Path.GetFullPath(dataFolder);
             Application.s_PersistentDataPath = Path.Combine(Application.s_DataPath, "PersistentData");
             Directory.CreateDirectory(Application.s_PersistentDataPath);
+            // The user's local application data (where the game keeps its sign-in) lies there too, per build folder.
+            if (!OperatingSystem.IsWindows()) Environment.SetEnvironmentVariable("XDG_DATA_HOME", Application.s_PersistentDataPath);
             SystemInfo.s_NullDevice = batchMode || noGraphics;
             MainThread.Install();
         }

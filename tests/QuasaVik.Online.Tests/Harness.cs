@@ -83,10 +83,14 @@ namespace QuasaVik.Online.Tests
     /// <summary>One OnlineSession in the engine stand-in, as the Bootstrap scene holds it, pointed at the backend.</summary>
     sealed class GamePlayer : IDisposable
     {
-        readonly string m_Folder = Directory.CreateTempSubdirectory("quasavik-online-").FullName;
+        readonly string m_Folder;
+        readonly bool m_OwnsFolder;
 
-        public GamePlayer(Uri backend)
+        /// <summary>A player of its own build folder, or of the given one (kept at the end), as a restarted game.</summary>
+        public GamePlayer(Uri backend, string folder = null)
         {
+            m_OwnsFolder = folder == null;
+            m_Folder = folder ?? Directory.CreateTempSubdirectory("quasavik-online-").FullName;
             PlayerLoopDriver.Initialize(Array.Empty<string>(), false, false, m_Folder);
             PlayerLoopDriver.Build(() =>
             {
@@ -127,7 +131,7 @@ namespace QuasaVik.Online.Tests
         {
             UnityEngine.Object.Destroy(Session.gameObject);
             PlayerLoopDriver.Frame(0.02f);
-            Directory.Delete(m_Folder, true);
+            if (m_OwnsFolder) Directory.Delete(m_Folder, true);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using QuasaVik.Backend.Online;
 using QuasaVik.Contracts.Api;
@@ -35,6 +36,31 @@ namespace QuasaVik.Online.Tests
 
             Assert.Equal(OnlineSessionState.Hub, player.Session.Status);
             Assert.True(Assert.Single(player.Session.State.Sessions).Current);
+        }
+
+        [Fact]
+        public void AStoredSignInResumesOnTheNextStartAndAChangedFileIsRefused()
+        {
+            using var backend = new BackendHost();
+            string folder = Directory.CreateTempSubdirectory("quasavik-online-").FullName;
+            using (var player = new GamePlayer(backend.Url, folder)) player.SignUp("alice");
+            string file = Assert.Single(Directory.GetFiles(folder, "auth-*.bin", SearchOption.AllDirectories));
+
+            using (var player = new GamePlayer(backend.Url, folder))
+            {
+                player.Until(() => player.Session.Status == OnlineSessionState.Hub && player.Session.State.Account != null);
+                Assert.Equal("alice", player.Session.State.Account.Username);
+            }
+
+            byte[] stored = File.ReadAllBytes(file);
+            stored[^1] ^= 1;
+            File.WriteAllBytes(file, stored);
+            using (var player = new GamePlayer(backend.Url, folder))
+            {
+                player.Until(() => !File.Exists(file));
+                Assert.Equal(OnlineSessionState.SignedOut, player.Session.Status);
+            }
+            Directory.Delete(folder, true);
         }
 
         [Fact]
