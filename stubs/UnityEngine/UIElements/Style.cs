@@ -214,9 +214,16 @@ namespace UnityEngine.UIElements
 
     public struct StyleTranslate
     {
-        public StyleTranslate(Translate v) => value = v;
+        readonly bool m_Set;
+
+        public StyleTranslate(Translate v)
+        {
+            value = v;
+            m_Set = true;
+        }
 
         internal Translate value { get; }
+        internal bool isSet => m_Set;
 
         public static implicit operator StyleTranslate(Translate v) => new StyleTranslate(v);
     }

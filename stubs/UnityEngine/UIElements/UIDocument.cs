@@ -1,7 +1,7 @@
 // Stand-in for UI Toolkit's runtime documents and assets (UnityEngine.UIElements): UIDocument (a component whose root
 // joins the panel in sortingOrder while enabled, filled from its VisualTreeAsset), VisualTreeAsset read from a
 // project .uxml file (elements by type name, attributes, Template/Instance, Style) and the USS rules that carry
-// behaviour (display from class/name/type selectors).
+// behaviour (display, width and height from class/name/type selectors).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -252,9 +252,9 @@ namespace UnityEngine.UIElements
         static float Number(string v) => float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out float f) ? f : 0f;
     }
 
-    // The USS rules that carry behaviour: display from selectors of classes, names and types (a descendant selector
-    // is matched by its last part); among the rules of the element's and its ancestors' sheets, the most specific wins,
-    // then the latest.
+    // The USS rules that carry behaviour: display, width and height (px) from selectors of classes, names and types
+    // (a descendant selector is matched by its last part); among the rules of the element's and its ancestors' sheets
+    // that set a property, the most specific wins, then the latest.
     sealed class StyleSheet
     {
         sealed class Rule
@@ -263,7 +263,8 @@ namespace UnityEngine.UIElements
             internal string Name;
             internal List<string> Classes;
             internal int Specificity;
-            internal DisplayStyle Display;
+            internal DisplayStyle? Display;
+            internal float? Width, Height;
         }
 
         static readonly Dictionary<string, StyleSheet> s_Loaded = new Dictionary<string, StyleSheet>(StringComparer.Ordinal);
@@ -280,12 +281,14 @@ namespace UnityEngine.UIElements
             foreach (Match block in Regex.Matches(text, @"([^{}]+)\{([^{}]*)\}"))
             {
                 Match display = Regex.Match(block.Groups[2].Value, @"(?:^|;)\s*display\s*:\s*(none|flex)");
-                if (!display.Success) continue;
+                float? width = Size(block.Groups[2].Value, "width"), height = Size(block.Groups[2].Value, "height");
+                if (!display.Success && width == null && height == null) continue;
                 foreach (string selector in block.Groups[1].Value.Split(','))
                 {
                     string[] chain = selector.Trim().Split(new[] { ' ', '>', '\t', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
                     if (chain.Length == 0 || chain[chain.Length - 1].Contains(':')) continue;
-                    var rule = new Rule { Classes = new List<string>(), Display = display.Groups[1].Value == "none" ? DisplayStyle.None : DisplayStyle.Flex };
+                    var rule = new Rule { Classes = new List<string>(), Width = width, Height = height };
+                    if (display.Success) rule.Display = display.Groups[1].Value == "none" ? DisplayStyle.None : DisplayStyle.Flex;
                     foreach (Match part in s_Part.Matches(chain[chain.Length - 1]))
                     {
                         if (part.Groups[1].Value == ".") { rule.Classes.Add(part.Groups[2].Value); rule.Specificity += 10; }
@@ -299,14 +302,26 @@ namespace UnityEngine.UIElements
             return sheet;
         }
 
-        internal static DisplayStyle? DisplayFor(VisualElement element)
+        static float? Size(string declarations, string property)
+        {
+            Match size = Regex.Match(declarations, @"(?:^|;)\s*" + property + @"\s*:\s*([0-9]+(?:\.[0-9]+)?)px");
+            return size.Success ? float.Parse(size.Groups[1].Value, CultureInfo.InvariantCulture) : (float?)null;
+        }
+
+        internal static DisplayStyle? DisplayFor(VisualElement element) => Find(element, r => r.Display);
+
+        internal static float? WidthFor(VisualElement element) => Find(element, r => r.Width);
+
+        internal static float? HeightFor(VisualElement element) => Find(element, r => r.Height);
+
+        static T? Find<T>(VisualElement element, Func<Rule, T?> property) where T : struct
         {
             var holders = new List<VisualElement>();
             for (VisualElement holder = element; holder != null; holder = holder.m_Parent)
             {
                 if (holder.m_StyleSheets != null) holders.Add(holder);
             }
-            DisplayStyle? result = null;
+            T? result = null;
             int best = -1;
             for (int i = holders.Count - 1; i >= 0; i--)
             {
@@ -314,9 +329,9 @@ namespace UnityEngine.UIElements
                 {
                     foreach (Rule rule in sheet.m_Rules)
                     {
-                        if (rule.Specificity < best || !Matches(rule, element)) continue;
+                        if (rule.Specificity < best || property(rule) == null || !Matches(rule, element)) continue;
                         best = rule.Specificity;
-                        result = rule.Display;
+                        result = property(rule);
                     }
                 }
             }

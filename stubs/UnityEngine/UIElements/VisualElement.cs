@@ -1,7 +1,8 @@
 // Stand-in for UI Toolkit's element tree (UnityEngine.UIElements): VisualElement with names, classes, children,
 // inline style, enabled state, focus, picking and a scheduler; UQuery's Q; the panel the documents live in, with a
-// plain block layout (children stacked top to bottom, absolute elements at their left/top) so that rectangles and
-// Pick give usable answers, and the per-frame panel update (scheduled items, GeometryChangedEvent).
+// plain block layout (children stacked top to bottom, absolute elements at their left/top, sizes fixed by the inline
+// width or the USS width and height) so that rectangles and Pick give usable answers, and the per-frame panel update
+// (scheduled items, GeometryChangedEvent).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -220,10 +221,12 @@ namespace UnityEngine.UIElements
             return value.isSet ? value.value : (Length?)null;
         }
 
-        // Block layout: the height of an element is that of its stacked, displayed, non-absolute children (a line for a leaf).
+        // Block layout: the height of an element is its USS height, else that of its stacked, displayed, non-absolute
+        // children (a line for a leaf).
         internal float MeasureHeight()
         {
             if (resolvedStyle.display == DisplayStyle.None) return 0f;
+            if (StyleSheet.HeightFor(this) is float fixedHeight) return fixedHeight;
             if (m_Children.Count == 0) return k_LineHeight;
             float height = 0f;
             foreach (VisualElement c in m_Children)
@@ -250,7 +253,7 @@ namespace UnityEngine.UIElements
                 }
                 bool shown = c.resolvedStyle.display != DisplayStyle.None;
                 bool absolute = c.m_Style != null && c.m_Style.position.value == Position.Absolute;
-                float width = c.InlineLength(s => s.width)?.Resolve(local.width) ?? local.width;
+                float width = c.InlineLength(s => s.width)?.Resolve(local.width) ?? StyleSheet.WidthFor(c) ?? local.width;
                 float height = shown ? c.MeasureHeight() : 0f;
                 float x = c.InlineLength(s => s.left)?.Resolve(local.width) ?? 0f;
                 float y = c.InlineLength(s => s.top)?.Resolve(local.height) ?? 0f;
