@@ -110,6 +110,9 @@ namespace UnityEngine.InputSystem
 
         public static Mouse current { get; } = new Mouse();
 
+        // The pointer's screen position in pixels (origin bottom left), as the last queued MouseState gave it.
+        internal Vector2 screenPosition { get; set; }
+
         public ButtonControl leftButton => (ButtonControl)Control("leftButton");
         public ButtonControl rightButton => (ButtonControl)Control("rightButton");
         public Vector2Control scroll { get; }

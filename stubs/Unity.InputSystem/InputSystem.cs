@@ -1,6 +1,7 @@
 // Stand-in for the Input System's update (UnityEngine.InputSystem, .LowLevel): queued state events are applied in
 // InputSystem.Update, which the player calls once at the start of every frame; then the enabled actions are
-// evaluated, key presses are passed to the focused UI element (as the UI input module does) and onAfterUpdate runs.
+// evaluated, key presses are passed to the focused UI element and left mouse button presses and releases to the UI
+// at the mouse's position (as the UI input module does), and onAfterUpdate runs.
 using System;
 using System.Collections.Generic;
 using UnityEngine.InputSystem.Controls;
@@ -23,6 +24,7 @@ namespace UnityEngine.InputSystem
         internal static int s_UpdateCount;
         internal static readonly List<InputAction> s_EnabledActions = new List<InputAction>();
         static readonly List<KeyValuePair<int, Action>> s_Queue = new List<KeyValuePair<int, Action>>();
+        static bool s_LeftButtonDown;
 
         // The project-wide actions (the player loads them with InputActionAsset.FromJson and sets them here).
         public static InputActionAsset actions { get; set; }
@@ -69,6 +71,11 @@ namespace UnityEngine.InputSystem
             foreach (InputControl control in new List<InputControl>(Keyboard.current.controls))
             {
                 if (control is KeyControl key && key.wasPressedThisFrame && KeyCodeOf(key.name) is KeyCode code) UiInput.Key(code);
+            }
+            if (Mouse.current.leftButton.isPressed != s_LeftButtonDown)
+            {
+                s_LeftButtonDown = !s_LeftButtonDown;
+                UiInput.PointerButton(Mouse.current.screenPosition, s_LeftButtonDown);
             }
             onAfterUpdate?.Invoke();
         }
@@ -150,6 +157,7 @@ namespace UnityEngine.InputSystem.LowLevel
 
         internal void ApplyTo(Mouse mouse)
         {
+            mouse.screenPosition = position;
             ((ButtonControl)mouse.Control("leftButton")).Set((m_Buttons & 1) != 0);
             ((ButtonControl)mouse.Control("rightButton")).Set((m_Buttons & 2) != 0);
             ((ButtonControl)mouse.Control("middleButton")).Set((m_Buttons & 4) != 0);

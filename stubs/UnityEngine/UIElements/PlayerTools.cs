@@ -11,7 +11,8 @@ namespace UnityEngine.UIElements
         // The root of everything the documents show.
         public static VisualElement Screen => Panel.Default.visualTree;
 
-        // One line per shown element, indented by depth: Type #name .classes "text" [value] (disabled) (focused).
+        // One line per shown element, indented by depth: Type #name .classes "text" [value] (translate X, Y) (disabled)
+        // (focused).
         // Hidden (display: none) subtrees are left out; unnamed, classless, textless elements only hold their children.
         public static string Print(VisualElement root)
         {
@@ -40,11 +41,15 @@ namespace UnityEngine.UIElements
             if (e is TextElement t && t.text.Length > 0) { line.Append(" \"").Append(t.text).Append('"'); plain = false; }
             string value = ValueText(e);
             if (value != null) { line.Append(" [").Append(value).Append(']'); plain = false; }
+            StyleTranslate moved = e.style.translate;
+            if (moved.isSet) line.Append(" (translate ").Append(Offset(moved.value.x)).Append(", ").Append(Offset(moved.value.y)).Append(')');
             if (plain && (e.GetType() == typeof(VisualElement) || e.GetType() == typeof(TemplateContainer) || e is Label)) return null;
             if (!e.enabledInHierarchy) line.Append(" (disabled)");
             if (e == focused) line.Append(" (focused)");
             return line.ToString();
         }
+
+        static string Offset(Length l) => Mathf.RoundToInt(l.value).ToString(CultureInfo.InvariantCulture) + (l.unit == LengthUnit.Percent ? "%" : "px");
 
         static string ValueText(VisualElement e)
         {
@@ -63,6 +68,7 @@ namespace UnityEngine.UIElements
     public static class UiInput
     {
         const int k_MousePointerId = 0;
+        static VisualElement s_Pressed;
 
         // The shown element with this name, from the topmost document down; null when none is shown.
         public static VisualElement Find(string name)
@@ -147,6 +153,28 @@ namespace UnityEngine.UIElements
             EventBase.Dispatch(down, target);
             if (keyCode == KeyCode.Return || keyCode == KeyCode.KeypadEnter) EventBase.Dispatch(new NavigationSubmitEvent(), target);
             else if ((int)keyCode == 27) EventBase.Dispatch(new NavigationCancelEvent(), target);
+        }
+
+        // The left mouse button going down or up at a screen position (pixels, origin bottom left): pointer and mouse down
+        // on the element picked there (focused first), or pointer and mouse up there (to the element holding the pointer
+        // capture, if any) and a ClickEvent when it is the element pressed. The Input System stand-in calls this.
+        public static void PointerButton(Vector2 screenPosition, bool down)
+        {
+            var at = new Vector2(screenPosition.x, Screen.height - screenPosition.y);
+            VisualElement e = Panel.Default.Pick(at);
+            if (down)
+            {
+                s_Pressed = e;
+                if (e == null) return;
+                e.Focus();
+                Pointer<PointerDownEvent>(e, at);
+                EventBase.Dispatch(new MouseDownEvent(), e);
+                return;
+            }
+            Pointer<PointerUpEvent>(e, at);
+            EventBase.Dispatch(new MouseUpEvent(), e);
+            if (e != null && e == s_Pressed) Pointer<ClickEvent>(e, at);
+            s_Pressed = null;
         }
 
         static void Pointer<T>(VisualElement target, Vector2 at) where T : PointerEventBase<T>, new()
