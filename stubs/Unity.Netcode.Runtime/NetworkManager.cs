@@ -294,7 +294,7 @@ namespace Unity.Netcode
                 InvokeEach(OnClientDisconnectCallback, LocalClientId);
                 RaiseConnectionEvent(ConnectionEvent.ClientDisconnected, LocalClientId);
             }
-            ShutdownNow();
+            Shutdown();
         }
 
         /// <summary> Gives every network prefab its hash (from its name) so that both sides name it alike. </summary>
@@ -431,11 +431,11 @@ namespace Unity.Netcode
             if (!IsServer)
             {
                 Messaging.ProcessReceived();
-                if (IsListening && !IsConnectedClient && Time.unscaledTimeAsDouble >= m_ConnectDeadline)
+                if (IsListening && !ShutdownInProgress && !IsConnectedClient && Time.unscaledTimeAsDouble >= m_ConnectDeadline)
                 {
                     OnServerConnectionLost();
                 }
-                if (!IsListening)
+                if (!IsListening || ShutdownInProgress)
                 {
                     return;
                 }
