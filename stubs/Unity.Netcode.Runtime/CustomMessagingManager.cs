@@ -43,7 +43,7 @@ namespace Unity.Netcode
             NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
         {
             byte[] payload = messageStream.WrittenBytes.ToArray();
-            Send(messageName, clientId, payload);
+            Send(messageName, clientId, payload, networkDelivery);
         }
 
         public void SendNamedMessage(string messageName, IReadOnlyList<ulong> clientIds, FastBufferWriter messageStream,
@@ -56,11 +56,11 @@ namespace Unity.Netcode
             byte[] payload = messageStream.WrittenBytes.ToArray();
             for (int i = 0; i < clientIds.Count; i++)
             {
-                Send(messageName, clientIds[i], payload);
+                Send(messageName, clientIds[i], payload, networkDelivery);
             }
         }
 
-        private void Send(string name, ulong clientId, byte[] payload)
+        private void Send(string name, ulong clientId, byte[] payload, NetworkDelivery delivery)
         {
             NetworkManager nm = m_NetworkManager;
             if (!nm.IsListening)
@@ -75,7 +75,7 @@ namespace Unity.Netcode
             }
             if (nm.IsServer ? nm.ConnectedClients.ContainsKey(clientId) : clientId == NetworkManager.ServerClientId && nm.IsConnectedClient)
             {
-                nm.Messaging.SendNamed(clientId, name, payload);
+                nm.Messaging.SendNamed(clientId, name, payload, delivery);
             }
         }
 

@@ -125,6 +125,7 @@ namespace Unity.Netcode
             }
 
             Singleton = this;
+            m_Transport.Manager = this;
             DisconnectReason = string.Empty;
             IsServer = server;
             IsClient = client;

@@ -49,6 +49,8 @@ namespace Unity.Netcode
         /// <summary> A client of another process (server side). </summary>
         internal bool IsRemote(ulong clientId) => m_ClientToTransport.ContainsKey(clientId);
 
+        internal bool TryGetTransportId(ulong clientId, out ulong transportId) => m_ClientToTransport.TryGetValue(clientId, out transportId);
+
         internal static FastBufferWriter Begin(MessageType type)
         {
             var writer = new FastBufferWriter(256, Allocator.Temp, int.MaxValue);
@@ -87,22 +89,22 @@ namespace Unity.Netcode
         }
 
         /// <summary> Sends the message to a remote client (server) or to the server (client), and disposes the writer. </summary>
-        internal void Send(ulong clientId, FastBufferWriter writer)
+        internal void Send(ulong clientId, FastBufferWriter writer, NetworkDelivery delivery = NetworkDelivery.ReliableSequenced)
         {
             byte[] frame = writer.WrittenBytes.ToArray();
             writer.Dispose();
-            Send(clientId, frame);
+            Send(clientId, frame, delivery);
         }
 
-        internal void Send(ulong clientId, byte[] frame)
+        internal void Send(ulong clientId, byte[] frame, NetworkDelivery delivery = NetworkDelivery.ReliableSequenced)
         {
             if (!m_Manager.IsServer)
             {
-                Transport.Send(NetworkManager.ServerClientId, frame);
+                Transport.Send(NetworkManager.ServerClientId, frame, delivery);
             }
             else if (m_ClientToTransport.TryGetValue(clientId, out ulong transportId))
             {
-                Transport.Send(transportId, frame);
+                Transport.Send(transportId, frame, delivery);
             }
         }
 
@@ -117,12 +119,12 @@ namespace Unity.Netcode
             }
         }
 
-        internal void SendNamed(ulong clientId, string name, byte[] payload)
+        internal void SendNamed(ulong clientId, string name, byte[] payload, NetworkDelivery delivery)
         {
             FastBufferWriter writer = Begin(MessageType.Named);
             writer.WriteValueSafe(name);
             WriteBlob(writer, payload);
-            Send(clientId, writer);
+            Send(clientId, writer, delivery);
         }
 
         /// <summary> Tells a remote client why it leaves, then closes its connection. </summary>

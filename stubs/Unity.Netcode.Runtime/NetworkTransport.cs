@@ -9,6 +9,9 @@ namespace Unity.Netcode
     {
         public abstract ulong GetCurrentRtt(ulong clientId);
 
+        /// <summary> The manager that started this transport. </summary>
+        internal NetworkManager Manager;
+
         /// <summary> Seconds a client keeps trying to reach its server. </summary>
         internal abstract double ConnectTimeoutSeconds { get; }
 
@@ -16,8 +19,8 @@ namespace Unity.Netcode
         internal abstract bool StartClient();
         internal abstract void Shutdown();
 
-        /// <summary> Sends one message on the connection `transportId`. </summary>
-        internal abstract void Send(ulong transportId, byte[] frame);
+        /// <summary> Sends one message on the connection `transportId`, on the pipeline of its delivery. </summary>
+        internal abstract void Send(ulong transportId, byte[] frame, NetworkDelivery delivery);
 
         /// <summary> Raises OnTransportEvent for each event received since the last poll. </summary>
         internal abstract void PollEvents();

@@ -1,12 +1,14 @@
 // Stand-in for Unity Transport's driver side (NetworkDriver, NetworkSettings, NetworkPipeline,
 // NetworkPipelineStageId, the network interface and pipeline stage markers): a driver is a handle to
 // its settings, its pipelines and the byte counts of its statistics. The sockets are the transport's
-// (Netcode's UnityTransport), which counts what it sends and receives here.
+// (Netcode's UnityTransport), which counts what it sends and receives here and asks the simulator stage
+// of a pipeline what becomes of a packet received on it.
 using System;
 using System.Collections.Generic;
 using System.Threading;
 using Unity.Collections;
 using Unity.Networking.Transport.Analytics;
+using Unity.Networking.Transport.Utilities;
 
 namespace Unity.Networking.Transport
 {
@@ -52,6 +54,8 @@ namespace Unity.Networking.Transport
             m_Parameters[name] = value;
         }
 
+        internal long Get(string name) => m_Parameters != null && m_Parameters.TryGetValue(name, out long value) ? value : 0;
+
         public void Dispose() => m_Parameters = null;
     }
 
@@ -95,6 +99,7 @@ namespace Unity.Networking.Transport
             public readonly List<NetworkPipelineStageId[]> Pipelines = new List<NetworkPipelineStageId[]>();
             public long Sent;
             public long Received;
+            public Random Random;
         }
 
         private State m_State;
@@ -135,6 +140,39 @@ namespace Unity.Networking.Transport
         {
             State state = m_State;
             if (state != null) Interlocked.Add(ref state.Received, bytes);
+        }
+
+        /// <summary>
+        /// What the simulator stage of `pipeline` (where it has one, set to act on received packets) does to a packet
+        /// received on it: false when it drops it (never on a reliable pipeline, which would send it again), else the
+        /// delay in milliseconds, the set delay give or take the jitter.
+        /// </summary>
+        internal bool SimulateReceive(NetworkPipeline pipeline, out int delayMs)
+        {
+            delayMs = 0;
+            State state = m_State;
+            if (state == null || pipeline.Id < 1 || pipeline.Id > state.Pipelines.Count
+                || (ApplyMode)state.Settings.Get("simulator.mode") != ApplyMode.ReceivedPacketsOnly)
+            {
+                return true;
+            }
+            NetworkPipelineStageId[] stages = state.Pipelines[pipeline.Id - 1];
+            if (Array.IndexOf(stages, NetworkPipelineStageId.Get<SimulatorPipelineStage>()) < 0)
+            {
+                return true;
+            }
+            lock (state)
+            {
+                state.Random ??= new Random((int)state.Settings.Get("simulator.randomSeed"));
+                if (Array.IndexOf(stages, NetworkPipelineStageId.Get<ReliableSequencedPipelineStage>()) < 0
+                    && state.Random.Next(100) < state.Settings.Get("simulator.packetDropPercentage"))
+                {
+                    return false;
+                }
+                int jitter = (int)state.Settings.Get("simulator.packetJitterMs");
+                delayMs = Math.Max(0, (int)state.Settings.Get("simulator.packetDelayMs") + state.Random.Next(-jitter, jitter + 1));
+            }
+            return true;
         }
 
         public void Dispose() => m_State = null;

@@ -1,5 +1,7 @@
 // Stand-in for Unity Transport's network simulator (Unity.Networking.Transport.Utilities): the
 // simulator pipeline stage and its settings (delay, jitter, drop, duplication), stored on NetworkSettings.
+// The driver applies the delay, jitter and drop to the packets a pipeline with the stage receives, in the
+// ReceivedPacketsOnly mode (the one the game selects); other modes and the duplication are stored, not applied.
 namespace Unity.Networking.Transport.Utilities
 {
     public enum ApplyMode

@@ -1,6 +1,9 @@
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
+using System.Threading;
 using QuasaVik.Core.Combat;
+using QuasaVik.Core.Config;
 using QuasaVik.Core.Crafting;
 using QuasaVik.Core.Interaction;
 using QuasaVik.Core.Items;
@@ -188,6 +191,43 @@ namespace QuasaVik.Gameplay.Tests
             Assert.Contains(world.Log, l => l.Contains("Results mode=") && l.Contains("valid=true"));
             Assert.True(world.RunUntil(() => LobbyManager.Instance != null && LobbyManager.Instance.IsSpawned
                 && bots.All(b => b.State == SessionState.Lobby), 30f));
+        }
+
+        [Fact]
+        public void AFarPlayersReachIsToleratedForItsRoundTrip()
+        {
+            using var world = new ServerWorld();
+            world.StartServer(1);
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+            foreach (string arg in new[] { TestPorts.PlayerDll(), "-batchmode", "-nographics", "-bot",
+                         "-mode", "client", "-address", "127.0.0.1", "-port", LaunchArguments.Current.Port.ToString(), "-name", "Faraway", "-simLatencyMs", "200" })
+            {
+                start.ArgumentList.Add(arg);
+            }
+            using var client = Process.Start(start);
+            _ = client.StandardOutput.ReadToEndAsync();
+            try
+            {
+                InteractionSettings settings = world.Asset<InteractionConfig>("InteractionConfig").settings;
+                PlayerAvatar Owned(bool remote) => PlayerAvatar.All.FirstOrDefault(a => a != null && a.IsSpawned && (a.OwnerClientId != 0) == remote);
+                // 1.5 m past the range: more than the tolerance with no delay (0.5 m and 0.1 s at sprint speed).
+                ReachVerdict Reach(PlayerAvatar a) => InteractionValidator.CheckReach(a, InteractionValidator.EyeOf(a, settings)
+                    + Vector3.forward * (settings.interactRange + 1.5f), settings.interactRange, settings, false, out _);
+
+                // The remote client's frames run in real time.
+                var deadline = System.DateTime.UtcNow.AddSeconds(30);
+                while (!(Owned(true) != null && Reach(Owned(true)) == ReachVerdict.InRange) && System.DateTime.UtcNow < deadline)
+                {
+                    world.Frame();
+                    Thread.Sleep(50);
+                }
+                Assert.Equal(ReachVerdict.InRange, Reach(Owned(true)));
+                Assert.Equal(ReachVerdict.OutOfRange, Reach(Owned(false)));
+            }
+            finally
+            {
+                client.Kill(true);
+            }
         }
     }
 }

@@ -80,19 +80,10 @@ namespace QuasaVik.Online.Tests
             Assert.Equal((1, 1, 3), (total.Matches, total.Wins, total.Kills));
         }
 
-        /// <summary>The player's own build, beside this test's build of the same configuration.</summary>
-        static string PlayerDll()
-        {
-            var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-            DirectoryInfo root = output;
-            while (!File.Exists(Path.Combine(root.FullName, "QuasaVik.sln"))) root = root.Parent;
-            return Path.Combine(root.FullName, "stubs", "UnityPlayer", "bin", output.Parent.Name, output.Name, "UnityPlayer.dll");
-        }
-
         [Fact]
         public void AnOnlineBotsQueuedMatchIsPlayedOnAnAllocatedServerAndItsSignedResultsReachTheHistory()
         {
-            string player = PlayerDll();
+            string player = TestPorts.PlayerDll();
             using var host = new BackendHost("--game-server", "dotnet " + player, "--game-port", TestPorts.Free(),
                 "--match-settings:matchSeconds", "15", "--match-settings:preGameSeconds", "1", "--match-settings:graceSeconds", "2",
                 "--match-settings:resultsSeconds", "2");

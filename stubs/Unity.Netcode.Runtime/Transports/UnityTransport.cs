@@ -1,12 +1,16 @@
 // Stand-in for Netcode's UnityTransport component (Unity.Netcode.Transports.UTP): connection data,
 // connect attempts and the driver with its three pipelines, made by s_DriverConstructor when one is
 // installed. The bytes between processes go over TCP on the connection data's address and port, each
-// message framed by its length: a server accepts connections (one transport id each), a client makes
-// MaxConnectAttempts attempts ConnectTimeoutMS apart. Sockets are read on background threads; their
-// events wait in a queue until the NetworkManager polls them on the main thread.
+// message framed by its length and the id of the pipeline its delivery selects: a server accepts
+// connections (one transport id each), a client makes MaxConnectAttempts attempts ConnectTimeoutMS apart.
+// Sockets are read on background threads; their events wait in a queue until the NetworkManager polls
+// them on the main thread, held back by the driver's simulator stage where the pipeline has one. Each
+// side pings the other on connecting and once a second after; the answer gives the connection's round
+// trip, and the first answer completes the connection (its Connect event), as a handshake would.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -43,8 +47,14 @@ namespace Unity.Netcode.Transports.UTP
         private ushort m_Port;
         private TcpListener m_Listener;
         private readonly Dictionary<ulong, TcpClient> m_Connections = new Dictionary<ulong, TcpClient>();
-        private readonly ConcurrentQueue<(NetworkEvent, ulong, byte[])> m_Events = new ConcurrentQueue<(NetworkEvent, ulong, byte[])>();
+        private readonly ConcurrentQueue<(NetworkEvent, ulong, byte, byte[], long)> m_Events = new ConcurrentQueue<(NetworkEvent, ulong, byte, byte[], long)>();
+        private readonly Dictionary<ulong, long> m_Rtt = new Dictionary<ulong, long>();
         private const int MaxFrameBytes = 16 * 1024 * 1024;
+        // Frame kinds of the transport's own pings and their answers; a message's kind is its pipeline id.
+        private const byte Ping = 254;
+        private const byte Pong = 255;
+        private long m_LastDue;
+        private long m_NextPing;
         private ulong m_LastTransportId;
         private int m_Generation;
 
@@ -103,7 +113,23 @@ namespace Unity.Netcode.Transports.UTP
             reliableSequencedPipeline = driver.CreatePipeline(reliable);
         }
 
-        public override ulong GetCurrentRtt(ulong clientId) => 0;
+        /// <summary> Milliseconds of the last ping answered on a client's connection (on a client: the server's). </summary>
+        public override ulong GetCurrentRtt(ulong clientId)
+        {
+            ulong transportId = clientId;
+            if (Manager != null && Manager.IsServer && !Manager.Messaging.TryGetTransportId(clientId, out transportId))
+            {
+                return 0;
+            }
+            return m_Rtt.TryGetValue(transportId, out long rtt) ? (ulong)rtt : 0;
+        }
+
+        private NetworkPipeline SelectSendPipeline(NetworkDelivery delivery) => delivery switch
+        {
+            NetworkDelivery.Unreliable => m_UnreliableFragmented,
+            NetworkDelivery.UnreliableSequenced => m_UnreliableSequencedFragmented,
+            _ => m_ReliableSequenced
+        };
 
         internal override double ConnectTimeoutSeconds => ConnectTimeoutMS * (double)MaxConnectAttempts / 1000.0;
 
@@ -179,7 +205,7 @@ namespace Unity.Netcode.Transports.UTP
                 }
                 if (generation == m_Generation)
                 {
-                    m_Events.Enqueue((NetworkEvent.Disconnect, NetworkManager.ServerClientId, Array.Empty<byte>()));
+                    Enqueue(NetworkEvent.Disconnect, NetworkManager.ServerClientId, 0, Array.Empty<byte>(), 0);
                 }
             });
             return true;
@@ -199,13 +225,13 @@ namespace Unity.Netcode.Transports.UTP
                 }
                 m_Connections[transportId] = client;
             }
-            m_Events.Enqueue((NetworkEvent.Connect, transportId, Array.Empty<byte>()));
+            Write(transportId, Ping, BitConverter.GetBytes(Stopwatch.GetTimestamp()));
             StartThread(() =>
             {
                 try
                 {
                     Stream stream = client.GetStream();
-                    var header = new byte[4];
+                    var header = new byte[5];
                     while (true)
                     {
                         stream.ReadExactly(header);
@@ -217,12 +243,18 @@ namespace Unity.Netcode.Transports.UTP
                         var frame = new byte[length];
                         stream.ReadExactly(frame);
                         m_Driver.CountReceived(frame.Length + header.Length);
+                        // Pings go as the reliable pipeline's traffic, whose acknowledgements time the round trip.
+                        byte kind = header[4];
+                        if (!m_Driver.SimulateReceive(kind >= Ping ? m_ReliableSequenced : new NetworkPipeline { Id = kind }, out int delayMs))
+                        {
+                            continue;
+                        }
                         // A connection closed on this side is read until the peer closes too, its data dropped.
                         lock (m_Connections)
                         {
                             if (m_Connections.TryGetValue(transportId, out TcpClient current) && current == client)
                             {
-                                m_Events.Enqueue((NetworkEvent.Data, transportId, frame));
+                                Enqueue(NetworkEvent.Data, transportId, kind, frame, delayMs);
                             }
                         }
                     }
@@ -238,21 +270,69 @@ namespace Unity.Netcode.Transports.UTP
                 client.Dispose();
                 if (known)
                 {
-                    m_Events.Enqueue((NetworkEvent.Disconnect, transportId, Array.Empty<byte>()));
+                    Enqueue(NetworkEvent.Disconnect, transportId, 0, Array.Empty<byte>(), 0);
                 }
             });
         }
 
-        /// <summary> Raises every event received since the last poll (main thread). </summary>
-        internal override void PollEvents()
+        /// <summary> Queues an event due `delayMs` from now, never before the events queued earlier. </summary>
+        private void Enqueue(NetworkEvent type, ulong transportId, byte kind, byte[] payload, int delayMs)
         {
-            while (m_Events.TryDequeue(out (NetworkEvent type, ulong transportId, byte[] payload) item))
+            lock (m_Events)
             {
-                RaiseTransportEvent(item.type, item.transportId, new ArraySegment<byte>(item.payload), UnityEngine.Time.realtimeSinceStartup);
+                m_LastDue = Math.Max(m_LastDue, Stopwatch.GetTimestamp() + delayMs * Stopwatch.Frequency / 1000);
+                m_Events.Enqueue((type, transportId, kind, payload, m_LastDue));
             }
         }
 
-        internal override void Send(ulong transportId, byte[] frame)
+        /// <summary> Raises every event due (main thread): pings are answered, answers give the round trip. </summary>
+        internal override void PollEvents()
+        {
+            long now = Stopwatch.GetTimestamp();
+            if (now >= m_NextPing)
+            {
+                m_NextPing = now + Stopwatch.Frequency;
+                ulong[] transportIds;
+                lock (m_Connections)
+                {
+                    transportIds = new List<ulong>(m_Connections.Keys).ToArray();
+                }
+                foreach (ulong transportId in transportIds)
+                {
+                    Write(transportId, Ping, BitConverter.GetBytes(now));
+                }
+            }
+            while (m_Events.TryPeek(out (NetworkEvent type, ulong transportId, byte kind, byte[] payload, long due) item)
+                && item.due <= now && m_Events.TryDequeue(out item))
+            {
+                if (item.kind == Ping)
+                {
+                    Write(item.transportId, Pong, item.payload);
+                }
+                else if (item.kind == Pong && item.payload.Length == 8)
+                {
+                    bool connected = m_Rtt.ContainsKey(item.transportId);
+                    m_Rtt[item.transportId] = (now - BitConverter.ToInt64(item.payload, 0)) * 1000 / Stopwatch.Frequency;
+                    if (!connected)
+                    {
+                        RaiseTransportEvent(NetworkEvent.Connect, item.transportId, new ArraySegment<byte>(item.payload, 0, 0), UnityEngine.Time.realtimeSinceStartup);
+                    }
+                }
+                else
+                {
+                    if (item.type == NetworkEvent.Disconnect)
+                    {
+                        m_Rtt.Remove(item.transportId);
+                    }
+                    RaiseTransportEvent(item.type, item.transportId, new ArraySegment<byte>(item.payload), UnityEngine.Time.realtimeSinceStartup);
+                }
+            }
+        }
+
+        internal override void Send(ulong transportId, byte[] frame, NetworkDelivery delivery) =>
+            Write(transportId, (byte)SelectSendPipeline(delivery).Id, frame);
+
+        private void Write(ulong transportId, byte kind, byte[] frame)
         {
             TcpClient client;
             lock (m_Connections)
@@ -268,9 +348,10 @@ namespace Unity.Netcode.Transports.UTP
                 {
                     Stream stream = client.GetStream();
                     stream.Write(BitConverter.GetBytes(frame.Length));
+                    stream.WriteByte(kind);
                     stream.Write(frame);
                 }
-                m_Driver.CountSent(frame.Length + 4);
+                m_Driver.CountSent(frame.Length + 5);
             }
             catch (Exception exception) when (exception is IOException || exception is ObjectDisposedException || exception is InvalidOperationException)
             {
@@ -288,6 +369,7 @@ namespace Unity.Netcode.Transports.UTP
                 }
                 m_Connections.Clear();
                 m_Events.Clear();
+                m_Rtt.Clear();
             }
             m_Listener?.Stop();
             m_Listener = null;
@@ -306,6 +388,7 @@ namespace Unity.Netcode.Transports.UTP
                     return;
                 }
             }
+            m_Rtt.Remove(transportId);
             CloseSending(client);
         }
 
