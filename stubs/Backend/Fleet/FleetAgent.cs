@@ -5,6 +5,7 @@
 // match's record, telling its players when it completes. Without --game-server a formed match is
 // served at --match-server.
 using System.Diagnostics;
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting.Server;
@@ -90,6 +91,8 @@ public sealed class FleetAgent
             [ManifestSettingKeys.MaxPlayers] = ManifestSettingKeys.FormatInt(match.Roster.Count + match.Bots.Count),
             [ManifestSettingKeys.TeamSize] = ManifestSettingKeys.FormatInt(variant.TeamSize),
             [ManifestSettingKeys.JoinDeadline] = "45",
+            // Agrees with the join deadline, as the contracts have it today.
+            [ManifestSettingKeys.ReconnectWindow] = "45",
             [ManifestSettingKeys.NoShowPolicy] = variant.TeamSize > 1 ? NoShowPolicies.DropIncompleteTeams : NoShowPolicies.FfaMinimum,
         };
         // --match-settings:KEY VALUE sets or replaces any key of the flat settings bag.
@@ -97,6 +100,7 @@ public sealed class FleetAgent
         {
             settings[setting.Key] = setting.Value ?? "";
         }
+        match.ReconnectWindow = TimeSpan.FromSeconds(double.TryParse(settings[ManifestSettingKeys.ReconnectWindow], CultureInfo.InvariantCulture, out var window) ? window : 0);
         var reportKey = RandomNumberGenerator.GetBytes(ReportSigner.KeySize);
         var allocation = new Allocation
         {
@@ -157,6 +161,7 @@ public sealed class FleetAgent
             allocation.Gone = true;
             allocation.Match.State = MatchStates.Failed;
             allocation.Match.EndReason = ProcessExitReasons.LaunchFailed;
+            Ended(allocation.Match);
             return;
         }
         process.BeginOutputReadLine();
@@ -177,6 +182,7 @@ public sealed class FleetAgent
                 match.State = MatchStates.Failed;
                 match.EndReason = AbortReasons.ResultsMissing;
                 match.EndedAt = DateTime.UtcNow;
+                Ended(match);
             }
             m_Log.LogInformation("Server for match {Match} exited code={Code} state={State}", match.Id, allocation.Process!.ExitCode, match.State);
         }
@@ -215,12 +221,35 @@ public sealed class FleetAgent
                 case LocalEventKinds.MatchStarted:
                     match.State = MatchStates.InProgress;
                     match.StartedAt = e.At;
+                    foreach (var dropped in e.Data?.Dropped ?? [])
+                    {
+                        match.Out.TryAdd(dropped, NotRejoinableReasons.Dropped);
+                    }
                     break;
                 case LocalEventKinds.MatchAborted:
                     // Shown in its players' history without a result; stats count completed matches only.
                     match.State = MatchStates.Aborted;
                     match.EndReason = e.Data?.Reason;
                     match.EndedAt = e.At;
+                    Ended(match);
+                    break;
+                case LocalEventKinds.PlayerConnected when e.Data?.AccountId is { } connected:
+                    match.Disconnected.Remove(connected);
+                    break;
+                case LocalEventKinds.PlayerDisconnected when e.Data?.AccountId is { } disconnected:
+                    match.Disconnected[disconnected] = e.At;
+                    break;
+                case LocalEventKinds.PlayerKicked when e.Data?.AccountId is { } kicked:
+                    match.Out.TryAdd(kicked, NotRejoinableReasons.Kicked);
+                    break;
+                case LocalEventKinds.PlayerEliminated when e.Data?.AccountId is { } eliminated:
+                    // The server eliminates as "disconnected" both a player who left on purpose and one whose window ran out.
+                    match.Out.TryAdd(eliminated, e.Data.Cause switch
+                    {
+                        "kicked" => NotRejoinableReasons.Kicked,
+                        "disconnected" => match.Disconnected.ContainsKey(eliminated) ? NotRejoinableReasons.WindowExpired : NotRejoinableReasons.Left,
+                        _ => NotRejoinableReasons.Eliminated,
+                    });
                     break;
             }
             if (e.Kind != LocalEventKinds.RttSample)
@@ -289,6 +318,7 @@ public sealed class FleetAgent
                 BotKills = player.BotKills,
                 Deaths = allocation.Events.Count(e => e.Kind == LocalEventKinds.PlayerEliminated && e.Data?.AccountId == player.AccountId),
                 SurvivalSeconds = (long)player.SurvivalSeconds,
+                ModeStats = player.ModeStats,
             };
         }
         match.State = MatchStates.Completed;
@@ -301,7 +331,11 @@ public sealed class FleetAgent
         {
             m_Hub.Push(member.AccountId, WsEventTypes.MatchCompleted, new MatchRefEvent { MatchId = match.Id });
         }
+        Ended(match);
     }
+
+    /// <summary>The match is over: its players are no longer in a match.</summary>
+    void Ended(MatchRecord match) => match.Roster.ForEach(r => m_Hub.PresenceChanged(r.AccountId));
 
     void Kick(Allocation allocation, Guid accountId, string reason)
     {

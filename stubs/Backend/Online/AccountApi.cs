@@ -1,6 +1,7 @@
 // Stands in for the game's identity service: registration and login (behind the proof-of-work
 // gate), rotating refresh tokens with reuse detection, logout, step-up, mailed codes, sessions,
 // and the account's own profile routes under /v1/me.
+using System.Text.RegularExpressions;
 using QuasaVik.Contracts.Api;
 using QuasaVik.Contracts.Rules;
 using static QuasaVik.Backend.Online.OnlineApi;
@@ -36,7 +37,7 @@ public static class AuthApi
                 {
                     return Invalid("email");
                 }
-                if (online.Store.FindByLogin(request.Username) != null)
+                if (online.Store.NameHolder(request.Username) != null)
                 {
                     return Error(409, ErrorCodes.UsernameTaken, "That username is taken.");
                 }
@@ -154,14 +155,16 @@ public static class AuthApi
             lock (online.Store.Gate)
             {
                 var account = online.Store.FindByLogin(request.Email);
-                if (account is null || !online.TakeCode(account, request.Code, EmailCodePurposes.Reset))
+                if (account is null || !OnlineServices.HoldsCode(account, request.Code, EmailCodePurposes.Reset))
                 {
                     return Error(400, ErrorCodes.CodeInvalid, "That code is not valid.");
                 }
+                // A weak password keeps the code for another try.
                 if (OnlineServices.WeakPasswordReason(request.NewPassword, account.Username) is { } weak)
                 {
                     return Error(400, ErrorCodes.WeakPassword, "Choose a stronger password.", new ErrorDetails { Reason = weak });
                 }
+                account.Code = null;
                 OnlineStore.SetPassword(account, request.NewPassword);
                 online.RevokeAll(account.Id, SessionRevokeReasons.PasswordReset);
                 return Results.NoContent();
@@ -244,6 +247,8 @@ public static class AuthApi
 public static class AccountApi
 {
     public static readonly TimeSpan RenameCooldown = TimeSpan.FromDays(30);
+    /// <summary>How long an old name stays reserved for its owner.</summary>
+    public static readonly TimeSpan NameHold = TimeSpan.FromDays(30);
     public static readonly TimeSpan DeletionGrace = TimeSpan.FromDays(7);
 
     public static void Map(RouteGroupBuilder v1)
@@ -325,6 +330,7 @@ public static class AccountApi
                     return Invalid("profileVisibility");
                 }
                 caller.Account.Presence = settings;
+                online.PushPresence(caller.Account.Id);
                 return Results.NoContent();
             });
         });
@@ -340,17 +346,23 @@ public static class AccountApi
                 {
                     return Error(400, ErrorCodes.InvalidUsername, "That username is not allowed.");
                 }
-                if (account.UsernameChangeAvailableAt is { } until && until > DateTime.UtcNow)
+                // A change of upper/lower case only is always allowed and starts no cooldown.
+                var caseOnly = string.Equals(name, account.Username, StringComparison.OrdinalIgnoreCase);
+                if (!caseOnly && account.UsernameChangeAvailableAt is { } until && until > DateTime.UtcNow)
                 {
                     return Error(409, ErrorCodes.RenameCooldown, "The name was changed recently.", new ErrorDetails { Until = until });
                 }
-                if (online.Store.FindByLogin(name) is { } other && other.Id != account.Id)
+                if (online.Store.NameHolder(name) is { } other && other.Id != account.Id)
                 {
                     return Error(409, ErrorCodes.UsernameTaken, "That username is taken.");
                 }
+                if (!caseOnly)
+                {
+                    account.HeldNames[account.Username] = DateTime.UtcNow + NameHold;
+                    account.UsernameChangeAvailableAt = DateTime.UtcNow + RenameCooldown;
+                }
                 account.Username = name;
-                account.UsernameChangeAvailableAt = DateTime.UtcNow + RenameCooldown;
-                return Ok(new ChangeUsernameResponse { Username = name, NextChangeAt = account.UsernameChangeAvailableAt.Value });
+                return Ok(new ChangeUsernameResponse { Username = name, NextChangeAt = account.UsernameChangeAvailableAt ?? DateTime.UtcNow });
             });
         });
 
@@ -448,8 +460,14 @@ public static class AccountApi
                     BotKills = v.Sum(l => l.Result.BotKills),
                     Deaths = v.Sum(l => l.Result.Deaths),
                     SurvivalSeconds = v.Sum(l => l.Result.SurvivalSeconds),
+                    Counters = v.SelectMany(l => l.Result.ModeStats).GroupBy(c => c.Key).ToDictionary(c => c.Key, c => c.Sum(x => x.Value)),
+                    CounterLabels = v.SelectMany(l => l.Result.ModeStats.Keys).Distinct().ToDictionary(k => k, CounterLabel),
                 }).ToList(),
             }).ToList(),
         };
     }
+
+    /// <summary>A stat key as words: "chestsOpened" reads "Chests opened".</summary>
+    static string CounterLabel(string key)
+        => char.ToUpperInvariant(key[0]) + Regex.Replace(key[1..], "[A-Z]", m => " " + char.ToLowerInvariant(m.Value[0]));
 }

@@ -37,6 +37,8 @@ public sealed class ParticipantResult
     public int BotKills { get; set; }
     public int Deaths { get; set; }
     public long SurvivalSeconds { get; set; }
+    /// <summary>The mode's own record stats, by the manifest's stat keys.</summary>
+    public Dictionary<string, long> ModeStats { get; set; } = [];
 }
 
 public sealed class MatchRecord
@@ -59,6 +61,19 @@ public sealed class MatchRecord
     public DateTime? EndedAt { get; set; }
     public string? EndReason { get; set; }
     public Dictionary<Guid, ParticipantResult> Results { get; } = [];
+    /// <summary>The manifest's reconnect window: how long after dropping a player may rejoin.</summary>
+    public TimeSpan ReconnectWindow { get; set; }
+    /// <summary>When each roster member the match server reported disconnected dropped.</summary>
+    public Dictionary<Guid, DateTime> Disconnected { get; } = [];
+    /// <summary>Roster members who may not come back, with the NotRejoinableReasons reason.</summary>
+    public Dictionary<Guid, string> Out { get; } = [];
+
+    public DateTime? RejoinDeadline(Guid accountId) => Disconnected.TryGetValue(accountId, out var at) ? at + ReconnectWindow : null;
+
+    /// <summary>Why the member may not rejoin now, or null when they may.</summary>
+    public string? NotRejoinable(Guid accountId)
+        => Out.TryGetValue(accountId, out var reason) ? reason
+            : RejoinDeadline(accountId) <= DateTime.UtcNow ? NotRejoinableReasons.WindowExpired : null;
 
     public bool IsLive => State is MatchStates.Allocating or MatchStates.WaitingPlayers or MatchStates.InProgress;
 }
@@ -137,6 +152,7 @@ public sealed class Matchmaker
         foreach (var member in entry.Members)
         {
             m_Hub.Push(member, WsEventTypes.QueueStatus, Status(entry));
+            m_Hub.PresenceChanged(member);
         }
         TryForm(entry.QueueId);
     }
@@ -148,6 +164,7 @@ public sealed class Matchmaker
         {
             m_Hub.Push(member, WsEventTypes.QueueCancelled, new QueueCancelledEvent { TicketId = entry.TicketId, Reason = reason });
         }
+        entry.Members.ForEach(m_Hub.PresenceChanged);
     }
 
     /// <summary>
@@ -211,6 +228,7 @@ public sealed class Matchmaker
         {
             m_Hub.Push(member.AccountId, WsEventTypes.MatchFound,
                 new MatchFoundEvent { MatchId = match.Id, Mode = match.Mode, Variant = match.Variant, RegionId = match.RegionId });
+            m_Hub.PresenceChanged(member.AccountId);
         }
         Allocate(match);
     }
@@ -249,15 +267,17 @@ public sealed class Matchmaker
             return null;
         }
         var team = match.Roster.First(r => r.AccountId == accountId).Team;
+        var rejoinable = match.NotRejoinable(accountId) is null;
         return new ActiveMatch
         {
             MatchId = match.Id,
             Mode = match.Mode,
             Variant = match.Variant,
             RegionId = match.RegionId,
-            CanJoin = match.State is MatchStates.WaitingPlayers or MatchStates.InProgress,
+            CanJoin = rejoinable && match.State is MatchStates.WaitingPlayers or MatchStates.InProgress,
             State = match.State,
             Team = team,
+            RejoinDeadline = rejoinable ? match.RejoinDeadline(accountId) : null,
             Teammates = match.Roster.Where(r => r.Team == team && r.AccountId != accountId).Select(r => m_Store.Ref(r.AccountId)).ToList(),
         };
     }

@@ -40,11 +40,15 @@ public static class MatchmakingApi
                 Estimate = online.Matchmaker.Estimate(),
                 BestRegionId = BestRegion(online, [caller.Account]),
             })).ToList(),
+            News = online.News.Select(n => new NewsCard
+            {
+                Id = n.Id, Slug = n.Slug, Title = n.Title, Summary = n.Summary, ImagePath = n.ImagePath, PublishedAt = n.PublishedAt, Pinned = n.Pinned, Mode = n.Mode,
+            }).ToList(),
             Notices = online.Notices(caller.Account),
         })));
 
-        // The stand-in publishes no news, so every article is unknown.
-        v1.MapGet("/news/{slug}", (string slug, HttpContext http, OnlineServices online) => online.Authed(http, _ => NotFound()));
+        v1.MapGet("/news/{slug}", (string slug, HttpContext http, OnlineServices online) => online.Authed(http, _ =>
+            online.News.FirstOrDefault(n => n.Slug == slug) is { } article ? Ok(article) : NotFound()));
 
         v1.MapPost("/queue", async (HttpContext http, OnlineServices online) =>
         {
@@ -78,6 +82,10 @@ public static class MatchmakingApi
             if (!match.IsLive)
             {
                 return Error(409, ErrorCodes.MatchOver, "The match is over.");
+            }
+            if (match.NotRejoinable(member.AccountId) is { } reason)
+            {
+                return Error(409, ErrorCodes.NotRejoinable, "You cannot rejoin this match.", new ErrorDetails { Reason = reason });
             }
             if (match.State == MatchStates.Allocating || match.Address is null)
             {

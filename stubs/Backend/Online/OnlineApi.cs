@@ -32,6 +32,11 @@ public sealed class OnlineServices(OnlineStore store, RealtimeHub hub, Matchmake
     /// <summary>--latest-build: the build id client-config reports as current (none by default).</summary>
     public string? LatestBuildId { get; } = configuration["latest-build"];
 
+    /// <summary>--news-file (Online/news.json beside the stand-in by default): the published news, pinned first, then newest first.</summary>
+    public List<NewsArticle> News { get; } = (JsonSerializer.Deserialize<List<NewsArticle>>(
+            File.ReadAllText(configuration["news-file"] ?? Path.Combine(AppContext.BaseDirectory, "Online", "news.json")), OnlineApi.Json) ?? [])
+        .OrderByDescending(n => n.Pinned).ThenByDescending(n => n.PublishedAt).ToList();
+
     /// <summary>The bearer token's session, or the 401 that refuses it. Call under the store's lock.</summary>
     public Caller? Authenticate(HttpContext http, out IResult? refusal)
     {
@@ -120,10 +125,13 @@ public sealed class OnlineServices(OnlineStore store, RealtimeHub hub, Matchmake
         Log.LogInformation("Mail to {Email}: your {Purpose} code is {Code}", email, purpose, code);
     }
 
+    public static bool HoldsCode(Account account, string? code, params string[] purposes)
+        => account.Code is { } held && code != null && held.ExpiresAt >= DateTime.UtcNow && purposes.Contains(held.Purpose)
+            && held.Hash == OnlineStore.Digest(code.Trim());
+
     public bool TakeCode(Account account, string? code, params string[] purposes)
     {
-        if (account.Code is not { } held || code is null || held.ExpiresAt < DateTime.UtcNow || !purposes.Contains(held.Purpose)
-            || held.Hash != OnlineStore.Digest(code.Trim()))
+        if (!HoldsCode(account, code, purposes))
         {
             return false;
         }
@@ -161,6 +169,22 @@ public sealed class OnlineServices(OnlineStore store, RealtimeHub hub, Matchmake
             return PresenceStates.InQueue;
         }
         return Hub.IsOnline(account.Id) ? PresenceStates.Online : PresenceStates.Offline;
+    }
+
+    /// <summary>Tells each of the account's friends its presence as that friend may see it.</summary>
+    public void PushPresence(Guid accountId)
+    {
+        lock (Store.Gate)
+        {
+            if (Store.Find(accountId) is not { } account)
+            {
+                return;
+            }
+            foreach (var friend in account.Friends.Keys)
+            {
+                Hub.Push(friend, WsEventTypes.Presence, new PresenceEvent { AccountId = accountId, Presence = Presence(account, friend) });
+            }
+        }
     }
 
     public PartyView PartyView(Account account)
@@ -242,6 +266,7 @@ public static class OnlineApi
     {
         app.UseWebSockets();
         var idempotency = app.Services.GetRequiredService<IdempotencyCache>();
+        app.Services.GetRequiredService<RealtimeHub>().PresenceChanged = app.Services.GetRequiredService<OnlineServices>().PushPresence;
         app.Use((http, next) => idempotency.InvokeAsync(http, next));
         var v1 = app.MapGroup("/v1");
         AuthApi.Map(v1);

@@ -20,6 +20,8 @@ public sealed class Account
     public DateTime CreatedAt { get; init; } = DateTime.UtcNow;
     public string Status { get; set; } = "active";
     public DateTime? UsernameChangeAvailableAt { get; set; }
+    /// <summary>Names this account gave up, held for it until the date.</summary>
+    public Dictionary<string, DateTime> HeldNames { get; } = new(StringComparer.OrdinalIgnoreCase);
     public string? PendingEmail { get; set; }
     /// <summary>The last mailed code: its digest, purpose and expiry.</summary>
     public (string Hash, string Purpose, DateTime ExpiresAt)? Code { get; set; }
@@ -108,6 +110,11 @@ public sealed class OnlineStore
             && (string.Equals(a.Username, key, StringComparison.OrdinalIgnoreCase)
                 || (a.Email != null && string.Equals(a.Email, key, StringComparison.OrdinalIgnoreCase))));
     }
+
+    /// <summary>The account that bears the name or still holds it from before a rename.</summary>
+    public Account? NameHolder(string name)
+        => FindByLogin(name) ?? Accounts.Values.FirstOrDefault(a => a.Status != AccountStatuses.Deleted
+            && a.HeldNames.TryGetValue(name.Trim(), out var until) && until > DateTime.UtcNow);
 
     public Account? Find(Guid id) => Accounts.TryGetValue(id, out var account) && account.Status != AccountStatuses.Deleted ? account : null;
 

@@ -23,6 +23,9 @@ public sealed class RealtimeHub
 
     public bool IsOnline(Guid accountId) => m_Connections.Values.Any(c => c.AccountId == accountId);
 
+    /// <summary>Called with an account whose presence may have changed: its sockets, queue or match.</summary>
+    public Action<Guid> PresenceChanged { get; set; } = _ => { };
+
     /// <summary>Serves one accepted socket until it closes.</summary>
     public async Task RunAsync(WebSocket socket, Guid accountId, Guid sessionId, CancellationToken aborted)
     {
@@ -32,6 +35,7 @@ public sealed class RealtimeHub
         }
         var connection = new Connection(accountId, sessionId, socket);
         m_Connections[Guid.NewGuid()] = connection;
+        PresenceChanged(accountId);
         try
         {
             await SendAsync(connection, WsEventTypes.Hello, new HelloEvent { ServerTime = DateTime.UtcNow });
@@ -55,6 +59,7 @@ public sealed class RealtimeHub
             {
                 m_Connections.TryRemove(entry.Key, out _);
             }
+            PresenceChanged(accountId);
         }
     }
 

@@ -192,7 +192,8 @@ public static class SocialApi
                         Username = online.Store.Ref(other.AccountId).Username,
                         MatchId = match.Id,
                         PlayedAt = match.StartedAt ?? match.CreatedAt,
-                        WasTeammate = other.Team == myTeam,
+                        // Free-for-all seats all carry team 0: only a team variant has teammates.
+                        WasTeammate = myTeam != 0 && other.Team == myTeam,
                         IsFriend = online.Store.AreFriends(me, other.AccountId),
                     });
                 }
