@@ -1,3 +1,8 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using QuasaVik.Backend.Fleet;
+using QuasaVik.Backend.Online;
 using QuasaVik.Client.UI;
 using QuasaVik.Core.Match;
 using QuasaVik.Gameplay.Common;
@@ -7,6 +12,7 @@ using Unity.Collections;
 using UnityEngine;
 using UnityEngine.UIElements;
 using static QuasaVik.Client.Tests.ClientWorld;
+using Fleet = QuasaVik.Contracts.Fleet;
 
 namespace QuasaVik.Client.Tests
 {
@@ -57,6 +63,45 @@ namespace QuasaVik.Client.Tests
 
             Until(() => UiInput.Find("hub-queue-widget") != null);
             Assert.NotNull(world.Session.State.Queue);
+        }
+
+        [Fact]
+        public void ARestartedPlayerIsPromptedToRejoinAndToldWhenTheMatchCanNoLongerBeRejoined()
+        {
+            using var backend = new BackendHost();
+            backend.SignUp("alice");
+            var store = backend.Get<OnlineStore>();
+            var agent = backend.Get<FleetAgent>();
+            Guid alice;
+            Allocation allocation;
+            lock (store.Gate)
+            {
+                alice = store.FindByLogin("alice").Id;
+                backend.Get<Matchmaker>().Allocate = match => agent.Start(match);
+                backend.Get<Matchmaker>().Enqueue(new QueueEntry { Mode = "survival-games", Variant = "training", RegionId = "local", Members = new() { alice } });
+                allocation = agent.Allocations.Values.Single();
+                agent.Ready(allocation, int.Parse(TestPorts.Free()));
+            }
+            // What the match server tells the agent about alice.
+            void Report(string kind, Fleet.EventData data)
+            {
+                lock (store.Gate)
+                {
+                    agent.Take(allocation, new List<Fleet.LocalEvent> { new() { Seq = allocation.LastEventSeq + 1, Kind = kind, At = DateTime.UtcNow, Data = data } });
+                }
+            }
+            Report(Fleet.LocalEventKinds.MatchStarted, new Fleet.EventData());
+            Report(Fleet.LocalEventKinds.PlayerDisconnected, new Fleet.EventData { AccountId = alice, Reason = "connection_lost" });
+
+            using var world = new ClientWorld(backend.Url);
+            Until(() => UiInput.Find("login-panel") != null);
+            Submit("login-submit-button", ("login-username-field", "alice"), ("login-password-field", "correct horse battery"));
+            Until(() => Text("reconnect-button")?.StartsWith("RECONNECT (0:4") == true);
+
+            // Eliminated while away: the prompt's reconnect is refused and the hub says why.
+            Report(Fleet.LocalEventKinds.PlayerEliminated, new Fleet.EventData { AccountId = alice, Cause = "fall" });
+            Until(() => Text("hub-status-label") == "That match can no longer be rejoined.");
+            Assert.Null(UiInput.Find("reconnect-root"));
         }
 
         static FixedString32Bytes Fixed(string text)

@@ -38,6 +38,8 @@ namespace QuasaVik.Client.Tests
 
         public Uri Url { get; }
 
+        public T Get<T>() where T : notnull => m_App.Services.GetRequiredService<T>();
+
         /// <summary>An account made straight through the API, as another device would make it.</summary>
         public void SignUp(string name)
         {
