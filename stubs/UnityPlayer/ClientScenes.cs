@@ -62,8 +62,11 @@ namespace UnityPlayer
             }
         }
 
-        /// <summary> A match scene's HUD, nameplates, inventory, results and pause views, combat feel, zone wall and camera. </summary>
-        public static void BuildMatch(DataAssets data)
+        /// <summary>
+        /// A match scene's HUD, nameplates, inventory, results and pause views, combat feel, zone wall, camera, the
+        /// characters' fill light and the development art preview (of the given pickup and chest models).
+        /// </summary>
+        public static void BuildMatch(DataAssets data, GameObject[] pickups, GameObject[] chests)
         {
             if (!ClientContext.ShouldPresent)
             {
@@ -87,6 +90,13 @@ namespace UnityPlayer
             camera.AddComponent<ThirdPersonCameraRig>();
             camera.AddComponent<FirstPersonViewModel>();
             camera.AddComponent<AudioListener>();
+
+            var fill = new GameObject("CharacterFill");
+            CharacterFill.ConfigureLight(fill.AddComponent<Light>(), CharacterFill.DefaultIntensity);
+            fill.AddComponent<CharacterFill>();
+            var preview = new GameObject("DevArtPreview").AddComponent<DevArtPreview>();
+            Scenes.SetField(preview, "pickups", pickups);
+            Scenes.SetField(preview, "chests", chests);
         }
     }
 }
