@@ -1,6 +1,8 @@
 // Stand-in for UnityEngine's immediate-mode GUI and gizmos (GUI, GUIStyle, GUIContent, GUISkin, Gizmos) and the key
-// and text enums: styles keep their settings and measure text; drawing calls draw nothing.
+// and text enums: styles keep their settings and measure text; a label keeps its text until the next GUI pass (the
+// player prints it with the screen); other drawing calls draw nothing.
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -62,11 +64,12 @@ namespace UnityEngine
     public static class GUI
     {
         static GUISkin s_Skin;
+        internal static readonly List<string> s_Labels = new List<string>();
 
         public static Color color { get; set; } = Color.white;
         public static GUISkin skin => s_Skin ??= ScriptableObject.CreateInstance<GUISkin>();
 
-        public static void Label(Rect position, GUIContent content, GUIStyle style) { }
+        public static void Label(Rect position, GUIContent content, GUIStyle style) => s_Labels.Add(content?.text ?? string.Empty);
         public static void DrawTexture(Rect position, Texture image) { }
     }
 

@@ -1,5 +1,6 @@
 // Stand-in for the engine's script lifecycle (not a Unity API): the message calls (Awake, OnEnable, Start, Update,
-// LateUpdate, OnDisable, OnDestroy, OnApplicationQuit) in DefaultExecutionOrder order, activation, and deferred destruction.
+// LateUpdate, OnGUI, OnDisable, OnDestroy, OnApplicationQuit) in DefaultExecutionOrder order, activation, and deferred
+// destruction.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -11,12 +12,12 @@ namespace UnityEngine
     {
         internal sealed class Messages
         {
-            public Action Awake, OnEnable, Update, LateUpdate, OnDisable, OnDestroy, OnApplicationQuit;
+            public Action Awake, OnEnable, Update, LateUpdate, OnGUI, OnDisable, OnDestroy, OnApplicationQuit;
             public MethodInfo Start;
         }
 
         const BindingFlags k_Flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
-        static readonly string[] s_MessageNames = { "Awake", "OnEnable", "Start", "Update", "LateUpdate", "OnDisable", "OnDestroy", "OnApplicationQuit" };
+        static readonly string[] s_MessageNames = { "Awake", "OnEnable", "Start", "Update", "LateUpdate", "OnDisable", "OnDestroy", "OnApplicationQuit", "OnGUI" };
         static readonly Dictionary<Type, MethodInfo[]> s_MessageCache = new Dictionary<Type, MethodInfo[]>();
         static readonly Dictionary<Type, int> s_OrderCache = new Dictionary<Type, int>();
 
@@ -71,6 +72,7 @@ namespace UnityEngine
                 OnDisable = Bind(m[5], mb),
                 OnDestroy = Bind(m[6], mb),
                 OnApplicationQuit = Bind(m[7], mb),
+                OnGUI = Bind(m[8], mb),
             };
         }
 
@@ -261,14 +263,24 @@ namespace UnityEngine
             }
         }
 
-        internal static void RunUpdates(bool late)
+        internal static void RunUpdates(bool late) => Run(mb => late ? mb.m_Messages.LateUpdate : mb.m_Messages.Update);
+
+        // The GUI pass of a presenting player, once a frame: the labels drawn in it replace the last frame's.
+        internal static void RunGui()
+        {
+            GUI.s_Labels.Clear();
+            Run(mb => mb.m_Messages.OnGUI);
+        }
+
+        // A message on every started, active and enabled behaviour.
+        static void Run(Func<MonoBehaviour, Action> message)
         {
             int n = TakeSnapshot();
             for (int i = 0; i < n; i++)
             {
                 MonoBehaviour mb = s_Snapshot[i];
                 if (!mb.m_Started || mb.m_Destroyed || !mb.isActiveAndEnabled) continue;
-                Call(late ? mb.m_Messages.LateUpdate : mb.m_Messages.Update);
+                Call(message(mb));
             }
             Array.Clear(s_Snapshot, 0, n);
         }

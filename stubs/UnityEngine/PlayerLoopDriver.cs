@@ -120,11 +120,15 @@ namespace UnityEngine
             RunInitializeHooks(list, RuntimeInitializeLoadType.AfterSceneLoad);
         }
 
+        // The text of the GUI labels drawn in the last frame, one label a line.
+        public static string GuiText => string.Concat(GUI.s_Labels.ConvertAll(label => label + "\n"));
+
         // An asset Resources.Load<T>(path) returns (and JsonUtility resolves from a string).
         public static void RegisterResource(string path, Object asset) => Resources.Register(path, asset);
 
         // One whole frame of deltaTime seconds: pending scene loads, Start, Update, coroutines, the main-thread
-        // continuations, LateUpdate, end-of-frame coroutines, deferred destroys.
+        // continuations, LateUpdate, OnGUI (when presenting: not in batch mode, not with a null graphics device),
+        // end-of-frame coroutines, deferred destroys.
         public static void Frame(float deltaTime)
         {
             long started = System.Diagnostics.Stopwatch.GetTimestamp();
@@ -136,6 +140,7 @@ namespace UnityEngine
             Coroutines.Run(false);
             MainThread.Pump();
             Lifecycle.RunUpdates(true);
+            if (!Application.s_BatchMode && !SystemInfo.s_NullDevice) Lifecycle.RunGui();
             DebugLogHandler.Flush();
             Coroutines.Run(true);
             Lifecycle.ProcessDestroys();

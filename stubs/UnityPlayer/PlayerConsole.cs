@@ -1,6 +1,7 @@
-// Stand-in for a presenting player's screen, keyboard and mouse: the visible UI tree is printed to stdout as text
-// whenever it changes (at most once a second), between "--- screen <seconds> ---" and "--- end ---", and typed
-// commands are read from stdin, one a line, without holding up the frames:
+// Stand-in for a presenting player's screen, keyboard and mouse: the visible UI tree, then the text of the GUI labels
+// drawn in OnGUI, is printed to stdout as text whenever it changes (at most once a second), between
+// "--- screen <seconds> ---" and "--- end ---", and typed commands are read from stdin, one a line, without holding up
+// the frames:
 //   click NAME|TEXT   click the shown element of that name, else the shown button with that text or class
 //   type NAME TEXT    set a field (text field, toggle true/false, slider number, dropdown choice or index)
 //   drag FROM TO      drag with the left button from one named element to another
@@ -68,12 +69,14 @@ namespace UnityPlayer
             {
                 return;
             }
-            string screen = UiTreeText.Print();
+            string screen = Screen();
             if (screen != m_Printed)
             {
                 Print(screen, now);
             }
         }
+
+        private static string Screen() => UiTreeText.Print() + PlayerLoopDriver.GuiText;
 
         private void Print(string screen, double now)
         {
@@ -108,7 +111,7 @@ namespace UnityPlayer
                     done = double.TryParse(first, NumberStyles.Float, CultureInfo.InvariantCulture, out double seconds);
                     m_WaitUntil = now + seconds;
                     break;
-                case "screen": Print(UiTreeText.Print(), now); done = true; break;
+                case "screen": Print(Screen(), now); done = true; break;
                 case "quit": Application.Quit(0); done = true; break;
                 default: Console.WriteLine("! unknown command: " + command); return;
             }
