@@ -137,6 +137,26 @@ namespace QuasaVik.Gameplay.Tests
         }
 
         [Fact]
+        public void ADroppedItemIsTakenOnceByWalkingOntoIt()
+        {
+            using var world = InMatch(2, pvp: false);
+            var dropper = world.Participant(world.Bots[0]).Avatar.GetComponent<PlayerInventory>();
+            PlayerAvatar taker = world.Participant(world.Bots[1]).Avatar;
+            var inventory = taker.GetComponent<PlayerInventory>();
+            Assert.True(dropper.Catalog.TryGetById("bread", out _, out ushort bread));
+            int had = Count(inventory, "bread");
+            Assert.Equal(0, dropper.ServerTryGive(bread, 1, LedgerSource.DevGrant));
+            int slot = Enumerable.Range(0, InventoryLayout.StorageSize).First(s => dropper.ServerModel.Get(s).itemId == bread);
+            Assert.Equal(InteractionReject.None, dropper.ServerExecuteDrop(slot, 1, bread));
+            WorldItem item = WorldItem.All.Last();
+
+            StandBefore(world, taker, item.transform.position, 0f);
+            world.RunUntil(() => false, 1f);
+            Assert.False(item.IsSpawned);
+            Assert.Equal(had + 1, Count(inventory, "bread"));
+        }
+
+        [Fact]
         public void ACraftTurnsIngredientsIntoItsOutput()
         {
             using var world = InMatch(2, pvp: false);

@@ -69,8 +69,8 @@ namespace QuasaVik.Gameplay.Loot
             if (!IsServer || !IsSpawned || Claimed || inv == null || inv.ServerModel == null) return 0;
             var stack = ServerStack;
             if (stack.IsEmpty) return 0;
-            int accepted = inv.ServerModel.TryAdd(stack.itemId, stack.count);
-            int remaining = stack.count - accepted;
+            int remaining = inv.ServerModel.TryAdd(stack.itemId, stack.count);
+            int accepted = stack.count - remaining;
             // Checked after computing remaining so a rejected add leaves the stack untouched.
             if (accepted <= 0) return 0;
             if (remaining > 0) ServerSetStack(stack.WithCount(remaining));
