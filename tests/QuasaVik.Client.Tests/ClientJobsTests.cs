@@ -1,4 +1,6 @@
+using System;
 using QuasaVik.Client.UI;
+using QuasaVik.Contracts.Api;
 using QuasaVik.Core.Match;
 using QuasaVik.Gameplay.Common;
 using QuasaVik.Gameplay.Match;
@@ -6,6 +8,7 @@ using QuasaVik.Online;
 using Unity.Collections;
 using UnityEngine;
 using UnityEngine.UIElements;
+using UnityPlayer;
 using static QuasaVik.Client.Tests.ClientWorld;
 
 namespace QuasaVik.Client.Tests
@@ -89,6 +92,21 @@ namespace QuasaVik.Client.Tests
             Assert.StartsWith("Last player standing", Text("reason-label"));
             string table = UiTreeText.Print(UiInput.Find("results-table"));
             Assert.True(table.IndexOf("bob") < table.IndexOf("alice"), table);
+        }
+
+        [Fact]
+        public void APlayerProfileOpenedAgainShowsItsName()
+        {
+            VisualElement root = ClientScenes.Uxml("Hub").Instantiate();
+            using var panel = new HubPlayerProfilePanel(root, null, null);
+            var profile = new PlayerProfile { AccountId = Guid.NewGuid(), Username = "bob" };
+
+            panel.Render(profile, null, false, false);
+            panel.Render(null, null, true, false);
+            panel.Render(profile, null, false, false);
+
+            Assert.Equal("bob", root.Q<Label>("hub-player-profile-title").text);
+            Assert.StartsWith("Player · joined", root.Q<Label>("hub-player-profile-meta").text);
         }
 
         [Fact]

@@ -92,10 +92,12 @@ namespace QuasaVik.Client.UI
             if (m_Close != null) m_Close.SetEnabled(!actionPending);
             if (m_Report != null) m_Report.SetEnabled(profile != null && !actionPending);
             if (m_Submit != null) m_Submit.SetEnabled(profile != null && !actionPending);
-            // While loading with no profile, only the placeholder texts are reset. The lists and
-            // signature stay as they were until data arrives.
+            // While loading with no profile, the placeholder texts are reset and the signature is
+            // cleared, so the profile that arrives writes its texts again even when it is the same.
+            // The lists stay as they were until data arrives.
             if (loading && profile == null)
             {
+                m_Signature = null;
                 UiElements.SetText(m_Title, "Loading player...");
                 UiElements.SetText(m_Meta, string.Empty);
                 UiElements.SetText(m_Status, string.Empty);
