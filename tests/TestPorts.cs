@@ -1,6 +1,7 @@
 // Free TCP ports for the game servers of tests. The test host's own command line carries the test
 // runner's --port, which the game would otherwise take for the port its server listens on.
 using System.Globalization;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -17,6 +18,6 @@ static class TestPorts
         return port.ToString(CultureInfo.InvariantCulture);
     }
 
-    public static void UseFreePort() => typeof(LaunchArguments).GetField("s_Current", BindingFlags.Static | BindingFlags.NonPublic)
-        .SetValue(null, new LaunchArguments(new[] { "-port", Free() }));
+    public static void UseFreePort(params string[] args) => typeof(LaunchArguments).GetField("s_Current", BindingFlags.Static | BindingFlags.NonPublic)
+        .SetValue(null, new LaunchArguments(new[] { "-port", Free() }.Concat(args).ToArray()));
 }

@@ -66,5 +66,15 @@ namespace QuasaVik.Client.Tests
             Assert.True(HostWorld.RunUntil(() => MatchControllerBase.Active != null && MatchControllerBase.Active.Stage.Value == MatchStage.Running
                 && UiInput.Find("announcement-label") is Label { text.Length: > 0 }, 60f), UiTreeText.Print());
         }
+
+        [Fact]
+        public void AProfiledCaptureQuitsWhereTheProfilerIsUnavailable()
+        {
+            using var world = new HostWorld("-perfCapture", "1", "-perfDelay", "0", "-perfProfile", "profile.raw", "-perfQuit");
+            UiInput.Click("ready-toggle");
+
+            // The engine stand-in has no profiler; the capture's settle and window run on the real clock.
+            Assert.True(HostWorld.RunUntil(() => PlayerLoopDriver.QuitRequested, 600f));
+        }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using QuasaVik.Client.CameraControl;
+using QuasaVik.Client.Dev;
 using QuasaVik.Client.UI;
 using QuasaVik.Core.Config;
 using QuasaVik.Gameplay.Match;
@@ -15,24 +16,26 @@ using UnityPlayer;
 namespace QuasaVik.Client.Tests
 {
     /// <summary>
-    /// A host (-mode host): the player's data assets, scenes, views and network prefabs, and one server
-    /// bot so the match can start.
+    /// A host (-mode host) with the given launch switches: the player's data assets, scenes, views and
+    /// network prefabs, and one server bot so the match can start.
     /// Frames run by hand.
     /// </summary>
     sealed class HostWorld : IDisposable
     {
         public const float FrameSeconds = 0.05f;
 
-        public HostWorld()
+        public HostWorld(params string[] args)
         {
             PlayerLoopDriver.Initialize(Array.Empty<string>(), false, false, ClientWorld.Folder);
-            TestPorts.UseFreePort();
+            TestPorts.UseFreePort(args);
             var assemblies = new[]
             {
                 typeof(MatchConfig).Assembly, typeof(GameNetworkBootstrap).Assembly, typeof(MatchControllerBase).Assembly,
                 typeof(SurvivalGamesMatch).Assembly, typeof(SkyWarsMatch).Assembly, typeof(HudView).Assembly,
             };
             PlayerLoopDriver.RunInitializeHooks(assemblies, RuntimeInitializeLoadType.SubsystemRegistration);
+            // The -perf switches' probe, made before the first scene as the player makes it.
+            PlayerLoopDriver.RunInitializeHooks(new[] { typeof(PerfProbe).Assembly }, RuntimeInitializeLoadType.BeforeSceneLoad);
             var data = new DataAssets(Path.Combine(AppContext.BaseDirectory, "Data"), assemblies);
             MatchSettings match = data.Load<MatchConfig>("MatchConfig").settings;
             match.lobbyCountdownSeconds = 1f;

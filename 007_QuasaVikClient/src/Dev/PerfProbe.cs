@@ -566,9 +566,10 @@ namespace QuasaVik.Client.Dev
                     "clickFrameDelta presses={0} sameFrame={1} maxDelta={2} untriggered={3} pending={4} queued={5}",
                     m_Presses, m_SameFrame, m_MaxDelta, m_Untriggered, m_PendingPressFrame >= 0 ? 1 : 0, m_ClicksQueued));
 
-            // A profile defers -perfQuit to UpdateProfile, which quits once the profile is
-            // written.
-            if (!string.IsNullOrEmpty(m_ProfilePath)) { StartProfile(); return; }
+            // A running profile defers -perfQuit to UpdateProfile, which quits once the profile is
+            // written; a refused one leaves the quit to the lines below.
+            if (!string.IsNullOrEmpty(m_ProfilePath)) StartProfile();
+            if (m_ProfileUntil > 0d) return;
             // Each finishing task quits only when no other task is still pending, so the last one
             // to finish quits.
             if (m_Quit && (FlowRunning || AudioPending))
