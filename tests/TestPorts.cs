@@ -4,6 +4,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -29,6 +30,6 @@ static class TestPorts
         return Path.Combine(root.FullName, "stubs", "UnityPlayer", "bin", output.Parent.Name, output.Name, "UnityPlayer.dll");
     }
 
-    public static void UseFreePort() => typeof(LaunchArguments).GetField("s_Current", BindingFlags.Static | BindingFlags.NonPublic)
-        .SetValue(null, new LaunchArguments(new[] { "-port", Free() }));
+    public static void UseFreePort(params string[] args) => typeof(LaunchArguments).GetField("s_Current", BindingFlags.Static | BindingFlags.NonPublic)
+        .SetValue(null, new LaunchArguments(new[] { "-port", Free() }.Concat(args).ToArray()));
 }

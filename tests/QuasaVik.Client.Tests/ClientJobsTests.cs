@@ -4,6 +4,7 @@ using System.Linq;
 using QuasaVik.Backend.Fleet;
 using QuasaVik.Backend.Online;
 using QuasaVik.Client.UI;
+using QuasaVik.Contracts.Api;
 using QuasaVik.Core.Match;
 using QuasaVik.Gameplay.Common;
 using QuasaVik.Gameplay.Match;
@@ -11,6 +12,7 @@ using QuasaVik.Online;
 using Unity.Collections;
 using UnityEngine;
 using UnityEngine.UIElements;
+using UnityPlayer;
 using static QuasaVik.Client.Tests.ClientWorld;
 using Fleet = QuasaVik.Contracts.Fleet;
 
@@ -134,6 +136,21 @@ namespace QuasaVik.Client.Tests
             Assert.StartsWith("Last player standing", Text("reason-label"));
             string table = UiTreeText.Print(UiInput.Find("results-table"));
             Assert.True(table.IndexOf("bob") < table.IndexOf("alice"), table);
+        }
+
+        [Fact]
+        public void APlayerProfileOpenedAgainShowsItsName()
+        {
+            VisualElement root = ClientScenes.Uxml("Hub").Instantiate();
+            using var panel = new HubPlayerProfilePanel(root, null, null);
+            var profile = new PlayerProfile { AccountId = Guid.NewGuid(), Username = "bob" };
+
+            panel.Render(profile, null, false, false);
+            panel.Render(null, null, true, false);
+            panel.Render(profile, null, false, false);
+
+            Assert.Equal("bob", root.Q<Label>("hub-player-profile-title").text);
+            Assert.StartsWith("Player · joined", root.Q<Label>("hub-player-profile-meta").text);
         }
 
         [Fact]
