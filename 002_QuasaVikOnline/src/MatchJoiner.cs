@@ -175,9 +175,9 @@ namespace QuasaVik.Online
                         _ = RetrySameTicketAsync(m_Generation);
                         return;
                     }
-                    // This fallback shares the transient retry budget, so after three same-ticket
-                    // retries no fresh ticket is fetched and the joiner gives up.
-                    if (!wasConnected && !m_FreshTicketUsed && m_TransientRetries < MaxTransientRetries)
+                    // Once the same-ticket retries are used up or the ticket is nearly expired,
+                    // one fresh ticket is fetched before the joiner gives up.
+                    if (!wasConnected && !m_FreshTicketUsed)
                     {
                         m_FreshTicketUsed = true;
                         m_TransientRetries++;

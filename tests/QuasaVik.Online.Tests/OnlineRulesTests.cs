@@ -168,6 +168,43 @@ namespace QuasaVik.Online.Tests
             Assert.Equal(reachable ? 12 : QosProber.UnreachableRttMs, sample.RttMs);
         }
 
+        /// <summary>Hands out a live ticket per request and accepts every connect.</summary>
+        sealed class TicketHost : IMatchJoinHost
+        {
+            public int Tickets;
+            public string Returned;
+            public DateTime UtcNow => DateTime.UtcNow;
+            public Task<ApiResult<JoinTicketResponse>> RequestTicketAsync(Guid matchId)
+            {
+                Tickets++;
+                var ticket = new JoinTicketResponse { MatchId = matchId, Address = "127.0.0.1", Port = 7777, Ticket = "t" + Tickets, ExpiresAt = UtcNow.AddMinutes(1) };
+                return Task.FromResult(new ApiResult<JoinTicketResponse>(200, ticket, null));
+            }
+            public bool Connect(JoinTicketResponse ticket) => true;
+            public Task<ApiResult<MeState>> PollStateAsync() => Task.FromResult<ApiResult<MeState>>(null);
+            public Task DelayAsync(double seconds) => Task.CompletedTask;
+            public void OnJoining(Guid matchId) { }
+            public void OnConnected(Guid matchId) { }
+            public void OnWaiting(Guid matchId) { }
+            public void OnReturned(Guid matchId, string reason) => Returned = reason;
+        }
+
+        [Fact]
+        public void TransientRefusalsRetryTheSameTicketThriceThenFetchOneFreshTicket()
+        {
+            var host = new TicketHost();
+            var joiner = new MatchJoiner(host);
+            joiner.Join(Guid.NewGuid());
+
+            for (int i = 0; i <= MatchJoiner.MaxTransientRetries; i++)
+                joiner.OnClientDisconnected("This player is already connected.");
+            Assert.Equal(2, host.Tickets);
+            Assert.Equal(JoinPhase.Connecting, joiner.Phase);
+
+            joiner.OnClientDisconnected("This player is already connected.");
+            Assert.Equal("already_connected", host.Returned);
+        }
+
         [Fact]
         public void PlayAgainRetriesAnInMatchRefusalOnceThenFails()
         {
