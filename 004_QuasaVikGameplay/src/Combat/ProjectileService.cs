@@ -314,7 +314,7 @@ namespace QuasaVik.Gameplay.Combat
                 if (applied > 0.0f || (flags & HitFlags.Blocked) != 0)
                     GqLog.Info(LogCategory, string.Format(CultureInfo.InvariantCulture,
                         "ProjectileHit a={0} v={1} dmg={2:0.0} item={3} blocked={4} killed={5} rewind={6:0}",
-                        p.Shooter != null ? p.Shooter.Avatar.Name : "-", victim.Avatar.Name, applied,
+                        p.Shooter != null && p.Shooter.Avatar != null ? p.Shooter.Avatar.Name : "-", victim.Avatar != null ? victim.Avatar.Name : "-", applied,
                         p.Shot.ItemNetId, (flags & HitFlags.Blocked) != 0 ? 1 : 0, (flags & HitFlags.Killed) != 0 ? 1 : 0,
                         p.Shot.ViewOffset * 1000.0));
             }
