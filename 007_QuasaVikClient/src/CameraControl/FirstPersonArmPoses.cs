@@ -159,7 +159,8 @@ namespace QuasaVik.Client.CameraControl
                 case FirstPersonArmAction.Eat:
                     // The right hand lifts the food to the mouth and carries it back down, with
                     // three chewing beats across the hold.
-                    float eat = 0.5f - 0.5f * Mathf.Cos((t - 0.4f + 0.5f) * 2f * Mathf.PI);
+                    float eatPhase = t < 0.4f ? t / 0.4f * 0.5f : 0.5f + (t - 0.4f) / 0.6f * 0.5f;
+                    float eat = 0.5f - 0.5f * Mathf.Cos(eatPhase * 2f * Mathf.PI);
                     // Three full sine periods over the hold, scaled by the lift so there is no
                     // chewing away from the mouth.
                     float chew = Mathf.Sin(t * 6f * Mathf.PI) * 0.006f * eat;
