@@ -152,6 +152,19 @@ namespace QuasaVik.Client.CameraControl
             }
 
             m_Scratch.Clear();
+
+            // A claimed renderer that left the root or joined the excluded view model is released.
+            for (int i = m_Renderers.Count - 1; i >= 0; i--)
+            {
+                Renderer claimed = m_Renderers[i];
+                if (claimed == null || (claimed.transform.IsChildOf(m_Root) && (exclude == null || !exclude.Contains(claimed))))
+                    continue;
+
+                claimed.forceRenderingOff = m_States[i];
+                m_Known.Remove(claimed);
+                m_Renderers.RemoveAt(i);
+                m_States.RemoveAt(i);
+            }
         }
 
         void PruneDestroyed()
