@@ -92,6 +92,7 @@ namespace QuasaVik.Client.UI
             {
                 // The ghost sits on top of the panels; it must never swallow the drop.
                 m_Ghost.pickingMode = PickingMode.Ignore;
+                m_Ghost.Query<VisualElement>().ForEach(ve => ve.pickingMode = PickingMode.Ignore);
                 UiElements.SetVisible(m_Ghost, false);
             }
             root.RegisterCallback<PointerDownEvent>(OnPointerDown);

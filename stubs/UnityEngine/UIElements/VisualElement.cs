@@ -1,8 +1,8 @@
 // Stand-in for UI Toolkit's element tree (UnityEngine.UIElements): VisualElement with names, classes, children,
-// inline style, enabled state, focus, picking and a scheduler; UQuery's Q; the panel the documents live in, with a
-// plain block layout (children stacked top to bottom, absolute elements at their left/top, sizes fixed by the inline
-// width or the USS width and height) so that rectangles and Pick give usable answers, and the per-frame panel update
-// (scheduled items, GeometryChangedEvent).
+// inline style, enabled state, focus, picking and a scheduler; UQuery's Q and Query(...).ForEach; the panel the
+// documents live in, with a plain block layout (children stacked top to bottom, absolute elements at their left/top,
+// sizes fixed by the inline width or the USS width and height) so that rectangles and Pick give usable answers, and
+// the per-frame panel update (scheduled items, GeometryChangedEvent).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -305,6 +305,18 @@ namespace UnityEngine.UIElements
         public static VisualElement Q(this VisualElement e, string name = null, string className = null) =>
             Find(e, typeof(VisualElement), name, className);
 
+        public static UQueryBuilder<T> Query<T>(this VisualElement e, string name = null, string className = null) where T : VisualElement =>
+            new UQueryBuilder<T>(e, name, className);
+
+        // Every element, in depth-first order from e itself, of the type with the name and class asked for.
+        internal static void Each<T>(VisualElement e, string name, string className, Action<T> action) where T : VisualElement
+        {
+            if (e == null) return;
+            if (e is T match && (name == null || e.name == name) && (className == null || e.ClassListContainsInternal(className)))
+                action(match);
+            foreach (VisualElement c in e.m_Children.ToArray()) Each(c, name, className, action);
+        }
+
         // The first element, in depth-first order from e itself, of the type with the name and class asked for.
         static VisualElement Find(VisualElement e, Type type, string name, string className)
         {
@@ -321,6 +333,21 @@ namespace UnityEngine.UIElements
             }
             return null;
         }
+    }
+
+    public readonly struct UQueryBuilder<T> where T : VisualElement
+    {
+        readonly VisualElement m_Root;
+        readonly string m_Name, m_ClassName;
+
+        internal UQueryBuilder(VisualElement root, string name, string className)
+        {
+            m_Root = root;
+            m_Name = name;
+            m_ClassName = className;
+        }
+
+        public void ForEach(Action<T> funcCall) => UQueryExtensions.Each(m_Root, m_Name, m_ClassName, funcCall);
     }
 
     // The one runtime panel every UIDocument's root joins, in sortingOrder; the screen is its visual tree.
