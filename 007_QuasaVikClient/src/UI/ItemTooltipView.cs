@@ -52,8 +52,7 @@ namespace QuasaVik.Client.UI
             }
 
             m_Tooltip = tooltip;
-            // A null tooltip leaves every label null; Show then only hides, but Hide would
-            // dereference the null element.
+            // A null tooltip leaves every label null; Show and Hide then only clear the shown item.
             m_Name = tooltip?.Require<Label>(NameLabelName, nameof(ItemTooltipView));
             m_Rarity = tooltip?.Require<Label>(RarityLabelName, nameof(ItemTooltipView));
             m_Category = tooltip?.Require<Label>(CategoryLabelName, nameof(ItemTooltipView));
