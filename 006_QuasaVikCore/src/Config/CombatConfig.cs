@@ -11,7 +11,7 @@ namespace QuasaVik.Core.Config
 
     /// <summary>
     /// Inspector-editable server-of-record for combat. Under a mirrored local game both
-    /// streams build an identical settings block (SINGLE_PROCESS_KIT §6.1).
+    /// streams build an identical settings block.
     /// </summary>
     [Serializable]
     public sealed class CombatSettings
@@ -36,7 +36,7 @@ namespace QuasaVik.Core.Config
         public float fireDamagePerSecond = 3f;
         public float fireTickSeconds = 0.5f;
 
-        [Header("Melee timing (O-18)")]
+        [Header("Melee timing")]
         public float damageWindowSeconds = 0.5f;
 
         [Header("Hit geometry")]
@@ -44,13 +44,13 @@ namespace QuasaVik.Core.Config
         public float hitboxInflate = 0.1f;
         public float aimTolerance = 0.35f;
         public float reachSlack = 0.3f;
-        /// <summary>Two-ray adjudication threshold (O-18): a miss is forgiven when the two rays disagree.</summary>
+        /// <summary>Two-ray adjudication threshold: a miss is forgiven when the two rays disagree.</summary>
         public float marginalReach = 1f;
 
         [Header("Lag compensation")]
         public float maxRewindSeconds = 0.25f;
         public float viewFutureTolerance = 0.05f;
-        /// <summary>No teleport shorter than this unpins a held knockback record (O-18).</summary>
+        /// <summary>No teleport shorter than this unpins a held knockback record.</summary>
         public float knockbackRecordGraceSeconds = 0.5f;
 
         [Header("Knockback")]
@@ -74,7 +74,7 @@ namespace QuasaVik.Core.Config
         [Header("Click regularity (integrity signal)")]
         public int clickRegularityMinSamples = 30;
         public float clickRegularityMinCps = 8f;
-        /// <summary>Inter-click-interval coefficient of variation below which a stream reads botlike (O-19).</summary>
+        /// <summary>Inter-click-interval coefficient of variation below which a stream reads botlike.</summary>
         public float clickRegularityMaxCv = 0.04f;
 
         /// <summary>

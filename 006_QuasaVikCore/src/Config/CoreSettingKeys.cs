@@ -5,7 +5,7 @@ namespace QuasaVik.Core.Config
 {
     /// <summary>
     /// The single source of truth for the wire spelling of every match-setting CLI
-    /// key (O-25, Ch.3 §6.1 "CoreSettingKeys"). Override surfaces resolve a key through
+    /// key. Override surfaces resolve a key through
     /// <see cref="All"/> rather than carrying their own hardcoded
     /// <c>"minPlayers"</c>/<c>"matchSeconds"</c>/... string, so a key can only ever be
     /// spelled in one place.

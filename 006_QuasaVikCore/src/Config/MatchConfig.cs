@@ -14,8 +14,7 @@ namespace QuasaVik.Core.Config
     /// <summary>
     /// The SINGLE definition of match durations, team size, roster cap and the join window.
     /// All of it setting-sourced and therefore server-authoritative. Under a mirrored local
-    /// game both host and client streams build an IDENTICAL settings block
-    /// (SINGLE_PROCESS_KIT §6.1).
+    /// game both host and client streams build an IDENTICAL settings block.
     /// </summary>
     [Serializable]
     public sealed class MatchSettings
@@ -31,7 +30,7 @@ namespace QuasaVik.Core.Config
         public int maxPlayers = 24;
         public int minPlayersToStart = 2;
         public float lobbyCountdownSeconds = 20f;
-        /// <summary>The accelerated countdown once every roster member is ready (O-15).</summary>
+        /// <summary>The accelerated countdown once every roster member is ready.</summary>
         public float lobbyAllReadyCountdownSeconds = 5f;
         public float preGameCountdownSeconds = 10f;
         public float matchDurationSeconds = 900f;
@@ -43,7 +42,7 @@ namespace QuasaVik.Core.Config
         /// Join window after the Countdown starts.
         /// </summary>
         public float joinDeadlineSeconds = DefaultJoinDeadlineSeconds;
-        /// <summary>What a at-deadline team does about players still not connected (O-24).</summary>
+        /// <summary>What a at-deadline team does about players still not connected.</summary>
         public NoShowPolicy noShowPolicy;
 
         public bool IsTeamMode => teamSize > 1;
@@ -51,7 +50,7 @@ namespace QuasaVik.Core.Config
         /// <summary>Derived: maxPlayers / teamSize in team mode, else maxPlayers.</summary>
         public int MaxTeams => IsTeamMode ? maxPlayers / teamSize : maxPlayers;
 
-        /// <summary>Detached copy; share no mutable state with the original (audit §3.5).</summary>
+        /// <summary>Detached copy; share no mutable state with the original.</summary>
         public MatchSettings Clone()
         {
             return (MatchSettings)MemberwiseClone();

@@ -5,7 +5,7 @@ using QuasaVik.Core.Match;
 namespace QuasaVik.Core.Config
 {
     /// <summary>
-    /// Applies the O-26 match-setting contract (propagation.md §M-SETTING-VALUES, §M-SETTING-KEYS)
+    /// Applies the match-setting contract
     /// -- the Host CLI (<c>-minPlayers</c> ... <c>-noShowPolicy</c>) AND the lobby
     /// menu's pre-<c>gq_connected</c> path both feed their settings through here.
     /// One owner of the spellings, the grammar and the domain boundary.

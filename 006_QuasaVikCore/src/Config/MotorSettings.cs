@@ -66,7 +66,7 @@ namespace QuasaVik.Core.Config
         public float knockbackBlendHalfLife = 0.05f;
         public float ownerHistorySeconds = 2f;
 
-        [Header("Server input buffer (P2, seconds since M4)")]
+        [Header("Server input buffer (seconds)")]
         public float inputBufferSeconds = 1f;
         public float inputBurstSeconds = 0.035f;
         public float inputGapWaitSeconds = 0.016f;

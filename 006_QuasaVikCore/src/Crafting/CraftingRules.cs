@@ -4,7 +4,7 @@ using QuasaVik.Core.Items;
 namespace QuasaVik.Core.Crafting
 {
     /// <summary>
-    /// Pure crafting rules (O-07). Side-effect-free except for the explicit try-craft
+    /// Pure crafting rules. Side-effect-free except for the explicit try-craft
     /// operations, which mutate only the inventory they are given.
     /// </summary>
     public static class CraftingRules

@@ -5,7 +5,7 @@ using UnityEngine;
 namespace QuasaVik.Core.Crafting
 {
     /// <summary>
-    /// Keep this ASSET identical in Client/Resources and Server/Data (O-07 gotcha — it is
+    /// Keep this ASSET identical in Client/Resources and Server/Data (it is
     /// what makes string recipe ids safe on the wire).
     /// </summary>
     [CreateAssetMenu(menuName = "QuasaVik/Recipe Database")]

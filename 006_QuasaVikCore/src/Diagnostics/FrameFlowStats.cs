@@ -2,7 +2,7 @@ using System;
 
 namespace QuasaVik.Core.Diagnostics
 {
-    /// <summary>O18 baseline statistics: fixed-bin histogram for enqueued and delivered
+    /// <summary>Baseline statistics: fixed-bin histogram for enqueued and delivered
     /// duration. Unbounded trace retention would make the test itself the allocating system.</summary>
     public sealed class DurationHistogram
     {
@@ -56,7 +56,7 @@ namespace QuasaVik.Core.Diagnostics
     public struct FrameFlowThresholds
     {
         /// <summary>
-        /// MaxFightGc is a count of collections allowed; O18 allows none.
+        /// MaxFightGc is a count of collections allowed; <see cref="O18"/> allows none.
         /// </summary>
         public double MinAvgFps, MinLow1Fps; public int MinFrames, MaxFightGc;
         public static FrameFlowThresholds O18 => new() { MinAvgFps = 240, MinLow1Fps = 165, MinFrames = 600, MaxFightGc = 0 };

@@ -20,7 +20,7 @@ namespace QuasaVik.Core.Gathering
     }
 
     /// <summary>
-    /// A content row for a natural node stocked with an existing item (DESIGN.md §4). The checked-in
+    /// A content row for a natural node stocked with an existing item. The checked-in
     /// database and its authority are the data and server rules; world placement is deliberately separate.
     /// </summary>
     [CreateAssetMenu(menuName = "QuasaVik/Gather Node")]

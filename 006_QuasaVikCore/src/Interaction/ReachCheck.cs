@@ -1,8 +1,8 @@
 namespace QuasaVik.Core.Interaction
 {
     /// <summary>
-    /// Server-side grading of an interaction attempt by how far it was from the interactable
-    /// (DESIGN.md §6, §13). Pure logic so it unit-tests without a network or a scene.
+    /// Server-side grading of an interaction attempt by how far it was from the interactable.
+    /// Pure logic so it unit-tests without a network or a scene.
     ///
     /// THE ASYMMETRY: the client LIES about where its character is, so the server cannot just
     /// say "too far" — a fast machine legitimately believes it is in range. Gross lies FAIL LOUD
@@ -29,12 +29,12 @@ namespace QuasaVik.Core.Interaction
     ///   Impossible  : d &gt;  range + slack + impossibleMargin
     ///
     /// slack is the same tunable latency tolerance the hit checks use (MovementAuthority's
-    /// idea, DESIGN.md §13): an honest client's authoritative pose lags by its RTT, so the same
+    /// idea): an honest client's authoritative pose lags by its RTT, so the same
     /// standoff that is fine at 30 ms is 500 ms behind at 500 ms RTT. impossibleMargin is well
     /// beyond any plausible RTT or speed drift, so honest timing always grades OutOfRange.
     ///
     /// suppressImpossible is for rejections whose OWN range check is looser than this interaction
-    /// despite sharing the verdict call (DESIGN.md §6) — let the caller's rejection path own the
+    /// despite sharing the verdict call — let the caller's rejection path own the
     /// diagnostics rather than firing a second, unrelated Impossible.
     /// </summary>
     public static class ReachCheck

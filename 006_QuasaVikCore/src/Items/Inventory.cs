@@ -5,8 +5,8 @@ namespace QuasaVik.Core.Items
 {
     /// <summary>
     /// The pure rules of a player's item storage: placing, stacking, moving and removing stacks into a
-    /// fixed-size slot table (ARCHITECTURE.md §4). No Unity rendering or input — the inventory/crafting
-    /// UI calls INTO it (CORE-RULE 4: rules said once, here).
+    /// fixed-size slot table. No Unity rendering or input — the inventory/crafting
+    /// UI calls INTO it (rules said once, here).
     ///
     /// Layout: slots 0–4 hotbar, 5–24 backpack, 25–28 armour (<see cref="InventoryLayout"/>).
     /// When <see cref="SlotChanged"/> is raised is part of the contract: exactly once per successful
@@ -48,7 +48,7 @@ namespace QuasaVik.Core.Items
         /// </summary>
         /// <remarks>
         /// No capacity clamp here so the class does not restate the per-slot capacity rules that
-        /// <see cref="CanPlace"/> already encodes once (CORE-RULE 4); a caller passing an over-capacity
+        /// <see cref="CanPlace"/> already encodes once; a caller passing an over-capacity
         /// stack directly is bypassing the supported API. A no-op write — the slot already holds the
         /// identical stack — does NOT fire <see cref="SlotChanged"/>.
         /// </remarks>
@@ -64,9 +64,9 @@ namespace QuasaVik.Core.Items
         /// <summary>
         /// How many of <paramref name="itemId"/> fit in one stack of <paramref name="slot"/>, by slot
         /// kind: hotbar/backpack take the item's max stack; an armour slot takes ONE piece, and only
-        /// when the item is wearable for exactly that slot (CORE-LD-1 category + slot). 0 — unknown
+        /// when the item is wearable for exactly that slot (category + slot). 0 — unknown
         /// id, an id whose definition has been REMOVED from the database (load/respawn can reference
-        /// one: LOOT-INV-6), or an invalid slot — means nothing is accepted.
+        /// one), or an invalid slot — means nothing is accepted.
         /// </summary>
         public int SlotCapacity(int slot, ushort itemId)
         {
@@ -173,7 +173,7 @@ namespace QuasaVik.Core.Items
                 touched[slot] = true;
             }
 
-            // Ascending slot order — deterministic event ordering (CORE-RULE 1).
+            // Ascending slot order — deterministic event ordering.
             for (int slot = 0; slot < InventoryLayout.StorageSize; slot++)
             {
                 if (touched[slot])
@@ -377,7 +377,7 @@ namespace QuasaVik.Core.Items
                 touched[slot] = true;
             }
 
-            // Ascending slot order for the emits — deterministic event order (CORE-RULE 1).
+            // Ascending slot order for the emits — deterministic event order.
             for (int slot = 0; slot < InventoryLayout.StorageSize; slot++)
             {
                 if (touched[slot])
@@ -479,7 +479,7 @@ namespace QuasaVik.Core.Items
         }
 
         /// <summary>Empties every slot, raising Changed once per slot that held something. Used by
-        /// respawn (spec §5.6).</summary>
+        /// respawn.</summary>
         public void Clear()
         {
             for (int slot = 0; slot < _slots.Length; slot++)
@@ -537,7 +537,7 @@ namespace QuasaVik.Core.Items
             }
         }
 
-        // ---- Save helper (spec §5.8) — a pure read for persistence, no events. ----
+        // ---- Save helper — a pure read for persistence, no events. ----
 
         public void CopyTo(ItemStack[] destination)
         {

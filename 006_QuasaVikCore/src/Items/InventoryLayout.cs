@@ -1,8 +1,8 @@
 namespace QuasaVik.Core.Items
 {
     /// <summary>
-    /// The slot layout of a character inventory, shared by core rules and UI
-    /// (.claude/guides/inventory-spec.md §5.1). Pure core — no Unity types in signatures.
+    /// The slot layout of a character inventory, shared by core rules and UI.
+    /// Pure core — no Unity types in signatures.
     /// </summary>
     public static class InventoryLayout
     {

@@ -5,9 +5,9 @@ namespace QuasaVik.Core.Items
 {
     /// <summary>
     /// The pure rules layered on top of <see cref="Inventory"/>: QUICK-MOVE and the held item —
-    /// the half a unit test can reach without the screen (docs/guides/inventory-spec.md §5.5, §5.10).
+    /// the half a unit test can reach without the screen.
     /// The screen's shift-click and the held-tool lookup call INTO this class instead of restating the
-    /// routing (CORE-RULE 4). Pure (CORE-RULE 1): no Unity types in signatures.
+    /// routing. Pure: no Unity types in signatures.
     /// </summary>
     public static class InventoryRules
     {
@@ -17,8 +17,8 @@ namespace QuasaVik.Core.Items
         /// </summary>
         ///
         /// <remarks>
-        /// <para><b>MOVE-MODEL-5 ratified the routing.</b> A HOTBAR source moves into the <b>BACKPACK</b>
-        /// and a BACKPACK source into the HOTBAR (docs/guides/open-decisions.md MOVE-MODEL-5). A source
+        /// <para><b>The routing is settled.</b> A HOTBAR source moves into the <b>BACKPACK</b>
+        /// and a BACKPACK source into the HOTBAR. A source
         /// with nowhere to go returns false rather than taking another action by surprise.</para>
         ///
         /// <para><b>An ARMOUR source goes to the BACKPACK first, then the hotbar.</b> A hotbar or
@@ -48,7 +48,7 @@ namespace QuasaVik.Core.Items
                 return false;
             }
 
-            // INV-MOVE-1 "nothing moves unless something DOES": work on a clone and commit only when
+            // Nothing moves unless something DOES: work on a clone and commit only when
             // something moved, so a refused shift-click leaves the inventory UNTOUCHED.
             Inventory work = inv.Clone();
             bool moved;
@@ -90,7 +90,7 @@ namespace QuasaVik.Core.Items
         /// <summary>
         /// The ITEM in the ACTIVE hotbar slot — what the player wields.
         /// 0 for an out-of-range selection or an EMPTY selected slot — "the player removed the tool
-        /// from the hotbar" is exactly what that 0 means (LOOT-RULE 4).
+        /// from the hotbar" is exactly what that 0 means.
         /// </summary>
         public static ushort HeldItem(Inventory inv, int selectedHotbar)
         {
@@ -117,8 +117,8 @@ namespace QuasaVik.Core.Items
         ///
         /// <remarks>
         /// Exposed because the destination of a quick-move is BOTH decision logic the slice must not
-        /// restate and something the screen wants for its green/red overlay (open-decisions.md
-        /// MOVE-MODEL-5 — QC must see OR reason about the same rule).
+        /// restate and something the screen wants for its green/red overlay
+        /// (QC must see OR reason about the same rule).
         /// </remarks>
         public static int FirstStorageTarget(Inventory inv, ushort itemId, int start, int end)
         {

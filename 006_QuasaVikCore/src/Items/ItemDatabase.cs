@@ -5,7 +5,7 @@ using UnityEngine;
 namespace QuasaVik.Core.Items
 {
     /// <summary>
-    /// The only concrete <see cref="IItemCatalog"/> (docs/guides/inventory-spec.md §5.3). Network ids are
+    /// The only concrete <see cref="IItemCatalog"/>. Network ids are
     /// 1-based list positions: 0 stays the inventory's "empty" sentinel and a list longer than
     /// <see cref="ushort.MaxValue"/> only exposes its first 65 535 entries.
     /// </summary>
@@ -24,7 +24,7 @@ namespace QuasaVik.Core.Items
         public List<ItemDefinition> items = new List<ItemDefinition>();
 
         /// <summary>
-        /// Fallback material for generated item visuals (art-direction.md §6.1);
+        /// Fallback material for generated item visuals;
         /// <see cref="Validate"/> does not check it.
         /// </summary>
         public Material fallbackMaterial;

@@ -3,12 +3,12 @@ using UnityEngine;
 namespace QuasaVik.Core.Items
 {
     /// <summary>
-    /// Designer-facing reference: an item's display identity, kind, and grouped category stats
-    /// (docs/guides/inventory-system.md §4). Referenced everywhere as a STABLE ID and resolved
-    /// centrally (CORE-LD-1) — never duplicated per system.
+    /// Designer-facing reference: an item's display identity, kind, and grouped category stats.
+    /// Referenced everywhere as a STABLE ID and resolved
+    /// centrally — never duplicated per system.
     /// </summary>
     /// <remarks>
-    /// Ids are PERMANENT once shipped: saved inventories (spec §5.8), recipes and events hold them.
+    /// Ids are PERMANENT once shipped: saved inventories, recipes and events hold them.
     /// Use the ItemDatabase network id only as the compact wire value.
     /// </remarks>
     [CreateAssetMenu(menuName = "QuasaVik/Item")]
@@ -39,7 +39,7 @@ namespace QuasaVik.Core.Items
         /// <summary>Drives interactions and silhouette styling.</summary>
         public ItemCategory category;
 
-        /// <summary>Icon border colour tier, per art-direction.md §10.4.</summary>
+        /// <summary>Icon border colour tier.</summary>
         public ItemRarity rarity;
 
         /// <summary>
@@ -78,7 +78,7 @@ namespace QuasaVik.Core.Items
         /// <summary>
         /// Equippable into an armour slot: category is <see cref="ItemCategory.Armor"/> AND the
         /// armour stats name a real slot. The inventory's placement rule for armour slots is exactly
-        /// this (.claude/guides/inventory-spec.md §5.5 / INV-MOVE-5).
+        /// this.
         /// </summary>
         public bool IsWearable
         {

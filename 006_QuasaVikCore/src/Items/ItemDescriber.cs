@@ -7,11 +7,11 @@ namespace QuasaVik.Core.Items
     /// <summary>
     /// The pure words an item is described in — the full label a tooltip and a category button BOTH show,
     /// and the one a catalogue hit is searched against, so what the player reads is what the search
-    /// finds (docs/guides/recipe-crafting-and-furnace.md §10.4, §7.3, RCF-CRAFT-10).
+    /// finds.
     /// </summary>
     ///
     /// <remarks>
-    /// <para>One sentence per FACT. The Game half formats the result (LD-8); this class only decides
+    /// <para>One sentence per FACT. The Game half formats the result; this class only decides
     /// what a definition SAYS.</para>
     /// </remarks>
     public static class ItemDescriber

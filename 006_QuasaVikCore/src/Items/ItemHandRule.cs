@@ -2,7 +2,7 @@ namespace QuasaVik.Core.Items
 {
     /// <summary>
     /// Which hand an item's shape wields in — the one rule the held model, the swing and the blend all
-    /// read (art-direction.md §3.9).
+    /// read.
     /// </summary>
     ///
     /// <remarks>

@@ -6,7 +6,7 @@ namespace QuasaVik.Core.Items
 {
     /// <summary>
     /// One stack of one item type — the unit that lives in inventory slots, on the ground as a
-    /// pickup, and on the wire. Fixed-size unmanaged struct (DESIGN.md §19: allocation-free on
+    /// pickup, and on the wire. Fixed-size unmanaged struct (allocation-free on
     /// hot paths, so a whole bag serializes with one MemoryCopy through <see cref="INetworkSerializeByMemcpy"/>).
     /// ItemId 0 is reserved for "empty" — no item definition ever gets it. Equality is by content.
     /// </summary>

@@ -3,7 +3,7 @@ using System;
 namespace QuasaVik.Core.Items
 {
     /// <summary>
-    /// The shared combat math for a weapon (DESIGN.md §18). Item data and tuning live on
+    /// The shared combat math for a weapon. Item data and tuning live on
     /// <see cref="ItemDefinition"/>; this carries the numbers so a <see cref="WeaponCatalog"/>
     /// can produce one and so the server can validate against it without loading an asset.
     /// </summary>
@@ -34,7 +34,7 @@ namespace QuasaVik.Core.Items
         public float projectileSpeed;
 
         /// <summary>Catalog id of the ammo item this consumes, or null for self-powered kinds.
-        /// A string now; becomes an item id when the item database lands (DESIGN.md §4).</summary>
+        /// A string now; becomes an item id when the item database lands.</summary>
         public string ammoItemId;
 
         /// <summary>Extra seconds after firing before the next shot — draw + re-nock for bows,
@@ -46,7 +46,7 @@ namespace QuasaVik.Core.Items
         /// thrown arcs are simulated, not probed). 0 = straight throws.</summary>
         public float projectileGravity;
 
-        /// <summary>Radius of the hazard a thrown vial leaves behind (DESIGN.md §8 / §20); 0 =
+        /// <summary>Radius of the hazard a thrown vial leaves behind; 0 =
         /// no area. The caster is never hit by their own brew.</summary>
         public float areaRadius;
 
@@ -73,7 +73,7 @@ namespace QuasaVik.Core.Items
                              || kind == WeaponKind.Throwable;
 
         /// <summary>True when this attack leaves a lingering hazard behind (a brewed vial's
-        /// potent cloud) instead of ending at the hit (DESIGN.md §8 / §20). WeaponFireway
+        /// potent cloud) instead of ending at the hit. WeaponFireway
         /// resolves each enemy standing in it over time.</summary>
         public bool LeavesArea => areaRadius > 0f && areaSeconds > 0f;
     }

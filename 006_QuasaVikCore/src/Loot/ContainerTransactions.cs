@@ -4,7 +4,7 @@ using QuasaVik.Core.Items;
 namespace QuasaVik.Core.Loot
 {
     /// <summary>
-    /// Shift-click moves between a container cell and an inventory slot (DESIGN §5.8).
+    /// Shift-click moves between a container cell and an inventory slot.
     ///
     /// <para>Both functions VALIDATE before any mutation — missing, stale, generation-drifted,
     /// allowlist-rejected moves leave both sides exactly as they were — and move AT MOST one

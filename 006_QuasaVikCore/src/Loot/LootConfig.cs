@@ -27,7 +27,7 @@ namespace QuasaVik.Core.Loot
 
         /// <summary>
         /// Relative tier frequencies. Loose "good over blanket anywhere" bias; not a
-        /// live-match spawn knob (DESIGN §5.5.1).
+        /// live-match spawn knob.
         /// </summary>
         public List<ChestTierWeight> tierWeights = new List<ChestTierWeight>
         {
@@ -60,8 +60,8 @@ namespace QuasaVik.Core.Loot
 
         /// <summary>
         /// Clamps the loose designer fields the runtime depends on. Lifetimes need a
-        /// small non-zero floor, the world cap needs cap ≥ dropper ≥ 1
-        /// (DESIGN §10.3), and <see cref="ClampedChestSlotCount"/> is already normalized.
+        /// small non-zero floor, the world cap needs cap ≥ dropper ≥ 1,
+        /// and <see cref="ClampedChestSlotCount"/> is already normalized.
         /// </summary>
         public void ClampRuntime()
         {

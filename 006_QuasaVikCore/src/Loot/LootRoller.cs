@@ -5,7 +5,7 @@ using QuasaVik.Core.Items;
 namespace QuasaVik.Core.Loot
 {
     /// <summary>
-    /// Rolls a <see cref="LootTable"/> into concrete item stacks. Pure (CORE-RULE 1): no Unity random,
+    /// Rolls a <see cref="LootTable"/> into concrete item stacks. Pure: no Unity random,
     /// no wall clock — the caller owns the RNG, so a seeded <see cref="Random"/> replays identically.
     /// </summary>
     public static class LootRoller

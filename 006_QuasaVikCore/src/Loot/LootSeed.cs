@@ -2,12 +2,12 @@ namespace QuasaVik.Core.Loot
 {
     /// <summary>
     /// Derives the per-placement loot seed from the match seed and the chest's index, so a placement's
-    /// contents are a pure function of (session seed, index, generation)
-    /// (.claude/guides/loot-system.md §"The seed"). Pure (CORE-RULE 1) — no Unity types, no wall clock.
+    /// contents are a pure function of (session seed, index, generation).
+    /// Pure — no Unity types, no wall clock.
     ///
     /// The mixing is a SplitMix64 finalizer, so ADJACENT chest indices yield unrelated seeds; a raw
     /// multiply-xor would correlate neighbouring chests. One deliberately shared algorithm with
-    /// <c>WorldGen</c> (BIOME-RULE 3): two independently written finalizers drifting by one bit would
+    /// <c>WorldGen</c>: two independently written finalizers drifting by one bit would
     /// desync the host, every client and replay — forever, with no error raised.
     /// </summary>
     public static class LootSeed
@@ -16,13 +16,13 @@ namespace QuasaVik.Core.Loot
         public const int SaltContents = 1;
 
         /// <summary>The salt for a placement's TIER. A distinct salt per concern keeps the two streams
-        /// uncorrelated (LOOT-RULE 5).</summary>
+        /// uncorrelated.</summary>
         public const int SaltTier = 2;
 
-        /// <summary>The salt for a placement's position jitter (LOOT-RULE 5).</summary>
+        /// <summary>The salt for a placement's position jitter.</summary>
         public const int SaltPlacement = 3;
 
-        /// <param name="matchSeed">The session seed — run inputs (BIOME-RULE 2).</param>
+        /// <param name="matchSeed">The session seed — run inputs.</param>
         /// <param name="index">The placement's index into the generated chest arrays.</param>
         /// <param name="generation">LootBootstrap's respawn generation; 0 on a fresh world.</param>
         /// <param name="salt">Selects which of a placement's independent random concerns this derives —

@@ -7,9 +7,9 @@ namespace QuasaVik.Core.Loot
     /// Designer-facing reference: weighted, count-ranged loot that <c>LootRoller</c> rolls
     /// deterministically from the RNG it is handed.
     ///
-    /// Mirrors QuasaVik.Core.Items (ARCHITECTURE.md §4): pure core types, so loot rules — weighting,
+    /// Mirrors QuasaVik.Core.Items: pure core types, so loot rules — weighting,
     /// the duplicate policy, clamping, determinism under a seed — are unit-testable without a scene.
-    /// Items are referenced by STABLE STRING ID (CORE-LD-1); the database assigns network ids.
+    /// Items are referenced by STABLE STRING ID; the database assigns network ids.
     /// </summary>
     [CreateAssetMenu(menuName = "QuasaVik/Loot Table")]
     public sealed class LootTable : ScriptableObject
@@ -19,7 +19,7 @@ namespace QuasaVik.Core.Loot
 
         /// <summary>
         /// How many entries one roll draws, INCLUSIVE, before count/weight rolls. The range is what
-        /// provides the loot's variety (.claude/guides/loot-system.md "Two levers"). A fixed/rare slot
+        /// provides the loot's variety. A fixed/rare slot
         /// belongs beside the roll, not inside it.
         /// Clamped at runtime to >= 0; <c>minRolls == maxRolls</c> gives a fixed count.
         /// </summary>

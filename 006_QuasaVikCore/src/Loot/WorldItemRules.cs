@@ -5,7 +5,7 @@ using QuasaVik.Core.Items;
 namespace QuasaVik.Core.Loot
 {
     /// <summary>
-    /// The pure rules of a DROPPED-ITEM world object (docs/guides/mining-loot-spec.md §5) — the half a
+    /// The pure rules of a DROPPED-ITEM world object — the half a
     /// unit test can reach without a NetworkBehaviour. Mirrors <c>FurnaceRules</c> /
     /// <c>PoolRules</c>: the object owns its REPLICATED data (an ItemStack, the dropper's uid, a
     /// drop time) and tells only the SERVER about it.
@@ -18,13 +18,13 @@ namespace QuasaVik.Core.Loot
     /// rests beside material rather than inside the rock it was broken out of.</description></item>
     /// <item><description><b>Eviction</b> — the deterministic rule that cleans up a world whose players
     /// never stop producing. The RULE is pure; WHEN it runs is the caller's business, which keeps a
-    /// spawn collision from silently discarding a stack (mining-loot-spec §4.2).</description></item>
+    /// spawn collision from silently discarding a stack.</description></item>
     /// </list>
     /// </summary>
     public static class WorldItemRules
     {
         /// <summary>
-        /// Whether a fragment merges into a resting stack (LOOT-DROP-2): the SAME item, with the
+        /// Whether a fragment merges into a resting stack: the SAME item, with the
         /// combined count still within the item's stack limit.
         /// </summary>
         ///
@@ -55,7 +55,7 @@ namespace QuasaVik.Core.Loot
 
         /// <summary>
         /// How far an as-dug fragment slides along its sight ray so the falling body rests BESIDE
-        /// material instead of inside it (mining-loot-spec §5.3).
+        /// material instead of inside it.
         /// </summary>
         ///
         /// <remarks>
@@ -86,14 +86,13 @@ namespace QuasaVik.Core.Loot
         }
 
         /// <summary>
-        /// Which pile to EVICT so a new drop can exist — the pure half of LOOT-INV-4. Returns its index
+        /// Which pile to EVICT so a new drop can exist — the pure half of the world-item caps. Returns its index
         /// in <paramref name="items"/>, or <c>-1</c> when both caps clear and nothing needs evicting.
         /// </summary>
         ///
         /// <remarks>
         /// The per-dropper cap is checked FIRST and evicts the dropper's OWN OLDEST pile: one player
-        /// cannot be served by evicting another's. Ties on the drop time fall to the LOWEST INDEX
-        /// (mining-loot-spec §5.7).
+        /// cannot be served by evicting another's. Ties on the drop time fall to the LOWEST INDEX.
         /// </remarks>
         public static int PickEviction(IReadOnlyList<(ulong dropper, double dropTime)> items, ulong dropper,
             int perDropperCap, int globalCap)

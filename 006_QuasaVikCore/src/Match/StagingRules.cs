@@ -62,7 +62,7 @@ namespace QuasaVik.Core.Match
     }
 
     /// <summary>
-    /// Roster-grace evaluation (DESIGN §15): authorized members reserve their identity
+    /// Roster-grace evaluation: authorized members reserve their identity
     /// for <c>joinDeadlineSeconds</c> after quorum; the play set is decided exactly once
     /// after that window.
     /// </summary>
@@ -149,7 +149,7 @@ namespace QuasaVik.Core.Match
         }
 
         /// <summary>
-        /// DESIGN §15: with teams enabled the floor is taken in WHOLE TEAMS —
+        /// With teams enabled the floor is taken in WHOLE TEAMS —
         /// ceil(minPlayers / teamSize), at least 1.
         /// </summary>
         public static int DeriveMinTeams(int minPlayers, int teamSize)

@@ -3,14 +3,14 @@ using System.Collections.Generic;
 namespace QuasaVik.Core.Match
 {
     /// <summary>
-    /// Pure standings order (DESIGN §16): survivors outrank eliminated; among survivors
+    /// Pure standings order: survivors outrank eliminated; among survivors
     /// most health; eliminated rank by time, then order; then kills, then client id. The server
     /// stays authoritative; this is the shared, renderable definition of the order.
     /// </summary>
     public static class WinnerResolver
     {
         /// <summary>
-        /// The winner is simply the head of the full placement order (DESIGN §16.2) — all
+        /// The winner is simply the head of the full placement order — all
         /// tiebreaks live inside <see cref="Compare"/>. Null only for an empty scoreboard.
         /// </summary>
         public static PlayerStanding? Resolve(IReadOnlyList<PlayerStanding> standings)
@@ -26,7 +26,7 @@ namespace QuasaVik.Core.Match
         }
 
         /// <summary>
-        /// The complete competition order — the single placement authority (DESIGN §16.2):
+        /// The complete competition order — the single placement authority:
         /// survivors (health desc, kills desc, client id asc); deaths most-recent-first
         /// (elimination time desc, order desc, kills desc, id asc).
         /// </summary>
