@@ -278,7 +278,7 @@ namespace QuasaVik.Core.Movement
 
             // A frozen mover keeps its yaw and its Attack, Interact, Crouch and Use bits, but
             // loses movement, jump and sprint.
-            MotorInput weakInput = context.Frozen ? input.Frozen() : input;
+            MotorInput effectiveInput = context.Frozen ? input.Frozen() : input;
 
             Vector3 before = state.Position;
             bool grounded = state.Grounded;
@@ -292,10 +292,10 @@ namespace QuasaVik.Core.Movement
                 state.Grounded = false;
             }
 
-            Vector2 move = SanitizeMove(weakInput.Move);
-            bool attack = (weakInput.Buttons & MotorButtons.Attack) != 0;
-            bool holdingSlowed = context.UseSlows && (weakInput.Buttons & MotorButtons.Use) != 0;
-            float authorityYaw = MotorQuantization.NormalizeYaw(weakInput.Yaw);
+            Vector2 move = SanitizeMove(effectiveInput.Move);
+            bool attack = (effectiveInput.Buttons & MotorButtons.Attack) != 0;
+            bool holdingSlowed = context.UseSlows && (effectiveInput.Buttons & MotorButtons.Use) != 0;
+            float authorityYaw = MotorQuantization.NormalizeYaw(effectiveInput.Yaw);
             // Facing follows the aim only while moving, attacking or using with a slowdown; when
             // idle the stored yaw is kept, apart from being normalised.
             if (move.sqrMagnitude > 0.0001f || attack || holdingSlowed)
@@ -309,7 +309,7 @@ namespace QuasaVik.Core.Movement
 
             // Sprint needs forward input above 0.1, so strafing or backing up always moves at walk
             // speed.
-            bool sprinting = !holdingSlowed && weakInput.Sprint && context.CanSprint && move.y > SprintMinForward;
+            bool sprinting = !holdingSlowed && effectiveInput.Sprint && context.CanSprint && move.y > SprintMinForward;
             float speed = sprinting ? settings.sprintSpeed : settings.walkSpeed;
             if (holdingSlowed)
             {
@@ -330,24 +330,24 @@ namespace QuasaVik.Core.Movement
             // dt 0.05 moves it by at most 1 m/s.
             planarVelocity = Vector3.MoveTowards(planarVelocity, desiredVelocity, acceleration * dt);
 
-            float startY = Finite(state.Velocity.y);
+            float startVelocityY = Finite(state.Velocity.y);
             if (launched)
             {
                 // An upward impulse sets a minimum rising speed; a faster existing rise is kept.
-                startY = Mathf.Max(startY, impulse.y);
+                startVelocityY = Mathf.Max(startVelocityY, impulse.y);
             }
 
-            float y;
+            float velocityY;
             float verticalDisplacement;
             // A jump needs the grounded flag from before this step, so a launch earlier in this
             // step stops the jump.
-            if (grounded && weakInput.Jump)
+            if (grounded && effectiveInput.Jump)
             {
-                startY = settings.JumpSpeed;
-                y = Mathf.Max(startY - settings.gravity * dt, -settings.maxFallSpeed);
+                startVelocityY = settings.JumpSpeed;
+                velocityY = Mathf.Max(startVelocityY - settings.gravity * dt, -settings.maxFallSpeed);
                 // Uses the average of the start and end speeds, which gives the exact distance
                 // under constant gravity within the fall-speed cap.
-                verticalDisplacement = (startY + y) * 0.5f * dt;
+                verticalDisplacement = (startVelocityY + velocityY) * 0.5f * dt;
                 state.Grounded = false;
                 state.JumpCount = (byte)(state.JumpCount + 1);
                 result.Jumped = true;
@@ -356,14 +356,14 @@ namespace QuasaVik.Core.Movement
             {
                 // A small downward speed keeps the mover pressed onto slopes and steps while
                 // grounded.
-                y = -settings.groundedStickSpeed;
-                verticalDisplacement = y * dt;
+                velocityY = -settings.groundedStickSpeed;
+                verticalDisplacement = velocityY * dt;
             }
             else
             {
-                startY = Mathf.Max(startY, -settings.maxFallSpeed);
-                y = Mathf.Max(startY - settings.gravity * dt, -settings.maxFallSpeed);
-                verticalDisplacement = (startY + y) * 0.5f * dt;
+                startVelocityY = Mathf.Max(startVelocityY, -settings.maxFallSpeed);
+                velocityY = Mathf.Max(startVelocityY - settings.gravity * dt, -settings.maxFallSpeed);
+                verticalDisplacement = (startVelocityY + velocityY) * 0.5f * dt;
             }
 
             Vector3 displacement = new Vector3(planarVelocity.x * dt, verticalDisplacement, planarVelocity.z * dt);
@@ -372,9 +372,9 @@ namespace QuasaVik.Core.Movement
             result.Collisions = moveResult.Flags;
             // Only upward speed is zeroed on a ceiling hit; a falling mover that touches above
             // keeps its speed.
-            if ((moveResult.Flags & MotorCollisionFlags.Above) != 0 && y > 0f)
+            if ((moveResult.Flags & MotorCollisionFlags.Above) != 0 && velocityY > 0f)
             {
-                y = 0f; // hit the ceiling
+                velocityY = 0f; // hit the ceiling
             }
 
             if ((moveResult.Flags & MotorCollisionFlags.Sides) != 0)
@@ -383,17 +383,17 @@ namespace QuasaVik.Core.Movement
                 planarVelocity = new Vector3((after.x - before.x) / dt, 0f, (after.z - before.z) / dt);
             }
 
-            bool grounds = false;
+            bool endsGrounded = false;
             // A mover still rising, or one that jumped this tick, is never snapped to the ground.
-            if (!(y > 0f) && !result.Jumped)
+            if (!(velocityY > 0f) && !result.Jumped)
             {
                 // Only a mover that was grounded gets the extra step offset, so it follows down
                 // steps without an airborne mover being pulled onto ledges.
                 float probeDistance = settings.groundProbeDistance + (grounded ? settings.stepOffset : 0f);
                 if (world.ProbeGround(after, probeDistance, out MotorGroundHit hit) && IsWalkable(hit.Normal, settings))
                 {
-                    grounds = true;
-                    y = 0f;
+                    endsGrounded = true;
+                    velocityY = 0f;
                     if (hit.Distance > 0f)
                     {
                         // Snaps the mover down onto the surface it found.
@@ -402,10 +402,10 @@ namespace QuasaVik.Core.Movement
                 }
             }
 
-            state.Grounded = grounds;
+            state.Grounded = endsGrounded;
             state.Position = after;
-            state.Velocity = new Vector3(planarVelocity.x, y, planarVelocity.z);
-            if (grounds)
+            state.Velocity = new Vector3(planarVelocity.x, velocityY, planarVelocity.z);
+            if (endsGrounded)
             {
                 if (!grounded)
                 {
@@ -427,7 +427,7 @@ namespace QuasaVik.Core.Movement
 
             // Sprinting only counts while grounded and actually faster than half of walk speed, so
             // pushing against a wall or landing does not show it.
-            state.Sprinting = grounds && sprinting && planarVelocity.magnitude > settings.walkSpeed * SprintingSpeedFraction;
+            state.Sprinting = endsGrounded && sprinting && planarVelocity.magnitude > settings.walkSpeed * SprintingSpeedFraction;
             result.Displacement = after - before;
             return result;
         }

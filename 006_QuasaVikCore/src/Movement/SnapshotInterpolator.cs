@@ -167,8 +167,8 @@ namespace QuasaVik.Core.Movement
             {
                 // Displacement per second across the final authority pair,
                 // applied over the capped lead.
-                Vector3 planarVelocity = (b.Position - a.Position) / (float)authorityInterval;
-                rs.Position = b.Position + planarVelocity * (float)lead;
+                Vector3 velocity = (b.Position - a.Position) / (float)authorityInterval;
+                rs.Position = b.Position + velocity * (float)lead;
             }
 
             return rs;
