@@ -129,14 +129,14 @@ namespace QuasaVik.Core.Combat
 
             // Hunger headroom above the regeneration threshold. A threshold above the maximum
             // means regeneration is never available, so the window is zero.
-            float below = survival.maxHunger - survival.regenHungerThreshold;
-            if (below < 0f) return 0f;
+            float headroom = survival.maxHunger - survival.regenHungerThreshold;
+            if (headroom < 0f) return 0f;
             // With no positive drain, hunger never falls below the threshold, so regeneration
             // lasts forever.
             if (!(survival.hungerDrainPerSecond > 0f)) return float.PositiveInfinity;
             // Example: a maximum of 20, a threshold of 18 and a drain of 0.1 per second give 20
             // seconds.
-            return below / survival.hungerDrainPerSecond;
+            return headroom / survival.hungerDrainPerSecond;
         }
 
         /// <summary>Sums the catalog's authored points for one set by its id prefix.</summary>

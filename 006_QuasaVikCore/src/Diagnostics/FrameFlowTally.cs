@@ -459,12 +459,12 @@ namespace QuasaVik.Core.Diagnostics
             int unfocused = 0;
             int losses = 0;
             var longest = default(LongestFrames);
-            int tail = m_RingTime.Length;
+            int capacity = m_RingTime.Length;
             // Oldest live sample: with capacity 8, head 2 and count 8 the walk starts at index 2.
-            int oldest = (m_RingHead - m_RingCount + tail) % tail;
+            int oldest = (m_RingHead - m_RingCount + capacity) % capacity;
             for (int i = 0; i < m_RingCount; i++)
             {
-                int idx = (oldest + i) % tail;
+                int idx = (oldest + i) % capacity;
                 double t = m_RingTime[idx];
                 if (t < from)
                 {

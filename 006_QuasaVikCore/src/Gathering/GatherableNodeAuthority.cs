@@ -233,9 +233,9 @@ namespace QuasaVik.Core.Gathering
             // well.
             Refresh(now);
             GatherReject reject = GatheringRules.Evaluate(_definition, _remainingHits, _nextHitAt, now,
-                                                          heldItem, out int unused);
+                                                          heldItem, out int yield);
             // The yield is only a forecast here; no hit is spent.
-            return Snapshot(reject, reject == GatherReject.None ? unused : 0);
+            return Snapshot(reject, reject == GatherReject.None ? yield : 0);
         }
 
         /// <summary>

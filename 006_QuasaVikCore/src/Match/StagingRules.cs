@@ -109,7 +109,7 @@ namespace QuasaVik.Core.Match
             NoShowPolicy policy = teams ? input.Policy : NoShowPolicy.FfaMinimum;
             // Never-connected members are reported as no-shows under every verdict past the
             // deadline, abort included.
-            int[] declined = Collect(roster, MemberState.NeverConnected, input.TeamSize);
+            int[] noShows = Collect(roster, MemberState.NeverConnected, input.TeamSize);
 
             switch (policy)
             {
@@ -123,7 +123,7 @@ namespace QuasaVik.Core.Match
                         // A bot-only keep set is not a match: bots never carry a match alone.
                         if (HasHuman(roster, playing))
                             return new StagingDecision(StagingVerdict.Start, playing,
-                                Collect(roster, MemberState.ConnectedInIncompleteTeam, input.TeamSize), declined, null, deadline);
+                                Collect(roster, MemberState.ConnectedInIncompleteTeam, input.TeamSize), noShows, null, deadline);
                     }
                     // Fewer complete teams than minTeams, or only bots left, falls through to
                     // abort.
@@ -134,18 +134,18 @@ namespace QuasaVik.Core.Match
                     // play.
                     if (connected >= min && connectedPlayers > 0 && CountTeams(roster, input.TeamSize, completeOnly:false) >= minTeams)
                         return new StagingDecision(StagingVerdict.Start,
-                            Collect(roster, MemberState.Connected, input.TeamSize), None, declined, null, deadline);
+                            Collect(roster, MemberState.Connected, input.TeamSize), None, noShows, null, deadline);
                     break;
 
                 default: // FFA_MINIMUM
                     if (connected >= min && connectedPlayers > 0)
                         return new StagingDecision(StagingVerdict.Start,
-                            Collect(roster, MemberState.Connected, input.TeamSize), None, declined, null, deadline);
+                            Collect(roster, MemberState.Connected, input.TeamSize), None, noShows, null, deadline);
                     break;
             }
 
             // Every path that does not start ends here with the no_quorum reason.
-            return new StagingDecision(StagingVerdict.Abort, None, None, declined, NoQuorum, deadline);
+            return new StagingDecision(StagingVerdict.Abort, None, None, noShows, NoQuorum, deadline);
         }
 
         /// <summary>

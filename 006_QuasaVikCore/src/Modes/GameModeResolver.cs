@@ -117,7 +117,7 @@ namespace QuasaVik.Core.Modes
         /// </summary>
         public static string DescribeRequest(GameModeCatalog catalog, string modeId, string variantId)
         {
-            string description = !string.IsNullOrEmpty(modeId)
+            string describedMode = !string.IsNullOrEmpty(modeId)
                 ? modeId
                 : catalog != null
                     ? catalog.defaultModeId
@@ -129,15 +129,15 @@ namespace QuasaVik.Core.Modes
                 if (catalog != null)
                 {
                     // An unknown mode id gives no default variant, so the output shows "default".
-                    describedVariant = catalog.TryGet(description, out GameModeDefinition definition) ? definition.defaultVariantId : null;
+                    describedVariant = catalog.TryGet(describedMode, out GameModeDefinition definition) ? definition.defaultVariantId : null;
                 }
-                else if (string.Equals(description, ActiveGameMode.Fallback.ModeId, StringComparison.Ordinal))
+                else if (string.Equals(describedMode, ActiveGameMode.Fallback.ModeId, StringComparison.Ordinal))
                 {
                     describedVariant = ActiveGameMode.Fallback.VariantId;
                 }
             }
 
-            return (string.IsNullOrEmpty(description) ? "default" : description)
+            return (string.IsNullOrEmpty(describedMode) ? "default" : describedMode)
                 + "/" + (string.IsNullOrEmpty(describedVariant) ? "default" : describedVariant);
         }
 
