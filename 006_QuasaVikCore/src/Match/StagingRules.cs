@@ -219,8 +219,7 @@ namespace QuasaVik.Core.Match
                 // Each team is counted once, at its first roster index; this costs quadratic time
                 // in roster size.
                 if (!IsFirstOfTeam(roster, i)) continue;
-                bool has = completeOnly ? IsComplete(roster, team, teamSize) : ConnectedIn(roster, team) > 0;
-                if (has) count++;
+                if (completeOnly ? IsComplete(roster, team, teamSize) : ConnectedIn(roster, team) > 0) count++;
             }
             return count;
         }

@@ -87,7 +87,7 @@ namespace QuasaVik.Core.Movement
                 ServerTick = serverTick,
                 Epoch = epoch,
                 Flags = flags,
-                JumpCount = (byte)state.JumpCount,
+                JumpCount = state.JumpCount,
                 ImpulseSeq = impulseSeq,
                 Position = state.Position,
                 Velocity = state.Velocity,

@@ -103,7 +103,7 @@ namespace QuasaVik.Core.Movement
                 VerticalSpeed = MotorQuantization.QuantizeSpeed(state.Velocity.y),
                 Flags = flags,
                 Epoch = epoch,
-                JumpCount = (byte)state.JumpCount
+                JumpCount = state.JumpCount
             };
         }
 
