@@ -25,7 +25,7 @@ namespace QuasaVik.Core.Combat
             if (totalArmorPoints <= 0) return 0f;
             // The cap itself is held within [0, 0.95], so armor can never remove all damage.
             // Example: 10 points at 0.04 each give 0.4, so 10 melee damage becomes 6.
-            float cap = Mathf.Clamp(s.maxArmorReduction, 0f, 0.95f);
+            float cap = Mathf.Clamp(s.maxArmorReduction, 0f, CombatSettings.MaxAllowedArmorReduction);
             return Mathf.Clamp(totalArmorPoints * s.armorReductionPerPoint, 0f, cap);
         }
 

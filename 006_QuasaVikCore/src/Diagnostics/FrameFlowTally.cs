@@ -520,7 +520,7 @@ namespace QuasaVik.Core.Diagnostics
                 UnfocusedFrames = unfocused,
                 FocusLosses = losses,
                 StartUtcTicks = m_UtcAnchorTicks > 0L
-                    ? m_UtcAnchorTicks + (long)Math.Round((from - m_UtcAnchorNow) * 10000000.0)
+                    ? m_UtcAnchorTicks + (long)Math.Round((from - m_UtcAnchorNow) * TimeSpan.TicksPerSecond)
                     : 0L,
                 Long0 = longest.A,
                 Long1 = longest.B,

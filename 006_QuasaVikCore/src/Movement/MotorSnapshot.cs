@@ -133,9 +133,9 @@ namespace QuasaVik.Core.Movement
             // Circular 65536-step distance: the wrap neighbour (65535 → 0) counts as 1.
             int yawDelta = Math.Abs(Yaw - previous.Yaw);
             // For example, 65530 against 10 gives a raw delta of 65520, which becomes 16.
-            if (yawDelta > 32768)
+            if (yawDelta > MotorQuantization.YawSteps / 2)
             {
-                yawDelta = 65536 - yawDelta;
+                yawDelta = MotorQuantization.YawSteps - yawDelta;
             }
 
             return yawDelta > YawThresholdCodes

@@ -210,7 +210,7 @@ namespace QuasaVik.Core.Movement
             }
 
             // At most 8 entries are read from a batch, whatever Count claims.
-            int inputCount = Math.Min((int)batch.Count, 8);
+            int inputCount = Math.Min((int)batch.Count, MotorInputBatch.Capacity);
             if (inputCount == 0) return;
 
             if (!_hasStart)
