@@ -1505,11 +1505,11 @@ namespace QuasaVik.Gameplay.Player
             // this tick is added to it, so falling is not counted against the planar limit.
             float limit = MotorSimulation.MaxPlanarStepDistance(settings, effective.DeltaTime, m_ImpulseAllowance)
                           + Mathf.Max(0f, -delta.y);
-            bool airborne = before.Grounded && !(effective.Impulse.y > 0f);
+            bool groundedStep = before.Grounded && !(effective.Impulse.y > 0f);
             // The unseen-impulse tracker is stepped with the allowance as it was before this
             // tick's decay.
             m_UnseenImpulse.Step(m_ImpulseAllowance, effective.DeltaTime);
-            m_ImpulseAllowance = MotorSimulation.DecayImpulseAllowance(m_ImpulseAllowance, airborne, settings,
+            m_ImpulseAllowance = MotorSimulation.DecayImpulseAllowance(m_ImpulseAllowance, groundedStep, settings,
                 effective.DeltaTime);
             float teleport = settings.teleportDistance;
             if (planarDelta > limit || totalDelta > teleport || float.IsNaN(totalDelta))
