@@ -6,7 +6,7 @@ using UnityEngine;
 namespace QuasaVik.Gameplay.Combat
 {
     /// <summary>
-    /// The melee resolver (Spec §11.2.5, §11.7–§11.9): the pure server-side decision
+    /// The melee resolver: the pure server-side decision
     /// pipeline for a hit against one player victim. Order: phase → swing aim via
     /// <see cref="MeleeHitTest"/> → rejection split (marginal / impossible-reach / aim-miss /
     /// gross-aim) → <see cref="MeleeSightline"/> → credit window → per-pair interval → block rule →
@@ -85,7 +85,7 @@ namespace QuasaVik.Gameplay.Combat
                 return v;
             }
 
-            // 4. The credit window, then the pair's interval (§11.8).
+            // 4. The credit window, then the pair's interval.
             MeleeTimingVerdict timing = MeleeTiming.Check(
                 q.Now, q.VictimLastHurt, q.AttackerLastDamage, settings.damageWindowSeconds, q.Weapon.Interval);
             // InWindow hits are flagged InWindow without damage, InInterval hits InInterval. Both
@@ -126,7 +126,7 @@ namespace QuasaVik.Gameplay.Combat
         }
 
         /// <summary>
-        /// The generic projectile landing (Spec §11.2.5 projectile): phase → credit window →
+        /// The generic projectile landing: phase → credit window →
         /// block (frontal when blocking: block-scaled damage, no knockback) → armour-gated
         /// damage of the already-resolved projectile damage → knockback from the fire point,
         /// shot-scaled on Y only.
@@ -138,7 +138,7 @@ namespace QuasaVik.Gameplay.Combat
 
             CombatRejectReason phase = PhaseReason(q.Harm);
             if (phase != CombatRejectReason.None) { v.Reason = phase; return v; }
-            // Projectile credit window only — it reads NONE of the melee §11.8.2 churn fields.
+            // Projectile credit window only — it reads NONE of the melee churn fields.
             if (MeleeTiming.Check(q.Now, q.VictimLastHurt, double.NegativeInfinity,
                     settings.damageWindowSeconds, 0f) == MeleeTimingVerdict.InWindow)
             {

@@ -4,7 +4,7 @@ using QuasaVik.Core.Items;
 namespace QuasaVik.Gameplay.Combat
 {
     /// <summary>
-    /// The swung weapon's view of a held item (Spec §11.2.5 melee): damage and pacing come from the
+    /// The swung weapon's view of a held item: damage and pacing come from the
     /// catalog's melee <see cref="ItemLoadout.WeaponStats"/> when a melee weapon is equipped, and
     /// from <see cref="CombatSettings"/>'s unarmed constants otherwise. One shape for both — a melee
     /// weapon IS a melee attack with its stats (ranged weapons don't swing). Pure snapshot.
@@ -12,7 +12,7 @@ namespace QuasaVik.Gameplay.Combat
     public struct MeleeWeapon
     {
         public float Damage;
-        public float Interval;   // the weapon's own hit interval — max-merged with churn at apply (§11.8.2)
+        public float Interval;   // the weapon's own hit interval — max-merged with churn at apply
         public float Reach;      // metres base; attackers add their own reach bonus
         public float Knockback;
         public bool DisablesBlock;

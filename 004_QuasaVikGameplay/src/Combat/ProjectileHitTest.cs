@@ -5,7 +5,7 @@ namespace QuasaVik.Gameplay.Combat
 {
     /// <summary>
     /// The segment-versus-capsule query projectiles use to find their entry fraction along one
-    /// frame's travel (Spec §11.2.5 projectile). Together with
+    /// frame's travel. Together with
     /// <see cref="MeleeResolver.ResolveProjectile"/> it lets projectiles share one hit detection.
     /// </summary>
     public static class ProjectileHitTest

@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace QuasaVik.Gameplay.Loot
 {
-    /// Scene-placed spawn position for a chest (ADR-0008). anchorIndex identifies the anchor;
+    /// Scene-placed spawn position for a chest. anchorIndex identifies the anchor;
     /// tier determines the type of chest spawned at that position. Does not spawn anything on
     /// its own: the loot controller reads the anchors on the server and instantiates the chests.
     public sealed class ChestAnchor : MonoBehaviour

@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace QuasaVik.Gameplay.Loot
 {
-    /// Server-side physical checks for loot interactions (ADR-0008).
+    /// Server-side physical checks for loot interactions.
     /// Single site for the eye position, the distance between eye and target,
     /// the occlusion ray, the ground probes and the round-trip tolerance.
     /// The round-trip time comes from the transport of the connection.
@@ -74,7 +74,7 @@ namespace QuasaVik.Gameplay.Loot
             return ReachCheck.Evaluate(distance, range, LagSlack(a, s), s.impossibleMargin, suppressImpossible);
         }
 
-        // --- ray checks per ADR-0008: occlusion (tolerance 5 cm) and ground -----
+        // --- ray checks: occlusion (tolerance 5 cm) and ground -----
 
         /// Line-of-sight test: player avatars, the target itself and triggers do not occlude.
         /// Tolerance of 5 cm so as not to punish legitimate touch at the corners of a chest.

@@ -33,8 +33,8 @@ namespace QuasaVik.Gameplay.Loot
         }
 
         /// <summary>Server only. Merge-or-spawn a loot drop beside a dying mob: 0.8 m along the
-        /// killer facing clamped by the obstruction ray (kneel-and-chest, Q1.2), unreachable-drop
-        /// policy, one <see cref="WorldItem"/> per dying mob per player (merge radius, Q6).</summary>
+        /// killer facing clamped by the obstruction ray (kneel-and-chest), unreachable-drop
+        /// policy, one <see cref="WorldItem"/> per dying mob per player (merge radius).</summary>
         public WorldItem SpawnDrop(ItemStack s, Vector3 origin, Vector3 forward, PlayerInventory dropper)
         {
             // Normalize first so an empty or zero-count stack returns null before any ledger entry
@@ -43,7 +43,7 @@ namespace QuasaVik.Gameplay.Loot
             if (stack.IsEmpty) return null;
             LootConfig c = m_Director.Config;
 
-            // Prefer the director's bound catalog (P3's contract) so max-stack placement follows
+            // Prefer the director's bound catalog so max-stack placement follows
             // the live game even when no inventory is at hand; the dropper's is the fallback.
             IItemCatalog catalog = m_Director.Catalog != null
                 ? m_Director.Catalog

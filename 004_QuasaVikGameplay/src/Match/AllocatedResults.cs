@@ -7,8 +7,8 @@ namespace QuasaVik.Gameplay.Match
 {
     /// <summary>
     /// One live match participant's inputs for the results the allocated
-    /// server posts to the fleet presence service (Fplat-ia invariant 5:
-    /// the server is authoritative for the WHOLE block — per-participant
+    /// server posts to the fleet presence service (the server is
+    /// authoritative for the WHOLE block — per-participant
     /// stats, team, placement and winner are all server-decided; the
     /// service's cross-validation rejects skew against its own Presence
     /// record and the Session's roster/teams).
@@ -26,11 +26,11 @@ namespace QuasaVik.Gameplay.Match
             BotKills = botKills;
         }
 
-        /// <summary>Authenticated account (equpb.3 handshake identity).</summary>
+        /// <summary>Authenticated account (handshake identity).</summary>
         public Guid AccountId { get; }
 
         /// <summary>Transport client id; joined against the wire rows by
-        /// value (invariant 1), never by list order.</summary>
+        /// value, never by list order.</summary>
         public ulong ClientId { get; }
 
         /// <summary>Mid-match disconnect count (connection observer).</summary>
@@ -39,14 +39,14 @@ namespace QuasaVik.Gameplay.Match
         /// <summary>End-of-match avg RTT, whole ms (connection observer).</summary>
         public int AvgRttMs { get; }
 
-        /// <summary>String-keyed mode counters (sha-av invariant 3:
-        /// never hardcoded enums); filtered to the delta's StatKeys before
+        /// <summary>String-keyed mode counters (never hardcoded
+        /// enums); filtered to the delta's StatKeys before
         /// send.</summary>
         public IReadOnlyDictionary<string, long> ModeStats { get; }
 
-        /// <summary>t55 slice 2a: kills THIS account's bots scored —
+        /// <summary>Kills THIS account's bots scored —
         /// folded into the authored mode.botKills stat server-side, never
-        /// client-trusted (contract §5).</summary>
+        /// client-trusted.</summary>
         public int BotKills { get; }
     }
 
@@ -65,17 +65,17 @@ namespace QuasaVik.Gameplay.Match
 
     /// <summary>
     /// Pure assembly of the fleet results block from the server's
-    /// MatchResults broadcast (Damf) + per-account join data, kept as a
-    /// separate contract DTO (equpb.9).
-    /// Everything here derives from the server snapshot only (invariant
-    /// 5) except BotKills, which the caller supplies from its
-    /// server-owned BotController count (t55 slice 2a) — still invariant
-    /// 5, just a different authority source than the wire block.
+    /// MatchResults broadcast + per-account join data, kept as a
+    /// separate contract DTO.
+    /// Everything here derives from the server snapshot only
+    /// except BotKills, which the caller supplies from its
+    /// server-owned BotController count — still server-decided,
+    /// just a different authority source than the wire block.
     /// </summary>
     internal static class AllocatedResults
     {
-        // Authored enum WIRE names (cross-ownership contract v5 §5 — these
-        // values are also the stability test's pinned set).
+        // Authored enum WIRE names (these values are also the stability
+        // test's pinned set).
         public const string EndNone = "none";
         public const string EndLastPlayerStanding = "last_player_standing";
         public const string EndTimeLimit = "time_limit";
@@ -258,7 +258,7 @@ namespace QuasaVik.Gameplay.Match
         /// <summary>
         /// Keeps only the stats the picked mode declared, with values
         /// clamped non-negative — the service allow-lists by the delta's
-        /// own StatKeys and rejects unknown keys outright (contract §4.5).
+        /// own StatKeys and rejects unknown keys outright.
         /// </summary>
         private static Dictionary<string, long> FilterStats(
             IReadOnlyDictionary<string, long> stats, IReadOnlyList<string> statKeys)

@@ -49,7 +49,7 @@ namespace QuasaVik.Gameplay.Match
         }
 
         // type-salted so an empty announcement (text==default) still hashes
-        // per type instead of colliding at 0 across types (cst E1).
+        // per type instead of colliding at 0 across types.
         public override int GetHashCode()
         {
             // The type enters the hash, so two entries with default text and equal time still hash

@@ -3,12 +3,12 @@ using QuasaVik.Core.Combat;
 namespace QuasaVik.Gameplay.Match
 {
     /// <summary>
-    /// Pure, engine-free damage attribution verdict (Pvp-v2 §4.1). The
+    /// Pure, engine-free damage attribution verdict. The
     /// round-state / friendly-fire policy, factored out of the match
     /// controller so it is unit-testable without a scene: every input is
     /// already resolved by the damage source (client-id comparison is
     /// valid server-side because every client id in a match is
-    /// server-assigned — equpb.3 handshake).
+    /// server-assigned at the handshake).
     /// Self-damage is always allowed.
     /// </summary>
     public static class DamageGate
@@ -79,7 +79,7 @@ namespace QuasaVik.Gameplay.Match
         }
 
         /// <summary>
-        /// Damf attribution (SPEC §2, Pvp-v3 invariant 5): killing credit
+        /// Damage attribution: killing credit
         /// (and the PvP damage tally) applies ONLY to an Allowed hit a
         /// DIFFERENT player actually dealt. Self-damage is NEVER credited,
         /// a hit without a player source gives no credit, and same-team

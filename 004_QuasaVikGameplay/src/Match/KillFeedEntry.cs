@@ -12,7 +12,7 @@ namespace QuasaVik.Gameplay.Match
     /// killer/victim client ids + damage type and the client resolves names
     /// and words from its own tables).
     ///
-    /// Invariant 4: no-source/environmental or disconnect-only rows MUST
+    /// No-source/environmental or disconnect-only rows MUST
     /// carry <c>hasKiller = false</c> (no "killed by" line is ever emitted
     /// downstream of such a row).
     /// </summary>

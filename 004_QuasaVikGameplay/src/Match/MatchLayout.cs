@@ -10,7 +10,7 @@ namespace QuasaVik.Gameplay.Match
     public abstract class MatchLayout : MonoBehaviour
     {
         /// The player avatars fall below the arena floor and are reset onto the spawn; loot and
-        /// bots use the same kill height (see ADR-0006).
+        /// bots use the same kill height.
         public float killHeight = -20f;
 
         public abstract Vector3 FocusPoint { get; }
@@ -20,7 +20,7 @@ namespace QuasaVik.Gameplay.Match
         public virtual Vector3 FinalePoint => FocusPoint;
 
         /// Pose (position + yaw) of every player slot, in a deterministic order: the layout owns
-        /// which player gets which slot (teams sit together, see ADR-0013).
+        /// which player gets which slot (teams sit together).
         public abstract Pose[] GetStartPoses();
 
         /// The arena's map footprint: a circle (center + radius) used to draw a move-timeout danger

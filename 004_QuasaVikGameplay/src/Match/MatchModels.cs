@@ -7,9 +7,9 @@ using QuasaVik.Networking;
 
 namespace QuasaVik.Gameplay.Match
 {
-    /// Server-side state of one player for the duration of a match (see ADR-0006).
+    /// Server-side state of one player for the duration of a match.
     /// A disconnected player keeps its entry until the reconnection window expires. Teams
-    /// (ADR-0013) are assigned at roster time and can never change during the match.
+    /// are assigned at roster time and can never change during the match.
     public sealed class MatchParticipant
     {
         internal MatchParticipant(PlayerSession session, int participantId)
@@ -47,8 +47,8 @@ namespace QuasaVik.Gameplay.Match
     }
 
     /// One row of the final leaderboard. Placement 1 is the winner; survival is clamped to the
-    /// match duration for unfinished players and survivors (see ADR-0006). Team mode adds the
-    /// player's team and its placement (ADR-0013): placement keeps being per player, a team's
+    /// match duration for unfinished players and survivors. Team mode adds the
+    /// player's team and its placement: placement keeps being per player, a team's
     /// position is the position of its best-placed member.
     public struct MatchResultRow : INetworkSerializable, IEquatable<MatchResultRow>
     {
@@ -99,7 +99,7 @@ namespace QuasaVik.Gameplay.Match
     }
 
     /// Final result of one match: winner (first in placement order, if any), reason and the
-    /// whole leaderboard in placement order. Teams mode adds the winner's team (ADR-0013).
+    /// whole leaderboard in placement order. Teams mode adds the winner's team.
     /// At most MaxRows rows travel over the wire; a malformed or hostile broadcast cannot
     /// allocate an arbitrary number of rows.
     public struct MatchResults : INetworkSerializable

@@ -12,8 +12,8 @@ using QuasaVik.Networking;
 
 namespace QuasaVik.Gameplay.Match
 {
-    /// Server-only: turns a roster into avatar instances at spawn poses and back into despawns
-    /// (see ADR-0006). Pose assignment distributes the players (or the teams, ADR-0013) over the
+    /// Server-only: turns a roster into avatar instances at spawn poses and back into despawns.
+    /// Pose assignment distributes the players (or the teams) over the
     /// layout slots so that nobody spawns off the prepared positions; an arena with fewer slots
     /// than players wraps the overlap outwards, spread instead of stacked on one pad.
     public sealed class PlayerSpawner
@@ -52,7 +52,7 @@ namespace QuasaVik.Gameplay.Match
             return poses;
         }
 
-        /// One pose per player in team mode (ADR-0013): the slots go to the TEAMS, by the
+        /// One pose per player in team mode: the slots go to the TEAMS, by the
         /// RingLayout team-block distribution, so the members spawn next to each other
         /// (a team of three behind one pad, in input order) and enemy teams start
         /// diametrically apart. With no teams in the roster this is exactly AssignPoses.
@@ -234,7 +234,7 @@ namespace QuasaVik.Gameplay.Match
     public static class ResultsInvariants
     {
         /// Validates the rows against the kill count of the match, and in team mode
-        /// (ADR-0013) against the team placement rules. On failure error gets a diagnostic.
+        /// against the team placement rules. On failure error gets a diagnostic.
         public static bool Check(in MatchResults r, int eliminations, out string error)
         {
             var rows = r.rows ?? System.Array.Empty<MatchResultRow>();
@@ -312,7 +312,7 @@ namespace QuasaVik.Gameplay.Match
             return true;
         }
 
-        /// Team rules (ADR-0013): every row belongs to a team, every team has one team
+        /// Team rules: every row belongs to a team, every team has one team
         /// placement distinct from the other teams', team placements lie in 1..teams,
         /// never decrease in player placement order, and the winner team owns the first place.
         static bool CheckTeams(in MatchResults r, MatchResultRow[] rows, int[] byPlacement, out string error)
@@ -391,7 +391,7 @@ namespace QuasaVik.Gameplay.Match
         }
     }
 
-    /// One member of a team roster broadcast (ADR-0013). isBot: the member is an AI player.
+    /// One member of a team roster broadcast. isBot: the member is an AI player.
     public struct TeamMember : INetworkSerializable
     {
         public ulong clientId;
@@ -429,7 +429,7 @@ namespace QuasaVik.Gameplay.Match
         }
     }
 
-    /// Live status of one teammate, as echoed to the team (ADR-0013): health and
+    /// Live status of one teammate, as echoed to the team: health and
     /// life state are the whole packet — names were fixed at roster time.
     /// healthPercent is the health as a percentage (one byte, at most 100).
     public struct TeamMemberStatus : INetworkSerializable
@@ -450,7 +450,7 @@ namespace QuasaVik.Gameplay.Match
         }
     }
 
-    /// Live status of a team's members, without roster data (ADR-0013).
+    /// Live status of a team's members, without roster data.
     public struct TeamStatus : INetworkSerializable
     {
         public const int MaxMembers = 8;

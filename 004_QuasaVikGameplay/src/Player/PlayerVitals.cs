@@ -10,10 +10,10 @@ using UnityEngine;
 namespace QuasaVik.Gameplay.Player
 {
     /// <summary>
-    /// QuasaVik.Gameplay (P3.2). The replicated survival meters and the
+    /// QuasaVik.Gameplay. The replicated survival meters and the
     /// death classification point.
     ///
-    /// <para><b>Kill credit window (SPEC §2).</b> Killing credits if the
+    /// <para><b>Kill credit window.</b> Killing credits if the
     /// attacker's last damage on this victim was within
     /// <see cref="KillCreditWindowSeconds"/> (default 10 s) of the victim's
     /// death — "scored in last 10 s". Implemented at the classifier: each
@@ -23,7 +23,7 @@ namespace QuasaVik.Gameplay.Player
     /// environmental/bot-timeout outcome with no kill credit. An explicit
     /// source passed with the killing hit is always honoured.</para>
     ///
-    /// <para><b>Damf telemetry sink.</b> <see cref="DamageTakenBySource"/>
+    /// <para><b>Damage telemetry sink.</b> <see cref="DamageTakenBySource"/>
     /// breaks incoming credited damage down per attacking client (summed
     /// for the match). Teammate and self damage is never credited.</para>
     ///
@@ -35,19 +35,19 @@ namespace QuasaVik.Gameplay.Player
     {
         /// <summary>
         /// The attribution window for kill credit — the attacker's last
-        /// damage must be within this many seconds of the death (SPEC §2).
+        /// damage must be within this many seconds of the death.
         /// </summary>
         public const float KillCreditWindowSeconds = 10f;
 
         /// <summary>
         /// Any HP delta ≥ this counts toward the "hit"/hit-rate telemetry
-        /// contract (SPEC §11.4). DoTs accrue fractional HP per frame, so
+        /// contract. DoTs accrue fractional HP per frame, so
         /// the floor filters out environmental ticks that are not real
         /// "blows".
         /// </summary>
         public const float HitReactMinDamage = 0.5f;
 
-        // replication ~4 Hz + on change (equpb.11.7/.8/.10): clients lerp
+        // replication ~4 Hz + on change: clients lerp
         // the meters smoothly between updates
         private const float ReplicationIntervalSeconds = 0.25f;
         /// <summary>
@@ -56,9 +56,9 @@ namespace QuasaVik.Gameplay.Player
         /// </summary>
         private const float ReplicationEpsilon = 0.01f;
 
-        // Damf (SPEC §13.5): server-side mirror of the rate-limited
+        // Damage telemetry: server-side mirror of the rate-limited
         // "saw it" log into the telemetry sink — the client logs are
-        // invisible to a SERVER summary (findings F2/F9/F10).
+        // invisible to a SERVER summary.
         private const string LogCategory = "Combat";
         /// <summary>
         /// At most one line per log kind per second of unscaled time, across every player on this
@@ -85,7 +85,7 @@ namespace QuasaVik.Gameplay.Player
         /// <summary>Max-hunger counterpart of <see cref="MaxHealth"/>.</summary>
         public float MaxHunger => Settings.maxHunger;
 
-        // equpb.11: the two meters are NetworkVariables the client HUD
+        // The two meters are NetworkVariables the client HUD
         // reads. Server writes; replication is on-change inside Replicate().
         public readonly NetworkVariable<float> Health = new NetworkVariable<float>(
             100f, NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Server);
@@ -123,17 +123,17 @@ namespace QuasaVik.Gameplay.Player
         public bool ServerIsDead => m_DeathReported || (m_Model != null && m_Model.IsDead);
 
         /// <summary>
-        /// Damf: accepted-hit count this life — the hit-rate denominator
-        /// source (SPEC §11.4).
+        /// Damage telemetry: accepted-hit count this life — the hit-rate
+        /// denominator source.
         /// </summary>
         public byte ServerHitCount { get; private set; }
 
-        /// <summary>Match sprint state, folded on top of wander energy (SPEC §3.1).</summary>
+        /// <summary>Match sprint state, folded on top of wander energy.</summary>
         public bool ServerSprinting { get; set; }
 
         /// <summary>
         /// Incoming credited damage broken down by attacking client id —
-        /// the Damf telemetry sink.
+        /// the damage telemetry sink.
         /// </summary>
         public System.Collections.Generic.IReadOnlyDictionary<ulong, float> DamageTakenBySource =>
             m_DamageTakenBySource;
@@ -200,7 +200,7 @@ namespace QuasaVik.Gameplay.Player
         // --------------------------------------------------------- damage
         /// <summary>
         /// Server write point for incoming damage — the single place
-        /// healing/DoT/NaN exclusions from the kill-credit + Damf rules are
+        /// healing/DoT/NaN exclusions from the kill-credit + damage telemetry rules are
         /// enforced and per-source telemetry is recorded.
         /// </summary>
         /// <param name="sourceClientId">Damaging client; null for
@@ -212,8 +212,8 @@ namespace QuasaVik.Gameplay.Player
         }
 
         /// <summary>
-        /// Overload that also reports the EXACT attribution verdict
-        /// (Pvp-v2 §4.2): which gate accepted/blocked the hit, so the
+        /// Overload that also reports the EXACT attribution verdict:
+        /// which gate accepted/blocked the hit, so the
         /// hit-dispatch can react to a blocked hit instead of pretending
         /// damage was dealt.
         /// </summary>
@@ -283,7 +283,7 @@ namespace QuasaVik.Gameplay.Player
                 return 0f;
             }
 
-            // Pvp-v2 invariants 2-4: credit/telemetry only for a resolved,
+            // Credit/telemetry only for a resolved,
             // different, non-teammate source (DamageGate.Credits).
             bool credit = DamageGate.Credits(verdict, hasSource, sourceIsVictim, teammates)
                 && sourceResolved;
@@ -355,7 +355,7 @@ namespace QuasaVik.Gameplay.Player
         }
 
         /// <summary>
-        /// Direct kill (forfeit path, §7.4) — in-match only. Kill credit
+        /// Direct kill (forfeit path) — in-match only. Kill credit
         /// follows the normal attribution window.
         /// </summary>
         public void ServerKill(DamageType cause)
@@ -398,7 +398,7 @@ namespace QuasaVik.Gameplay.Player
         }
 
         /// <summary>
-        /// Server-validated eating (equpb.16, SPEC §9): applies the food's
+        /// Server-validated eating: applies the food's
         /// HP heal (positive) or cookie damage (negative, lethal possible)
         /// and the hunger change. Returns false (no state change) when the
         /// player is dead — a corpse cannot eat.
@@ -450,7 +450,7 @@ namespace QuasaVik.Gameplay.Player
                 return;
             }
 
-            // Hunger levels, starvation and sprint costs (SPEC §7.3).
+            // Hunger levels, starvation and sprint costs.
             float starvation = m_Model.Tick(Time.deltaTime, ServerSprinting, true);
             if (starvation > 0f)
             {
@@ -475,7 +475,7 @@ namespace QuasaVik.Gameplay.Player
 
             // Window gate: no source (fall, starvation, bot-timeout) and a
             // stale attacker both leave the kill uncredited — exactly the
-            // §2 attribution rule.
+            // attribution rule.
             ulong? killer = sourceClientId;
             // An explicit source always wins; the fallback applies only when none was passed.
             // Example: last credited hit at 40 s, death at 49.5 s gives credit; at 50.5 s it gives
@@ -534,8 +534,7 @@ namespace QuasaVik.Gameplay.Player
     /// QuasaVik transform ownership guard. On the server,
     /// OnClientRequestChange is the place a client's requested transform
     /// change can be rejected. The rejecter answers every request with the
-    /// transform's current state, so a forged pose is never applied
-    /// (SPEC §1.4).
+    /// transform's current state, so a forged pose is never applied.
     /// </summary>
     public static class ServerTransformGuard
     {
