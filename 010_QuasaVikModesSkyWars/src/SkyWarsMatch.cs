@@ -7,7 +7,7 @@ namespace QuasaVik.Modes.SkyWars
     [DisallowMultipleComponent]
     public sealed class SkyWarsMatch : MatchControllerBase
     {
-        [SerializeField, Tooltip("Fallback SkyWars tuning when no GameNetworkBootstrap/catalog result exists; normally the bootstrap's mode settings are used (D-10).")]
+        [SerializeField, Tooltip("Fallback SkyWars tuning when no GameNetworkBootstrap/catalog result exists; normally the bootstrap's mode settings are used.")]
         private SkyWarsConfig skyWarsConfig;
 
         private SkyWarsRules m_Rules;

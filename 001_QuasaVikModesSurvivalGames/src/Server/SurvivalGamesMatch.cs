@@ -30,8 +30,8 @@ namespace QuasaVik.Modes.SurvivalGames.Server
         /// </summary>
         const double ZonePulseIntervalSeconds = 0.5;
 
-        // D-10: fallback tuning; normally the GameNetworkBootstrap's mode settings win.
-        [SerializeField, Tooltip("Fallback Survival Games tuning when no GameNetworkBootstrap/catalog result exists; normally the bootstrap's mode settings are used (D-10).")]
+        // Fallback tuning; normally the GameNetworkBootstrap's mode settings win.
+        [SerializeField, Tooltip("Fallback Survival Games tuning when no GameNetworkBootstrap/catalog result exists; normally the bootstrap's mode settings are used.")]
         SurvivalGamesConfig survivalGamesConfig;
 
         /// <summary>
