@@ -663,7 +663,7 @@ namespace QuasaVik.Gameplay.Items
         {
             // A snapshot is dropped if its payload is malformed, its slot array length differs
             // from SlotCount, its Kind is above 1 or its Tier is above 3.
-            if (s.Malformed || s.Slots == null || s.Slots.Length != s.SlotCount || (byte)s.Kind > 1 || s.Tier > 3)
+            if (s.Malformed || s.Slots == null || s.Slots.Length != s.SlotCount || (byte)s.Kind > (byte)ContainerKind.Bag || s.Tier > (byte)ChestTier.Tier3)
                 return;
 
             NetworkObjectReference reference = s.Container;

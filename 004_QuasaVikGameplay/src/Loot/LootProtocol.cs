@@ -1,6 +1,7 @@
 using Unity.Collections;
 using Unity.Netcode;
 using QuasaVik.Core.Items;
+using QuasaVik.Core.Loot;
 
 namespace QuasaVik.Gameplay.Loot
 {
@@ -42,9 +43,9 @@ namespace QuasaVik.Gameplay.Loot
             // Reading caps at 32 stacks. With a wire count of 40, only 32 are read and the
             // remaining stacks stay unconsumed in the buffer, so Malformed must be checked before
             // trusting anything after this struct.
-            int count = System.Math.Min((int)wireCount, 32);
+            int count = System.Math.Min((int)wireCount, ContainerContents.MaxSlots);
             // Kind was already read before this point; a value past Bag is kept but flagged.
-            Malformed = wireCount > 32 || (byte)Kind > (byte)ContainerKind.Bag;
+            Malformed = wireCount > ContainerContents.MaxSlots || (byte)Kind > (byte)ContainerKind.Bag;
             SlotCount = (byte)count;
             Slots = new ItemStack[count];
             for (int i = 0; i < count; i++)

@@ -93,7 +93,7 @@ namespace QuasaVik.Gameplay.Loot
                 merge.ExpiresAt = now + c.worldItemLifetimeSeconds;
                 // Max keeps an existing longer pickup lock rather than shortening it when a fresh
                 // drop joins the pile.
-                merge.DropperLockUntil = Math.Max((double)merge.DropperLockUntil, now + lockSeconds);
+                merge.DropperLockUntil = Math.Max(merge.DropperLockUntil, now + lockSeconds);
                 return merge;
             }
 

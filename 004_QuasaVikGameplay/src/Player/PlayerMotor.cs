@@ -1558,8 +1558,8 @@ namespace QuasaVik.Gameplay.Player
                 return;
             }
 
-            // Bit 32 of the buttons sets ServerUseHeld and is passed to ServerCommandSimulated.
-            bool held = ((int)input.Buttons & 32) != 0;
+            // The Use button sets ServerUseHeld and is passed to ServerCommandSimulated.
+            bool held = (input.Buttons & MotorButtons.Use) != 0;
             ServerUseHeld = held;
             System.Action<bool, float> handler = ServerCommandSimulated;
             if (handler == null)
