@@ -133,21 +133,21 @@ namespace QuasaVik.Gameplay.Player
             {
                 return RelevanceTier.Hidden;
             }
-            int bt;
+            int subjectSlot;
             // Relevance off, or a subject without a slot (table full or never added), always reads
             // as Near so it is never hidden by mistake.
-            if (!ActiveSettings.enabled || !s_SlotOf.TryGetValue(subject, out bt))
+            if (!ActiveSettings.enabled || !s_SlotOf.TryGetValue(subject, out subjectSlot))
             {
                 return RelevanceTier.Near;
             }
             int row;
             if (s_ObserverRow.TryGetValue(observerClientId, out row))
             {
-                return s_ObserverTiers[row * MaxAvatars + bt];
+                return s_ObserverTiers[row * MaxAvatars + subjectSlot];
             }
             // Used before any Compute has built observer rows; reads the shared view scratch, so
             // the result is only valid until the next collection.
-            return TierOf(observerClientId, bt, CollectViewSlots(observerClientId)); // pre-first-tick fallback
+            return TierOf(observerClientId, subjectSlot, CollectViewSlots(observerClientId)); // pre-first-tick fallback
         }
 
         // Tier of the subject as seen from the viewpoint; Near when they are the same, relevance is off or either is untracked.
