@@ -9,10 +9,7 @@ namespace QuasaVik.Client.Combat
     [CreateAssetMenu(menuName = "QuasaVik/Combat Feel Config", fileName = "CombatFeelConfig")]
     public sealed class CombatFeelConfig : ScriptableObject
     {
-        /// <summary>
-        /// The Header texts name the steps that fill these fields.
-        /// </summary>
-        [Header("Sounds (CombatAudioStep)")]
+        [Header("Sounds")]
         public AudioClip swingLight;
         public AudioClip swingHeavy;
         public AudioClip impactFlesh;
@@ -23,14 +20,14 @@ namespace QuasaVik.Client.Combat
         public AudioClip arrowHit;
         public AudioClip eat;
         public AudioClip fireLoop;
-        [Header("Particles (CombatVfxStep)")]
+        [Header("Particles")]
         [Tooltip("Confirmed hit burst.")]
         public GameObject impactBurst;
         [Tooltip("Small spark of a provisional hit on the click frame.")]
         public GameObject provisionalSpark;
         [Tooltip("Looping fire of a fire area (scaled to its radius).")]
         public GameObject fireLoopVfx;
-        [Header("World particles (CombatVfxStep, M7; pooled by WorldVfx)")]
+        [Header("World particles (pooled by WorldVfx)")]
         [Tooltip("Puff, rising motes and a flash at an eliminated avatar's chest (DeathPresenter).")]
         public GameObject deathBurst;
         [Tooltip("Motes and a soft glow rising from an opening chest's lid gap, tinted per chest tier.")]

@@ -14,7 +14,7 @@ namespace QuasaVik.Client.Combat
     [DisallowMultipleComponent]
     public sealed class CombatPresentation : MonoBehaviour
     {
-        [SerializeField, Tooltip("Generated sounds, particle prefabs and feel timings (CombatAudioStep / CombatVfxStep).")] private CombatFeelConfig feelConfig;
+        [SerializeField, Tooltip("Generated sounds, particle prefabs and feel timings.")] private CombatFeelConfig feelConfig;
         [SerializeField, Tooltip("Item catalogue: projectile visuals and fire areas.")] private ItemDatabase itemDatabase;
 
         /// <summary>The active client feel layer.</summary>

@@ -3,10 +3,10 @@ using UnityEngine;
 
 namespace QuasaVik.Client.Controls
 {
-    /// <summary>§47.3: cursor policy is a lease. Every overlay that wants a free
+    /// <summary>Cursor policy is a lease. Every overlay that wants a free
     /// cursor holds one; lock is acquired only when the last lease releases, so a
     /// pause page closing under an open inventory keeps the page's free cursor
-    /// (RequirementsAuditPlayTest showed it releasing 22 ms later). Disposed
+    /// (a play test showed it releasing 22 ms later). Disposed
     /// leases and Dispose-after-reset both stay safe so a stale lease cannot
     /// underflow the count.</summary>
     public static class CursorLease

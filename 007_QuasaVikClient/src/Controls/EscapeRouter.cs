@@ -1,8 +1,7 @@
 namespace QuasaVik.Client.Controls
 {
     /// <summary>
-    /// §20.21 slice 3b: the single Esc policy. Extended with the
-    /// sub-page precedence of §20.50 — an open pause sub-page closes
+    /// The single Esc policy, with sub-page precedence: an open pause sub-page closes
     /// first, so one Escape backs out one level; a page press reaches
     /// no lower ActionMap by construction, so the router is the sole
     /// owner of the escape key in every reachable state.

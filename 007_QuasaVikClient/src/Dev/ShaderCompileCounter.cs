@@ -51,7 +51,7 @@ namespace QuasaVik.Client.Dev
         private bool m_BootHistoryRead;
 
         // Static state is reset here for the same reason as NetChurnCounter: Enter
-        // Play Mode with domain reload off (§18.5.13) would otherwise reuse stale
+        // Play Mode with domain reload off would otherwise reuse stale
         // recorders and the previous session's tally.
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
         private static void ResetStatics()
@@ -70,7 +70,7 @@ namespace QuasaVik.Client.Dev
         /// </summary>
         private static bool IsWanted => !Application.isEditor && Debug.isDebugBuild && ClientContext.ShouldPresent;
 
-        // §20: started before scene load so the boot arrangement compile is bucketed,
+        // Started before scene load so the boot arrangement compile is bucketed,
         // the same window NetChurnCounter's recorders open in.
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSplashScreen)]
         private static void StartRecorders()
@@ -99,12 +99,12 @@ namespace QuasaVik.Client.Dev
                     s_KnownMarkers[i], -1);
             }
 
-            // Marker names differ across engine builds (§20). Any compile-ish marker
+            // Marker names differ across engine builds. Any compile-ish marker
             // already registered at this point is attached as well.
             DiscoverMarkers(-1);
         }
 
-        // §18.5.14: the object is created only after the shared tally exists.
+        // The object is created only after the shared tally exists.
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         private static void CreateBehaviour()
         {
@@ -203,7 +203,7 @@ namespace QuasaVik.Client.Dev
 
         private void OnActiveSceneChanged(Scene previous, Scene next)
         {
-            // Pre-match phases are shared by Lobby and Game (§15.5): the active
+            // Pre-match phases are shared by Lobby and Game: the active
             // Unity scene is the cheaper match witness until the controller spawns.
             var name = next.IsValid() ? next.name : null;
             m_SceneLabel = string.IsNullOrEmpty(name) ? BootLabel : "scene:" + name;
@@ -211,7 +211,7 @@ namespace QuasaVik.Client.Dev
             m_LabelDirty = true;
         }
 
-        // §20 follow-up: Bootstrap, Lobby and the bootstrap's staging scene are
+        // Bootstrap, Lobby and the bootstrap's staging scene are
         // pre-match scenes; without a bootstrap the staging scene is taken to be
         // Lobby. Any other named scene counts as a match scene.
         internal static bool IsMatchScene(string sceneName)
@@ -227,7 +227,7 @@ namespace QuasaVik.Client.Dev
             // The controller phase name takes precedence over the scene label once a spawned
             // controller exists.
             var label = m_Controller != null ? m_Controller.GetPhaseName((byte)m_ControllerPhase) : m_SceneLabel;
-            // §20: a label change after the witness is a lifecycle phase (the first
+            // A label change after the witness is a lifecycle phase (the first
             // match frames replace the scene label with gameplay.*) and opens a
             // separate bucket, evicting an idle boot/lobby bucket if needed.
             var slot = s_Tally.SlotFor(label, inMatch);
@@ -251,8 +251,7 @@ namespace QuasaVik.Client.Dev
             }
             else if (inMatch != m_WasInMatch)
             {
-                // §20 follow-up: same late-registration property at the match
-                // edges.
+                // Same late-registration property at the match edges.
                 DiscoverMarkers(Time.frameCount);
             }
 
@@ -320,7 +319,7 @@ namespace QuasaVik.Client.Dev
             if (!m_BootHistoryRead)
             {
                 m_BootHistoryRead = true;
-                // §20 imp-045: how much of the pre-attach Recorder backlog the
+                // How much of the pre-attach Recorder backlog the
                 // boot window actually read; the capacity field explains a
                 // truncated history without the source.
                 GqLog.Info(LogCategory,
@@ -369,7 +368,7 @@ namespace QuasaVik.Client.Dev
                     continue;
                 }
 
-                // §39.3 follow-up: if a playtest log shows late compile markers
+                // If a playtest log shows late compile markers
                 // (Renderer/Material/PSO markers exist in some Unity builds) they
                 // will appear here once the engine exposes them.
                 Attach(new ProfilerRecorder(handle, RecorderCapacity, ProfilerRecorderOptions.Default),

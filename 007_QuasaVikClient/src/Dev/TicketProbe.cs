@@ -12,7 +12,7 @@ using UnityEngine.SceneManagement;
 
 namespace QuasaVik.Client.Dev
 {
-    /// <summary>§39.4 probe file: what the session additionally proves beyond self-join. Each case presents
+    /// <summary>Probe file: what the session additionally proves beyond self-join. Each case presents
     /// ticket JSON the test built through the real mint code over an address:port, catches the outcome, and
     /// disconnects; ownJoin drives the in-process session through create, two-account join, ready, one launch,
     /// then a replay of the same outcome ticket against the started server.</summary>
@@ -60,7 +60,7 @@ namespace QuasaVik.Client.Dev
 
         /// <summary>All-or-nothing: a non-null error names the exact contract violation and neither a plan nor
         /// reasons are produced. Labels are the stable log identity; expect is "approved" or a lower-snake reason
-        /// code that must equal Reject(code) in this build (ADR "ClientServer Ticket Probe").</summary>
+        /// code that must equal Reject(code) in this build.</summary>
         public static bool TryParse(string json, out TicketProbePlan plan, out string error)
         {
             plan = null;
@@ -196,7 +196,7 @@ namespace QuasaVik.Client.Dev
         }
     }
 
-    /// <summary>Session-driven ticket probe (ADR "ClientServer Ticket Probe"): headless playtest clients trigger
+    /// <summary>Session-driven ticket probe: headless playtest clients trigger
     /// one profile, cases log through GqLog, and the terminal Log.Fail of ParallelPlaytest carries the verdict.</summary>
     public sealed class TicketProbe
     {
@@ -225,7 +225,7 @@ namespace QuasaVik.Client.Dev
         public Guid? OwnMatchId { get; private set; }
 
         /// <summary>Reads GQ_TICKET_PROBE_FILE through System.IO: any failure is one labeled log line and a
-        /// null probe, which picks the guarded path (ADR).</summary>
+        /// null probe, which picks the guarded path.</summary>
         public static bool TryLoad(out TicketProbe probe)
         {
             probe = null;
@@ -270,8 +270,8 @@ namespace QuasaVik.Client.Dev
             return true;
         }
 
-        /// <summary>Runs the parsed cases through the bootstrap's own client path (the reject-event substrate
-        /// from imp-076), then the own-join profile when the file asks for one; every branch ends with at least
+        /// <summary>Runs the parsed cases through the bootstrap's own client path (the reject-event substrate),
+        /// then the own-join profile when the file asks for one; every branch ends with at least
         /// one "Probe ..." log line so a missing line can only mean the probe never ran.</summary>
         public async Task RunAsync(OnlineSession session)
         {

@@ -7,7 +7,7 @@ using UnityEngine.UIElements;
 
 namespace QuasaVik.Client.UI
 {
-    // HUD item hotbar (§4.1): five slots.
+    // HUD item hotbar: five slots.
     public sealed class HudHotbar
     {
         private const string SelectedClass = "hotbar-slot--selected";

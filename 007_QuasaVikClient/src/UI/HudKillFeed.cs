@@ -6,11 +6,11 @@ using UnityEngine.UIElements;
 
 namespace QuasaVik.Client.UI
 {
-    // Killfeed (§4.1): timed rows — "Killer KILLED Victim". Killer and victim names are copied off the
+    // Killfeed: timed rows — "Killer KILLED Victim". Killer and victim names are copied off the
     // replicated entry.
     public sealed class HudKillFeed
     {
-        /// <summary>Class applied to an entry's one enter frame (§4.1 Killfeed). Fading is driven by
+        /// <summary>Class applied to an entry's one enter frame. Fading is driven by
         /// adding a class, so the stylesheet transition animates the change.</summary>
         public const string EnterClass = "killfeed-entry--enter";
 
@@ -125,7 +125,7 @@ namespace QuasaVik.Client.UI
                 var entering = row.Entering;
                 var fading = row.Fading;
                 // One enter frame: the class is removed next frame and the transition back to the
-                // resting authored transform plays (§4.1).
+                // resting authored transform plays.
                 if (entering && age > 0f)
                 {
                     entering = false;

@@ -5,7 +5,7 @@ using UnityEngine.UIElements;
 
 namespace QuasaVik.Client.UI
 {
-    /// <summary>Floating item detail card: rarity-colored name, category, base stats, description. Per spec §8.4.</summary>
+    /// <summary>Floating item detail card: rarity-colored name, category, base stats, description.</summary>
     public sealed class ItemTooltipView
     {
         /// <summary>

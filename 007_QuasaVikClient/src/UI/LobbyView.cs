@@ -28,14 +28,14 @@ namespace QuasaVik.Client.UI
         const string RowDisconnectedClass = "lobby-row--disconnected";
 
         // Staging reserves the countdown callout for the end-of-stage deadline, so it is
-        // dimmed and used to explain the join wait instead (UI-FLOW.md, spec §6).
+        // dimmed and used to explain the join wait instead.
         const int StagingHintKey = -2;
         /// <summary>
         /// Public so other screens can show the same staging hint wording.
         /// </summary>
         public const string StagingHintText = "The match starts when everyone has joined";
 
-        // Motion (spec §8.4): one-shot enter classes play a fade/rise, and the
+        // Motion: one-shot enter classes play a fade/rise, and the
         // countdown callout pulses on each new second. Callouts dim without the class.
         const string CardEnterClass = "lobby__card--enter";
         const string RowEnterClass = "lobby-row--enter";
@@ -552,7 +552,7 @@ namespace QuasaVik.Client.UI
                 return;
             }
 
-            // Staging has no readiness (UI-FLOW.md §2): the whole roster is in, and the
+            // Staging has no readiness: the whole roster is in, and the
             // match starts when everyone is staged or the deadline expires.
             m_ReadyToggle.SetVisible(!staging);
             if (staging)

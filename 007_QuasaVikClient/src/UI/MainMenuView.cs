@@ -11,7 +11,7 @@ using UnityEngine.UIElements;
 namespace QuasaVik.Client.UI
 {
     /// <summary>
-    /// Logged-out main menu (docs/ui.md, docs/ux.md). Presentation only: every action calls an
+    /// Logged-out main menu. Presentation only: every action calls an
     /// existing game system. HOST and CLIENT call GameNetworkBootstrap's real public methods;
     /// the status line and button lock react to connection lifecycle events. No business logic
     /// (role selection, connection handling, spawning, starting the game) is reimplemented here.
@@ -402,7 +402,7 @@ namespace QuasaVik.Client.UI
         }
 
         /// <summary>
-        /// Microinteraction (docs/ux.md): the enter class starts the panel in its USS enter
+        /// Microinteraction: the enter class starts the panel in its USS enter
         /// state and is removed after <see cref="EnterDelayMs"/>, so the USS transition to the
         /// normal state plays.
         /// </summary>

@@ -8,8 +8,7 @@ using UnityEngine;
 namespace QuasaVik.Client.UI
 {
     /// <summary>
-    /// "Match found" alert for the player waiting in the Arena queue (docs/realtime.md ->
-    /// MatchFound; docs/game-design.md -> Arena): the one-shot sound
+    /// "Match found" alert for the player waiting in the Arena queue: the one-shot sound
     /// <see cref="GameSound.MatchFound"/> and, when the game window is not focused, a taskbar
     /// flash of the OS window. The alert fires once per match id. A real client whose game
     /// window IS focused gets no flash: the player is already there and the loud cue would be
@@ -23,15 +22,14 @@ namespace QuasaVik.Client.UI
     {
         private const string LogCategory = "UI";
 
-        // A MatchFoundEvent is latest full state (docs/realtime.md): a repeat delivery of the
+        // A MatchFoundEvent is latest full state: a repeat delivery of the
         // same match id must not double the cue.
         private static System.Guid s_LastAlerted;
 
         private static bool s_Installed;
 
-        // Kept so the connection can be dropped on a domain reload (docs/coding-standards.md C#
-        // section: Unity does not reset static state when entering Play Mode and a stale handler
-        // would pile up on the next run).
+        // Kept so the connection can be dropped on a domain reload (Unity does not reset static
+        // state when entering Play Mode and a stale handler would pile up on the next run).
         private static System.Action<MatchFoundEvent> s_Handler;
 
         /// <summary>True when this MatchFoundEvent carries a match no alert has fired for yet.</summary>

@@ -4,7 +4,7 @@ namespace QuasaVik.Client.UI
 {
     /// <summary>
     /// Minimap math as plain static functions, free of scene objects so the whole of it is
-    /// unit-testable in edit mode (plan 0.3.9 section 9.1). The <see cref="MinimapPresenter"/>
+    /// unit-testable in edit mode. The <see cref="MinimapPresenter"/>
     /// only feeds it numbers and applies its results.
     /// </summary>
     public static class MinimapProjection
@@ -52,7 +52,7 @@ namespace QuasaVik.Client.UI
         }
 
         /// <summary>
-        /// Geometry of the off-frame arrow (plan 0.3.9 section 4): <paramref name="tip"/> sits
+        /// Geometry of the off-frame arrow: <paramref name="tip"/> sits
         /// on the rim (less <paramref name="inset"/>) along the zone direction and
         /// <paramref name="back"/> a length behind it, so a caller that rotates the arrow by
         /// atan2 of (tip - back) gets it pointing towards the rim. False inside the rim, where
@@ -90,7 +90,7 @@ namespace QuasaVik.Client.UI
         }
 
         /// <summary>
-        /// Frame selection (plan 0.3.9 section 9.1.2). The level/hub frame is the base; an active
+        /// Frame selection. The level/hub frame is the base; an active
         /// zone outside it frames the zone; while the player has walked clear of that zone back
         /// into the layout the frame returns to the layout — the frame follows the player.
         /// </summary>

@@ -8,8 +8,8 @@ using UnityEngine;
 namespace QuasaVik.Client.UI
 {
     /// <summary>
-    /// Which visible announcement notices have been cleared by the player
-    /// (docs/hub-ui.md -> Announcements): session memory plus a small persistent set. Every
+    /// Which visible announcement notices have been cleared by the player:
+    /// session memory plus a small persistent set. Every
     /// notice fails open — a player who muted a notice never silently loses a real one, because
     /// a changed message is a different Key, a persistent mute is bounded and expires with its
     /// notice, and the set belongs to one local account.
