@@ -146,10 +146,10 @@ namespace QuasaVik.Client.Bots
             // A parented copy cannot survive scene loads: re-create it at the root with the same settings.
             if (transform.parent != null)
             {
-                var oldParent = new GameObject("BotDriver");
-                var old = oldParent.AddComponent<BotDriver>();
-                old.readyRetrySeconds = this.readyRetrySeconds;
-                old.offlineQuitSeconds = this.offlineQuitSeconds;
+                var root = new GameObject("BotDriver");
+                var copy = root.AddComponent<BotDriver>();
+                copy.readyRetrySeconds = this.readyRetrySeconds;
+                copy.offlineQuitSeconds = this.offlineQuitSeconds;
                 Destroy(this);
                 return;
             }
@@ -368,13 +368,13 @@ namespace QuasaVik.Client.Bots
 
                 // Wait for the real lobby before starting: the driver can come up before the match
                 // finished loading.
-                if (m_State != BotState.Lobby || !TryGetOwnLobby(out var lobby0))
+                if (m_State != BotState.Lobby || !TryGetOwnLobby(out var startLobby))
                 {
                     return false;
                 }
 
                 // No flood in a staging lobby.
-                if (lobby0.Staging.Value)
+                if (startLobby.Staging.Value)
                 {
                     m_ReadyFlood = ReadyFloodStage.Done;
                     return false;

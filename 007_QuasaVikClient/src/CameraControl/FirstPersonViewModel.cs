@@ -734,10 +734,10 @@ namespace QuasaVik.Client.CameraControl
                         // tested on its own.
                         if ((share[region, a] + share[region, b] + share[region, c]) / 3f < RegionShare) { continue; }
 
-                        Vector2 origin = uv[b] - uv[a], other = uv[c] - uv[a];
+                        Vector2 edgeAB = uv[b] - uv[a], edgeAC = uv[c] - uv[a];
                         // Half the cross product of two edges, taken as an absolute value so that
                         // mirrored UVs count the same.
-                        float area = Mathf.Abs(origin.x * other.y - origin.y * other.x) * 0.5f;
+                        float area = Mathf.Abs(edgeAB.x * edgeAC.y - edgeAB.y * edgeAC.x) * 0.5f;
                         // Triangles with near-zero UV area are skipped.
                         if (area > 1e-7f) { ranked[region].Add((area, at)); }
                     }

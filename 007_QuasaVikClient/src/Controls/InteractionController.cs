@@ -334,20 +334,19 @@ namespace QuasaVik.Client.Controls
             // Half the opening angle: 60° gives cos 30° ≈ 0.866 as the lowest dot product allowed.
             var minCos = Mathf.Cos(ConeDegrees * 0.5f * Mathf.Deg2Rad);
             NetworkBehaviour best = null;
-            // This holds a plain distance despite the name. The nearest candidate across all four
-            // lists wins, and on a tie the one checked first wins.
-            var bestSqr = float.MaxValue;
+            // The nearest candidate across all four lists wins, and on a tie the one checked first wins.
+            var bestDistance = float.MaxValue;
 
             foreach (var container in LootContainer.All)
             {
                 if (container == null || !container.IsSpawned) continue;
                 var point = container.ClosestPoint(eye);
-                var sqr = Vector3.Distance(eye, point);
-                if (sqr <= interactRange && sqr < bestSqr && InCone(eye, point, facing, minCos)
+                var distance = Vector3.Distance(eye, point);
+                if (distance <= interactRange && distance < bestDistance && InCone(eye, point, facing, minCos)
                     && HasLineOfSight(eye, point, container.transform))
                 {
                     best = container;
-                    bestSqr = sqr;
+                    bestDistance = distance;
                 }
             }
 
@@ -357,12 +356,12 @@ namespace QuasaVik.Client.Controls
                 // Items are measured to their pivot, while the other kinds use the closest point
                 // on their bounds.
                 var point = item.transform.position;
-                var sqr = Vector3.Distance(eye, point);
-                if (sqr <= pickupRange && sqr < bestSqr && InCone(eye, point, facing, minCos)
+                var distance = Vector3.Distance(eye, point);
+                if (distance <= pickupRange && distance < bestDistance && InCone(eye, point, facing, minCos)
                     && HasLineOfSight(eye, point, item.transform))
                 {
                     best = item;
-                    bestSqr = sqr;
+                    bestDistance = distance;
                 }
             }
 
@@ -370,12 +369,12 @@ namespace QuasaVik.Client.Controls
             {
                 if (node == null || !node.IsSpawned || !node.IsAvailable) continue;
                 var point = node.ClosestPoint(eye);
-                var sqr = Vector3.Distance(eye, point);
-                if (sqr <= interactRange && sqr < bestSqr && InCone(eye, point, facing, minCos)
+                var distance = Vector3.Distance(eye, point);
+                if (distance <= interactRange && distance < bestDistance && InCone(eye, point, facing, minCos)
                     && HasLineOfSight(eye, point, node.transform))
                 {
                     best = node;
-                    bestSqr = sqr;
+                    bestDistance = distance;
                 }
             }
 
@@ -383,12 +382,12 @@ namespace QuasaVik.Client.Controls
             {
                 if (station == null || !station.IsSpawned) continue;
                 var point = station.ClosestPoint(eye);
-                var sqr = Vector3.Distance(eye, point);
-                if (sqr <= interactRange && sqr < bestSqr && InCone(eye, point, facing, minCos)
+                var distance = Vector3.Distance(eye, point);
+                if (distance <= interactRange && distance < bestDistance && InCone(eye, point, facing, minCos)
                     && HasLineOfSight(eye, point, station.transform))
                 {
                     best = station;
-                    bestSqr = sqr;
+                    bestDistance = distance;
                 }
             }
 

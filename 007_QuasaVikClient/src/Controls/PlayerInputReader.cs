@@ -196,20 +196,19 @@ namespace QuasaVik.Client.Controls
             // Only dynamic and fixed updates count.
             if ((InputState.currentUpdateType & (InputUpdateType.Fixed | InputUpdateType.Dynamic)) == 0) return;
 
-            // This name is local only; the object is the active camera rig.
-            var custody = ThirdPersonCameraRig.Active;
-            var controlling = custody != null
-                              && custody.Mode == CameraRigMode.Follow
-                              && custody.IsCursorLocked
+            var rig = ThirdPersonCameraRig.Active;
+            var controlling = rig != null
+                              && rig.Mode == CameraRigMode.Follow
+                              && rig.IsCursorLocked
                               && Application.isFocused
-                              && custody.Target != null
-                              && custody.Target == PlayerAvatar.Local;
+                              && rig.Target != null
+                              && rig.Target == PlayerAvatar.Local;
 
             UpdateUse(controlling);
 
             // Latching needs only follow mode and a locked cursor. Focus and the local avatar are
             // not required, but the attack event is.
-            if (custody == null || custody.Mode != CameraRigMode.Follow || !custody.IsCursorLocked)
+            if (rig == null || rig.Mode != CameraRigMode.Follow || !rig.IsCursorLocked)
                 return;
 
             if (WasPressed(m_Jump)) m_Latched |= MotorButtons.Jump;

@@ -248,9 +248,9 @@ namespace QuasaVik.Client.Dev
         /// </summary>
         private IEnumerator LobbyShot()
         {
-            var knownAfter = Time.unscaledTime + 15f;
+            var giveUpAt = Time.unscaledTime + 15f;
             // After 15 s the lobby is photographed anyway, whatever is on screen.
-            while (Time.unscaledTime < knownAfter)
+            while (Time.unscaledTime < giveUpAt)
             {
                 var lobby = LobbyManager.Instance;
                 if (SceneManager.GetActiveScene().name == "Lobby"
@@ -270,11 +270,11 @@ namespace QuasaVik.Client.Dev
 
             // Outside bot and auto-ready launches, mark the local player ready once the photograph
             // has been taken.
-            var managed = LaunchArguments.Current;
+            var launch = LaunchArguments.Current;
             var ownLobby = LobbyManager.Instance;
             // Bot and auto-ready launches ready up on their own, so the request is skipped for
             // them.
-            if (!managed.IsBot && !managed.AutoReady && ownLobby != null && ownLobby.IsSpawned)
+            if (!launch.IsBot && !launch.AutoReady && ownLobby != null && ownLobby.IsSpawned)
             {
                 yield return new WaitForSecondsRealtime(0.5f);
                 ownLobby.RequestReady(true);

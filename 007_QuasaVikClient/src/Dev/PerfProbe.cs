@@ -501,9 +501,9 @@ namespace QuasaVik.Client.Dev
                 if (m_PsoRecorders[i].Count > 0) m_PsoEvents += m_PsoRecorders[i].GetSample(m_PsoRecorders[i].Count - 1).Count;
             if (m_GcAllocRecorder.Valid)
             {
-                long a = m_GcAllocRecorder.LastValue;
+                long allocated = m_GcAllocRecorder.LastValue;
                 // Only frames that actually allocated are counted in gcAllocFrames.
-                if (a > 0) { m_GcAllocBytes += a; m_GcAllocFrames++; }
+                if (allocated > 0) { m_GcAllocBytes += allocated; m_GcAllocFrames++; }
             }
 
             QueueSyntheticClick(now);
@@ -526,8 +526,8 @@ namespace QuasaVik.Client.Dev
             string shaderCompiles = m_ShaderRecorder.Valid ? m_ShaderCompiles.ToString(culture) : "n/a";
             string gcAlloc = m_GcAllocRecorder.Valid ? string.Format(culture, "{0:0.0}KB gcAllocFrames={1}",
                 m_GcAllocBytes / 1024.0, m_GcAllocFrames) : $"n/a gcAllocFrames=n/a";
-            var heroAvatar = PlayerAvatar.Local;
-            bool localAlive = heroAvatar != null && heroAvatar.IsSpawned && heroAvatar.IsAlive.Value;
+            var localAvatar = PlayerAvatar.Local;
+            bool localAlive = localAvatar != null && localAvatar.IsSpawned && localAvatar.IsAlive.Value;
             string gpu = SystemInfo.graphicsDeviceName != null ? SystemInfo.graphicsDeviceName.Replace(' ', '_') : "unknown";
             GqLog.Info(LogCategory, string.Format(culture,
                 "client frames={0} avgFps={1:0.0} low1Fps={2:0.0} low01Fps={3:0.0} maxMs={4:0.00} over6_06ms={5} "

@@ -50,9 +50,9 @@ namespace QuasaVik.Client.Presentation
                     count = Mathf.RoundToInt(Mathf.Lerp(LandMinCount, LandMaxCount, t));
                 }
             }
-            bool sprinting2 = grounded && sprinting && planarSpeed > MinSprintSpeed;
+            bool groundedSprint = grounded && sprinting && planarSpeed > MinSprintSpeed;
             // A landing suppresses sprint dust on the same frame.
-            if (kind == DustKind.None && sprinting2)
+            if (kind == DustKind.None && groundedSprint)
             {
                 if (!s.Sprinting)
                 { kind = DustKind.SprintStart; count = SprintStartCount; }
@@ -61,7 +61,7 @@ namespace QuasaVik.Client.Presentation
             }
             // Sprint state updates only on the ground, so a sprint continuing through a jump does
             // not puff a fresh start on landing.
-            if (grounded) { s.MinVertical = 0f; s.Sprinting = sprinting2; }
+            if (grounded) { s.MinVertical = 0f; s.Sprinting = groundedSprint; }
             s.Grounded = grounded;
             return kind;
         }

@@ -69,11 +69,11 @@ namespace QuasaVik.Client.Presentation
             Color odd = (s - g) / (s_Pole - s_Opposite);
             // The even part must reproduce the difference between the poles and the horizon. When
             // the horizon response is 0 this is the usual sky + ground − 2·equator.
-            Color offAxis = (s + g - 2f * e) / (s_Pole + s_Opposite - 2f * s_Horizon);
-            Color up = (offAxis + odd) * 0.5f;
-            Color down = (offAxis - odd) * 0.5f;
+            Color even = (s + g - 2f * e) / (s_Pole + s_Opposite - 2f * s_Horizon);
+            Color up = (even + odd) * 0.5f;
+            Color down = (even - odd) * 0.5f;
             // Chosen so that the value at the horizon comes out exactly as the equator colour.
-            Color constant = e - offAxis * s_Horizon;
+            Color constant = e - even * s_Horizon;
 
             var sh = new SphericalHarmonicsL2();
             sh.AddAmbientLight(constant / s_Constant);

@@ -350,11 +350,11 @@ namespace QuasaVik.Client.UI
 
         internal string PasswordErrorText(ApiError error, ErrorContext context)
         {
-            var base_ = ErrorTexts.Describe(error, context, ServerNow);
+            var text = ErrorTexts.Describe(error, context, ServerNow);
             // The extra warning appears from the second wrong password on: a count of 0 or 1 gives
             // the plain text, 2 or more appends the sentence.
-            if (m_WrongPasswords < 2) return base_;
-            return base_ + " Repeated wrong passwords pause signing in for a while.";
+            if (m_WrongPasswords < 2) return text;
+            return text + " Repeated wrong passwords pause signing in for a while.";
         }
 
         /// <summary>The local lock's message with a fresh seconds count, read at click time.</summary>

@@ -226,11 +226,11 @@ namespace QuasaVik.Client.UI
             // -1 hides the ring; it is used when not playing or with no combat client.
             float progress = playing && client != null ? client.UseProgress : -1f;
             var localUse = (UseAction)(client != null ? (byte)client.LocalUse : 0u);
-            bool reloading = localUse == UseAction.Load || localUse == UseAction.Eat;
+            bool loadingOrEating = localUse == UseAction.Load || localUse == UseAction.Eat;
             SetRing(progress);
             // While loading or eating the dot grows with progress, reusing PulsePeakOpacity as
             // the growth factor: at progress 0.5 it scales to 1.45, at 1 to 1.9.
-            SetDotScale(reloading && progress >= 0f
+            SetDotScale(loadingOrEating && progress >= 0f
                 ? 1f + PulsePeakOpacity * progress
                 : 1f);
 

@@ -422,10 +422,10 @@ namespace QuasaVik.Client.UI
             if (view == null)
             {
                 // Server closed the view, or walked out of reach: the window goes with it.
-                bool dropped = m_OpenedByContainer;
+                bool openedByContainer = m_OpenedByContainer;
                 m_View = null;
                 m_SuppressedContainer = null;
-                if (IsOpen && dropped) Close();
+                if (IsOpen && openedByContainer) Close();
                 return;
             }
 

@@ -108,7 +108,7 @@ namespace QuasaVik.Client.UI
             float zone = Mathf.Max(zoneRadius, MinZoneFrameRadius) * ZoneFrameMargin;
 
             // The zone lies wholly inside the layout frame: the layout frame already shows it.
-            bool nearBoundaryFrame = hasLayout && HorizontalDistance(zoneCenter, layoutCenter) + zoneRadius <= layout;
+            bool zoneInsideLayout = hasLayout && HorizontalDistance(zoneCenter, layoutCenter) + zoneRadius <= layout;
             // Walked clear of the zone back into the layout: follow the player.
             bool followPlayer = hasLayout && hasSubject
                 && HorizontalDistance(subject, zoneCenter) > zone
@@ -116,7 +116,7 @@ namespace QuasaVik.Client.UI
 
             // The zone frame is used only when it is active, not already inside the layout frame,
             // and the player is not back in the layout away from it.
-            if (hasZone && !nearBoundaryFrame && !followPlayer)
+            if (hasZone && !zoneInsideLayout && !followPlayer)
             {
                 frameCenter = zoneCenter;
                 frameRadius = zone;

@@ -474,9 +474,9 @@ namespace QuasaVik.Client.UI
             var digits = n.ToString(CultureInfo.InvariantCulture);
             // Abs keeps negative input on the same suffix rules: -11 gives "-11th" and -2 gives
             // "-2nd".
-            int tens = Math.Abs(n) % 100;
+            int lastTwoDigits = Math.Abs(n) % 100;
             // 11 to 13 take "th" even though they end in 1 to 3, for example 112 gives "112th".
-            if (tens >= 11 && tens <= 13) { return digits + "th"; }
+            if (lastTwoDigits >= 11 && lastTwoDigits <= 13) { return digits + "th"; }
             switch (Math.Abs(n) % 10)
             {
                 case 1: return digits + "st";

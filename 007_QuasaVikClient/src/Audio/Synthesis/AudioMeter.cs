@@ -83,20 +83,20 @@ namespace QuasaVik.Client.Audio.Synthesis
         {
             double arg = 2 * Math.PI * cutoffHz / rate, q = 0.7071, sine = Math.Sin(arg), cosine = Math.Cos(arg);
             double alpha = sine / (2 * q), a0 = 1 + alpha;
-            double fb0 = (1 + cosine) / 2 / a0, fb2 = -(1 + cosine) / a0, feedforward = fb0, feedback1 = -2 * cosine / a0, feedback2 = (1 - alpha) / a0;
-            double through = 0, filtered = 0, x1 = 0, x2 = 0, y1 = 0, y2 = 0, qx1 = 0, qx2 = 0, qout1 = 0, qout2 = 0;
+            double b0 = (1 + cosine) / 2 / a0, b1 = -(1 + cosine) / a0, b2 = b0, a1 = -2 * cosine / a0, a2 = (1 - alpha) / a0;
+            double through = 0, filtered = 0, x1 = 0, x2 = 0, y1 = 0, y2 = 0, qx1 = 0, qx2 = 0, qy1 = 0, qy2 = 0;
             foreach (float value in samples)
             {
-                double y = fb0 * value + fb2 * x1 + feedforward * x2 - feedback1 * y1 - feedback2 * y2;
+                double y = b0 * value + b1 * x1 + b2 * x2 - a1 * y1 - a2 * y2;
                 x2 = x1;
                 x1 = value;
                 y2 = y1;
                 y1 = y;
-                double qy = fb0 * y + fb2 * qx1 + feedforward * qx2 - feedback1 * qout1 - feedback2 * qout2;
+                double qy = b0 * y + b1 * qx1 + b2 * qx2 - a1 * qy1 - a2 * qy2;
                 qx2 = qx1;
                 qx1 = y;
-                qout2 = qout1;
-                qout1 = qy;
+                qy2 = qy1;
+                qy1 = qy;
                 through += (double)value * value;
                 filtered += qy * qy;
             }
