@@ -393,7 +393,7 @@ namespace QuasaVik.Client.Bots
             var best = -1;
             ItemDefinition bestDef = null;
             // Only the first five hotbar slots are considered for weapons and food.
-            for (var i = 0; i < 5; i++)
+            for (var i = 0; i < InventoryLayout.HotbarSize; i++)
             {
                 var stack = inventory.GetSlot(i);
                 var def = stack.IsEmpty ? null : catalog.Get(stack.itemId);
@@ -416,7 +416,7 @@ namespace QuasaVik.Client.Bots
             {
                 return false;
             }
-            for (var i = 0; i < 5; i++)
+            for (var i = 0; i < InventoryLayout.HotbarSize; i++)
             {
                 var stack = inventory.GetSlot(i);
                 var def = stack.IsEmpty ? null : catalog.Get(stack.itemId);

@@ -437,7 +437,7 @@ namespace QuasaVik.Client.Bots
         {
             if (inventory == null || inventory.Catalog == null)
                 return -1;
-            for (int slot = 0; slot < 25; slot++)
+            for (int slot = 0; slot < Core.Items.InventoryLayout.StorageSize; slot++)
             {
                 Core.Items.ItemStack stack = inventory.GetSlot(slot);
                 if (IsGatherTool(stack.IsEmpty ? null : inventory.Catalog.Get(stack.itemId), kind))
@@ -457,7 +457,7 @@ namespace QuasaVik.Client.Bots
                 !inventory.Catalog.TryGetById(itemId, out _, out ushort id))
                 return 0;
             int total = 0;
-            for (int slot = 0; slot < 25; slot++)
+            for (int slot = 0; slot < Core.Items.InventoryLayout.StorageSize; slot++)
             {
                 Core.Items.ItemStack stack = inventory.GetSlot(slot);
                 if (!stack.IsEmpty && stack.itemId == id)
@@ -945,7 +945,7 @@ namespace QuasaVik.Client.Bots
                 return inventory.SelectedHotbar.Value;
             int slot = -1;
             int bestPower = -1;
-            for (int i = 0; i < 25; i++)
+            for (int i = 0; i < Core.Items.InventoryLayout.StorageSize; i++)
             {
                 Core.Items.ItemStack stack = inventory.GetSlot(i);
                 Core.Items.ItemDefinition item = stack.IsEmpty ? null : inventory.Catalog.Get(stack.itemId);
@@ -1153,7 +1153,7 @@ namespace QuasaVik.Client.Bots
             if (m_DropDone || m_LastItems < DropTestMinItems)
                 return;
             int slot = -1;
-            for (int i = 0; i < 25; i++)
+            for (int i = 0; i < Core.Items.InventoryLayout.StorageSize; i++)
             {
                 Core.Items.ItemStack candidate = inventory.GetSlot(i);
                 // Picks the first occupied slot, but moves to the first slot with a stack of two
@@ -1178,7 +1178,7 @@ namespace QuasaVik.Client.Bots
             int total = 0;
             // Counts 29 slots while the other scans cover 25, so the logged total can include
             // items those scans skip. A line is logged only when the total changes.
-            for (int i = 0; i < 29; i++)
+            for (int i = 0; i < Core.Items.InventoryLayout.TotalSlots; i++)
             {
                 Core.Items.ItemStack stack = inventory.GetSlot(i);
                 if (!stack.IsEmpty)

@@ -504,7 +504,7 @@ namespace QuasaVik.Client.Combat
             if (!weapon.weapon.UsesAmmo) return true;
             if (!inventory.Catalog.TryGetById(weapon.weapon.ammoItemId, out _, out ushort ammoId)) return false;
             // Only the first 25 slots are searched for ammo.
-            for (int i = 0; i < 25; i++)
+            for (int i = 0; i < InventoryLayout.StorageSize; i++)
             {
                 var stack = inventory.GetSlot(i);
                 if (!stack.IsEmpty && stack.itemId == ammoId) return true;

@@ -476,7 +476,7 @@ namespace QuasaVik.Client.Dev
             if (m_Count < m_Frames.Length) m_Frames[m_Count++] = ms;
             // The breakdown flags frames over 6.060606 ms, the same threshold as the over6_06ms
             // count in the summary.
-            m_Breakdown?.Sample(ms > 6.060606f);
+            m_Breakdown?.Sample(ms > FrameTimeStats.Budget165FpsMs);
 
             // Every long frame logs its time, capture-window time, gc and camera state, capped per run.
             const float LongFrameMs = 50f;
@@ -520,7 +520,7 @@ namespace QuasaVik.Client.Dev
             if (m_ClickDown) QueueMouse(false);
             int gcCollections = System.GC.CollectionCount(0) - m_GcAtStart;
             long gcGrowth = System.GC.GetTotalMemory(forceFullCollection: false) - m_HeapAtStart;
-            var s = FrameTimeStats.Compute(m_Frames, m_Count, 6.060606f);
+            var s = FrameTimeStats.Compute(m_Frames, m_Count, FrameTimeStats.Budget165FpsMs);
             var culture = CultureInfo.InvariantCulture;
 
             string shaderCompiles = m_ShaderRecorder.Valid ? m_ShaderCompiles.ToString(culture) : "n/a";

@@ -12,10 +12,10 @@ namespace QuasaVik.Client.UI
     {
         private const string SelectedClass = "hotbar-slot--selected";
 
-        private readonly VisualElement[] m_Slots = new VisualElement[5];
-        private readonly VisualElement[] m_Icons = new VisualElement[5];
-        private readonly Label[] m_Counts = new Label[5];
-        private readonly string[] m_RarityClasses = new string[5];
+        private readonly VisualElement[] m_Slots = new VisualElement[InventoryLayout.HotbarSize];
+        private readonly VisualElement[] m_Icons = new VisualElement[InventoryLayout.HotbarSize];
+        private readonly Label[] m_Counts = new Label[InventoryLayout.HotbarSize];
+        private readonly string[] m_RarityClasses = new string[InventoryLayout.HotbarSize];
         private int m_Selected;
 
         public event Action<int> SelectionChanged;

@@ -79,7 +79,7 @@ namespace QuasaVik.Client.UI
         /// armour, matching the three BuildSlots calls in OnBind. Storage-only loops stop at 25 so
         /// armour is never counted or split into.
         /// </summary>
-        private readonly InventorySlotElement[] m_Slots = new InventorySlotElement[29];
+        private readonly InventorySlotElement[] m_Slots = new InventorySlotElement[InventoryLayout.TotalSlots];
         private readonly InventoryDragController m_Drag = new InventoryDragController();
         private readonly ItemTooltipView m_Tooltip = new ItemTooltipView();
         private InventorySlotElement[] m_ContainerSlots = Array.Empty<InventorySlotElement>();
@@ -263,9 +263,9 @@ namespace QuasaVik.Client.UI
             m_Tooltip.Bind(content.Require<VisualElement>(TooltipName, owner: nameof(InventoryView)));
             root.pickingMode = PickingMode.Ignore;
 
-            BuildSlots(content.Require<VisualElement>(HotbarName, owner: nameof(InventoryView)), 0, 5);
-            BuildSlots(content.Require<VisualElement>(BackpackGridName, owner: nameof(InventoryView)), 5, 20);
-            BuildSlots(content.Require<VisualElement>(ArmorSlotsName, owner: nameof(InventoryView)), 25, 4);
+            BuildSlots(content.Require<VisualElement>(HotbarName, owner: nameof(InventoryView)), InventoryLayout.HotbarStart, InventoryLayout.HotbarSize);
+            BuildSlots(content.Require<VisualElement>(BackpackGridName, owner: nameof(InventoryView)), InventoryLayout.BackpackStart, InventoryLayout.BackpackSize);
+            BuildSlots(content.Require<VisualElement>(ArmorSlotsName, owner: nameof(InventoryView)), InventoryLayout.ArmorStart, InventoryLayout.ArmorSize);
             m_ContainerGrid?.Clear();
             m_ContainerSlots = Array.Empty<InventorySlotElement>();
 
@@ -816,7 +816,7 @@ namespace QuasaVik.Client.UI
         private static int CountHeld(PlayerInventory inventory, ushort itemId)
         {
             int held = 0;
-            for (int i = 0; i < 25; i++)
+            for (int i = 0; i < InventoryLayout.StorageSize; i++)
             {
                 ItemStack stack = inventory.GetSlot(i);
                 if (stack.itemId == itemId) held += stack.count;
@@ -984,7 +984,7 @@ namespace QuasaVik.Client.UI
 
         private static int FirstEmptyStorage(PlayerInventory inventory, int except)
         {
-            for (int i = 0; i < 25; i++)
+            for (int i = 0; i < InventoryLayout.StorageSize; i++)
                 if (i != except && inventory.GetSlot(i).IsEmpty) return i;
             return -1;
         }
