@@ -82,7 +82,7 @@ namespace QuasaVik.Client.Bots
             m_GraceProbe = args != null && args.HasKey(KeyBotGraceProbe);
             // Seeding from the bot name makes each bot's click jitter repeatable yet distinct from
             // its wander seed, which comes from the same name.
-            m_Random = new System.Random(BotWanderer.SeedFromName(string.IsNullOrEmpty(botName) ? "bot" : botName) ^ unchecked((int)0x5f3759df));
+            m_Random = new System.Random(BotWanderer.SeedFromName(string.IsNullOrEmpty(botName) ? "bot" : botName) ^ 0x5f3759df);
             m_OnHit = OnHitConfirm;
             // The handler is stored in a field so the same delegate instance can be unsubscribed.
             // Nothing in this class removes it.

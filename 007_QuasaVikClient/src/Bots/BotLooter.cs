@@ -364,8 +364,7 @@ namespace QuasaVik.Client.Bots
             // be looked up again on every tick.
             if (networkId != 0)
                 return true;
-            Core.Crafting.RecipeDefinition ignored = default;
-            return recipes.TryGetById(id, out ignored, out networkId);
+            return recipes.TryGetById(id, out _, out networkId);
         }
 
         private bool EnsureCraftStation(in BotWanderContext context, Vector3 eye)

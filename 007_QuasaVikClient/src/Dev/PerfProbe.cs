@@ -657,8 +657,7 @@ namespace QuasaVik.Client.Dev
                 m_Flow.Record(now, Time.unscaledDeltaTime * 1000f, gcCollections, gcBytes,
                     controller != null && controller.IsPvpActive, Application.isFocused);
             }
-            var done = default(FrameFlowSegment);
-            if (m_Flow.TryCompleteWindow(now, out done))
+            if (m_Flow.TryCompleteWindow(now, out var done))
                 GqLog.Info(LogCategory, FrameFlowTally.Format(done));
 
             // Relabel on the first frame, or when the scene, the loading state, the controller or

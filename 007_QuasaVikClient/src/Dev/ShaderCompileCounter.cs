@@ -118,11 +118,9 @@ namespace QuasaVik.Client.Dev
             var go = new GameObject("ShaderCompileCounter");
             DontDestroyOnLoad(go);
             s_Instance = go.AddComponent<ShaderCompileCounter>();
-            int ignored;
-            ShaderCompileStats unused;
             // Opens the boot bucket so that compiles before the first scene callback are
             // attributed to "boot".
-            s_Tally.Enter(s_Tally.SlotFor(BootLabel, false), Time.realtimeSinceStartupAsDouble, out ignored, out unused);
+            s_Tally.Enter(s_Tally.SlotFor(BootLabel, false), Time.realtimeSinceStartupAsDouble, out _, out _);
             GqLog.Info(LogCategory,
                 "shaderCompiles counter on markers=" + MarkerList() +
                 " logShaderCompiles=" + (GraphicsSettings.logWhenShaderIsCompiled ? "1" : "0") +

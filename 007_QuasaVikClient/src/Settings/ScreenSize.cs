@@ -54,7 +54,7 @@ namespace QuasaVik.Client.Settings
         public static ScreenSize From(Resolution resolution)
         {
             var rate = resolution.refreshRateRatio;
-            return new ScreenSize((int)resolution.width, (int)resolution.height,
+            return new ScreenSize(resolution.width, resolution.height,
                                   rate.numerator, rate.denominator);
         }
 

@@ -94,7 +94,7 @@ namespace QuasaVik.Client.UI
                 TemplateContainer container = template.Instantiate();
                 // Without an element named "friend-row", the whole template container is used as
                 // the row.
-                row = container.Q<VisualElement>("friend-row") ?? (VisualElement)container;
+                row = container.Q<VisualElement>("friend-row") ?? container;
             }
 
             if (row == null)

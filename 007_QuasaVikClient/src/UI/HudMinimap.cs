@@ -370,7 +370,6 @@ namespace QuasaVik.Client.UI
                 return;
             }
             m_LandmarksDirty = false;
-            bool settingsChanged = frameChanged;
             m_Kind = kind;
             m_FrameCenter = frameCenter;
             m_FrameRadius = frameRadius;
@@ -378,7 +377,7 @@ namespace QuasaVik.Client.UI
             m_ZoneCenter = zoneCenter;
             m_ZoneRadius = zoneRadius;
             m_ZoneKey = zoneKey;
-            if (settingsChanged)
+            if (frameChanged)
             {
                 // The frame moved/rescaled: a sub-pixel-quantized offset would now snap to a dot
                 // somewhere new without ever repainting the marker.
