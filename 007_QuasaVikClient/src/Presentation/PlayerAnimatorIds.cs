@@ -23,7 +23,7 @@ namespace QuasaVik.Client.Presentation
         /// <summary>Planar ground speed as a multiple of the authored walk speed.</summary>
         public const string RunSpeedMultiplierParam = "RunSpeedMultiplier";
 
-        /// <summary>Transient triggers, fired by the <see cref="PlayerAnimatorBridge"/> edge detector.</summary>
+        /// <summary>Transient triggers, fired by the <see cref="PlayerAnimationDriver"/> edge detector.</summary>
         public const string JumpTrigger = "Jump";
         /// <summary>
         /// Two separate attack triggers, so a second swing can be queued while the first still

@@ -494,7 +494,7 @@ namespace QuasaVik.Client.UI
 
     /// <summary>
     /// One seat's view input. The four action flags are precomputed by
-    /// <see cref="PartySeats"/> so the binding code is branch-free; a slot
+    /// <see cref="HubPartyStrip"/> so the binding code is branch-free; a slot
     /// only ever offers one flag group (leader actions, leave, or cancel).
     /// </summary>
     public readonly struct PartySlotModel

@@ -4,7 +4,7 @@ namespace QuasaVik.Client.UI
 {
     /// <summary>
     /// Minimap math as plain static functions, free of scene objects so the whole of it is
-    /// unit-testable in edit mode. The <see cref="MinimapPresenter"/>
+    /// unit-testable in edit mode. The <see cref="HudMinimap"/>
     /// only feeds it numbers and applies its results.
     /// </summary>
     public static class MinimapProjection
