@@ -82,7 +82,7 @@ namespace QuasaVik.Client.Bots
             m_GraceProbe = args != null && args.HasKey(KeyBotGraceProbe);
             // Seeding from the bot name makes each bot's click jitter repeatable yet distinct from
             // its wander seed, which comes from the same name.
-            m_Random = new System.Random(BotWanderer.SeedFromName(string.IsNullOrEmpty(botName) ? "bot" : botName) ^ unchecked((int)0x5f3759df));
+            m_Random = new System.Random(BotWanderer.SeedFromName(string.IsNullOrEmpty(botName) ? "bot" : botName) ^ 0x5f3759df);
             m_OnHit = OnHitConfirm;
             // The handler is stored in a field so the same delegate instance can be unsubscribed.
             // Nothing in this class removes it.
@@ -393,7 +393,7 @@ namespace QuasaVik.Client.Bots
             var best = -1;
             ItemDefinition bestDef = null;
             // Only the first five hotbar slots are considered for weapons and food.
-            for (var i = 0; i < 5; i++)
+            for (var i = 0; i < InventoryLayout.HotbarSize; i++)
             {
                 var stack = inventory.GetSlot(i);
                 var def = stack.IsEmpty ? null : catalog.Get(stack.itemId);
@@ -416,7 +416,7 @@ namespace QuasaVik.Client.Bots
             {
                 return false;
             }
-            for (var i = 0; i < 5; i++)
+            for (var i = 0; i < InventoryLayout.HotbarSize; i++)
             {
                 var stack = inventory.GetSlot(i);
                 var def = stack.IsEmpty ? null : catalog.Get(stack.itemId);

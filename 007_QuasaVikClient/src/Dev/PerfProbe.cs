@@ -476,7 +476,7 @@ namespace QuasaVik.Client.Dev
             if (m_Count < m_Frames.Length) m_Frames[m_Count++] = ms;
             // The breakdown flags frames over 6.060606 ms, the same threshold as the over6_06ms
             // count in the summary.
-            m_Breakdown?.Sample(ms > 6.060606f);
+            m_Breakdown?.Sample(ms > FrameTimeStats.Budget165FpsMs);
 
             // Every long frame logs its time, capture-window time, gc and camera state, capped per run.
             const float LongFrameMs = 50f;
@@ -501,9 +501,9 @@ namespace QuasaVik.Client.Dev
                 if (m_PsoRecorders[i].Count > 0) m_PsoEvents += m_PsoRecorders[i].GetSample(m_PsoRecorders[i].Count - 1).Count;
             if (m_GcAllocRecorder.Valid)
             {
-                long a = m_GcAllocRecorder.LastValue;
+                long allocated = m_GcAllocRecorder.LastValue;
                 // Only frames that actually allocated are counted in gcAllocFrames.
-                if (a > 0) { m_GcAllocBytes += a; m_GcAllocFrames++; }
+                if (allocated > 0) { m_GcAllocBytes += allocated; m_GcAllocFrames++; }
             }
 
             QueueSyntheticClick(now);
@@ -520,14 +520,14 @@ namespace QuasaVik.Client.Dev
             if (m_ClickDown) QueueMouse(false);
             int gcCollections = System.GC.CollectionCount(0) - m_GcAtStart;
             long gcGrowth = System.GC.GetTotalMemory(forceFullCollection: false) - m_HeapAtStart;
-            var s = FrameTimeStats.Compute(m_Frames, m_Count, 6.060606f);
+            var s = FrameTimeStats.Compute(m_Frames, m_Count, FrameTimeStats.Budget165FpsMs);
             var culture = CultureInfo.InvariantCulture;
 
             string shaderCompiles = m_ShaderRecorder.Valid ? m_ShaderCompiles.ToString(culture) : "n/a";
             string gcAlloc = m_GcAllocRecorder.Valid ? string.Format(culture, "{0:0.0}KB gcAllocFrames={1}",
                 m_GcAllocBytes / 1024.0, m_GcAllocFrames) : $"n/a gcAllocFrames=n/a";
-            var heroAvatar = PlayerAvatar.Local;
-            bool localAlive = heroAvatar != null && heroAvatar.IsSpawned && heroAvatar.IsAlive.Value;
+            var localAvatar = PlayerAvatar.Local;
+            bool localAlive = localAvatar != null && localAvatar.IsSpawned && localAvatar.IsAlive.Value;
             string gpu = SystemInfo.graphicsDeviceName != null ? SystemInfo.graphicsDeviceName.Replace(' ', '_') : "unknown";
             GqLog.Info(LogCategory, string.Format(culture,
                 "client frames={0} avgFps={1:0.0} low1Fps={2:0.0} low01Fps={3:0.0} maxMs={4:0.00} over6_06ms={5} "
@@ -657,8 +657,7 @@ namespace QuasaVik.Client.Dev
                 m_Flow.Record(now, Time.unscaledDeltaTime * 1000f, gcCollections, gcBytes,
                     controller != null && controller.IsPvpActive, Application.isFocused);
             }
-            var done = default(FrameFlowSegment);
-            if (m_Flow.TryCompleteWindow(now, out done))
+            if (m_Flow.TryCompleteWindow(now, out var done))
                 GqLog.Info(LogCategory, FrameFlowTally.Format(done));
 
             // Relabel on the first frame, or when the scene, the loading state, the controller or
