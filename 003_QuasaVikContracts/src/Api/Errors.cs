@@ -38,10 +38,10 @@ public static class ErrorCodes
     public const string RenameCooldown = "rename_cooldown";
     public const string NotLinked = "not_linked";
 
-    // Auth (AUTH-1) — the unlink floor, exactly as in ACCOUNT-1.
+    // Auth — the unlink floor.
     public const string LastCredential = "last_credential";
 
-    // Web sessions (WEB-1)
+    // Web sessions
     /// <summary>A cookie-authenticated request lacked a matching X-Csrf token.</summary>
     public const string CsrfRejected = "csrf_rejected";
 

@@ -2,7 +2,7 @@ namespace QuasaVik.Contracts.Api;
 
 // ---------- Latency ----------
 
-/// <summary>POST /v1/latency — the launcher's own measurements (ADR-025). Upserts; the
+/// <summary>POST /v1/latency — the launcher's own measurements. Upserts; the
 /// sampled-worst rule is server policy so a bad-Wi-Fi minute can't blacklist a region for an hour.</summary>
 public sealed class LatencyReport
 {
@@ -49,7 +49,7 @@ public sealed class QueueRequest
     // chosen region to spawn into.
 }
 
-/// <summary>202 per ADR-020.</summary>
+/// <summary>202 Accepted.</summary>
 public sealed class QueueTicketCreated
 {
     public Guid TicketId { get; set; }
@@ -98,7 +98,7 @@ public sealed class RegionRtt
 // ---------- Join ticket ----------
 
 /// <summary>POST /v1/matches/{id}/join-ticket. The ticket rides INSIDE the datagram, not the
-/// token slot — the challenge/response move imposed by build 089.</summary>
+/// token slot — the challenge/response move.</summary>
 public sealed class JoinTicketResponse
 {
     public Guid MatchId { get; set; }
@@ -129,7 +129,7 @@ public sealed class MatchDetails
     public DateTime? StartedAt { get; set; }
     public DateTime? EndedAt { get; set; }
     public string? EndReason { get; set; }
-    /// <summary>Winning clique's team/score/parties (see shared/fleet-contract.md#winner).</summary>
+    /// <summary>Winning clique's team/score/parties.</summary>
     public Fleet.MatchWinner? Winner { get; set; }
     public List<MatchParticipantView> Participants { get; set; } = new();
 }
@@ -209,8 +209,7 @@ public sealed class VariantStats
     public long SurvivalSeconds { get; set; }
     // Counters merged across this variant's records, key → total — the stats surface
     // iterates it rather than hard-coding key names — PLUS the server's mode-owned display
-    // labels under the same keys (the key-owner rule, label side):
-    // the launcher must render from THESE, never parrot keys.
+    // labels under the same keys: the launcher must render from THESE, never parrot keys.
     public Dictionary<string, long> Counters { get; set; } = new();
     /// <summary>
     /// Holds the same keys as Counters; a counter with no label entry has nothing given to show for

@@ -6,7 +6,7 @@ using QuasaVik.Contracts.Tickets;
 using QuasaVik.Contracts.Wire;
 namespace QuasaVik.Contracts.Fleet
 {
-    // ===== Fleet API contract v1 (interfaces/fleet-agent-v1.md) =====
+    // ===== Fleet API contract v1 =====
     //
     // HTTPS, JSON, snake_case. Agent to portal only. The agent initiates every
     // connection and the portal never calls the agent back, so nothing on a
