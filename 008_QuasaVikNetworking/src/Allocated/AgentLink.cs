@@ -24,7 +24,7 @@ namespace QuasaVik.Networking.Allocated
         public static readonly TimeSpan HeartbeatInterval = TimeSpan.FromSeconds(2);
 
         // HeartbeatMaxAge is how stale the snapshot may be at send time: past it the stall is itself the news and the
-        // process sends nothing, so the Agent's silence clock keeps running (fleet_spec §6.3).
+        // process sends nothing, so the Agent's silence clock keeps running.
         public static readonly TimeSpan HeartbeatMaxAge = TimeSpan.FromSeconds(5);
 
         // ReportStepTimeout bounds one step of the reporting chain — the event flush, each report's delivery.
@@ -515,7 +515,7 @@ namespace QuasaVik.Networking.Allocated
 
         // SendOneBatchAsync peeks one window and posts it. The Agent accounts for a batch as a whole (any invalid event
         // invalidates the batch), so one malformed event would stall its whole window forever: a refusal or a malformed
-        // request is therefore acknowledged and counted, never retried (M-F3).
+        // request is therefore acknowledged and counted, never retried.
         private async Task<SendResult> SendOneBatchAsync(TimeSpan requestTimeout, CancellationToken ct)
         {
             // m_SendGate keeps the background drain and a report flush from posting the same

@@ -4,7 +4,7 @@ using UnityEngine;
 namespace QuasaVik.Networking.Allocated
 {
     /// <summary>
-    /// Allocated-only approval epilogue (DR #16): refuses a just-finished handshake before it
+    /// Allocated-only approval epilogue: refuses a just-finished handshake before it
     /// becomes a session, then completes identity.
     /// </summary>
     public static class AllocatedConnect

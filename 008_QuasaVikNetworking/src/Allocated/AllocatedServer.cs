@@ -14,14 +14,14 @@ namespace QuasaVik.Networking.Allocated
 {
     /// <summary>
     /// The running allocated match's facade over the validated manifest, the agent link, the
-    /// integrity ledger, and the RTT sampler (DR #14) — the gameplay-side service published for
+    /// integrity ledger, and the RTT sampler — the gameplay-side service published for
     /// the lifetime of an allocated process (<c>Current</c>).
     /// <see cref="Pump"/> is the per-frame coroutine's body;
     /// <see cref="HandleKick"/> is the command handler.
     /// </summary>
     public sealed class AllocatedServer
     {
-        /// <summary>DR #14's periodic cumulative signed snapshot cadence.</summary>
+        /// <summary>The cadence of the periodic cumulative signed snapshot.</summary>
         public const double IntegrityIntervalSeconds = 60.0;
         private const string NetCategory = "Net";
         private const int MaxPhaseLength = 32;
@@ -115,7 +115,7 @@ namespace QuasaVik.Networking.Allocated
 #endregion
 #region Event seams
 
-        /// <summary>The ready → start seam (DR #8): marks the service ready at the barrier's NetworkTime and emits staging_started.</summary>
+        /// <summary>The ready → start seam: marks the service ready at the barrier's NetworkTime and emits staging_started.</summary>
         internal void MarkReady(double serverTime, double realtimeNow)
         {
             m_ReadyAtServerTime = serverTime;
@@ -153,7 +153,7 @@ namespace QuasaVik.Networking.Allocated
                 new EventData { AccountId = session.AccountId, Reason = DisconnectWireReason(serverDropReason) });
         }
 
-        /// <summary>Stamps the violation ledger (only sessions with an account count, DR #14).</summary>
+        /// <summary>Stamps the violation ledger (only sessions with an account count).</summary>
         internal void OnViolationRecorded(PlayerSession session, ViolationKind kind, int count, float effectiveWeight)
         {
             if (session == null || session.AccountId == Guid.Empty) return;
@@ -161,7 +161,7 @@ namespace QuasaVik.Networking.Allocated
         }
 
         /// <summary>
-        /// A local kick (DR #14/#16): latches a kick interim snapshot for the pump.
+        /// A local kick: latches a kick interim snapshot for the pump.
         /// </summary>
         internal void OnLocalKick(PlayerSession session)
         {
@@ -226,7 +226,7 @@ namespace QuasaVik.Networking.Allocated
 #endregion
 #region Accessors & helpers
 
-        /// <summary>Whether an account is covered by an integrity/ban kick (DR #14).</summary>
+        /// <summary>Whether an account is covered by an integrity/ban kick.</summary>
         public bool IsKicked(Guid accountId, out string reason) => m_Kicked.TryGetValue(accountId, out reason);
 
         /// <summary>The supervision fields (MatchId..Bots of the contract).</summary>
@@ -291,7 +291,7 @@ namespace QuasaVik.Networking.Allocated
             for (int i = 0; i < m_Scratch.Count; i++) m_Bootstrap.QueueAllocatedDrop(m_Scratch[i], reason);
             m_Scratch.Clear();
         }
-        // DR #14's rtt_sample signal: registry-sourced, server-initiated.
+        // The rtt_sample signal: registry-sourced, server-initiated.
         private void SampleRtt()
         {
             if (m_Bootstrap == null) return;
@@ -400,7 +400,7 @@ namespace QuasaVik.Networking.Allocated
         public static readonly TimeSpan FinishTimeout = TimeSpan.FromSeconds(35);
         private static readonly TimeSpan FinalFlushTimeout = TimeSpan.FromSeconds(10);
 
-        /// <summary>A local per-account kick executed by the seam (DR #14).</summary>
+        /// <summary>A local per-account kick executed by the seam.</summary>
         public event Action<Guid, string> AccountKicked;
     }
 }

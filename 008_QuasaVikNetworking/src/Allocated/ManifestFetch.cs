@@ -3,7 +3,7 @@ using QuasaVik.Contracts.Fleet;
 namespace QuasaVik.Networking.Allocated
 {
     /// <summary>
-    /// The result of an allocated manifest fetch (DR #2): its status and, only on success,
+    /// The result of an allocated manifest fetch: its status and, only on success,
     /// the manifest.
     /// </summary>
     public sealed class ManifestFetch

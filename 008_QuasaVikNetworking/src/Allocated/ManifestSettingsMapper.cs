@@ -12,7 +12,7 @@ using UnityEngine;
 namespace QuasaVik.Networking.Allocated
 {
     /// <summary>
-    /// Maps verified manifest settings onto the server's settings (DR #10): whitelisted
+    /// Maps verified manifest settings onto the server's settings: whitelisted
     /// ManifestSettings keys are applied through the Manifest layer, then the derived
     /// capacity values (maxPlayers, teamSize) are enforced.
     /// </summary>
@@ -68,7 +68,7 @@ namespace QuasaVik.Networking.Allocated
                     overrides[pair.Key] = pair.Value;
                 }
 
-            // DERIVED capacity invariant (DR #10): manifest values for maxPlayers and
+            // DERIVED capacity invariant: manifest values for maxPlayers and
             // teamSize are overwritten below.
             overrides["maxPlayers"] = ManifestSettingKeys.FormatInt(capacity);
             overrides["teamSize"] = ManifestSettingKeys.FormatInt(teamSize);

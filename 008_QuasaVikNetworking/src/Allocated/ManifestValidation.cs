@@ -7,7 +7,7 @@ using QuasaVik.Networking.Join;
 namespace QuasaVik.Networking.Allocated
 {
     /// <summary>
-    /// Contract checks for a fetched allocated manifest (DR #2): the first failure wins with its
+    /// Contract checks for a fetched allocated manifest: the first failure wins with its
     /// detail text.
     /// </summary>
     public static class ManifestValidation
