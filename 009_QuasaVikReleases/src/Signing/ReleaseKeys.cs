@@ -9,7 +9,7 @@ namespace QuasaVik.Releases.Signing;
 
 /// <summary>
 /// The verification half of the release trust: ECDSA P-256 over the raw bytes, the
-/// IEEE-P1363 signature encoding, 64 bytes (§3.6.1, RFC 7515 §3.4).
+/// IEEE-P1363 signature encoding, 64 bytes (RFC 7515 §3.4).
 /// </summary>
 public static class ReleaseSignature
 {
@@ -91,8 +91,7 @@ public static class ReleaseSignature
 
 /// <summary>
 /// The keys a build trusts to sign releases: the PINNED set shipped with the code, its ids and
-/// public keys (SubjectPublicKeyInfo). A manifest arriving from anywhere else proves nothing
-/// (§3.5.1, §3.6).
+/// public keys (SubjectPublicKeyInfo). A manifest arriving from anywhere else proves nothing.
 /// </summary>
 public sealed class ReleaseKeyRing
 {

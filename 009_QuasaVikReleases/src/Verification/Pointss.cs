@@ -130,8 +130,7 @@ public static class ManifestVerifier
 {
     /// <summary>
     /// Checks downloaded manifest bytes against a verified pointer before they are parsed: the
-    /// SHA-256, then the format, then the product and version the pointer promised
-    /// (§3.5.1 rule 3).
+    /// SHA-256, then the format, then the product and version the pointer promised.
     /// </summary>
     public static ReleaseManifest Verify(ReadOnlySpan<byte> bytes, ChannelPointer pointer)
     {
