@@ -6,6 +6,7 @@ using QuasaVik.Contracts.Rules;
 using QuasaVik.Contracts.Tickets;
 using QuasaVik.Contracts.Wire;
 using QuasaVik.Core;
+using QuasaVik.Networking;
 
 namespace QuasaVik.Online
 {
@@ -281,7 +282,7 @@ namespace QuasaVik.Online
             if (ticket == null || ticket.MatchId != matchId
                 || string.IsNullOrWhiteSpace(ticket.Address)
                 || ticket.Port < 1 || ticket.Port > 65535
-                || string.IsNullOrEmpty(ticket.Ticket) || ticket.Ticket.Length > 176)
+                || string.IsNullOrEmpty(ticket.Ticket) || ticket.Ticket.Length > ConnectionPayload.MaxTicketLength)
             {
                 GiveUp("invalid");
                 return;
@@ -530,7 +531,7 @@ namespace QuasaVik.Online
             byte[] bytes;
             // Only the 8 hex digits of the GUID read at byte offset 2 are logged, never the ticket
             // itself; the decoded bytes are cleared afterwards.
-            if (!Base64Codec.TryDecodeUrl(ticket, 176, out bytes)) return "-";
+            if (!Base64Codec.TryDecodeUrl(ticket, ConnectionPayload.MaxTicketLength, out bytes)) return "-";
             try
             {
                 return bytes.Length >= 18

@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Globalization;
 using QuasaVik.Contracts.Api;
+using QuasaVik.Contracts.Rules;
 using QuasaVik.Core;
 using QuasaVik.Networking;
 using QuasaVik.Networking.Backend;
@@ -1473,7 +1474,7 @@ namespace QuasaVik.Online
             // characters are cut to 64.
             if (string.IsNullOrWhiteSpace(name) || name == "n/a") return "QuasaVik";
             name = name.Trim();
-            return name.Length <= 64 ? name : name.Substring(0, 64);
+            return name.Length <= Limits.MaxDeviceNameChars ? name : name.Substring(0, Limits.MaxDeviceNameChars);
         }
 
         private static string PlatformName()

@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using QuasaVik.Contracts.Api;
 using QuasaVik.Contracts.Qos;
+using QuasaVik.Contracts.Rules;
 
 namespace QuasaVik.Online
 {
@@ -34,7 +35,7 @@ namespace QuasaVik.Online
     /// Clock, nonce source, resolver and socket are injected, so the round can be driven off-Unity.</summary>
     public sealed class QosProber
     {
-        public const int UnreachableRttMs = 999;
+        public const int UnreachableRttMs = Limits.UnreachableRttMs;
         public const int MinReplies = 3;
         public const double MaxLossFraction = 0.2;
         public const int DefaultCount = 10;
@@ -149,7 +150,7 @@ namespace QuasaVik.Online
                 ? Math.Max(MinTimeoutMs, Math.Min(settings.TimeoutMs, MaxTimeoutMs))
                 : DefaultTimeoutMs;
             // PacketBytes is always reported as 64.
-            return new ProbeSettings { Count = count, IntervalMs = interval, TimeoutMs = timeout, PacketBytes = 64 };
+            return new ProbeSettings { Count = count, IntervalMs = interval, TimeoutMs = timeout, PacketBytes = QosPacket.RequestSize };
         }
 
         /// <summary>Middle value of the sorted RTTs, the mean of the two middles for an even count.</summary>
@@ -317,13 +318,13 @@ namespace QuasaVik.Online
 
         static int ClampRtt(double rttMs)
         {
-            if (double.IsNaN(rttMs) || rttMs >= 999)
+            if (double.IsNaN(rttMs) || rttMs >= UnreachableRttMs)
             {
                 return UnreachableRttMs;
             }
             // The floor of 1 keeps a sub-millisecond reply from reporting 0. For example, 0.3
             // gives 1.
-            return Math.Max(1, (int)Math.Round(rttMs, MidpointRounding.AwayFromZero));
+            return Math.Max(Limits.MinRttMs, (int)Math.Round(rttMs, MidpointRounding.AwayFromZero));
         }
 
         static List<string> RegionIds(RegionsResponse regions)
@@ -366,7 +367,7 @@ namespace QuasaVik.Online
             }
             // An out-of-range or missing port falls back to the fixed default instead of dropping
             // the endpoint.
-            int port = endpoint.Port > 0 && endpoint.Port <= 65535 ? endpoint.Port : 7650;
+            int port = endpoint.Port > 0 && endpoint.Port <= 65535 ? endpoint.Port : QosPacket.DefaultPort;
             return new IPEndPoint(address, port);
         }
 
