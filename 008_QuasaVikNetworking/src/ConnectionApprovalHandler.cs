@@ -565,7 +565,7 @@ namespace QuasaVik.Networking
         /// </summary>
         public static bool IsValidToken(string token)
         {
-            if (string.IsNullOrWhiteSpace(token) || token.Length > 64)
+            if (string.IsNullOrWhiteSpace(token) || token.Length > ConnectionPayload.MaxTokenLength)
             {
                 return false;
             }

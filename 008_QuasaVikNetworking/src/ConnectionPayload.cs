@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Text;
+using QuasaVik.Contracts.Rules;
 using UnityEngine;
 
 namespace QuasaVik.Networking
@@ -13,7 +14,7 @@ namespace QuasaVik.Networking
     [Serializable]
     public sealed class ConnectionPayload
     {
-        public const int MaxPayloadBytes = 1024;
+        public const int MaxPayloadBytes = Limits.MaxConnectionPayloadBytes;
         /// <summary>Raw name cap applied when encoding the token shape.</summary>
         public const int MaxRawNameLength = 64;
         /// <summary>Accepts the 32-char Guid "N" format and longer 36-char Guid forms.</summary>

@@ -71,7 +71,7 @@ namespace QuasaVik.Networking
         private UsedTicketSet m_UsedTickets;
         private AllocatedServer m_Allocated;
         private int? m_MatchSeed;
-        private readonly TickTimer m_TickTimer = new TickTimer(120);
+        private readonly TickTimer m_TickTimer = new TickTimer(TickTimer.DefaultCapacity);
 
         private static bool s_WarnedGuardMissing;
         private ViolationPolicy m_Policy;

@@ -766,12 +766,12 @@ namespace QuasaVik.Networking
             }
             // For example, 5 becomes 10 and 200 becomes 128, each with a warning; values already
             // inside 10..128 pass silently.
-            int clamped = Mathf.Clamp(hz, 10, 128);
+            int clamped = Mathf.Clamp(hz, NetworkSettingsConfig.MinTickRate, NetworkSettingsConfig.MaxTickRate);
             if (clamped != hz)
             {
                 GqLog.Warn(LogCategory, string.Format(
                     "Launch argument -{0} {1} is out of range {2}..{3}; using {4}.",
-                    KeyTickRate, hz, 10, 128, clamped));
+                    KeyTickRate, hz, NetworkSettingsConfig.MinTickRate, NetworkSettingsConfig.MaxTickRate, clamped));
             }
             return clamped;
         }
@@ -1063,7 +1063,7 @@ namespace QuasaVik.Networking
             if (HasKey(KeyAcFlagScore)) p.flagScore = ParseAtLeast(KeyAcFlagScore, 0f, false, p.flagScore);
             if (HasKey(KeyAcKickScore)) p.kickScore = ParseAtLeast(KeyAcKickScore, 0f, false, p.kickScore);
             // The half-life floor is 1 s; 0.5 keeps the current value with a warning.
-            if (HasKey(KeyAcHalfLife)) p.halfLifeSeconds = ParseAtLeast(KeyAcHalfLife, 1f, false, p.halfLifeSeconds);
+            if (HasKey(KeyAcHalfLife)) p.halfLifeSeconds = ParseAtLeast(KeyAcHalfLife, ViolationPolicy.MinHalfLifeSeconds, false, p.halfLifeSeconds);
             p.Validate();
             return p;
         }
@@ -1391,9 +1391,8 @@ namespace QuasaVik.Networking
             }
             if (!ConnectionApprovalHandler.IsValidToken(raw))
             {
-                // The length quoted here is MaxBotPasswordEnvLength; the rule itself belongs to
-                // ConnectionApprovalHandler.IsValidToken.
-                GqLog.Warn(LogCategory, "Launch argument -token must be 1.." + MaxBotPasswordEnvLength +
+                // The rule itself belongs to ConnectionApprovalHandler.IsValidToken.
+                GqLog.Warn(LogCategory, "Launch argument -token must be 1.." + ConnectionPayload.MaxTokenLength +
                     " printable ASCII characters without spaces; ignored.");
                 return null;
             }

@@ -111,8 +111,8 @@ namespace QuasaVik.Networking
         /// Bot client ids start at 2^62 and span 2^32 values, a band kept apart from the ids given
         /// to real connections.
         /// </summary>
-        private const ulong BotClientIdBase = 4611686018427387904UL;
-        private const ulong BotClientIdRange = 4294967296UL;
+        private const ulong BotClientIdBase = BotClientIds.First;
+        private const ulong BotClientIdRange = BotClientIds.Count;
 
         private readonly List<PlayerSession> m_Sessions = new List<PlayerSession>();
         private readonly Dictionary<string, PlayerSession> m_ByToken =

@@ -8,6 +8,7 @@ using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
 using QuasaVik.Contracts.Fleet;
+using QuasaVik.Contracts.Rules;
 using QuasaVik.Core;
 using QuasaVik.Networking.Backend;
 
@@ -525,8 +526,8 @@ namespace QuasaVik.Networking.Allocated
             {
                 // At most 100 events go in one request; the window is only peeked, and leaves the
                 // queue when acknowledged.
-                var batch = new List<LocalEvent>(100);
-                int n = m_Events.PeekBatch(batch, 100);
+                var batch = new List<LocalEvent>(Limits.MaxEventsPerCall);
+                int n = m_Events.PeekBatch(batch, Limits.MaxEventsPerCall);
                 if (n == 0)
                 {
                     return SendResult.Empty;

@@ -142,7 +142,7 @@ namespace QuasaVik.Networking.Allocated
             if (session == null || session.AccountId == Guid.Empty) return;
             // The reported RTT is clamped to 0..10000 ms before the int cast, so a negative or
             // huge value cannot overflow the field.
-            var rtt = (int)Math.Max(0L, Math.Min(currentRttMs, 10000L));
+            var rtt = (int)Math.Max(0L, Math.Min(currentRttMs, RttSampler.MaxRttMs));
             m_Link.Report("player_connected",
                 new EventData { AccountId = session.AccountId, RttMs = rtt });
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using QuasaVik.Contracts.Fleet;
+using QuasaVik.Contracts.Rules;
 
 namespace QuasaVik.Networking.Allocated
 {
@@ -31,15 +32,15 @@ namespace QuasaVik.Networking.Allocated
             if (humans == null || entries == null) { error = "missing bot roster"; return false; }
             // Humans and bots together may not exceed 64 members; with 60 humans, at most 4 bot
             // entries are accepted.
-            if (humans.Count + entries.Count > 64)
+            if (humans.Count + entries.Count > Limits.MaxRoster)
             {
-                error = string.Format(CultureInfo.InvariantCulture, "{0} total members; at most {1} are allowed", humans.Count + entries.Count, 64);
+                error = string.Format(CultureInfo.InvariantCulture, "{0} total members; at most {1} are allowed", humans.Count + entries.Count, Limits.MaxRoster);
                 return false;
             }
             bool teamed = teamSize > 1;
             // Team numbers are capped at 255 even if maxTeams is larger, so a bot's team is
             // 1..min(maxTeams, 255) in team modes.
-            int teamLimit = Math.Min(maxTeams, 255);
+            int teamLimit = Math.Min(maxTeams, Limits.MaxTeam);
             var ids = new System.Collections.Generic.HashSet<System.Guid>();
             var names = new System.Collections.Generic.HashSet<string>(StringComparer.Ordinal);
             // Human names are seeded first, so a bot whose normalized name matches a human's is

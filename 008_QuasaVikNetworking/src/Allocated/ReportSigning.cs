@@ -1,5 +1,6 @@
 using System;
 using QuasaVik.Contracts.Fleet;
+using QuasaVik.Contracts.Rules;
 
 namespace QuasaVik.Networking.Allocated
 {
@@ -18,7 +19,7 @@ namespace QuasaVik.Networking.Allocated
 
         public ReportSigning(byte[] reportKey, Guid allocationId, Guid matchId)
         {
-            if (reportKey == null || reportKey.Length != 32)
+            if (reportKey == null || reportKey.Length != ReportSigner.KeySize)
                 throw new ArgumentException("The allocation report key is 32 bytes.", nameof(reportKey));
             if (allocationId == Guid.Empty || matchId == Guid.Empty)
                 throw new ArgumentException("The allocation and match ids must be set.");
@@ -41,7 +42,7 @@ namespace QuasaVik.Networking.Allocated
             lock (m_Gate)
             {
                 if (m_Disposed || m_NextSeq > uint.MaxValue || !ReportKinds.IsKnown(kind)
-                    || payloadUtf8 == null || payloadUtf8.Length == 0||payloadUtf8.Length > 49152)
+                    || payloadUtf8 == null || payloadUtf8.Length == 0||payloadUtf8.Length > Limits.MaxReportPayloadBytes)
                     return null;
                 SignedReport report = ReportSigner.Sign(m_Key, Guid.NewGuid(), kind, m_AllocationId, m_MatchId, (uint)m_NextSeq, payloadUtf8);
                 // The sequence advances only after a successful sign, so rejected calls use up no

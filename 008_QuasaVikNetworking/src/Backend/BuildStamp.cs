@@ -40,14 +40,14 @@ namespace QuasaVik.Networking.Backend
                 var bootstrap = GameNetworkBootstrap.Instance;
                 var settings = bootstrap == null ? null : bootstrap.NetworkSettings;
                 // 6 is the fallback protocol version when no bootstrap or settings exist.
-                return settings != null ? settings.protocolVersion : 6;
+                return settings != null ? settings.protocolVersion : ProtocolVersions.Current;
             }
         }
 
         public static string ClientHeader
         {
             // The header always carries 6, not ProtocolVersion, so settings do not change it.
-            get { return Headers.FormatGameClient(BuildId, 6); }
+            get { return Headers.FormatGameClient(BuildId, ProtocolVersions.Current); }
         }
 
         public static bool IsValidBuildId(string id)

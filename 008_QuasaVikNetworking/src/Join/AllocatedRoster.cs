@@ -34,15 +34,15 @@ namespace QuasaVik.Networking.Join
             }
             // A roster is 1 to 64 members; an empty or null list is rejected, not treated as no
             // one allowed.
-            if (entries.Count > 64)
+            if (entries.Count > Limits.MaxRoster)
             {
-                error = Format("{0} members; at most {1} are allowed", entries.Count, 64);
+                error = Format("{0} members; at most {1} are allowed", entries.Count, Limits.MaxRoster);
                 return false;
             }
             // Team mode is any team size above one; free-for-all members carry team 0.
             bool teamMode = teamSize > 1;
             // Teams are byte-sized, so maxTeams above 255 is capped at 255.
-            int maxTeamsByte = Math.Min(maxTeams, 255);
+            int maxTeamsByte = Math.Min(maxTeams, Limits.MaxTeam);
             if (teamMode && maxTeamsByte < 1)
             {
                 error = Format("team mode with maxTeams {0}", maxTeams);

@@ -19,7 +19,7 @@ namespace QuasaVik.Networking.Join
                 return JoinAuthResult.Reject("Invalid connection data.", null);
             }
             // The 64-character cap matches the roster limit named on the class.
-            if (string.IsNullOrWhiteSpace(payload.playerName) || payload.playerName.Length > 64)
+            if (string.IsNullOrWhiteSpace(payload.playerName) || payload.playerName.Length > ConnectionPayload.MaxRawNameLength)
             {
                 return JoinAuthResult.Reject("Invalid player name.", null);
             }

@@ -64,7 +64,7 @@ namespace QuasaVik.Networking.Join
             }
             // Empty or over-176-character tickets are rejected before any decoding or signature
             // work.
-            if (string.IsNullOrEmpty(ticketText) || ticketText.Length > 176)
+            if (string.IsNullOrEmpty(ticketText) || ticketText.Length > ConnectionPayload.MaxTicketLength)
             {
                 return Fail(JoinTicketOutcome.Invalid, null);
             }

@@ -23,7 +23,7 @@ namespace QuasaVik.Networking.Security
         public static IntentGuard Instance { get; internal set; }
 
         // A channel byte doubles as a table index.
-        private static readonly int ChannelCount = 12;
+        private static readonly int ChannelCount = (int)IntentChannel.Count;
         /// <summary>
         /// Index c holds the spec for channel c, filled once in the constructor from the tick rate.
         /// </summary>

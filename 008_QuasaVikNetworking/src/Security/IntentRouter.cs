@@ -16,7 +16,7 @@ namespace QuasaVik.Networking.Security
         private const int DefaultTickRate = 128;
 
         // The byte in an envelope is the table index directly.
-        private static readonly int ChannelCount = 12;
+        private static readonly int ChannelCount = (int)IntentChannel.Count;
         private static readonly IntentHandler[] s_Handlers = new IntentHandler[ChannelCount];
         private static readonly IntentChannelSpec[] s_Specs = new IntentChannelSpec[ChannelCount];
         private static readonly CustomMessagingManager.HandleNamedMessageDelegate[] s_Callbacks = CreateCallbacks();

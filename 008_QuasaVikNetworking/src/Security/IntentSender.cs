@@ -14,7 +14,7 @@ namespace QuasaVik.Networking.Security
     {
         private const int WriterInitialBytes = 64;
         private const int WriterMaxBytes = 1024;
-        private const int ChannelCount = 12;
+        private const int ChannelCount = (int)IntentChannel.Count;
         private const int DefaultTickRate = 128;
 
         // The writer is rewound, not reallocated, per send.
