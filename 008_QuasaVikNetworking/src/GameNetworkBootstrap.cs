@@ -186,9 +186,9 @@ namespace QuasaVik.Networking
         // Frame rate of an unfocused client.
         public const int BackgroundFrameRate = 30;
 
-        private static Func<bool> s_IsMatchInProgress = new Func<bool>(MatchNotInProgress);
-        private static Func<bool> s_IsReturningToLobby = new Func<bool>(MatchNotInProgress);
-        private static Func<bool> s_KeepClientRunning = new Func<bool>(MatchNotInProgress);
+        private static Func<bool> s_IsMatchInProgress = new Func<bool>(AlwaysFalse);
+        private static Func<bool> s_IsReturningToLobby = new Func<bool>(AlwaysFalse);
+        private static Func<bool> s_KeepClientRunning = new Func<bool>(AlwaysFalse);
 
         /// <summary>Process-wide access to the current bootstrap, or null before Awake.</summary>
         public static GameNetworkBootstrap Instance { get; private set; }
@@ -197,7 +197,7 @@ namespace QuasaVik.Networking
         public static Func<bool> IsMatchInProgress
         {
             get => s_IsMatchInProgress;
-            set => s_IsMatchInProgress = value ?? new Func<bool>(MatchNotInProgress);
+            set => s_IsMatchInProgress = value ?? new Func<bool>(AlwaysFalse);
         }
 
         // Set by the game flow: true while the server returns to the lobby after a match,
@@ -205,7 +205,7 @@ namespace QuasaVik.Networking
         public static Func<bool> IsReturningToLobby
         {
             get => s_IsReturningToLobby;
-            set => s_IsReturningToLobby = value ?? new Func<bool>(MatchNotInProgress);
+            set => s_IsReturningToLobby = value ?? new Func<bool>(AlwaysFalse);
         }
 
         // True while the client must keep running in the background even when its
@@ -213,7 +213,7 @@ namespace QuasaVik.Networking
         public static Func<bool> KeepClientRunning
         {
             get => s_KeepClientRunning;
-            set => s_KeepClientRunning = value ?? new Func<bool>(MatchNotInProgress);
+            set => s_KeepClientRunning = value ?? new Func<bool>(AlwaysFalse);
         }
 
         /// <summary>Client-side: the connection attempt ended; carries the reason.</summary>
@@ -2711,7 +2711,7 @@ namespace QuasaVik.Networking
             Destroy(gameObject);
         }
 
-        private static bool MatchNotInProgress()
+        private static bool AlwaysFalse()
         {
             return false;
         }
