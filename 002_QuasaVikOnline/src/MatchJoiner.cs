@@ -252,8 +252,7 @@ namespace QuasaVik.Online
         void Refetch()
         {
             m_Generation++;
-            int generation = m_Generation;
-            _ = FetchAndConnectAsync(generation);
+            _ = FetchAndConnectAsync(m_Generation);
         }
 
         async Task FetchAndConnectAsync(int generation)

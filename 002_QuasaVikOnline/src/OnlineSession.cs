@@ -530,10 +530,9 @@ namespace QuasaVik.Online
         public Task<ApiResult> OpenPlayerProfileAsync(Guid accountId)
         {
             if (!IsSignedIn) return Task.FromResult(Failure(m_Active ? ErrorSignedOut : ErrorInactive));
-            Guid target = accountId;
             int signIn = m_SignIn;
             int request = ++m_PlayerProfileRequest;
-            return FetchPlayerProfileAsync(target, signIn, request);
+            return FetchPlayerProfileAsync(accountId, signIn, request);
         }
 
         async Task<ApiResult> FetchPlayerProfileAsync(Guid accountId, int signIn, int request)
@@ -644,8 +643,7 @@ namespace QuasaVik.Online
         public async Task<ApiResult> SendVerifyCodeAsync()
         {
             if (!IsSignedIn) return Failure(m_Active ? ErrorSignedOut : ErrorInactive);
-            ApiResult result = await m_Account.SendVerifyCodeAsync();
-            return LogAccount("send_verify_code", result);
+            return LogAccount("send_verify_code", await m_Account.SendVerifyCodeAsync());
         }
 
         public async Task<ApiResult> RenameAsync(string username)
@@ -709,8 +707,7 @@ namespace QuasaVik.Online
             m_DeviceName = DeviceName();
             m_Platform = PlatformName();
             m_Tokens = new TokenSet(SessionKind.Client);
-            var transport = new UnityWebRequestTransport();
-            m_Client = new BackendClient(m_BackendUrl, transport, m_Tokens);
+            m_Client = new BackendClient(m_BackendUrl, new UnityWebRequestTransport(), m_Tokens);
             m_Client.SessionRejected += OnSessionRejected;
             m_Tokens.Refresher = refreshToken => m_Client.PostAnonymousAsync<RefreshRequest, RefreshResponse>("/v1/auth/refresh", new RefreshRequest { RefreshToken = refreshToken });
             m_Tokens.RefreshTokenRotated += OnRefreshTokenRotated;
