@@ -13,7 +13,7 @@ namespace QuasaVik.Networking
     /// convention where <c>--netsim-latency</c> describes round-trip added RTT: the UTP pipeline stage delays
     /// received packets on each side by half of that value.
     ///
-    /// Apply() must be called before NetcodeNetwork.Host/Connect because UnityTransport captures
+    /// Apply() must be called before NetworkManager.StartHost/StartClient because UnityTransport captures
     /// its static driver constructor while creating NetworkDriver.
     /// </summary>
     public static class NetworkSimulatorSetup
