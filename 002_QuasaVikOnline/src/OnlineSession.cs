@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Globalization;
 using QuasaVik.Contracts.Api;
+using QuasaVik.Contracts.Rules;
 using QuasaVik.Core;
 using QuasaVik.Networking;
 using QuasaVik.Networking.Backend;
@@ -529,10 +530,9 @@ namespace QuasaVik.Online
         public Task<ApiResult> OpenPlayerProfileAsync(Guid accountId)
         {
             if (!IsSignedIn) return Task.FromResult(Failure(m_Active ? ErrorSignedOut : ErrorInactive));
-            Guid target = accountId;
             int signIn = m_SignIn;
             int request = ++m_PlayerProfileRequest;
-            return FetchPlayerProfileAsync(target, signIn, request);
+            return FetchPlayerProfileAsync(accountId, signIn, request);
         }
 
         async Task<ApiResult> FetchPlayerProfileAsync(Guid accountId, int signIn, int request)
@@ -643,8 +643,7 @@ namespace QuasaVik.Online
         public async Task<ApiResult> SendVerifyCodeAsync()
         {
             if (!IsSignedIn) return Failure(m_Active ? ErrorSignedOut : ErrorInactive);
-            ApiResult result = await m_Account.SendVerifyCodeAsync();
-            return LogAccount("send_verify_code", result);
+            return LogAccount("send_verify_code", await m_Account.SendVerifyCodeAsync());
         }
 
         public async Task<ApiResult> RenameAsync(string username)
@@ -708,8 +707,7 @@ namespace QuasaVik.Online
             m_DeviceName = DeviceName();
             m_Platform = PlatformName();
             m_Tokens = new TokenSet(SessionKind.Client);
-            var transport = new UnityWebRequestTransport();
-            m_Client = new BackendClient(m_BackendUrl, transport, m_Tokens);
+            m_Client = new BackendClient(m_BackendUrl, new UnityWebRequestTransport(), m_Tokens);
             m_Client.SessionRejected += OnSessionRejected;
             m_Tokens.Refresher = refreshToken => m_Client.PostAnonymousAsync<RefreshRequest, RefreshResponse>("/v1/auth/refresh", new RefreshRequest { RefreshToken = refreshToken });
             m_Tokens.RefreshTokenRotated += OnRefreshTokenRotated;
@@ -1473,7 +1471,7 @@ namespace QuasaVik.Online
             // characters are cut to 64.
             if (string.IsNullOrWhiteSpace(name) || name == "n/a") return "QuasaVik";
             name = name.Trim();
-            return name.Length <= 64 ? name : name.Substring(0, 64);
+            return name.Length <= Limits.MaxDeviceNameChars ? name : name.Substring(0, Limits.MaxDeviceNameChars);
         }
 
         private static string PlatformName()

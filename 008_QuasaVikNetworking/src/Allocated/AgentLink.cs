@@ -8,6 +8,7 @@ using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
 using QuasaVik.Contracts.Fleet;
+using QuasaVik.Contracts.Rules;
 using QuasaVik.Core;
 using QuasaVik.Networking.Backend;
 
@@ -24,7 +25,7 @@ namespace QuasaVik.Networking.Allocated
         public static readonly TimeSpan HeartbeatInterval = TimeSpan.FromSeconds(2);
 
         // HeartbeatMaxAge is how stale the snapshot may be at send time: past it the stall is itself the news and the
-        // process sends nothing, so the Agent's silence clock keeps running (fleet_spec §6.3).
+        // process sends nothing, so the Agent's silence clock keeps running.
         public static readonly TimeSpan HeartbeatMaxAge = TimeSpan.FromSeconds(5);
 
         // ReportStepTimeout bounds one step of the reporting chain — the event flush, each report's delivery.
@@ -515,7 +516,7 @@ namespace QuasaVik.Networking.Allocated
 
         // SendOneBatchAsync peeks one window and posts it. The Agent accounts for a batch as a whole (any invalid event
         // invalidates the batch), so one malformed event would stall its whole window forever: a refusal or a malformed
-        // request is therefore acknowledged and counted, never retried (M-F3).
+        // request is therefore acknowledged and counted, never retried.
         private async Task<SendResult> SendOneBatchAsync(TimeSpan requestTimeout, CancellationToken ct)
         {
             // m_SendGate keeps the background drain and a report flush from posting the same
@@ -525,8 +526,8 @@ namespace QuasaVik.Networking.Allocated
             {
                 // At most 100 events go in one request; the window is only peeked, and leaves the
                 // queue when acknowledged.
-                var batch = new List<LocalEvent>(100);
-                int n = m_Events.PeekBatch(batch, 100);
+                var batch = new List<LocalEvent>(Limits.MaxEventsPerCall);
+                int n = m_Events.PeekBatch(batch, Limits.MaxEventsPerCall);
                 if (n == 0)
                 {
                     return SendResult.Empty;
