@@ -51,8 +51,8 @@ namespace QuasaVik.Modes.SurvivalGames.Server
         /// </summary>
         public override bool TryGetMapFrame(out Vector3 center, out float radius)
         {
-            center = ArenaM6Layout.PositionOf(ArenaM6Layout.LandmarkId.Cornucopia);
-            radius = ArenaM6Layout.PlayableRadius;
+            center = ArenaLandmarkLayout.PositionOf(ArenaLandmarkLayout.LandmarkId.Cornucopia);
+            radius = ArenaLandmarkLayout.PlayableRadius;
             return true;
         }
 
@@ -72,15 +72,15 @@ namespace QuasaVik.Modes.SurvivalGames.Server
             }
 
             into.Clear();
-            var all = ArenaM6Layout.Landmarks;
+            var all = ArenaLandmarkLayout.Landmarks;
             for (int i = 0; i < all.Length; i++)
             {
                 var landmark = all[i];
                 // Non-Cornucopia colors alternate by array index parity, so reordering the
                 // landmark table changes which landmarks show red or blue.
-                Color32 color = landmark.Id == ArenaM6Layout.LandmarkId.Cornucopia
+                Color32 color = landmark.Id == ArenaLandmarkLayout.LandmarkId.Cornucopia
                     ? MapCornucopiaColor
-                    : ArenaM6Layout.HasRedStandard(i) ? MapRedStandardColor : MapBlueStandardColor;
+                    : ArenaLandmarkLayout.HasRedStandard(i) ? MapRedStandardColor : MapBlueStandardColor;
                 into.Add(new MapLandmark(landmark.Name, landmark.Position, color));
             }
 

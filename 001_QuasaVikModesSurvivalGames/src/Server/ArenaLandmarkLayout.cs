@@ -7,7 +7,7 @@ namespace QuasaVik.Modes.SurvivalGames.Server
     /// Deterministic, editor-independent contract for the shipped ~200m Arena: landmarks, routes between
     /// them, and landmark chest placements, independent of the scene's transforms.
     /// </summary>
-    public static class ArenaM6Layout
+    public static class ArenaLandmarkLayout
     {
         /// <summary>
         /// Note: the values in this class are fixed data, so they match the scene only if the scene
