@@ -56,9 +56,9 @@ namespace QuasaVik.Core.Diagnostics
     public struct FrameFlowThresholds
     {
         /// <summary>
-        /// MaxFightGc is a count of collections allowed; <see cref="O18"/> allows none.
+        /// MaxFightGc is a count of collections allowed; <see cref="Target"/> allows none.
         /// </summary>
         public double MinAvgFps, MinLow1Fps; public int MinFrames, MaxFightGc;
-        public static FrameFlowThresholds O18 => new() { MinAvgFps = 240, MinLow1Fps = 165, MinFrames = 600, MaxFightGc = 0 };
+        public static FrameFlowThresholds Target => new() { MinAvgFps = 240, MinLow1Fps = 165, MinFrames = 600, MaxFightGc = 0 };
     }
 }

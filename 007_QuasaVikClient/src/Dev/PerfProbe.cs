@@ -621,13 +621,13 @@ namespace QuasaVik.Client.Dev
             // holds 2000 * 300 = 600000 frames.
             int flowCapacity = Mathf.CeilToInt(10f * FramesPerSecondCapacity) + 16;
             m_Flow = new FrameFlowTally(FramesPerSecondCapacity * MaxFlowSegmentSeconds, flowCapacity,
-                FrameFlowThresholds.O18, 1.0, 5.0);
+                FrameFlowThresholds.Target, 1.0, 5.0);
             GameplayEvents.AnnouncementReceived += m_OnAnnouncement;
             SceneManager.activeSceneChanged += m_OnActiveSceneChanged;
             var activeScene = SceneManager.GetActiveScene();
             m_FlowSceneName = activeScene.IsValid() ? activeScene.name : null;
             m_FlowSceneDirty = true;
-            var thresholds = FrameFlowThresholds.O18;
+            var thresholds = FrameFlowThresholds.Target;
             GqLog.Info(LogCategory, string.Format(CultureInfo.InvariantCulture,
                 "Flow capture armed settleSeconds={0:0.#} tailSeconds={1:0.#} minAvgFps={2:0} minLow1Fps={3:0} "
                 + "minFrames={4} maxFightGc={5} segmentCapacity={6}",
