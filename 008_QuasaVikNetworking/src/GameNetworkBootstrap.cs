@@ -1330,8 +1330,8 @@ namespace QuasaVik.Networking
             var tickRate = m_NetworkSettings.EffectiveTickRate;
             m_Policy = m_Args.ApplyPolicyOverrides(ViolationPolicy.CreateDefault());
             m_Store = new ViolationStore(m_Policy, 4096);
-            // Magic numbers in this block are kept as written; the store holds up to 4096 entries,
-            // and the block length comes from minutes turned into seconds.
+            // The store holds up to 4096 entries, and the block length comes from minutes turned
+            // into seconds.
             m_Guard = new IntentGuard(SessionByClient, m_Store, m_Policy, new SystemicFilter(3, 0.25f), RealtimeNow, tickRate)
             {
                 BlockSeconds = m_Args.AcBlockMinutes * 60d,
