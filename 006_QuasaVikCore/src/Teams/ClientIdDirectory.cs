@@ -52,7 +52,7 @@ namespace QuasaVik.Core.Teams
             return m_ParticipantOfClient.TryGetValue(clientId, out int p)
                    && m_TeamOfParticipant.TryGetValue(p, out int t)
                 ? t
-                : 0;
+                : TeamIds.None;
         }
 
         public bool IsKnown(ulong clientId) { return m_ParticipantOfClient.ContainsKey(clientId); }
@@ -76,7 +76,7 @@ namespace QuasaVik.Core.Teams
 
             int t = m_TeamOfParticipant[pa];
             // Team 0 means teamless, so two teamless players are never teammates.
-            return t != 0 && t == m_TeamOfParticipant[pb];
+            return t != TeamIds.None && t == m_TeamOfParticipant[pb];
         }
     }
 }

@@ -35,7 +35,7 @@ namespace QuasaVik.Core.Teams
             // that still fits (never split a party to top a team up).
             for (int anchor = 0; anchor < teamOf.Length; anchor++)
             {
-                if (teamOf[anchor] != 0)
+                if (teamOf[anchor] != TeamIds.None)
                     continue;
 
                 // The shared group list is reused across calls to avoid a fresh list per anchor.
@@ -56,7 +56,7 @@ namespace QuasaVik.Core.Teams
             {
                 int anchor = -1;
                 for (int i = 0; i < teamOf.Length; i++)
-                    if (teamOf[i] == 0 && (anchor < 0 || partySizes[i] > partySizes[anchor]))
+                    if (teamOf[i] == TeamIds.None && (anchor < 0 || partySizes[i] > partySizes[anchor]))
                         anchor = i;
 
                 if (anchor < 0)
@@ -89,7 +89,7 @@ namespace QuasaVik.Core.Teams
                 // earliest index on ties. Example: remaining 3, sizes 2,1,3 picks the 3.
                 for (int i = 0; i < teamOf.Length && exact < 0; i++)
                 {
-                    if (teamOf[i] != 0 || group.Contains(i))
+                    if (teamOf[i] != TeamIds.None || group.Contains(i))
                         continue;
 
                     int size = partySizes[i];

@@ -68,7 +68,7 @@ namespace QuasaVik.Core.Teams
         /// <summary>1-based placement of <paramref name="team"/>; 0 when absent.</summary>
         public int TeamPlacementOf(int team)
         {
-            if (team == 0)
+            if (team == TeamIds.None)
                 return 0;
 
             for (int i = 0; i < Teams.Count; i++)
@@ -96,7 +96,7 @@ namespace QuasaVik.Core.Teams
             for (int i = 0; i < players.Count; i++)
             {
                 PlayerStanding p = players[i];
-                if (p.Team == 0)
+                if (p.Team == TeamIds.None)
                     continue;
 
                 if (!indexOfTeam.TryGetValue(p.Team, out int index))
